@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Agent.Core.Application;
+using Agent.Core.Logging;
+using Agent.Core.Settings;
+using Agent.Core.SensorNetworks;
+using GarveVio.Api;
+using GarveVio.Api.MultiChannelReadings;
+using GarveVio.Proxy.StorageClasses;
+using Agent.Core.Extensions;
+
+namespace Agent.GarveVio
+{
+    /// <summary>
+    /// Timed service that drains each GarveVio host's reading aggregator into the reading store,
+    /// merging with stored rows when the aggregator asks for it.
+    /// </summary>
+    public class GarveVioSensorRecordingService : SensorRecordingServiceBase
+    {
+        readonly LoggingSummarizer summarizeStartLog;
+
+        public GarveVioSensorRecordingService(
+            ISettingsProvider settingsProvider, 
+            ILogWriter logWriter, 
+            Action<Exception> handleException,
+            IApplicationWatchdog applicationWatchdog, 
+            IApplicationSemaphoreService applicationSemaphoreService,
+            ISensorHostReadingRepository sensorHostReadingRepo
+            )
+            : base(
+                settingsProvider, 
+                logWriter,
+                handleException, 
+                applicationWatchdog,
+                applicationSemaphoreService,
+                sensorHostReadingRepo)
+        {
+            IsEnabled = true;
+            // Start messages arrive every tick, so they are summarized rather than written one by
+            // one; the summarizer is flushed before real work is logged.
+            summarizeStartLog = new LoggingSummarizer(60, logWriter);
+        }
+
+        public override string ThisClassName { get { return "Agent.GarveVio.GarveVioSensorRecordingService"; } }
+
+        /// <summary>
+        /// Ten seconds between runs.
+        /// </summary>
+        protected override int DefaultTimerIntervalMilliseconds { get { return 10 * 1 * 1000; } }
+
+        public void FireNow()
+        {
+            FireTimerNow();
+        }
+
+        protected override void DoWorkOnTimer()
+        {
+            RecordAggregateReadings();
+        }
+
+        void RecordAggregateReadings()
+        {
+            summarizeStartLog.Log(new LogEntry(MessageLevel.Detail, ThisClassName, "Start record readings."));
+            try
+            {
+                // Every registered GarveVio network service is visited, and each of its hosts is
+                // cast to the proxy type to reach its aggregator.
+                var services = ServiceBus.GetServices<ISensorNetworkService<GarveVioSensorHostInfo>>();
+                foreach (var service in services)
+                {
+                    var hosts = service.SensorHosts;
+                    foreach (GarveVioSensorHostProxy host in hosts)
+                    {
+                        var aggregator = host.Aggregator;
+                        var hostName = host.HostInfo.Name;
+                        var hostSubType = host.HostInfo.HostSubType;
+                        var hostDevicetype = host.HostInfo.DeviceType;
+                        var hostId = host.HostInfo.HostId;
+                        RecordOneAggregate(aggregator, hostName, hostSubType, hostDevicetype, hostId);
+                    }
+                } //foreach (var service in services)
+            } //try
+            catch (Exception ex)
+            {
+                LogWriter.AddEntry(new LogEntry(MessageLevel.Error, ThisClassName, ex.ToString()));
+            }
+        }
+
+        void RecordOneAggregate(ReadingAggregator<GarveVioFullDataReading, GarveVioSensorHostInfo, GarveVioReadingAggregator> aggregator, 
+            string hostName, string hostSubType, string hostDevicetype, Guid hostId)
+        {
+            // Nothing is pending, so no reading is fetched, nothing is written and nothing is
+            // logged for this host.
+            if (aggregator.CurrentCount <= 0)
+            {
+                return;
+            }
+            GarveVioFullDataReading[] readings = aggregator.GetNextAggregate();
+            // Kept so a change in count caused by merging can be logged afterwards.
+            var origCount = readings == null ? 0 : readings.Length;
+            if (aggregator.NeedsMerging && readings != null)
+            {
+                // Sorting first makes the first and last elements the time window used for the
+                // stored-data query.
+                readings = readings.OrderBy(o => o.Time).ToArray();
+                // Example: readings at 10:05, 10:00 and 10:10 give a query window of 10:00 to
+                // 10:10.
+                var minTime = readings[0].Time;
+                var maxTime = readings[readings.Length - 1].Time;
+                var dbReadings = SensorHostReadingRepo.GetReadings<GarveVioFullDataReading>(aggregator.HostId, minTime, maxTime, true);
+                var dbReadingsAny = dbReadings.Any();
+                if (dbReadingsAny)
+                {
+                    // Merging happens only when stored readings overlap the window; otherwise the
+                    // new batch is written as it is.
+                    readings = aggregator.MergeReadings(dbReadings, readings);
+                }
+            }
+            var newCount = readings == null ? 0 : readings.Length;
+            if (readings != null)
+            {
+                // the log file has lots of entries, so flush now to see whats coming
+                summarizeStartLog.Flush();
+                ((ISensorHostReadingRecorder)SensorHostReadingRepo).UpsertReadings(readings);
+                // Min and max are taken again because the merged array is not known to stay
+                // sorted.
+                var minReadingTime = readings.Min(r => r.Time);
+                var maxReadingTime = readings.Max(r => r.Time);
+                LogWriter.AddEntry(new LogEntry(MessageLevel.Detail, ThisClassName,
+                    $"recorded {readings.Length} readings for serial# {aggregator.Host.SerialNumber}, Reading times: min {minReadingTime:u}, max {maxReadingTime:u}"));
+            }
+            // A difference means merging added or folded readings, for example 12 new readings
+            // becoming 20 after merging.
+            if (origCount != newCount)
+            {
+                LogWriter.AddEntry(new LogEntry(MessageLevel.Detail, ThisClassName,
+                    $"    Started with {origCount} readings, after merging had {newCount} readings."));
+            }
+            // Per-channel observations are written only for LC4 hosts; the device type is compared
+            // as its enum name string.
+            if (hostDevicetype == DeviceType.LC4.ToString())
+            {
+                if (readings != null)
+                {
+                    var map = ChannelMaps.GetDeviceMap(DeviceType.LC4);
+                    foreach (var rawDataLocation in map)
+                    {
+                        // Only readings that have a base array and carry this channel's code are
+                        // kept, so channels with no data insert nothing.
+                        var validReadings = readings
+                            .Where(o => o.HasBaseArray() && o.RawDatas.Exists(n => n.Code == rawDataLocation.Code))
+                            .ToList();
+                        if (validReadings.Count > 0)
+                        {
+                            ((IObservationRepository)SensorHostReadingRepo).InsertObservations(rawDataLocation, hostId, validReadings);
+                        }
+                    }
+                }
+            }
+        }
+    }
+
+    public class LegacyGarveVioSensorNetworkInfo : GarveVioSensorNetworkInfo
+    {
+        /// <summary>
+        /// These members hide the base members with other types, so which value is seen depends on
+        /// the static type used.
+        /// </summary>
+        new public int PollPeriodMinutes { get; set; }
+        new public DateTime ExportTime { get; set; }
+        public uint? ExportInterval { get; set; }
+        public Frequency? ExportFrequency { get; set; }
+    }
+
+
+    public partial class PartialDataComparer : System.Collections.Generic.IEqualityComparer<PartialRawData>
+    {
+        #region IEqualityComparer<PartialRawData> Members
+
+        public bool Equals(PartialRawData x, PartialRawData y)
+        {
+            // Two raw values are equal when serial number, sample time and code all match; other
+            // fields are ignored.
+            bool result = x.SerialNumber == y.SerialNumber && x.SampleTime == y.SampleTime && x.Code == y.Code;
+            return result;
+        }
+
+        #endregion
+    }
+
+    public class SensorExport
+    {
+        public SensorExport()
+        {
+            
+        }
+
+        public SensorExport(Guid id, Guid sensorId, Guid hostId, Guid networkId, int sequenceNumber)
+        {
+            this.Id = id;
+            this.SensorId = sensorId;
+            this.HostId = hostId;
+            this.NetworkId = networkId;
+            this.SequenceNumber = sequenceNumber;
+        }
+
+        public Guid Id { get; set; }
+        public Guid SensorId { get; set; }
+        public Guid HostId { get; set; }
+        public Guid NetworkId { get; set; }
+        public int SequenceNumber { get; set; }
+    }
+}

@@ -1,0 +1,70 @@
+using Agent.Core.SensorNetworks;
+using System.Collections.Generic;
+using System.Linq;
+using GarveVio.Api;
+using GarveVio.Api.MultiChannelReadings;
+using Agent.GarveVio.General;
+using Agent.GarveVio.LC2;
+
+namespace Agent.GarveVio.LC4
+{
+    /// <summary>
+    /// Reads one LC host directly and converts readings into data series using the host's current
+    /// sensor and assignment records.
+    /// </summary>
+    public class LCTestReader
+    {
+        private readonly LCSensorHostInfo _host;
+        private readonly IGarvevioSensorInfoRepository _sensorRepository;
+        private readonly IGarveVioSeriesAssignmentInfoRepository _assignmentRepository;
+
+        private readonly LC2BackConverter _backConverter;
+
+        public LCTestReader(
+            LCSensorHostInfo host, 
+            IGarvevioSensorInfoRepository sensorRepository, 
+            IGarveVioSeriesAssignmentInfoRepository assignmentRepository)
+        {
+            _host = host;
+            _sensorRepository = sensorRepository;
+            _assignmentRepository = assignmentRepository;
+            var sensors = _sensorRepository.GetSensorInfoForNode(_host.HostId).ToList();
+            // The back converter uses the sensor list as it was at construction, so sensors
+            // changed later are not reflected here.
+            _backConverter = new LC2BackConverter(sensors, _host);
+        }
+
+        public LCDataReading GetReading(ILCProxy lcProxy)
+        {
+            // The proxy reading is tagged with this host's id before being back-converted.
+            var lcReading = lcProxy.TakeXReading().GetLCDataReading(_host.HostId);
+            return _backConverter.BackConvert(lcReading);
+        }
+
+        public List<DataSeries> GetDataSeries(List<ISensorHostReading> readings)
+        {
+            // Sensors are fetched again on every call, unlike the list captured in the
+            // constructor.
+            var sensors = _sensorRepository.GetSensorInfoForNode(_host.HostId);
+
+            // Throws when the host has no sensors; the first sensor's collection is used for the
+            // whole host.
+            var firstSensor = sensors.First();
+            var sensorCollection = firstSensor.CollectionId == null
+                ? new SensorCollection()
+                : _sensorRepository.GetSensorCollectionById(firstSensor.CollectionId.Value);
+
+            var converter = GarveVioApi.GetConverter(_host, sensorCollection);
+
+            var assignments = new List<IGarveVioSeriesAssignmentInfo>();
+            // Assignments of all sensors are pooled into one list for the converter.
+            foreach (var provider in sensors)
+            {
+                 assignments.AddRange(_assignmentRepository.GetAssignmentsForSensor(provider.SensorInfoId));
+            }
+
+
+            return converter.ConvertDataArrays(readings, assignments, sensors, true);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Caltetix.Server.ApiClasses.GetNetwork
+{
+    public class Params
+    {
+        public string apiToken { get; set; }
+
+        public string serialId { get; set; }
+    }
+}

@@ -1,0 +1,36 @@
+namespace GarveVio.Proxy.Transport
+{
+	public enum GlobalRegister : ushort
+	{
+		/// <summary>
+		/// The other members do not count from FirstRegister; they start at 0x0E00 (3584), so Page
+		/// is 0x0E17.
+		/// </summary>
+		FirstRegister = 3808,
+		FirmwareVersionMajor = 0x0E00,
+		FirmwareVersionMinor,
+		FirmwareVersionBug,
+		CrystalFrequencyLSW,
+		CrystalFrequnecyMSW,
+		FirstOrderCoefLsw,
+		FirstOrderCoefMsw,
+		Sslottime,
+		Nslottime,
+		Config,
+		AlarmMinutes,
+		Minutes,
+		Command,
+		RadioChannel,
+		RTCCal,
+		SerialNumberLSW,
+		SerialNumberMSW,
+		ModbusTimeout,
+		ScanRateTemp,
+		TzOffset,
+		DateTimeSm,
+		DateTimeHd,
+		DateTimeMy,
+		Page,
+		BackupLocation = 0x7400
+	}
+}
