@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Agent.Common.TypeExtensions.DateTimeExtensions;
+using Agent.Common.TypeExtensions;
 using Agent.Core.Misc;
 
 namespace Agent.Core.Alerts
