@@ -574,7 +574,7 @@ namespace GarveVio.LC4.Proxy
 
         public LC4_SensorChansFloatArrayData GageFactors
         {
-            get { return GetParams(32344, _gageFactors); }
+            get { return GetParams(32344, ref _gageFactors); }
             set
             {
                 // Assigning null only clears the cache, which makes the next get read the value
@@ -587,7 +587,7 @@ namespace GarveVio.LC4.Proxy
 
         public LC4_SensorChansFloatArrayData GageOffsets
         {
-            get { return GetParams(32408, _gageOffsets); }
+            get { return GetParams(32408, ref _gageOffsets); }
             set
             {
                 if ((_gageOffsets = value) == null)
@@ -764,7 +764,7 @@ namespace GarveVio.LC4.Proxy
         /// </summary>
         public LC4_SensorChansFloatArrayData ZeroReadings
         {
-            get { return GetParams(32280, _zeroReadings); }
+            get { return GetParams(32280, ref _zeroReadings); }
             set
             {
                 if ((_zeroReadings = value) == null)
@@ -1082,7 +1082,7 @@ namespace GarveVio.LC4.Proxy
             return 2.5f * val / 4096 * divisor;
         }
 
-        private LC4_SensorChansFloatArrayData GetParams(ushort paramAddress, LC4_SensorChansFloatArrayData myParams)
+        private LC4_SensorChansFloatArrayData GetParams(ushort paramAddress, ref LC4_SensorChansFloatArrayData myParams)
         {
             if (myParams != null)
                 return myParams;
@@ -1091,8 +1091,6 @@ namespace GarveVio.LC4.Proxy
             var cmdQuery = new CommonDataQuery(NODE, paramAddress, 64);
             var cmdReply = new CommonDataResponse(new LC4_SensorChansFloatArrayData());
             Transport.SendAndReceive(cmdQuery, cmdReply, TRIES, RETRY_MS);
-            // The reply is returned but not stored in the backing field, so every get that finds
-            // the cache empty reads from the logger again.
             myParams = (LC4_SensorChansFloatArrayData)cmdReply.Data;
             return myParams;
         }

@@ -1,7 +1,6 @@
 using System;
 
 using Agent.Core.Settings;
-using Agent.Core.Communication;
 using Agent.Core.Application;
 using Agent.Core.Logging;
 using Agent.Core.SensorNetworks;

@@ -98,12 +98,13 @@ namespace Caltetix.Server
             response = DeserializeObject(responseBytes);
         }
 
-        public void SendAndReceive(T1 query, ref T2 response)
+        public bool SendAndReceive(T1 query, ref T2 response)
         {
             var dt = DateTime.Now;
 
             var queryBytes = SerializeQueryObject(query, null);
             SendAndGetResponse(queryBytes, ref response);
+            return response != null;
         }
 
         public async Task<T2> SendAndReceiveAsync(T1 query)

@@ -6,12 +6,10 @@ using GarveVio.Proxy.StorageClasses;
 using Jooni.Api;
 using Jooni.Api.Data;
 using Jooni.Api.FileTransfer;
-using Jooni.Api.FileTransfer.Base;
 using Jooni.Api.Settings;
 using Jooni.Api.Settings.SpecificSettings.Sync;
 using Jooni.FileStructures;
 using Jooni.Protocol;
-using Jooni.Protocol.Messages;
 using ProtocolHelper.Serial;
 
 namespace GarveVio.Proxy

@@ -4,10 +4,8 @@ using System.Linq;
 using GarveVio.Proxy.Messages;
 using GarveVio.Proxy.StorageClasses;
 using GarveVio.Proxy.Transport;
-using Syvadex.Protocol;
 using Modbus;
 using Newtonsoft.Json;
-using TimeSync = GarveVio.Proxy.Messages.TimeSync;
 
 namespace GarveVio.Proxy
 {
@@ -481,6 +479,20 @@ namespace GarveVio.Proxy
             result.Append(DeployNetworkDutySetting);
             return result.ToString();
             // ReSharper restore LocalizableElement
+        }
+
+        /// <summary>
+        /// A copy that shares nothing with this one.
+        /// </summary>
+        public NetworkSettings Clone()
+        {
+            var copy = (NetworkSettings)MemberwiseClone();
+            if (NormalNetworkDutySetting != null)
+                copy.NormalNetworkDutySetting = new NetworkDutyCycle(NormalNetworkDutySetting.OnTimeSeconds, NormalNetworkDutySetting.OffTimeSeconds);
+            if (DeployNetworkDutySetting != null)
+                copy.DeployNetworkDutySetting = new NetworkDutyCycle(DeployNetworkDutySetting.OnTimeSeconds, DeployNetworkDutySetting.OffTimeSeconds);
+            copy.validScanRates = (short[])validScanRates?.Clone();
+            return copy;
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ namespace GarveVio.Proxy
         Normal,
         ToDeploy,
         ToNormal,
-        Unknown
+        Unknown,
+        WiredToUsb
     }
 }

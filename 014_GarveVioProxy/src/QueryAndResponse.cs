@@ -99,7 +99,7 @@ namespace GarveVio.Proxy
 			ApplicationLog.UseGlobalLogger(MessageLevel.Debug, "Q&R Sender", jsonResponse.Substring(0, Math.Min(jsonResponse.Length - 1, LogCharLengthLimit()))); // subtract one for a cr or lf
 
 			// handle standardized API error response here
-			GarveVio.Proxy.ApiClasses.ErrorResponse error = JsonConvert.DeserializeObject<GarveVio.Proxy.ApiClasses.ErrorResponse>(jsonResponse);
+			Caltetix.Server.ApiClasses.ErrorResponse error = JsonConvert.DeserializeObject<Caltetix.Server.ApiClasses.ErrorResponse>(jsonResponse);
 			// Every reply is parsed twice: once for an error object, then as T2.
 			if (error.error != null)
 				throw new System.Exception(string.Format("Communication failed, {0}, {1}", error.error.code, error.error.message));

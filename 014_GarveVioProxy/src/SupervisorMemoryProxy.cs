@@ -5,7 +5,6 @@ using System.Linq;
 using Agent.Core.Logging;
 using GarveVio.Proxy.Exceptions;
 using GarveVio.Proxy.StorageClasses;
-using Caltetix.Server.Interfaces;
 using ProtocolHelper.DataFieldTypes;
 
 namespace GarveVio.Proxy

@@ -75,7 +75,7 @@ namespace GK_LC_Lib
         /// rethrown.
         /// </summary>
         public LC2ArrayData(string arrayAsString, DateFormat.Type incomingDateFormat, 
-            TimeFormat.Type incomingTimeFormat, bool hasId, UInt16 channelCount, UInt16? arrayNum)
+            TimeFormat.Type incomingTimeFormat, bool hasId, UInt16 channelCount, UInt16? arrayNum = null)
         {
             int fieldIx = 0;
             int readingIx = 0;

@@ -12,6 +12,7 @@ namespace GarveVio.Proxy.StorageClasses
         private readonly UInt16DataField _batteryVoltage = new UInt16DataField(true);  //volts
         private readonly UInt16DataField _nodeTemp = new UInt16DataField(true); //kelvin
         private readonly UInt16DataField _sensorTemp = new UInt16DataField(true); //celcius*100 [ defaults to similar value to logger]
+        private readonly UInt16DataField _vwCounts = new UInt16DataField(true);
         private readonly UInt16DataField _signalStrength = new UInt16DataField(true);  //dBm(Based on driver registers)
         private readonly UInt16DataField _lastCommSeconds = new UInt16DataField(true);
 
@@ -24,6 +25,7 @@ namespace GarveVio.Proxy.StorageClasses
                _batteryVoltage,
                _nodeTemp,
                _sensorTemp,
+               _vwCounts,
                _signalStrength ,
                _lastCommSeconds ,
             };

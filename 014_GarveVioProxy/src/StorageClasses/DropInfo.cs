@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using GarveVio.Proxy.Transport;
 using Modbus;
 using Modbus.Registers;
@@ -23,6 +24,8 @@ namespace GarveVio.Proxy.StorageClasses
         /// <param name="modbusAddress">node address on the bus</param>
         public DropInfo(Func<WirelessNetworkTransport> getCurrentTransport, byte modbusAddress)
         {
+            _transport = getCurrentTransport();
+            _registers = new List<RegisterBase> { _triggerValue, _measureWait, _version, _serialNumber };
             BusAddress = modbusAddress;
             // The card block always starts at register 0x7600, whatever bus address the node has.
             RegisterStartAddress = 0x7600;

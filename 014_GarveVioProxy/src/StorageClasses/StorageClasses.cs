@@ -462,7 +462,7 @@ namespace GarveVio.Proxy.StorageClasses
     /// the base class marks.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
-    public class PartialRawData : GarveVioDataReadingBase, IDataField
+    public class PartialRawData : GeoNetDataReadingBase, IDataField
     {
         [JsonProperty]
         public byte[] RawData = new byte[20];

@@ -1,6 +1,7 @@
 using Agent.Core.Logging;
 using Modbus;
 using ProtocolHelper;
+using ProtocolHelper.DataFieldTypes;
 using ProtocolHelper.Serial;
 
 
@@ -39,6 +40,48 @@ namespace GarveVio.Proxy.Transport
         protected override int DefaultBaudRate
         {
             get { return 115200; }
+        }
+
+        /// <summary>
+        /// Timeout of the calls below when none is given.
+        /// </summary>
+        public const int DefaultTimeoutMilliseconds = 500;
+
+        public new void WriteSingleRegister(byte nodeAddress, ushort registerAddress, short value, int retries, int millisecondsTimeout = DefaultTimeoutMilliseconds)
+        {
+            base.WriteSingleRegister(nodeAddress, registerAddress, value, retries, millisecondsTimeout);
+        }
+
+        public short ReadSingleRegister(byte nodeAddress, ushort registerAddress)
+        {
+            return ReadSingleRegister(nodeAddress, registerAddress, 3, DefaultTimeoutMilliseconds);
+        }
+
+        public void SendAndReceive(ModbusRtuMessageQueryBase query, ModbusRtuMessageResponseBase response, int retries)
+        {
+            SendAndReceive(query, response, retries, DefaultTimeoutMilliseconds);
+        }
+
+        public bool WriteBlock(byte nodeAddress, ushort registerAddress, byte[] data, int retries)
+        {
+            return WriteBlock(nodeAddress, registerAddress, data, retries, DefaultTimeoutMilliseconds);
+        }
+
+        /// <summary>
+        /// A 32-bit value in two registers, low word first as the node's tables keep it
+        /// (MetaRegister).
+        /// </summary>
+        public uint ReadLongRegister(byte nodeAddress, ushort registerAddress)
+        {
+            var response = new ReadLongRegisterResponse(Int32ByteOrder.LowFirstHighSecond);
+            SendAndReceive(new ReadLongRegisterQuery(nodeAddress, registerAddress), response, 3, DefaultTimeoutMilliseconds);
+            return response.Data.Value;
+        }
+
+        public void WriteLongRegister(byte nodeAddress, ushort registerAddress, uint value, int retries)
+        {
+            var word = new LongDataField(Int32ByteOrder.LowFirstHighSecond) { Value = value };
+            SendAndReceive(new PresetLongRegisterQuery(nodeAddress, registerAddress, word), new PresetSingleRegisterResponse(), retries, DefaultTimeoutMilliseconds);
         }
     }
 }

@@ -6,22 +6,6 @@ using Agent.Core.Logging;
 
 namespace GK_LC_Lib.SimplifiedComm {
 
-    /// Anything that we use to actually communicate with the logger implements this, in
-    /// addition to `System.IDisposable`.
-    public interface ILC2Transport : IDisposable {
-        /// Start communication. The caller of this function should first set properties in
-        /// the object to configure communication.
-        void Open();
-        /// Stop communication.
-        void Close();
-        /// Use this to handle messages sent from the logger to us.
-        event EventHandler<string> DataReceivedEvent;
-        void Send(string message);
-        void VerifyAwake(int maxSeconds = -1);
-        void LC2IsAsleep();
-        void LC2IsAwake();
-    }
-
     public abstract class BaseTransport : ILC2Transport {
 
         protected Waker _waker;

@@ -30,7 +30,7 @@ namespace GK_LC_Lib.SimplifiedComm
         /// <summary>
         /// Stores the output position and user positions from the returned command
         /// </summary>
-        public void SendAndReceive(uint? pointer)
+        public void SendAndReceive(uint? pointer = null)
         {
             // Null sends "P", which only reads. A value such as 100 sends "P100".
             var ptr = pointer == null ? "" : pointer.ToString();

@@ -14,7 +14,7 @@ namespace Caltetix.Server.ApiClasses.UploadPartialPackets
         /// <summary>
         /// The id argument is not used; the message id stays at its default of 0.
         /// </summary>
-        public UploadPartialPacketsRequest(string token, string id)
+        public UploadPartialPacketsRequest(string token, string id = null)
         {
             method = "uploadPartialPackets";
             @params = new Params()
