@@ -1,5 +1,4 @@
 using Agent.Core.Alerts;
-using Agent.Core.AlertedSensor;
 using Agent.Core.Exceptions;
 using Agent.Core.Misc;
 using Agent.GeoNet.HttpApi.DTO;
@@ -46,11 +45,11 @@ namespace Agent.GeoNet.HttpApi
         {
             return new List<AlertInfoDto>()
                 {
-                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.SlopeFailure)),
-                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.SlopeWarning)),
-                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.RollDown)),
-                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.RollUp)),
-                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.Custom))
+                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.MaxSlope)),
+                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.MinSlope)),
+                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.MinThreshold)),
+                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.MaxThreshold)),
+                    new AlertInfoDto(new SensorHostAlertInfo().InstantiateByType(AlertType.OldData))
                 }.ToArray();
         }
 

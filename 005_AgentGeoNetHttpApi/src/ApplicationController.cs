@@ -1,13 +1,10 @@
-using Agent.Core.Gateways;
 using Agent.GeoNet.HttpApi.DTO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GeoNet.CsProxy;
 using Agent.Core.SensorNetworks;
 using System.Web.Http;
 using Agent.Core.Misc;
-using Agent.Core.Utilities;
 using Agent.Core.Exceptions;
 
 namespace Agent.GeoNet.HttpApi

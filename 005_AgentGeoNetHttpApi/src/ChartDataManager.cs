@@ -5,7 +5,6 @@ using Agent.Common.TypeExtensions;
 using Agent.Core.Alerts;
 using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
-using Agent.Core.SensorNetworks.SensorHosts;
 using Agent.GeoNet.General;
 using Agent.GeoNet.HttpApi.DTO;
 using GarveVio.Api;
@@ -691,7 +690,7 @@ namespace Agent.GeoNet.HttpApi
             var angleInRad = degrees / DegreesPerRadian;
             // Angle-type series are reported as an angle in the sensor's output units rather than
             // as a distance. For example, 0.001 rad becomes about 206.26 arcseconds.
-            if (((SeriesDescription)observationWithSensor.Sensor.SeriesDescript).Id == Calculation.MemsAngle)
+            if (((SeriesDescription)observationWithSensor.Sensor.SeriesDescript).Id == Calculation.Angle)
             {
                 return observationWithSensor.Sensor.OutputUnits switch
                 {

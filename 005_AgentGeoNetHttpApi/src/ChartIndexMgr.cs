@@ -1,18 +1,14 @@
 using Agent.Core.Alerts;
 using Agent.Core.Misc;
 using Agent.Core.Exceptions;
-using Agent.Core.AlertedSensor;
-using Agent.Core.Utilities;
 using Agent.GeoNet.HttpApi.DTO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using Agent.Core.Gateways;
-using Agent.Core.Reporting;
 using GarveVio.Api;
-using ChartDataManager;
+using static Agent.GeoNet.HttpApi.ChartDataManager;
 
 namespace Agent.GeoNet.HttpApi
 {

@@ -26,7 +26,7 @@ namespace Agent.GeoNet.HttpApi
                                                "If you are trying to access a network shared drive using a mapped drive letter (X:\\..), use the UNC path (\\\\computer\\...) instead. The computer running GeoNet must have permission to access the shared drive.");
                 
             }
-            var writeNetworkOps = new SynchronizedControllerOperations(_geoNetworkInfoRepository, _serviceBus)
+            var writeNetworkOps = new SynchronizedControllerOperations(_geoNetworkInfoRepository, _serviceBus, null, null, null, null, null, null, null, null, null)
             {
                 SourceId = networkDto.NetworkId,
                 NetworkDto = networkDto

@@ -716,12 +716,12 @@ namespace Agent.GeoNet.HttpApi
       sensorInfo.TiltGage = 1;
       sensorInfo.ZeroReading = 0;
       // The B-axis custom id is mapped to the A-axis id, so both axes are read in the same way.
-      if (sensorInfo.SeriesDescript.Id == Calculation.MEMSACustomData || sensorInfo.SeriesDescript.Id == Calculation.MEMSBCustomData)
+      if (sensorInfo.SeriesDescript.Id == Calculation.AxisA || sensorInfo.SeriesDescript.Id == Calculation.AxisB)
       {
-        sensorInfo.SeriesDescript.Id = Calculation.MEMSACustomData;
+        sensorInfo.SeriesDescript.Id = Calculation.AxisA;
         sensorInfo.OutputUnits = Core.Misc.Units.ArbitraryNonDimensional;
       }
-      else if (sensorInfo.SeriesDescript.Id == Calculation.VibratingWire)
+      else if (sensorInfo.SeriesDescript.Id == Calculation.Reading)
       {
         sensorInfo.OutputUnits = Core.Misc.Units.StrainMicrostrain;
       }
@@ -862,7 +862,7 @@ namespace Agent.GeoNet.HttpApi
             var chartCumulativeDisplacement = new DTO.ChartSeriesDto { ChartWithSensors = chartAndSensors };
             chartDataManager.GetDisplacementSeriesData(nodeId, chartCumulativeDisplacement, rangeStartUtc, rangeEndUtc,
               bool.Parse(_settingsProvider.GetSetting(ThisClassName, "DrawLinesForMissingData", true.ToString())),
-              useCumulativeDisplacement: true);
+              accumulate: true);
             result.Add(chartCumulativeDisplacement);
             break;
           case ("memsdisplacementincremental"):
@@ -870,7 +870,7 @@ namespace Agent.GeoNet.HttpApi
             {
               var chartMems = new DTO.ChartMemsDto { ChartWithSensors = chartAndSensors };
               chartDataManager.GetMemsDisplacementData(nodeId, chartMems, rangeStartUtc, rangeEndUtc, 10,
-                showCumulativeValues: false);
+                accumulate: false);
               result.Add(chartMems);
             }
 
@@ -880,7 +880,7 @@ namespace Agent.GeoNet.HttpApi
             {
               var chartMems = new DTO.ChartMemsDto { ChartWithSensors = chartAndSensors };
               chartDataManager.GetMemsDisplacementData(nodeId, chartMems, rangeStartUtc, rangeEndUtc, 10,
-                showCumulativeValues: true);
+                accumulate: true);
               result.Add(chartMems);
             }
 
@@ -890,7 +890,7 @@ namespace Agent.GeoNet.HttpApi
             {
               var chartMems = new DTO.ChartMemsDto { ChartWithSensors = chartAndSensors };
               chartDataManager.GetMemsDeviationData(nodeId, chartMems, rangeStartUtc, rangeEndUtc, 10,
-                showCumulativeValues: false);
+                accumulate: false);
               result.Add(chartMems);
             }
 
@@ -900,7 +900,7 @@ namespace Agent.GeoNet.HttpApi
             {
               var chartMems = new DTO.ChartMemsDto { ChartWithSensors = chartAndSensors };
               chartDataManager.GetMemsDeviationData(nodeId, chartMems, rangeStartUtc, rangeEndUtc, 10,
-                showCumulativeValues: true);
+                accumulate: true);
               result.Add(chartMems);
             }
             break;

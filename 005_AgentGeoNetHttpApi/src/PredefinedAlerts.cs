@@ -37,17 +37,17 @@ namespace Agent.GeoNet.HttpApi
         {
             var alerts = new List<ISensorHostAlertInfo>();
             foreach ( var sensor in sensorInfos ) {
-                if ( sensor.SeriesDescript.Id == Calculation.Battery2 || sensor.SeriesDescript.Id == Calculation.Battery1 ) {
+                if ( sensor.SeriesDescript.Id == Calculation.AuxBat || sensor.SeriesDescript.Id == Calculation.Battery ) {
                     var alertInfo = new MinThresholdAlert {SensorInfoId = sensor.SensorInfoId, Value = MinBatteryThreshold};
                     alerts.Add( alertInfo );
                 }
-                if ( sensor.SeriesDescript.Id == Calculation.Time ) {
+                if ( sensor.SeriesDescript.Id == Calculation.SignalStrength ) {
                     // The old-data alert starts at -1, so the alert exists without an active
                     // threshold until the user sets one.
                     var alertInfo = new OldDataAlert {SensorInfoId = sensor.SensorInfoId, Value = -1}; //set value to have alert=but not default when user first triggers alarms
                     alerts.Add( alertInfo );
                 }
-                if ( sensor.SeriesDescript.Id == Calculation.Time ) {
+                if ( sensor.SeriesDescript.Id == Calculation.SignalStrength ) {
                     var alertInfo = new MinThresholdAlert {SensorInfoId = sensor.SensorInfoId, Value = MinSignalThreshold};
                     alerts.Add( alertInfo );
                 }

@@ -552,7 +552,7 @@ namespace Agent.GeoNet.Sqlite
             {
                 // Valid hosts are the GeoNet hosts listed under this network's serial number.
                 // Export rows for any other host are deleted.
-                HashSet<Guid> validHostIds = new HashSet<Guid>(networkInfoRepository.sensorHostRepository.GetHostInfos("GeoNet", networkInfo.SerialNumber.ToString()).ToList().Select(h => h.HostId));
+                HashSet<Guid> validHostIds = new HashSet<Guid>(networkInfoRepository.sensorHostRepository.GetHostInfos(HostType.GeoNet.ToString(), networkInfo.SerialNumber.ToString()).ToList().Select(h => h.HostId));
                 foreach(SensorExport sensorExport in networkInfoRepository.GetSensorsForExportByNetwork(networkInfo.NetworkId))
                 {
                     if(!validHostIds.Contains(sensorExport.HostId))

@@ -5,7 +5,6 @@ using Agent.Core.SensorNetworks;
 using Agent.GeoNet.General;
 using Agent.Sqlite;
 using GarveVio.Api;
-using GarveVio.Api.Logging;
 using GarveVio.Api.MultiChannelReadings;
 using GarveVio.Proxy.StorageClasses;
 using Newtonsoft.Json;

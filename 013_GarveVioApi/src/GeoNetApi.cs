@@ -198,15 +198,15 @@ namespace GarveVio.Api
                     {
                         // Split(':')[1] keeps only the text up to the next colon, so a token
                         // containing ':' is cut short.
-                        nodeProxy = new CaltetixHostedDataNetworkProxy(DefaultUrl, address.Split(':')[1]);
+                        nodeProxy = new CaltetixHostedDataNetworkProxy(DefaultUrl, address.Split(':')[1], null);
                     }
                     else if (address.ToUpper().StartsWith("DTOKEN:"))
                     {
-                        nodeProxy = new CaltetixHostedDataNetworkProxy(DevUrl, address.Split(':')[1]);
+                        nodeProxy = new CaltetixHostedDataNetworkProxy(DevUrl, address.Split(':')[1], null);
                     }
                     else if (address.Contains("8910"))
                     {
-                        nodeProxy = new GeoNetGen3Proxy(address);
+                        nodeProxy = new GeoNetGen3Proxy(address, null);
                     }
                     else
                     {
@@ -309,7 +309,7 @@ namespace GarveVio.Api
 
             try
             {
-                var gn = new CaltetixHostedDataNetworkProxy(url, apiToken);
+                var gn = new CaltetixHostedDataNetworkProxy(url, apiToken, null);
                 // Asks for every device category so the list covers the whole network.
                 string[] types = {"gateway", "supervisor", "standalone", "unknown"};
                 return gn.GetAllDevicesForToken(new List<string>(types));

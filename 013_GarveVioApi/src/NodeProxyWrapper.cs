@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Agent.Common.Collections;
-using Agent.Core.Interfaces;
 using Agent.Core.Logging;
 using Agent.Core.Settings;
 using GarveVio.Api.Exceptions;

@@ -73,8 +73,10 @@ namespace Agent.Tests
             Assert.Equal(9, dated.ArrayNum);
 
             Assert.Throws<ApplicationException>(() => new LC2ArrayData("2024,032,1430,05,3.6,21.5,2543.2", DateFormat.Type.Julian, TimeFormat.Type.HHMMSS, false, 1));
-            // the module names of the type table are the logger types the status command reports
-            Assert.Equal(4, LC2DeviceTypeInfo.LC2DeviceTypeToTypeInfo[DeviceType.LC2Mux4CH].NumSensors);
+            // the type table's module names are the logger types the status command reports, shown by the main name
+            var x4 = LC2DeviceTypeInfo.LC2DeviceTypeToTypeInfo[DeviceType.LC2Mux4CH];
+            Assert.Equal(4, x4.NumSensors);
+            Assert.Equal("LC2x4", x4.Type);
         }
 
         [Theory]

@@ -29,7 +29,8 @@ namespace Agent.Core.Logging
         {
             if (!(applicationLog is DefaultApplicationLog log))
                 return;
-            Func<string, string, string> get = (owner, name) => settings.GetSetting("Agent.Core.Logging." + owner, name, null);
+            Func<string, string, string> get = (owner, name) => settings.GetSetting("Agent.Core.Logging." + owner, name,
+                SettingsDefaults.GetSerializedSettings("Agent.Core.Logging." + owner, name)?.DefaultValue);
             Func<string, bool> enabled = owner => string.Equals(get(owner, "IsEnabled"), "true", StringComparison.OrdinalIgnoreCase);
             Func<string, string[]> tokens = owner => (get(owner, "SourceFilterTokens") ?? "")
                 .Split(new[] { ',', ';', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TimeZoneConverter;
 
 namespace Agent.Core.Misc
 {
@@ -29,6 +30,46 @@ namespace Agent.Core.Misc
             foreach (var z in TimeZoneInfo.GetSystemTimeZones())
             {
                 timeZoneInfos.Add(z);
+            }
+            // Mono on Linux names its zones by IANA id, so each Windows id missing here is added
+            // from its IANA zone. Mono gives one rule per period, each ending on the day the next
+            // starts, which CreateCustomTimeZone refuses: only the daylight periods are kept, and
+            // periods that meet are joined into one rule. Mono gives the yearly rule that follows its
+            // last transition as one fixed period up to 9999, so the last daylight period is made to
+            // repeat instead, on the same weekday of the month (week 5 is the last). Those rules are kept for the loop below,
+            // because Mono's GetAdjustmentRules on a custom zone gives back every transition at
+            // midnight. The package maps the old id "Kamchatka Standard Time" that the table below
+            // uses, but does not list it.
+            Dictionary<string, TimeZoneInfo.AdjustmentRule[]> ianaRules = new Dictionary<string, TimeZoneInfo.AdjustmentRule[]>();
+            Func<TimeZoneInfo.TransitionTime, DateTime, TimeZoneInfo.TransitionTime> yearly = (t, d) => TimeZoneInfo.TransitionTime.CreateFloatingDateRule(t.TimeOfDay, d.Month, d.Day + 7 > DateTime.DaysInMonth(d.Year, d.Month) ? 5 : (d.Day - 1) / 7 + 1, d.DayOfWeek);
+            foreach (string w in new List<string>(TZConvert.KnownWindowsTimeZoneIds) { "Kamchatka Standard Time" })
+            {
+                if (timeZoneInfos.Find(o => o.Id.Equals(w)) == null && TZConvert.TryGetTimeZoneInfo(w, out TimeZoneInfo z))
+                {
+                    List<TimeZoneInfo.AdjustmentRule> rules = new List<TimeZoneInfo.AdjustmentRule>();
+                    foreach (var r in z.GetAdjustmentRules())
+                    {
+                        if (r.DaylightDelta == TimeSpan.Zero)
+                        {
+                            continue;
+                        }
+                        var last = rules.Count > 0 ? rules[rules.Count - 1] : null;
+                        if (last != null && r.DateEnd == DateTime.MaxValue.Date)
+                        {
+                            rules[rules.Count - 1] = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(last.DateStart, r.DateEnd, last.DaylightDelta, yearly(last.DaylightTransitionStart, last.DateStart), yearly(last.DaylightTransitionEnd, last.DateEnd));
+                        }
+                        else if (last != null && r.DateStart <= last.DateEnd)
+                        {
+                            rules[rules.Count - 1] = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(last.DateStart, r.DateEnd, last.DaylightDelta, last.DaylightTransitionStart, r.DaylightTransitionEnd);
+                        }
+                        else
+                        {
+                            rules.Add(r);
+                        }
+                    }
+                    ianaRules[w] = rules.ToArray();
+                    timeZoneInfos.Add(TimeZoneInfo.CreateCustomTimeZone(w, z.BaseUtcOffset, z.DisplayName, z.StandardName, z.DaylightName, ianaRules[w], !z.SupportsDaylightSavingTime));
+                }
             }
             // Each portal name is mapped to the Windows zone whose rules it should follow. Several
             // portal names can share one Windows zone, for example Edinburgh/London and Dublin.
@@ -147,7 +188,7 @@ namespace Agent.Core.Misc
                     // standard time and "(GMT-9:00) Hawaii" for daylight time. Passing
                     // !SupportsDaylightSavingTime as the last argument makes a zone without DST
                     // ignore the copied adjustment rules.
-                    customTimeZoneInfos.Add(TimeZoneInfo.CreateCustomTimeZone(v1.Key, v1.Value.BaseUtcOffset, v1.Key, "(GMT" + negOffset + ":" + v1.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + v1.Key, "(GMT" + posOffset + ":" + v1.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + v1.Key, v1.Value.GetAdjustmentRules(), !v1.Value.SupportsDaylightSavingTime));
+                    customTimeZoneInfos.Add(TimeZoneInfo.CreateCustomTimeZone(v1.Key, v1.Value.BaseUtcOffset, v1.Key, "(GMT" + negOffset + ":" + v1.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + v1.Key, "(GMT" + posOffset + ":" + v1.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + v1.Key, ianaRules.ContainsKey(v1.Value.Id) ? ianaRules[v1.Value.Id] : v1.Value.GetAdjustmentRules(), !v1.Value.SupportsDaylightSavingTime));
                 }
             }
             // The list is ordered by each zone's offset at the moment the type is first used, so
@@ -461,6 +502,12 @@ namespace Agent.Core.Misc
             if (t1.ContainsKey(tzToLookup))
             {
                 return t1[tzToLookup];
+            }
+            // Mono on Linux gives IANA ids, such as TimeZoneInfo.Local.Id "Etc/UTC"; such an id is
+            // looked up by its Windows id.
+            if (TZConvert.TryIanaToWindows(tzToLookup, out string windowsId) && t1.ContainsKey(windowsId))
+            {
+                return t1[windowsId];
             }
             // An unknown name is returned as given rather than signalling failure. Callers can
             // only detect a miss when a later search of customTimeZoneInfos finds nothing.

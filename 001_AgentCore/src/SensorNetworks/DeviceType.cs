@@ -8,7 +8,7 @@ namespace Agent.Core.SensorNetworks
     /// <remarks>
     /// Members are declared in value order. For a value with several names, ToString() gives the
     /// name at the position where the runtime's binary search over the values lands; the names
-    /// are placed so that this is the one written with the number (e.g. LC2x1, LC4_VW4_TH4).
+    /// are placed so that this is the main name (MEMS, GeoNet, LC4_VW4_TH4, LC2x1, TiltTwoAxes).
     /// Adding or moving members can change which alias ToString() gives.
     /// </remarks>
     public enum DeviceType

@@ -8,19 +8,18 @@ using Agent.Core.SensorNetworks;
 using GarveVio.Api;
 using GarveVio.Api.MultiChannelReadings;
 using GarveVio.Proxy.StorageClasses;
-using Agent.Core.Extensions;
 
-namespace Agent.GarveVio
+namespace Agent.GeoNet
 {
     /// <summary>
     /// Timed service that drains each GarveVio host's reading aggregator into the reading store,
     /// merging with stored rows when the aggregator asks for it.
     /// </summary>
-    public class GarveVioSensorRecordingService : SensorRecordingServiceBase
+    public class GeoNetSensorRecordingService : SensorRecordingServiceBase
     {
         readonly LoggingSummarizer summarizeStartLog;
 
-        public GarveVioSensorRecordingService(
+        public GeoNetSensorRecordingService(
             ISettingsProvider settingsProvider, 
             ILogWriter logWriter, 
             Action<Exception> handleException,
@@ -42,7 +41,7 @@ namespace Agent.GarveVio
             summarizeStartLog = new LoggingSummarizer(60, logWriter);
         }
 
-        public override string ThisClassName { get { return "Agent.GarveVio.GarveVioSensorRecordingService"; } }
+        public override string ThisClassName { get { return "Agent.GeoNet.GeoNetSensorRecordingService"; } }
 
         /// <summary>
         /// Ten seconds between runs.
@@ -66,11 +65,11 @@ namespace Agent.GarveVio
             {
                 // Every registered GarveVio network service is visited, and each of its hosts is
                 // cast to the proxy type to reach its aggregator.
-                var services = ServiceBus.GetServices<ISensorNetworkService<GarveVioSensorHostInfo>>();
+                var services = ServiceBus.GetServices<ISensorNetworkService<GeoNetSensorHostInfo>>();
                 foreach (var service in services)
                 {
                     var hosts = service.SensorHosts;
-                    foreach (GarveVioSensorHostProxy host in hosts)
+                    foreach (GeoNetSensorHostProxy host in hosts)
                     {
                         var aggregator = host.Aggregator;
                         var hostName = host.HostInfo.Name;
@@ -87,7 +86,7 @@ namespace Agent.GarveVio
             }
         }
 
-        void RecordOneAggregate(ReadingAggregator<GarveVioFullDataReading, GarveVioSensorHostInfo, GarveVioReadingAggregator> aggregator, 
+        void RecordOneAggregate(ReadingAggregator<GeoNetFullDataReading, GeoNetSensorHostInfo, GeoNetReadingAggregator> aggregator, 
             string hostName, string hostSubType, string hostDevicetype, Guid hostId)
         {
             // Nothing is pending, so no reading is fetched, nothing is written and nothing is
@@ -96,7 +95,7 @@ namespace Agent.GarveVio
             {
                 return;
             }
-            GarveVioFullDataReading[] readings = aggregator.GetNextAggregate();
+            GeoNetFullDataReading[] readings = aggregator.GetNextAggregate();
             // Kept so a change in count caused by merging can be logged afterwards.
             var origCount = readings == null ? 0 : readings.Length;
             if (aggregator.NeedsMerging && readings != null)
@@ -108,7 +107,7 @@ namespace Agent.GarveVio
                 // 10:10.
                 var minTime = readings[0].Time;
                 var maxTime = readings[readings.Length - 1].Time;
-                var dbReadings = SensorHostReadingRepo.GetReadings<GarveVioFullDataReading>(aggregator.HostId, minTime, maxTime, true);
+                var dbReadings = SensorHostReadingRepo.GetReadings<GeoNetFullDataReading>(aggregator.HostId, minTime, maxTime, true);
                 var dbReadingsAny = dbReadings.Any();
                 if (dbReadingsAny)
                 {
@@ -161,7 +160,7 @@ namespace Agent.GarveVio
         }
     }
 
-    public class LegacyGarveVioSensorNetworkInfo : GarveVioSensorNetworkInfo
+    public class LegacyGeoNetSensorNetworkInfo : GeoNetSensorNetworkInfo
     {
         /// <summary>
         /// These members hide the base members with other types, so which value is seen depends on
@@ -184,6 +183,11 @@ namespace Agent.GarveVio
             // fields are ignored.
             bool result = x.SerialNumber == y.SerialNumber && x.SampleTime == y.SampleTime && x.Code == y.Code;
             return result;
+        }
+
+        public int GetHashCode(PartialRawData obj)
+        {
+            return (obj.SerialNumber, obj.SampleTime, obj.Code).GetHashCode();
         }
 
         #endregion

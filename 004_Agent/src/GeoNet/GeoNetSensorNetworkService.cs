@@ -466,6 +466,15 @@ namespace Agent.GeoNet
             return LiveProxies.ToArray();
         }
 
+        /// <summary>
+        /// Adds the loggers reported under this serial number to the live hosts, and stores the
+        /// ones that are not stored yet.
+        /// </summary>
+        public void AddLoggersToDB(uint serialNumber)
+        {
+            StoreSensorHosts(UpdateLiveProxies(serialNumber));
+        }
+
         public int ReadingsAvailable { get; private set; }
 
         public uint ArrayCountForHostedLogger(ISensorHostInfo hostInfo)

@@ -1,6 +1,5 @@
 using Agent.Core.Alerts;
 using Agent.Core.Settings;
-using Agent.Core.SensorNetworks.Debug;
 using Agent.GeoNet.General;
 
 namespace Agent.GeoNet {

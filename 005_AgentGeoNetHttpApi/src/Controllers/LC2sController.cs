@@ -142,7 +142,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                 CmdStatus status = lc2Proxy.GetDataLoggerStatus();
                 lcDto.LogInterval.SingleIntervalSeconds = (uint)status.ScanInterval;
                 lcDto.LogInterval.Type = status.LogIntervalsEnabled
-                                             ? LogIntervalType.Logarithmic
+                                             ? LogIntervalType.Table
                                              : LogIntervalType.Single;
                 lcDto.LogStartTime = status.LoggingStartTime;
                 lcDto.LogStartTimeEnabled = lcDto.LogStartTime != null &&
@@ -424,7 +424,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         {
             startDate = startDate.ToUniversalTime();
             List<ISensorHostReading> readings =
-                new List<ISensorHostReading>(_readingRepository.GetReadingsList<LC2DataReading>(hostId, startDate, DateTime.MaxValue));
+                new List<ISensorHostReading>(_readingRepository.GetReadingsList<LC2DataReading>(hostId, startDate, DateTime.MaxValue, false));
             return ConvertReadingsToDataSeries(hostId, readings);
         }
 
@@ -642,7 +642,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutClearId(Guid hostId)
         {
             LCSensorHostInfo hostInfo = (LCSensorHostInfo) _hostRepository.GetHostInfo(hostId);
-            using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, hostInfo.BaudRate))
+            using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, hostInfo.BaudRate, null))
             {
                 proxy.SetId(" ");
             }
@@ -654,7 +654,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutSetId(Guid hostId)
         {
             LCSensorHostInfo hostInfo = (LCSensorHostInfo) _hostRepository.GetHostInfo(hostId);
-            using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, hostInfo.BaudRate))
+            using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, hostInfo.BaudRate, null))
             {
                 proxy.SetId(hostInfo.Lc2Id);
             }
@@ -672,7 +672,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             bool noEcho = false;
             try
             {
-                using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, oldRate))
+                using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, oldRate, null))
                 {
                     proxy.SetBaudRate(hostInfo.BaudRate);
                 }
@@ -684,7 +684,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             if (noEcho)
             {
                 // need to wake up the logger after change in baud
-                using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, hostInfo.BaudRate))
+                using (LC2Proxy proxy = new LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection, hostInfo.BaudRate, null))
                 {
                     proxy.GetTransport().LC2IsAsleep();
                     proxy.GetTransport().VerifyAwake(-1);
@@ -779,7 +779,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                 LCDataReading raw = new LC2ArrayData(line, 
                                                      LC2Listener.DateFormat, LC2Listener.TimeFormat, 
                                                      LC2Listener.LC2HasId,
-                                                     LC2Proxy.NumSensors(host.DeviceTypeAsEnum())).GetLCDataReading(hostId);
+                                                     LC2Proxy.NumSensors(host.DeviceTypeAsEnum()), null).GetLCDataReading(hostId);
                 readings.Add(backConverter.BackConvert(raw));
             }
 

@@ -11,7 +11,6 @@ using Agent.Core.Services;
 using Agent.GeoNet.General;
 using Agent.GeoNet.HttpApi.DTO;
 using Agent.GeoNet.LC4;
-using GeoNet;
 using GarveVio.Api;
 using GarveVio.LC4.Proxy;
 using GarveVio.Proxy;
@@ -52,7 +51,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             // The cast assumes the host is an LC host. A missing host ends in a
             // NullReferenceException on hostInfo.Connection.
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (var proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection))
+            using (var proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, Guid.Empty))
             {
                 var returnData = CheckId(proxy, hostId);
                 returnData.lcRtc = proxy.GetCurrentTime();
@@ -68,7 +67,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         /// a match only while no download record exists for the host, so a wiped logger that has
         /// already been downloaded is still reported as bad.
         /// </summary>
-        private LCCurrentDataDto CheckId(GeoNetLC4Proxy lc4Proxy, Guid hostId)
+        private LCCurrentDataDto CheckId(GarveVioLC4Proxy lc4Proxy, Guid hostId)
         {
             var returnData = new LCCurrentDataDto();
             var readId = lc4Proxy.GetId();
@@ -104,7 +103,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutSetTime(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (ILCProxy proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection))
+            using (ILCProxy proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, Guid.Empty))
             {
                 // The clock is checked first so the time is never changed while the logger is
                 // recording, which would shift the readings it is taking. The USERREMINDER prefix
@@ -126,7 +125,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             // This constructor form is passed the host ID, unlike the identity and clock calls
             // that use the two-argument form. The same holds for the reset, upload and pointer
             // calls.
-            using (ILCProxy proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
+            using (ILCProxy proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
             {
                 proxy.SetLogging(logging);
                 return Ok();
@@ -218,7 +217,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             var reader = new LCTestReader(host, _geoNetSensorInfoRepository, _seriesAssignmentRepository);
 
             List<ISensorHostReading> readings;
-            using (ILCProxy proxy = new GeoNetLC4Proxy(host, host.Connection,
+            using (ILCProxy proxy = new GarveVioLC4Proxy(host, host.Connection,
                        false, host.HostId))
             {
                 // The proxy is disposed once the single test reading is taken. The conversion
@@ -282,7 +281,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
 
             var seriesInfo = _geoNetSensorInfoRepository.GetSensorInfoForNode(hostId);
 
-            using (var proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection, false, expectedHostId))
+            using (var proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, expectedHostId))
             {
                 var uploader = new LC4Uploader(_logWriter, hostInfo, proxy, seriesInfo);
                 uploader.Upload();
@@ -304,7 +303,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutTerminalMode(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (var proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection))
+            using (var proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, Guid.Empty))
             {
                 proxy.TerminalMode();
             }
@@ -315,7 +314,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutResetMemory(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (ILCProxy proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
+            using (ILCProxy proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
             {
                 // Resetting the device pointers and deleting the download record go together, so
                 // both sides start from empty. If the reset throws, the record is kept.
@@ -329,7 +328,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutResetLC4(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (ILCProxy proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
+            using (ILCProxy proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
             {
                 proxy.ResetLC();
             }
@@ -340,7 +339,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public string PutDebug(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (ILCProxy proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection))
+            using (ILCProxy proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, Guid.Empty))
             {
                 return proxy.LogDebugInfo();
             }
@@ -350,7 +349,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutClearId(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (var proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection))
+            using (var proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, Guid.Empty))
             {
                 // Writing the empty GUID puts the logger back into the state that CheckId accepts
                 // as unclaimed, as long as no download record exists.
@@ -363,7 +362,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutSetId(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (var proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection))
+            using (var proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, Guid.Empty))
             {
                 proxy.SetID(hostId);
             }
@@ -374,13 +373,13 @@ namespace Agent.GeoNet.HttpApi.Controllers
         public IHttpActionResult PutPointersToEnd(Guid hostId)
         {
             var hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
-            using (var proxy = new GeoNetLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
+            using (var proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, hostId))
             {
                 var currentType = proxy.GetLoggerType();
 
                 // The dictionary indexer throws if the logger reports a type that has no array
                 // layout, and it does so before anything is written.
-                var arrayInfo = GeoNetLC4Proxy.ArrayInfoByType[currentType];
+                var arrayInfo = GarveVioLC4Proxy.ArrayInfoByType[currentType];
 
                 ushort maxArrays = (ushort)arrayInfo.MaxArrays;
 

@@ -133,7 +133,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         
         protected List<ServerType> GetLCExportFileTypes()
         {
-            string vdvName = LCExportService.FileFormat.LC4.ToString();
+            string vdvName = LCExportService.FileFormat.VDV.ToString();
             // Every FileFormat name is listed, with code and display text both set to the enum
             // name. LC4 is the only one flagged "V".
             return new List<ServerType>(Enum.GetNames(typeof(LCExportService.FileFormat)).Select(f => new ServerType(f, f, f == vdvName ? "V" : "")));
@@ -143,16 +143,16 @@ namespace Agent.GeoNet.HttpApi.Controllers
         {
             switch (dateType)
             {
-                case LCExportService.DateFormat.y2k:
+                case LCExportService.DateFormat.YEAR_MON_DAY:
                     return "V";
 
-                case LCExportService.DateFormat.secs70:
+                case LCExportService.DateFormat.SERIAL:
                     return "S";
 
-                case LCExportService.DateFormat.sec70x:
+                case LCExportService.DateFormat.SERIAL_X:
                     return "SX";
 
-                case LCExportService.DateFormat.y2kiso:
+                case LCExportService.DateFormat.ISO:
                     return "ISO";
             }
 
@@ -167,7 +167,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         protected List<ServerType> GetLCExportTimeFormats()
         {
             // UTC is the only time format flagged "V".
-            return new List<ServerType>(LCExportService.TimeFormatList.Select(d => new ServerType(d.Item1.ToString(), d.Item2, d.Item1==LCExportService.TimeFormat.utc?"V":"")));
+            return new List<ServerType>(LCExportService.TimeFormatList.Select(d => new ServerType(d.Item1.ToString(), d.Item2, d.Item1==LCExportService.TimeFormat.HHCommaMM?"V":"")));
         }
 
         protected List<ServerType> GetLCExportSeparators()

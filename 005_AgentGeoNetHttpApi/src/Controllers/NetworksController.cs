@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Results;
+using Agent.Core.Alerts;
 using Agent.Core.Application;
 using Agent.Core.Exceptions;
 using Agent.Core.Logging;
@@ -15,12 +16,10 @@ using Agent.Core.Misc;
 using Agent.Core.Services;
 using Agent.Core.SensorNetworks;
 using Agent.Core.Settings;
-using Agent.GeoNet.Alerts;
-using Agent.GeoNet.Alerts.GeoNet;
 using Agent.GeoNet.Exceptions;
 using Agent.GeoNet.General;
 using Agent.GeoNet.HttpApi.DTO;
-using Agent.GeoNet.LordLc2;
+using Agent.GarveVio.HttpApi.Controllers;
 using GarveVio.Api;
 using Caltetix.Server.ApiClasses.Logger;
 using GarveVio.Proxy;
@@ -383,7 +382,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         {
             if (String.IsNullOrEmpty(newNetwork.TimezoneId))
             {
-                newNetwork.TimezoneId = TimeZoneUtil.GetCurrentTimezoneInfo().Id;
+                newNetwork.TimezoneId = PortalTimeZoneUtil.GetCurrentTimezoneInfo().Id;
             }
             // Don't allow the same serial number to be stored in the database in two networks
             var existingNetwork = _geoNetworkInfoRepository.GetAllNetworkInfos().FirstOrDefault(net => net.SerialNumber == newNetwork.SerialNumber);

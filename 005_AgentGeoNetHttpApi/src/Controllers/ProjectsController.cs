@@ -13,21 +13,16 @@ using Agent.Common;
 using Agent.Core.Alerts;
 using Agent.Core.Application;
 using Agent.Core.Exceptions;
-using Agent.Core.Exceptions.Alerts;
 using Agent.Core.Logging;
 using Agent.Core.SensorNetworks;
 using Agent.Core.Services;
 using Agent.Core.Settings;
-using Agent.Core.Util;
 using Agent.GeoNet.General;
 using Agent.GeoNet.HttpApi.DTO;
 using Agent.GeoNet.LC4;
 using GarveVio.Api;
-using GeoNet.Core.Models;
 using GarveVio.LC4.Proxy;
 using GarveVio.Proxy;
-using GeoNet.Util;
-using GeoNetProxy.Proto;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ProtocolHelper;
@@ -308,7 +303,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         private void DeleteHost(Guid lc4id)
         {
             var semapService = _serviceBus.GetService<GlobalSemaphoreService>();
-            var deleteLC4Action = new GarveVio.LC4.DeleteLC4(_downloadRepository, _hostRepository, _geoNetSensorInfoRepository, _seriesAssignmentRepository, _alertInfoRepository, lc4id);
+            var deleteLC4Action = new General.DeleteHost(_downloadRepository, _hostRepository, _geoNetSensorInfoRepository, _seriesAssignmentRepository, _alertInfoRepository, lc4id);
             semapService.SynchronizeThread(deleteLC4Action.Delete);
         }
     }

@@ -3,7 +3,9 @@ using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
 using GK_LC_Lib;
 using Agent.GeoNet.LC4;
-using Agent.GeoNet.LC4.LCExportService;
+using static Agent.GeoNet.LC4.LCExportService;
+using DateFormat = Agent.GeoNet.LC4.LCExportService.DateFormat;
+using TimeFormat = Agent.GeoNet.LC4.LCExportService.TimeFormat;
 using Agent.GeoNet.General;
 
 namespace Agent.GeoNet.HttpApi.DTO
@@ -40,12 +42,12 @@ namespace Agent.GeoNet.HttpApi.DTO
             ExportPath = ExportServiceBase.DefaultExportDirectoryPath();
             ExportFieldSeparator = ",";
             // Stored as the enum name so ToLcSensorHostInfo can parse it back with Enum.Parse.
-            ExportDateFormat = DateFormat.yyyyMMdd.ToString();
-            ExportTimeFormat = TimeFormat.HH_mm_ss.ToString();
-            ExportFileFormat = FileFormat.csv.ToString();
+            ExportDateFormat = DateFormat.YEAR_MON_DAY.ToString();
+            ExportTimeFormat = TimeFormat.HHCommaMM.ToString();
+            ExportFileFormat = FileFormat.CSV.ToString();
             ExportQuotes = true;
 
-            TimerPortType = LC4TimerPortType.Timer_OnLevel;
+            TimerPortType = LC4TimerPortType.ControlPort;
             MemoryWrap = true;
             MaxLC2SingleReadings16000 = true;
 

@@ -2,11 +2,8 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using Agent.Core.SensorNetworks;
 using Agent.GeoNet.General;
-using Agent.GeoNet.Proxy;
-using Agent.GeoNet.Proxy.HttpApi;
 using GarveVio.Api;
 using GarveVio.Proxy;
-using GarveVio.Proxy.Spectrum;
 
 namespace Agent.GeoNet.HttpApi.DTO
 {

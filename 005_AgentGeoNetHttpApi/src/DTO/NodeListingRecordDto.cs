@@ -150,7 +150,7 @@ namespace Agent.GeoNet.HttpApi.DTO
             if (rawReadings.Any())
             {
                 dataSeries = GeoNetApi.GetConverter(sensorHost, sensorCollection)
-                    .ConvertDataArrays(rawReadings, seriesAssignments, sensorInfos.ToArray());
+                    .ConvertDataArrays(rawReadings, seriesAssignments, sensorInfos.ToArray(), false);
             }
 
             // The series are enumerated twice: the first pass trims History, the second builds
@@ -182,7 +182,7 @@ namespace Agent.GeoNet.HttpApi.DTO
             var staleMinutes = PredefinedAlerts.GetStaleMinutes(ScanRateMinutes, LastCompletionTime);
             foreach (var alert in alerts)
             {
-                if (alert.Type == AlertType.STALE)
+                if (alert.Type == AlertType.OldData)
                 {
                     alert.Value = staleMinutes;
                 }

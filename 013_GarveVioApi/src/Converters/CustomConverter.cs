@@ -3,7 +3,6 @@ using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
 using GarveVio.Proxy.StorageClasses;
 using Agent.Core.Logging;
-using Agent.Core.Logging.PluginLogger;
 using System.Linq;
 using System;
 

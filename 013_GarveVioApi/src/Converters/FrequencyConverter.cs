@@ -1,6 +1,5 @@
 using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
-using ProtocolHelper.DataFieldTypes.Math;
 
 namespace GarveVio.Api.Converters
 {

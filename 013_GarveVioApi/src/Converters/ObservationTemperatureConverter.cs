@@ -18,7 +18,7 @@ namespace GarveVio.Api.Converters
         /// <summary>
         /// Unlike the readings-based history, no thermal correction or scaling step runs here.
         /// </summary>
-        public override List<DataPoint> GetHistory(
+        public List<DataPoint> GetHistory(
             ISensorHostInfo sensorHost, List<Observation> observations)
         {
             var dataPoints = new List<DataPoint>();

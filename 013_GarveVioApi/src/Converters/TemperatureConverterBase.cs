@@ -8,7 +8,7 @@ namespace GarveVio.Api.Converters
     /// Shared thermistor curves and unit conversion for the temperature converters. Derived classes
     /// set DefaultThermistor and ResistanceOffset before calling TempFromResistance.
     /// </summary>
-    public class TemperatureConverterBase : CustomConverter
+    public abstract class TemperatureConverterBase : CustomConverter
     {
         public ThermistorType DefaultThermistor;
 

@@ -1,3 +1,4 @@
+using System;
 using GarveVio.Api.Converters;
 using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
@@ -12,6 +13,14 @@ namespace GarveVio.Api.Converters
             : base(sensorHost, sensorInfo)
         {
             _sensorInfo = sensorInfo;
+        }
+
+        /// <summary>
+        /// The correction needs a temperature; only the two-input form applies it.
+        /// </summary>
+        public override double? Convert(double? input)
+        {
+            throw new NotImplementedException("ThermCorrectionConverter needs a temperature: use Convert(input, tempDegC)");
         }
 
         /// <summary>

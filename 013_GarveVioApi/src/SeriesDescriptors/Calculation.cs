@@ -22,6 +22,11 @@ namespace GarveVio.Api.SeriesDescriptors
         Boost = 10,
         AxisA = 11,
         AxisB = 12,
-        AVWTherm = 13
+        AVWTherm = 13,
+        // Kinds from another version that the sensor upgrade in 006 Conversions still names;
+        // nothing in this version creates or converts them.
+        Inclination = 14,
+        InvertedTorque = 15,
+        StrainSegment = 16
     }
 }

@@ -11,14 +11,13 @@ using Agent.Core;
 using Agent.Core.Logging;
 using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
-using Agent.GarveVio.General;
-using Agent.GarveVio.LC4;
-using Agent.GarveVio.LC4.LCExportService;
-using Agent.GarveVio.Services;
+using Agent.GeoNet.General;
+using Agent.GeoNet.LC4;
+using static Agent.GeoNet.LC4.LCExportService;
 using GarveVio.Api;
 using GK_LC_Lib;
 
-namespace Agent.GarveVio.LC2
+namespace Agent.GeoNet.LC2
 {
     public class LogviewImporter
     {
@@ -63,8 +62,8 @@ namespace Agent.GarveVio.LC2
         /// Imports from a Logview project file (.lctz)
         /// </summary>
         public string ImportFromFile(string path, Guid projectId, string connection, uint baudRate, IDownloadRepository downloadRepository,
-            ISensorHostInfoRepository hostRepository, IGarvevioSensorInfoRepository sensorRepository,
-            IGarveVioSeriesAssignmentInfoRepository assignmentRepository, ISensorHostReadingRepository readingRepository)
+            ISensorHostInfoRepository hostRepository, IGeonetSensorInfoRepository sensorRepository,
+            IGeoNetSeriesAssignmentInfoRepository assignmentRepository, ISensorHostReadingRepository readingRepository)
         {
             int matchingHostCount = 0;
             string warnings = "";
@@ -132,7 +131,7 @@ namespace Agent.GarveVio.LC2
         /// properly set values, so we use the individual sensor index files
         /// to specify the settings of each sensor.
         /// </summary>
-        private void UpdateSensors(ZipArchive zip, IGarvevioSensorInfoRepository sensorRepository)
+        private void UpdateSensors(ZipArchive zip, IGeonetSensorInfoRepository sensorRepository)
         {
             foreach (ZipArchiveEntry entry in zip.Entries)
             {
@@ -152,7 +151,7 @@ namespace Agent.GarveVio.LC2
                         // First() throws if the default sensors hold no reading channel with this
                         // partial index. Nothing here catches it, so one such gage file aborts the
                         // whole import after the hosts have already been saved.
-                        GarveVioSensorInfo sensor = lc2HostInfo.Sensors.First(s =>
+                        GeoNetSensorInfo sensor = lc2HostInfo.Sensors.First(s =>
                             (s.MappingRawDataLocation.PartialIndex == sensorIndex)
                             && s.MappingRawDataLocation.IsReading());
 
@@ -163,7 +162,7 @@ namespace Agent.GarveVio.LC2
                         sensorRepository.UpsertSensorInfo(sensor);
 
                         // Also save the separate thermistor sensor
-                        GarveVioSensorInfo sensorTh = lc2HostInfo.Sensors.First(s =>
+                        GeoNetSensorInfo sensorTh = lc2HostInfo.Sensors.First(s =>
                             (s.MappingRawDataLocation.PartialIndex == sensorIndex)
                             && s.MappingRawDataLocation.IsThermistor());
 
@@ -183,8 +182,8 @@ namespace Agent.GarveVio.LC2
         /// Read the data for the project
         /// </summary>
         private void ReadData(ZipArchive zip, 
-            IDownloadRepository networkRepository, IGarvevioSensorInfoRepository sensorRepository, 
-            ISensorHostReadingRepository readingRepository, IGarveVioSeriesAssignmentInfoRepository assignmentRepository)
+            IDownloadRepository networkRepository, IGeonetSensorInfoRepository sensorRepository, 
+            ISensorHostReadingRepository readingRepository, IGeoNetSeriesAssignmentInfoRepository assignmentRepository)
         {
             // Entries are taken in descending full-name order, so data files are read from the
             // last name to the first. The start date set at the end of each data file therefore
@@ -209,7 +208,7 @@ namespace Agent.GarveVio.LC2
                     Guid hostId = lcHostInfo.HostInfo.HostId;
 
                     // Get the parent node sensors to read backConversion information from
-                    IList<IGarveVioSensorInfo> sensors = sensorRepository.GetSensorInfoForNode(hostId).ToList();
+                    List<IGeoNetSensorInfo> sensors = sensorRepository.GetSensorInfoForNode(hostId).ToList();
 
                     List<LCDataReading> importReadings = new List<LCDataReading>();
 
@@ -463,7 +462,7 @@ namespace Agent.GarveVio.LC2
                 case "portTimerEnabled": hostInfo.TimerPortEnable = Parsebool(value, false); break;
                 case "portOnStateTime": hostInfo.TimerPortOnUtc = ParseTime(value); break;
                 case "portOffStateTime": hostInfo.TimerPortOffUtc = ParseTime(value); break;
-                case "timeFormat": hostInfo.ExportTimeFormat = value.Contains("HHMM") ? LC4.LCExportService.TimeFormat.HHMM : LC4.LCExportService.TimeFormat.HHMMSS; break;
+                case "timeFormat": hostInfo.ExportTimeFormat = value.Contains("HHMM") ? LC4.LCExportService.TimeFormat.HHMM : LC4.LCExportService.TimeFormat.HHCommaMM; break;
                 case "dateFormat": dateFormat = value; break;
                 case "connType": connSerial = value.ToLower().Contains("serial"); break;
                 case "connDirectPort": comport = value; break;
@@ -498,9 +497,9 @@ namespace Agent.GarveVio.LC2
         }
 
         /// <summary>
-        /// Reads an LC2 sensor entry (a .gage file) into the GarveVioSensorInfo object
+        /// Reads an LC2 sensor entry (a .gage file) into the GeoNetSensorInfo object
         /// </summary>
-        private void ReadSensorEntry(bool singleSensor, ZipArchiveEntry entry, GarveVioSensorInfo sensor)
+        private void ReadSensorEntry(bool singleSensor, ZipArchiveEntry entry, GeoNetSensorInfo sensor)
         {   
             string element = null;
             sensorTempZeroInF = false;
@@ -532,7 +531,7 @@ namespace Agent.GarveVio.LC2
         /// <summary>
         /// Reads a single LC2 element from the sensor node, with respect to the sensor
         /// </summary>
-        private void MapSensorElement(bool singleSensor, GarveVioSensorInfo sensor, string element, string value)
+        private void MapSensorElement(bool singleSensor, GeoNetSensorInfo sensor, string element, string value)
         {
             switch (element)
             {
@@ -586,7 +585,7 @@ namespace Agent.GarveVio.LC2
                     // use a one-based suffix, so index 3 maps to "Reading_4".
                     string channelType = singleSensor ? "Reading" : "Reading_" + (partialIndex + 1);
                     sensor.MappingRawDataLocation = new global::GarveVio.Api.MultiChannelReadings.RawDataLocation(channelType, partialIndex);
-                    ((global::GarveVio.Api.SeriesDescriptors.SeriesDescription)sensor.SeriesDescript).Id = GarveVioSensorInfo.DataMappingToCalculation(channelType);
+                    ((global::GarveVio.Api.SeriesDescriptors.SeriesDescription)sensor.SeriesDescript).Id = GeoNetSensorInfo.DataMappingToCalculation(channelType, null, null);
 
                     break;
                 case "thermType":

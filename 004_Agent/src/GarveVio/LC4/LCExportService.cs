@@ -4,14 +4,14 @@ using Agent.Core.SensorNetworks;
 using Agent.Core.Logging;
 using System.IO;
 using System.Threading;
-using Agent.GarveVio.General;
+using Agent.GeoNet.General;
 using System.Collections.Generic;
 using GarveVio.Api;
 using GarveVio.Api.MultiChannelReadings;
 using System.Linq;
-using Agent.GarveVio.ExportWriter;
+using Agent.GeoNet.ExportWriter;
 
-namespace Agent.GarveVio.LC4
+namespace Agent.GeoNet.LC4
 {
     /// <summary>
     /// Timed service that writes the data of each scheduled LC host to an export file.
@@ -46,7 +46,7 @@ namespace Agent.GarveVio.LC4
         {
             get
             {
-                return "LCExportService";
+                return "LC4ExportService";
             }
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Agent.GarveVio.LC4
+namespace Agent.GeoNet.LC4
 {
     public class ReadingSensor
     {

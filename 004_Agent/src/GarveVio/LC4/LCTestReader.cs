@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using GarveVio.Api;
 using GarveVio.Api.MultiChannelReadings;
-using Agent.GarveVio.General;
-using Agent.GarveVio.LC2;
+using Agent.GeoNet.General;
+using Agent.GeoNet.LC2;
 
-namespace Agent.GarveVio.LC4
+namespace Agent.GeoNet.LC4
 {
     /// <summary>
     /// Reads one LC host directly and converts readings into data series using the host's current
@@ -15,15 +15,15 @@ namespace Agent.GarveVio.LC4
     public class LCTestReader
     {
         private readonly LCSensorHostInfo _host;
-        private readonly IGarvevioSensorInfoRepository _sensorRepository;
-        private readonly IGarveVioSeriesAssignmentInfoRepository _assignmentRepository;
+        private readonly IGeonetSensorInfoRepository _sensorRepository;
+        private readonly IGeoNetSeriesAssignmentInfoRepository _assignmentRepository;
 
         private readonly LC2BackConverter _backConverter;
 
         public LCTestReader(
             LCSensorHostInfo host, 
-            IGarvevioSensorInfoRepository sensorRepository, 
-            IGarveVioSeriesAssignmentInfoRepository assignmentRepository)
+            IGeonetSensorInfoRepository sensorRepository, 
+            IGeoNetSeriesAssignmentInfoRepository assignmentRepository)
         {
             _host = host;
             _sensorRepository = sensorRepository;
@@ -54,9 +54,9 @@ namespace Agent.GarveVio.LC4
                 ? new SensorCollection()
                 : _sensorRepository.GetSensorCollectionById(firstSensor.CollectionId.Value);
 
-            var converter = GarveVioApi.GetConverter(_host, sensorCollection);
+            var converter = GeoNetApi.GetConverter(_host, sensorCollection);
 
-            var assignments = new List<IGarveVioSeriesAssignmentInfo>();
+            var assignments = new List<IGeoNetSeriesAssignmentInfo>();
             // Assignments of all sensors are pooled into one list for the converter.
             foreach (var provider in sensors)
             {

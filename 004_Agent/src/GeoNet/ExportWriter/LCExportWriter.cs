@@ -160,8 +160,8 @@ namespace Agent.GeoNet.ExportWriter
 				// Lines 2 and 3 (scan interval and collection date) change between runs, so
 				// ValidateFileInternal skips them when comparing.
 				metaData.Add("Collection Date:" + FirstDate(seriesList));
-				Int32 acc = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.AccelerometerX);
-				Int32 pressure = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.Thermistor);
+				Int32 acc = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.Reading);
+				Int32 pressure = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.Therm);
 				// The sensor count is the larger of the accelerometer and thermistor series
 				// counts, not their sum; for example 12 accelerometers and 4 thermistors give 12.
 				metaData.Add(String.Format("Number of Sensors:{0}", Math.Max(acc, pressure)));
@@ -224,7 +224,7 @@ namespace Agent.GeoNet.ExportWriter
 			// header columns, data columns and parsed positions fall out of step.
 			if (exportDateFormat != LCExportService.DateFormat.SERIAL && exportDateFormat != LCExportService.DateFormat.SERIAL_X && exportDateFormat != LCExportService.DateFormat.ISO)
 			{
-				if (exportTimeFormat == LCExportService.TimeFormat.HHMMSS)
+				if (exportTimeFormat == LCExportService.TimeFormat.HHCommaMM)
 				{
 					fields.AddRange(new[] { "Hour", "Minute" });
 				}
@@ -244,8 +244,8 @@ namespace Agent.GeoNet.ExportWriter
 			fields.AddRange(new[] { "Battery Voltage(v)", "Aux Battery Voltage(v)", "Internal Temp(C)" });
 
 			// create header fields for each sensor
-			AddFieldsOfType(seriesList, global::GarveVio.Api.SeriesDescriptors.Calculation.AccelerometerX, fields);
-			AddFieldsOfType(seriesList, global::GarveVio.Api.SeriesDescriptors.Calculation.Thermistor, fields);
+			AddFieldsOfType(seriesList, global::GarveVio.Api.SeriesDescriptors.Calculation.Reading, fields);
+			AddFieldsOfType(seriesList, global::GarveVio.Api.SeriesDescriptors.Calculation.Therm, fields);
 
 			// Array is always the last column, matching the ArrayIndex value DataWriter appends at
 			// the end of each row.
@@ -472,7 +472,7 @@ namespace Agent.GeoNet.ExportWriter
 				{
 					switch (exportTimeFormat)
 					{
-						case LCExportService.TimeFormat.HHMMSS:
+						case LCExportService.TimeFormat.HHCommaMM:
 							int hours = Int32.Parse(tokens[i++]);
 							int mins = Int32.Parse(tokens[i++]);
 							int secs = Int32.Parse(tokens[i]);
@@ -583,19 +583,19 @@ namespace Agent.GeoNet.ExportWriter
 				this.exportQuotes = exportQuotes;
 				this.seriesList = seriesList;
 
-				AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.Pressure);
-				AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.HostBatteryLevel);
-				AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.TemperatureC);
+				AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.Battery);
+				AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.AuxBat);
+				AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.NodeTemp);
 
 				// array must be present
-				ArrayIndex = GetSensorIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.BeaconSequenceNumberReceived);
+				ArrayIndex = GetSensorIndex(global::GarveVio.Api.SeriesDescriptors.Calculation.ArrayNumber);
 				// The array series is required because each row ends with its value.
 				if (ArrayIndex < 0)
 				{
 					throw new ApplicationException("LCExportWriter DataWriter: array number not found in list of dataseries");
 				}
-				ReadingIndices = GetSensorIndices(global::GarveVio.Api.SeriesDescriptors.Calculation.AccelerometerX);
-				ThermistorIndices = GetSensorIndices(global::GarveVio.Api.SeriesDescriptors.Calculation.Thermistor);
+				ReadingIndices = GetSensorIndices(global::GarveVio.Api.SeriesDescriptors.Calculation.Reading);
+				ThermistorIndices = GetSensorIndices(global::GarveVio.Api.SeriesDescriptors.Calculation.Therm);
 
 				// check for any unknown ids
 				if ((NodeIndices.Count + ReadingIndices.Count + ThermistorIndices.Count + 1) != seriesList.Count)
@@ -801,7 +801,7 @@ namespace Agent.GeoNet.ExportWriter
 						dateTimeFields.Add(String.Format("{0:D2}{1:D2}", nextTime.Hour, nextTime.Minute));
 						dateTimeFields.Add(String.Format("{0:D2}", nextTime.Second));
 					}
-					else if (exportTimeFormat == LCExportService.TimeFormat.HHMMSS)
+					else if (exportTimeFormat == LCExportService.TimeFormat.HHCommaMM)
 					{
 						dateTimeFields.Add(String.Format("{0:D2}", nextTime.Hour));
 						dateTimeFields.Add(String.Format("{0:D2}", nextTime.Minute));

@@ -370,7 +370,7 @@ namespace Agent.GeoNet.General
         public static ILCProxy LCProxyFactory(LC4.LCSensorHostInfo hostInfo)
         {
             if (hostInfo.HostType == HostType.LC4.ToString())
-                return new GeoNetLC4Proxy(hostInfo, hostInfo.Connection, false, hostInfo.HostId);
+                return new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, hostInfo.HostId);
             if (hostInfo.HostType == HostType.LC2.ToString())
                 return new GK_LC_Lib.LC2Proxy(hostInfo.DeviceTypeAsEnum(), hostInfo.Connection,
                     hostInfo.BaudRate, hostInfo.Lc2Id);

@@ -79,8 +79,8 @@ namespace Agent.GeoNet.General
                 sensorInfoList.ToArray(),
                 rangeStartUtc,
                 rangeEndUtc,
-                extrapolateRgSeries: false,
-                extrapolateThermistorSeries: true);
+                getPreviousReading: false,
+                getArrayDataset: true);
 
             return dataSeriesList.ToArray();
         }

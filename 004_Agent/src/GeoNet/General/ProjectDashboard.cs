@@ -3,7 +3,7 @@ namespace Agent.GeoNet.General
     using System;
     using System.Collections.Generic;
 
-    using GarveVio.Api;
+    using global::GarveVio.Api;
 
     /// <summary>
     /// Chart metadata. ChartType holds one of the string constants below.

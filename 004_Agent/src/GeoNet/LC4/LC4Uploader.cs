@@ -20,12 +20,12 @@ namespace Agent.GeoNet.LC4
         private static readonly string className = "Agent.GeoNet.LC4.LC4Uploader";
         private readonly ILogWriter _logWriter;
         private readonly LCSensorHostInfo _LC4Host;
-        private readonly GeoNetLC4Proxy _lc4Proxy;
+        private readonly GarveVioLC4Proxy _lc4Proxy;
         private readonly List<IGeoNetSensorInfo> _readingSensors;
         private readonly List<IGeoNetSensorInfo> _thermistorSensors;
         private string _progress;
 
-        public LC4Uploader(ILogWriter logWriter, LCSensorHostInfo lc4Host, GeoNetLC4Proxy lc4Proxy, List<IGeoNetSensorInfo> sensorInfos)
+        public LC4Uploader(ILogWriter logWriter, LCSensorHostInfo lc4Host, GarveVioLC4Proxy lc4Proxy, List<IGeoNetSensorInfo> sensorInfos)
         {
             _logWriter = logWriter;
             _LC4Host = lc4Host;
@@ -150,7 +150,7 @@ namespace Agent.GeoNet.LC4
         public LC4_GageOrThermTypesData UpdateSensorTypes()
         {
             _progress += "Starting UpdateSensorTypes" + Environment.NewLine;
-            LC4_GageOrThermTypesData gageTypeData = new LC4_GageOrThermTypesData(global::GarveVio.LC4.Proxy.Transport.SensorGroupTypes.GageType);
+            LC4_GageOrThermTypesData gageTypeData = new LC4_GageOrThermTypesData(global::GarveVio.LC4.Proxy.Transport.SensorGroupTypes.GAGE);
             // Every slot starts at 0 so channels without a mapped sensor are cleared on the
             // device.
             for (int i = 0; i < gageTypeData.SensorTypes.Length; i++)
@@ -171,7 +171,7 @@ namespace Agent.GeoNet.LC4
         private LC4_GageOrThermTypesData UpdateThermistorTypes()
         {
             _progress += "Starting UpdateThermistorTypes" + Environment.NewLine;
-            LC4_GageOrThermTypesData thermTypeData = new LC4_GageOrThermTypesData(global::GarveVio.LC4.Proxy.Transport.SensorGroupTypes.ThermType);
+            LC4_GageOrThermTypesData thermTypeData = new LC4_GageOrThermTypesData(global::GarveVio.LC4.Proxy.Transport.SensorGroupTypes.THERMISTOR);
             for (int i = 0; i < thermTypeData.SensorTypes.Length; i++)
             {
                 thermTypeData.SensorTypes[i] = 0;
@@ -187,7 +187,7 @@ namespace Agent.GeoNet.LC4
             return thermTypeData;
         }
 
-        private void ClearTimerBitsIfNecessary(LC4ControlRegData controlData, GeoNetLC4Proxy lc4Proxy)
+        private void ClearTimerBitsIfNecessary(LC4ControlRegData controlData, GarveVioLC4Proxy lc4Proxy)
         {
             ModbusControl1 modbusControl1 = controlData.GetModbusControl1();
             // Bits 2048 and 4096 are checked; if either is set, start and stop are disabled and

@@ -14,7 +14,7 @@ using Agent.GeoNet.LC4;
 using Agent.GeoNet.Sqlite;
 using System.Web.Http;
 using Agent.Common;
-using Microsoft.Practices.Unity;
+using Unity;
 using Agent.Windows.Common;
 
 namespace Agent.Windows.Service

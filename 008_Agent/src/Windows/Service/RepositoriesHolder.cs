@@ -9,7 +9,6 @@ using Agent.Core.Settings.Sqlite;
 using Agent.GeoNet;
 using Agent.GeoNet.General;
 using Agent.GeoNet.LC4;
-using Agent.GeoNet.LC4.Sqlite;
 using Agent.GeoNet.Sqlite;
 
 

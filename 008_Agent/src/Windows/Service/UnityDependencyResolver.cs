@@ -1,16 +1,7 @@
-using Agent.GeoNet.SendOnly;
-using Agent.GeoNet.SendOnly.Biomonitors;
-using Agent.GeoNet.SendOnly.CustomAnalog;
-using Agent.GeoNet.SendOnly.CustomDigital;
-using Agent.GeoNet.SendOnly.GhostSensors;
-using Agent.GeoNet.SendOnly.PDC;
-using Agent.GeoNet.SendOnly.Transducers;
 using Agent.Windows.Service;
 using Agent.Core.Services;
 
 using Agent.Core.Application;
-
-using Agent.Core.Configuration;
 
 using Agent.Core.Exceptions;
 
@@ -26,13 +17,9 @@ using Agent.Core.Settings;
 
 using Agent.Core.Settings.Sqlite;
 
-using Agent.Float;
-
-using Agent.GeneralNetwork.SendOnly;
-
 using Agent.GeoNet.Sqlite;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 
 namespace Agent.Windows.Service

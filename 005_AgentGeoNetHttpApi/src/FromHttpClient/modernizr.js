@@ -1,0 +1,1 @@
+// Placeholder for modernizr.js: nothing in the web client calls Modernizr.
