@@ -32,14 +32,15 @@ namespace Agent.Core.Misc
                 timeZoneInfos.Add(z);
             }
             // Mono on Linux names its zones by IANA id, so each Windows id missing here is added
-            // from its IANA zone. Mono gives one rule per period, each ending on the day the next
+            // from its IANA zone (the package also maps the old id "Kamchatka Standard Time" that
+            // the table below uses). Mono gives one rule per period, each ending on the day the next
             // starts, which CreateCustomTimeZone refuses: only the daylight periods are kept, and
-            // periods that meet are joined into one rule. Mono gives the yearly rule that follows its
-            // last transition as one fixed period up to 9999, so the last daylight period is made to
-            // repeat instead, on the same weekday of the month (week 5 is the last). Those rules are kept for the loop below,
-            // because Mono's GetAdjustmentRules on a custom zone gives back every transition at
-            // midnight. The package maps the old id "Kamchatka Standard Time" that the table below
-            // uses, but does not list it.
+            // periods that meet are joined. Its last rule, the yearly one that runs to 9999, comes
+            // as one fixed period, so the last daylight period is made to repeat on the same weekday
+            // of the month (week 5 is the last); a period that ends in the next year may be cut
+            // short where the data ends, so its end is taken from the period before. The rules are
+            // kept for the loop below, as Mono's GetAdjustmentRules on a custom zone gives back
+            // every transition at midnight.
             Dictionary<string, TimeZoneInfo.AdjustmentRule[]> ianaRules = new Dictionary<string, TimeZoneInfo.AdjustmentRule[]>();
             Func<TimeZoneInfo.TransitionTime, DateTime, TimeZoneInfo.TransitionTime> yearly = (t, d) => TimeZoneInfo.TransitionTime.CreateFloatingDateRule(t.TimeOfDay, d.Month, d.Day + 7 > DateTime.DaysInMonth(d.Year, d.Month) ? 5 : (d.Day - 1) / 7 + 1, d.DayOfWeek);
             foreach (string w in new List<string>(TZConvert.KnownWindowsTimeZoneIds) { "Kamchatka Standard Time" })
@@ -56,7 +57,8 @@ namespace Agent.Core.Misc
                         var last = rules.Count > 0 ? rules[rules.Count - 1] : null;
                         if (last != null && r.DateEnd == DateTime.MaxValue.Date)
                         {
-                            rules[rules.Count - 1] = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(last.DateStart, r.DateEnd, last.DaylightDelta, yearly(last.DaylightTransitionStart, last.DateStart), yearly(last.DaylightTransitionEnd, last.DateEnd));
+                            var end = rules.Count > 1 && last.DateEnd.Year > last.DateStart.Year ? rules[rules.Count - 2] : last;
+                            rules[rules.Count - 1] = TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(last.DateStart, r.DateEnd, last.DaylightDelta, yearly(last.DaylightTransitionStart, last.DateStart), yearly(end.DaylightTransitionEnd, end.DateEnd));
                         }
                         else if (last != null && r.DateStart <= last.DateEnd)
                         {
