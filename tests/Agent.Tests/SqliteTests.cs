@@ -56,8 +56,9 @@ namespace Agent.Tests
             Assert.Contains("\"Boolean\"", all.Single(s => s.AppSetting == "IsEnabled").Serialized);
 
             restarted.DeleteSetting("Agent.Core.Logging.MessageLevelLogFilter", "IsEnabled");
-            restarted.UpdateSetting("Agent.Core.Logging.MessageLevelLogFilter", "IsEnabled", "false");
             Assert.Equal("true", restarted.GetSetting("Agent.Core.Logging.MessageLevelLogFilter", "IsEnabled", "true"));
+            restarted.UpdateSetting("Agent", "DefaultApiUrl", "http://127.0.0.1/");
+            Assert.Equal("http://127.0.0.1/", restarted.GetSetting("Agent", "DefaultApiUrl", null));
         }
 
         [Fact]

@@ -82,14 +82,11 @@ namespace Agent.Core.Settings.Sqlite
         }
 
         /// <summary>
-        /// Changes a stored setting only; an unknown one stays unknown.
+        /// Stores the setting as UpsertSetting does, so one not read yet is kept as well.
         /// </summary>
         public void UpdateSetting(string owner, string settingName, string value)
         {
-            var dbCommand = BuildSettingCommand(
-                "UPDATE Setting SET Value = @Value WHERE Owner = @Owner AND AppSetting = @AppSetting;", owner, settingName);
-            dbCommand.Parameters.Add("@Value", DbType.String).Value = value;
-            ExecuteNonQuery(dbCommand);
+            UpsertSetting(owner, settingName, value);
         }
 
         public void DeleteSetting(string owner, string settingName)
