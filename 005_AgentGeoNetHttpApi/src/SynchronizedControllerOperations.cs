@@ -165,7 +165,7 @@ namespace Agent.GeoNet.HttpApi
             // NorthSlope-2021-3-3-14-5-9.transfer.
             name = Regex.Replace( name, @"\s+", "" );
             var now = DateTime.Now;
-            var destinationFilePath = string.Format( @"{0}\{1}-{2}-{3}-{4}-{5}-{6}-{7}.transfer", directoryPath, name, now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second );
+            var destinationFilePath = Path.Combine( directoryPath, string.Format( "{0}-{1}-{2}-{3}-{4}-{5}-{6}.transfer", name, now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second ) );
             // Two dumps of the same name in the same second would collide, so an existing file
             // throws rather than being overwritten.
             if ( new FileInfo( destinationFilePath ).Exists ) {

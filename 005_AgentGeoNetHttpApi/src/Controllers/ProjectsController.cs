@@ -94,6 +94,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                     {
                         var reader = new StreamReader(dataStream, Encoding.UTF8);
                         string apiResponse = reader.ReadToEnd();
+                        response.Close();
                         apiResponse = apiResponse.Substring(1, apiResponse.Length - 2);
                         JObject responseBodyRaw = JObject.Parse(apiResponse);
                         return responseBodyRaw["Version"].ToString() == agentVersion ?
@@ -123,6 +124,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                 {
                     var reader = new StreamReader(dataStream, Encoding.UTF8);
                     string apiResponse = reader.ReadToEnd();
+                    response.Close();
 
                     _projectRepository.CreateFirmwareVersionAlertsTable(apiResponse);
                 }

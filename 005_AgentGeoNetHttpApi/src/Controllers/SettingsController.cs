@@ -5,6 +5,7 @@ using Agent.Core.Application;
 using Agent.Core.Services;
 using Agent.Core.Settings;
 using Agent.GeoNet.General;
+using Newtonsoft.Json;
 
 namespace Agent.GeoNet.HttpApi.Controllers
 {
@@ -56,7 +57,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             bool restartRequired = false;
             foreach (Setting set in settings)
             {
-                if (set.Serialized.Equals("true")) //If this setting requires a restart after being saved
+                if (JsonConvert.DeserializeObject<SerializedSettings>(set.Serialized).RestartRequired) //If this setting requires a restart after being saved
                 {
                     restartRequired = true;
                     break;
