@@ -138,7 +138,7 @@ namespace Agent.Core.SensorNetworks.Sqlite
                 "SELECT HostType, Serialized FROM SensorHostInfo WHERE"
                 + (hostType != null ? " HostType = @HostType AND" : "")
                 + (hostSubType != null ? " HostSubType = @HostSubType " : " HostSubType is NULL ")
-                + (projectId != null ? " AND ProjectId = @ProjectId " : " AND ProjectId is NULL ")
+                + (projectId != null ? " AND ProjectId = @ProjectId " : hostSubType != null ? "" : " AND ProjectId is NULL ")
             );
             dbCommand.Parameters.Add("@HostType", DbType.String).Value = hostType;
             dbCommand.Parameters.Add("@HostSubType", DbType.String).Value = hostSubType;

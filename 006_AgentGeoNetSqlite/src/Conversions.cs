@@ -111,9 +111,9 @@ namespace Agent.GeoNet.Sqlite
                     {
                         ISensorHostInfo host = hostInfos[i];
                         Guid networkId;
-                        // Hosts whose HostSubType is not a GUID have no network to look up, and
-                        // are skipped.
-                        if (Guid.TryParse(host.HostSubType, out networkId))
+                        // Hosts that are not GeoNet nodes have no network to look up, and are
+                        // skipped.
+                        if (host is GeoNetSensorHostInfo geoNetHost && (networkId = geoNetHost.NetworkId) != Guid.Empty)
                         {
                             IGeoNetSensorNetworkInfo networkInfo = networkInfoRepository.GetNetworkInfo(networkId);
                             // Only connections starting with TOKEN: or DTOKEN: (case-insensitive)

@@ -12,7 +12,7 @@ namespace Stubs.Loggers
     /// network 0x0E38, current data 0x0E77, node records 3709 + 20i; any other page p the
     /// extended register (p &lt;&lt; 16) + r, where the data arrays lie from 0x040000 on, 16
     /// registers (32 bytes) each. Every scan each node adds its 0xD0 and 0xD1 arrays at the
-    /// write address.
+    /// write address. Node record 0 is the supervisor itself, which adds its base array only.
     /// The clock runs in local time: UTC plus the time-zone offset in 3603.
     /// </summary>
     public class GeoNetSupervisor : ModbusDevice
@@ -43,11 +43,11 @@ namespace Stubs.Loggers
 
         public GeoNetSupervisor(uint serialNumber, int nodes)
         {
-            _nodeSerials = new uint[Math.Max(0, nodes)];
+            _nodeSerials = new uint[Math.Max(0, nodes) + 1];
             _nodeArrayNumbers = new ushort[_nodeSerials.Length];
             for (var i = 0; i < _nodeSerials.Length; i++)
             {
-                _nodeSerials[i] = serialNumber + 1 + (uint)i;
+                _nodeSerials[i] = serialNumber + (uint)i;
             }
             _registers[3584] = NodeVersion;         // firmware major
             SetLong(3587, 8000000, false);          // oscillator frequency, high word first
@@ -95,7 +95,7 @@ namespace Stubs.Loggers
 
         public override string Describe()
         {
-            return string.Format("GeoNet supervisor serial {0} with nodes {1}", GetLong(3599, false), string.Join(", ", _nodeSerials));
+            return string.Format("GeoNet supervisor serial {0} with nodes {1}", GetLong(3599, false), string.Join(", ", _nodeSerials.Skip(1)));
         }
 
         private uint GetLong(ushort register, bool lowWordFirst)
@@ -215,7 +215,7 @@ namespace Stubs.Loggers
         {
             for (var i = 0; i < _nodeSerials.Length; i++)
             {
-                foreach (var array in new[] { NodeRecord(i, time).Skip(8).ToArray(), ReadingsArray(i, time) })
+                foreach (var array in new[] { NodeRecord(i, time).Skip(8).ToArray(), ReadingsArray(i, time) }.Take(i == 0 ? 1 : 2))
                 {
                     var writeAddress = GetLong(WriteAddress, true);
                     if (writeAddress < FirstDataArray || writeAddress > LastDataArray)
@@ -264,7 +264,7 @@ namespace Stubs.Loggers
 
         /// <summary>
         /// Takes node i's status and puts it in its node record (3709 + 20i): the radio address,
-        /// then the base array 0xD0 with configuration (a vibrating-wire node), battery (mV),
+        /// then the base array 0xD0 with configuration (the supervisor or a vibrating-wire node), battery (ADC counts),
         /// signal (%), logger temperature (C), reading, thermistor (ADC counts), aux battery,
         /// firmware version and the node's array number. Returns the 40 bytes.
         /// </summary>
@@ -277,8 +277,8 @@ namespace Stubs.Loggers
                 Put16(record, 2 * b, (int)((0x0013A20000000000UL | serial) >> (16 * b)));
             }
             DataArray(0xD0, serial, time).CopyTo(record, 8);
-            Put16(record, 20, 0x3000);
-            Put16(record, 22, (int)Wave(time, 7 + i, 3600, 40));
+            Put16(record, 20, i == 0 ? _registers[3593] : 0x3000);
+            Put16(record, 22, (int)Wave(time, 7 + i, 11800, 130));    // 16384 steps of 2.5 V on a 2:1 divider: 3.6 V
             Put16(record, 24, (int)Wave(time, 4 + i, 80, 10));
             Put16(record, 26, (int)Wave(time, 5 + i, 21, 3));
             PutNodeFloat(record, 28, Wave(time, i, 2500 + 150 * i, 30));

@@ -13,6 +13,7 @@ namespace Agent.Core.SensorNetworks
         Node = GEONETPROXY,
         Gateway = GEONETPROXY,
         Host = GEONETPROXY,
+        General = GEONETPROXY,
         /// <summary>A two-channel LC2 data logger.</summary>
         LC2 = 2,
         LCMini = LC2,
@@ -26,7 +27,6 @@ namespace Agent.Core.SensorNetworks
         Logger4Ch = LC4,
         NetworkSupervisor = 4,
         CG2Series = 5,
-        LiquidCap = 6,
-        General = 7
+        LiquidCap = 6
     }
 }

@@ -202,6 +202,7 @@ namespace GarveVio.Api.MultiChannelReadings
             {
                 // On LC4, offsets 0, 2 and 8 give the odd channel (index*2-1) and others the even
                 // one; index 2 at offset 0 gives channel 3.
+                case Agent.Core.SensorNetworks.DeviceType.GeoNet:
                 case Agent.Core.SensorNetworks.DeviceType.LC4: return (int)(PartialIndex * 2) + (Offset == 0 || Offset == 2 || Offset == 8 ? -1 : 0);
                 default: throw new NotImplementedException("unfinished code path");
             }
@@ -212,6 +213,7 @@ namespace GarveVio.Api.MultiChannelReadings
             switch (type)
             {
                 // Non-real locations have no sensor channel and return 0.
+                case Agent.Core.SensorNetworks.DeviceType.GeoNet:
                 case Agent.Core.SensorNetworks.DeviceType.LC4: if (!IsReal) return 0;
 
                     if (Offset == 0 || Offset == 4) return 1;

@@ -342,7 +342,7 @@ namespace Agent.GeoNet.General
             // A HostType in the JSON overrides the argument. Matching is case-insensitive, but a
             // non-string JSON value makes this cast throw.
             hostType = list.ContainsKey("HostType") ? (string)list["HostType"] : hostType;
-            hostType = hostType.ToLower();
+            hostType = (Enum.TryParse(hostType, true, out HostType kind) ? kind.ToString() : hostType).ToLower();
 
             if (hostType == HostType.GEONETPROXY.ToString().ToLower())
                 return JsonConvert.DeserializeObject<GeoNetSensorHostInfo>(serializedHostInfo);
