@@ -165,7 +165,12 @@ namespace Agent.GeoNet.HttpApi
       nodeInfo.HostId = nodeId;
       // Export entries for the host are removed before the host is marked deleted.
       _geoNetSensorInfoRepository.DeleteSensorExportForHost(nodeInfo.HostId);
+      var node = _geoNetHostInfoRepository.GetHostInfo(nodeId) as GeoNetSensorHostInfo;
       _geoNetHostInfoRepository.MarkDeleteHostInfo(nodeInfo);
+      // The node leaves its network's live hosts, so discovery does not store it again.
+      var network = _serviceBus.GetServices<GeoNetSensorNetworkService>().FirstOrDefault(s => s.NetworkInfo.NetworkId == node?.NetworkId);
+      if (network != null)
+        GeoNetSensorNetworkService.RemoveSensorHost(_serviceBus, network.NetworkInfo, node.SerialNumber);
 
       return Ok();
     }

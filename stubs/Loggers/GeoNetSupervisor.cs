@@ -41,7 +41,11 @@ namespace Stubs.Loggers
         private readonly uint[] _nodeSerials;
         private readonly ushort[] _nodeArrayNumbers;
 
-        public GeoNetSupervisor(uint serialNumber, int nodes)
+        /// <summary>
+        /// With an image directory, also writes the memory image of the network as it stands at
+        /// the start there (see WriteImage).
+        /// </summary>
+        public GeoNetSupervisor(uint serialNumber, int nodes, string imageDirectory = null)
         {
             _nodeSerials = new uint[Math.Max(0, nodes) + 1];
             _nodeArrayNumbers = new ushort[_nodeSerials.Length];
@@ -83,6 +87,37 @@ namespace Stubs.Loggers
             }
             // The network has been scanning for the last hour when the stand-in starts.
             ScanSince(Now.AddHours(-1));
+            if (imageDirectory != null)
+            {
+                WriteImage(imageDirectory);
+            }
+        }
+
+        /// <summary>
+        /// Writes what a memory dump of the supervisor holds, for 014 SupervisorMemoryProxy (a
+        /// file:/// network): the register tables from 0x0E00 on in &lt;serial&gt;_ram.bin, and the
+        /// data arrays 0 to data count - 1 in &lt;serial&gt;_0.bin, 32 bytes each, as on the wire.
+        /// </summary>
+        private void WriteImage(string directory)
+        {
+            var serial = GetLong(3599, false);
+            var image = new byte[2 * (FirstNodeInfo + 20 * (_nodeSerials.Length + 1) - 0x0E00)];
+            CatchUp();
+            RefreshLiveRegisters();
+            for (var r = 0; r < image.Length / 2; r++)
+            {
+                Put16(image, 2 * r, _registers[0x0E00 + r]);
+            }
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(directory, serial + "_ram.bin"), image);
+            var arrays = new byte[32 * GetLong(DataCount, true)];
+            for (var a = 0; a < arrays.Length / 32; a++)
+            {
+                for (var w = 0; w < 16; w++)
+                {
+                    Put16(arrays, 32 * a + 2 * w, _arrays[(uint)a][w]);
+                }
+            }
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(directory, serial + "_0.bin"), arrays);
         }
 
         protected override bool Logging => true;

@@ -7,7 +7,8 @@
 // Each argument is kind=host:port, optionally followed by ",key=value" settings:
 //   lc2    channels=1|4|16 (LC2x1, LC2x4, LC2x16; default 1), id=<logger id> (default none)
 //   lc4    serial=<number> (default 4001), type=<LC4LoggerType number 0-9> (default 0, VW4_TH4)
-//   geonet serial=<number> (default 3000), nodes=<node count> (default 3; serials follow the supervisor's)
+//   geonet serial=<number> (default 3000), nodes=<node count> (default 3; serials follow the supervisor's),
+//          image=<directory> (writes a memory image there at the start: <serial>_ram.bin, <serial>_0.bin)
 // A kind may be given more than once to run several devices. The agent reaches each one through
 // the connection string host:port (a GeoNet port must not contain "8910", which selects Gen3).
 using System;
@@ -58,7 +59,7 @@ namespace Stubs.Loggers
                         device = new Lc4Logger(uint.Parse(Option(options, "serial", "4001")), int.Parse(Option(options, "type", "0")));
                         break;
                     case "geonet":
-                        device = new GeoNetSupervisor(uint.Parse(Option(options, "serial", "3000")), int.Parse(Option(options, "nodes", "3")));
+                        device = new GeoNetSupervisor(uint.Parse(Option(options, "serial", "3000")), int.Parse(Option(options, "nodes", "3")), Option(options, "image", null));
                         break;
                     default:
                         Console.Error.WriteLine("unknown kind '{0}' (lc2, lc4 or geonet)", kindAndAddress[0]);

@@ -1,0 +1,372 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Agent.Core.Application;
+using Agent.Core.Exceptions;
+using Agent.Core.HttpApi;
+using Agent.Core.Logging;
+using Agent.Core.SensorNetworks;
+using Agent.Core.Services;
+using Agent.Core.Settings;
+using Agent.Core.Settings.Sqlite;
+using Agent.GeoNet;
+using Agent.GeoNet.General;
+using Agent.Windows.Service;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Unity;
+using Xunit;
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// The GeoNet network, node, sensor and chart jobs through the HTTP API of the services that
+    /// AgentInitializer builds, against the stand-in supervisor (stubs/Loggers) and, for the
+    /// logger and calibration look-ups, the stand-in web server.
+    /// </summary>
+    public class GeoNetJobsTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-geonet-" + Guid.NewGuid().ToString("N"));
+        private readonly UnityContainer _container = new UnityContainer();
+        private readonly ApplicationServiceBus _bus;
+        private readonly HttpClient _client;
+        private readonly List<Process> _standIns = new List<Process>();
+        private readonly IWebProxy _savedProxy = WebRequest.DefaultWebProxy;
+
+        public GeoNetJobsTests()
+        {
+            var identity = AgentIdentity.Load(_dir);
+            var log = new InMemoryLogWriter(100);
+            var settings = new SqliteSettingsProvider(identity, log, null);
+            settings.Initialize();
+            ApplicationSettings.SetGlobalSettingsProvider(settings);
+            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
+                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { new ExceptionHandler(), log, settings, new NullWatchdog(), identity, _container })).ToList();
+            var address = HttpApiTests.FreeLoopbackAddress();
+            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(_container, address);
+            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
+            // As AgentInitializer.LoadServiceBus does: the network services get the log writer.
+            GeoNetSensorNetworkService.RefreshGeoNetNetworkServices(_bus, log);
+            _container.RegisterInstance<IApplicationServiceBus>(_bus);
+            _bus.Initialize();
+            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
+        }
+
+        public void Dispose()
+        {
+            _client.Dispose();
+            _bus.Dispose();
+            _standIns.ForEach(p => p.Kill());
+            WebRequest.DefaultWebProxy = _savedProxy;
+            Environment.SetEnvironmentVariable("http_proxy", null);
+            Directory.Delete(_dir, true);
+        }
+
+        /// <summary>
+        /// Starts stubs/&lt;name&gt; with the arguments ({0} a free loopback port) and returns the port.
+        /// </summary>
+        private int StartStandIn(string name, string arguments)
+        {
+            int port;
+            do
+            {
+                port = new Uri(HttpApiTests.FreeLoopbackAddress()).Port;
+            } while (port.ToString().Contains("8910"));
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", name, "bin", "Release", "net48", name + ".exe");
+            var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" " + string.Format(arguments, port)) { UseShellExecute = false, RedirectStandardOutput = true });
+            _standIns.Add(process);
+            process.StandardOutput.ReadLine();
+            return port;
+        }
+
+        /// <summary>
+        /// Web requests of the agent go to the stand-in web server (WebRequest takes the default
+        /// proxy, HttpClient the environment's).
+        /// </summary>
+        private void StartWebStandIn()
+        {
+            var proxy = "http://127.0.0.1:" + StartStandIn("WebServer", "{0}");
+            WebRequest.DefaultWebProxy = new WebProxy(proxy);
+            Environment.SetEnvironmentVariable("http_proxy", proxy);
+        }
+
+        private JToken Get(string path)
+        {
+            var answer = _client.GetAsync(path).Result;
+            var text = answer.Content.ReadAsStringAsync().Result;
+            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
+            return text.Length == 0 || text == "null" ? null : JToken.Parse(text);
+        }
+
+        private HttpResponseMessage Send(HttpMethod method, string path, object body = null)
+        {
+            var request = new HttpRequestMessage(method, path);
+            if (body != null)
+                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            return _client.SendAsync(request).Result;
+        }
+
+        private JToken Put(string path, object body = null)
+        {
+            var answer = Send(HttpMethod.Put, path, body ?? new object());
+            var text = answer.Content.ReadAsStringAsync().Result;
+            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
+            return text.Length == 0 || text == "null" ? null : JToken.Parse(text);
+        }
+
+        /// <summary>
+        /// A network made as the web client makes one: the live settings of the address, a name
+        /// and a project, posted. Returns the created network.
+        /// </summary>
+        private JToken CreateNetwork(string address, string name = "North")
+        {
+            if (!Get("api/geonet/projects").Any())
+                Put("api/geonet/projects", new { Name = "Dam" });
+            var live = Get("api/geonet/networks/liveinfo?networkAddress=" + Uri.EscapeDataString(address));
+            live["Name"] = name;
+            live["ProjectId"] = Get("api/geonet/projects")[0]["Id"];
+            var created = Send(HttpMethod.Post, "api/geonet/networks", live);
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+            return JToken.Parse(created.Content.ReadAsStringAsync().Result);
+        }
+
+        private JToken Nodes(JToken network)
+        {
+            return Get($"api/geonet/networks/{network["NetworkId"]}/nodes");
+        }
+
+        private static JToken Node(JToken nodes, string serial)
+        {
+            return nodes.SingleOrDefault(n => (string)n["SensorHostInfo"]["SerialNumber"] == serial);
+        }
+
+        /// <summary>
+        /// Downloads all the network holds and waits until the polling and recording services have
+        /// stored readings of node 3001. Returns its listing record.
+        /// </summary>
+        private JToken DownloadAll(JToken network)
+        {
+            Assert.InRange((int)Get($"api/geonet/networks/DownloadAll/{network["NetworkId"]}"), 40, 50);
+            var until = DateTime.UtcNow.AddSeconds(60);
+            JToken node;
+            while ((DateTime)(node = Node(Nodes(network), "3001"))["LastDateTime"] < DateTime.UtcNow.AddHours(-2) && DateTime.UtcNow < until)
+                Thread.Sleep(500);
+            return node;
+        }
+
+        private static string Range(string from, DateTime start, DateTime end)
+        {
+            return $"{from}={start.ToUniversalTime():o}&rangeEndParam={end.ToUniversalTime():o}";
+        }
+
+        [Fact]
+        public void ANetworkOnTheStandInShowsItsNodesAndTheReadingsPolledFromThem()
+        {
+            StartWebStandIn();
+            var network = CreateNetwork("127.0.0.1:" + StartStandIn("Loggers", "geonet=127.0.0.1:{0}"));
+            var id = network["NetworkId"];
+            var nodes = Nodes(network);
+            Assert.Equal(new[] { "3000", "3001", "3002", "3003" }, nodes.Select(n => (string)n["SensorHostInfo"]["SerialNumber"]).OrderBy(s => s));
+            Assert.True((bool)Node(nodes, "3000")["SensorHostInfo"]["IsNetworkSupervisor"]);
+            Assert.Equal("3000", (string)Get($"api/geonet/networks/{id}/nodes/supervisor")["SerialNumber"]);
+            // The logger information comes from the web stand-in.
+            Assert.Equal("8900-01C", (string)Node(nodes, "3001")["SensorHostInfo"]["Model"]);
+
+            var node = DownloadAll(network);
+            Assert.Equal("Discovered 4 Loggers", (string)Get($"api/geonet/networks/DiscoveryStatus/{id}")["DiscoveryStatus"]);
+            Assert.Null(Get("api/geonet/networks/manualdownload"));
+            Assert.Equal(0, (int)Get($"api/geonet/networks/DownloadProgress/{id}")["CurrentReadingsAvailable"]);
+            Assert.True((bool)node["Live"]);
+            Assert.InRange((double)node["DataPoints"].Single(d => (string)d["Description"]["Id"] == "Battery")["History"][0]["y"], 3.4, 3.8);
+            var nodeId = node["SensorHostInfo"]["HostId"];
+            var times = Get($"api/geonet/nodes/datetimesbynode?hostId={nodeId}&date={DateTime.UtcNow.AddHours(-2):o}").Select(t => (DateTime)t).ToList();
+            Assert.Equal(6, times.Count);
+            Assert.Equal(times[0], (DateTime)Get($"api/geonet/nodes/{nodeId}/getFirstNodeTime"));
+        }
+
+        [Fact]
+        public void AManualDownloadReportsItsProgressAndCanBeCancelled()
+        {
+            var network = CreateNetwork("127.0.0.1:" + StartStandIn("Loggers", "geonet=127.0.0.1:{0}"));
+            var id = network["NetworkId"];
+            Assert.Equal(42, (int)Get($"api/geonet/networks/DownloadAll/{id}"));
+            Assert.Equal(42, (int)Get("api/geonet/networks/manualdownload")["ReadingsAvailable"]);
+            Assert.Equal(42, (int)Get($"api/geonet/networks/DownloadProgress/{id}")["CurrentReadingsAvailable"]);
+            Put($"api/geonet/networks/canceldownload/{id}");
+            Assert.Null(Get("api/geonet/networks/manualdownload"));
+        }
+
+        [Fact]
+        public void ReadsUpdatesAndDeletesANetworkAndSetsItsClockAndSettingsLive()
+        {
+            var port = StartStandIn("Loggers", "geonet=127.0.0.1:{0}");
+            var network = CreateNetwork("127.0.0.1:" + port);
+            var id = network["NetworkId"];
+            var projectId = network["ProjectId"];
+            Assert.Equal("North", (string)Get($"api/geonet/projects/{projectId}/networks").Single()["Name"]);
+            Assert.Equal(10, (int)Get($"api/geonet/networks/settings/{id}")["Settings"]["ScanRate"]);
+
+            // The clock is set in another time zone and read back from the supervisor.
+            network["TimezoneId"] = "Tokyo Standard Time";
+            var set = Send(HttpMethod.Post, "api/geonet/networks/SetTime", network);
+            var tokyo = (string)JToken.Parse(set.Content.ReadAsStringAsync().Result)["NetworkTimeInNetworkTZ"];
+            Assert.EndsWith("+09:00", tokyo);
+            Assert.InRange(DateTimeOffset.Parse(tokyo).UtcDateTime, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+            var live = Get($"api/geonet/networks/liveinfo?networkAddress=127.0.0.1:{port}&serialNumber=3000");
+            Assert.Equal(540, (int)live["Settings"]["UtcOffsetMinutes"]);
+
+            // An update renames the network and writes its new scan rate to the supervisor.
+            live["Name"] = "South";
+            live["Settings"]["ScanRate"] = 20;
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, $"api/geonet/networks/{id}", live).StatusCode);
+            Assert.Equal("South", (string)Get($"api/geonet/networks/{id}")["Name"]);
+            Assert.Equal(20, (int)Get($"api/geonet/networks/liveinfo?networkAddress=127.0.0.1:{port}&serialNumber=3000")["Settings"]["ScanRate"]);
+
+            var radio = Get($"api/geonet/networks/{id}/radio");
+            Assert.Null(Put($"api/geonet/networks/{id}/radio", radio));
+            radio["STValue"]["Value"] = 99999;
+            Assert.Contains("range", (string)Put($"api/geonet/networks/{id}/radio", radio));
+
+            foreach (var on in new[] { true, false })
+            {
+                live["DownloadSchedule"]["ScheduleEnabled"] = on;
+                Put("api/geonet/networks/autopolling", live);
+                Assert.Equal(on, (bool)Get($"api/geonet/networks/{id}")["DownloadSchedule"]["ScheduleEnabled"]);
+            }
+
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, $"api/geonet/networks/{id}").StatusCode);
+            Assert.Null(Get($"api/geonet/networks/{id}"));
+            Assert.Empty(Get($"api/geonet/projects/{projectId}/networks"));
+            Assert.Empty(_container.Resolve<ISensorHostInfoRepository>().GetHostInfos(HostType.GeoNet.ToString(), "3000"));
+        }
+
+        [Fact]
+        public void ANetworkOnAMemoryImageIsReadTheSameWay()
+        {
+            var image = Path.Combine(_dir, "image");
+            Directory.CreateDirectory(image);
+            StartStandIn("Loggers", "geonet=127.0.0.1:{0},serial=5000,nodes=2,image=" + image);
+            var network = CreateNetwork("file:///" + Path.Combine(image, "5000_ram.bin"));
+            Assert.Equal(5000u, (uint)network["SerialNumber"]);
+            Assert.Equal(new[] { "5000", "5001", "5002" }, Nodes(network).Select(n => (string)n["SensorHostInfo"]["SerialNumber"]).OrderBy(s => s));
+            Get($"api/geonet/networks/DownloadAll/{network["NetworkId"]}");
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while ((DateTime)Node(Nodes(network), "5002")["LastDateTime"] < DateTime.UtcNow.AddHours(-2) && DateTime.UtcNow < until)
+                Thread.Sleep(500);
+            Assert.InRange((DateTime)Node(Nodes(network), "5002")["LastDateTime"], DateTime.UtcNow.AddHours(-1), DateTime.UtcNow);
+        }
+
+        [Fact]
+        public void NodesAreUpdatedKeptAsTemplatesMovedAddedAndDeleted()
+        {
+            var network = CreateNetwork("127.0.0.1:" + StartStandIn("Loggers", "geonet=127.0.0.1:{0}"));
+            var other = CreateNetwork("127.0.0.1:" + StartStandIn("Loggers", "geonet=127.0.0.1:{0},serial=5000,nodes=1"), "East");
+            var nodes = Nodes(network);
+            Guid n1 = (Guid)Node(nodes, "3001")["SensorHostInfo"]["HostId"], n2 = (Guid)Node(nodes, "3002")["SensorHostInfo"]["HostId"];
+
+            // A node keeps its kind when it is updated.
+            var dto = Get($"api/geonet/nodes/{n1}");
+            dto["Name"] = "Pier 1";
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, $"api/geonet/nodes/{n1}", dto).StatusCode);
+            Assert.Equal("Pier 1", (string)Node(Nodes(network), "3001")["SensorHostInfo"]["Name"]);
+
+            // A template is made of a node and restored onto another: its sensors are copied.
+            Put($"api/geonet/sensors/createsensors/{n1}", new[] { "Reading" });
+            Get($"api/geonet/nodes/{n1}~Pier/createTemplate");
+            Assert.Equal("Pier", (string)Get($"api/geonet/nodes/templates/{n2}").Single()["Name"]);
+            Get($"api/geonet/nodes/{n2}~{n1}/restoreTemplate");
+            Assert.Equal("Reading", (string)Get($"api/geonet/sensors/{n2}/getSensorsForNode").Single()["SeriesDescript"]["Id"]);
+
+            // Node 3002 moves to the other network.
+            Put("api/geonet/networks/move-network-loggers-to-new-gateway?oldGatewaySn=3000&newGatewaySn=5000", new[] { "3002" });
+            Assert.Null(Node(Nodes(network), "3002"));
+            Assert.Equal(n2, (Guid)Node(Nodes(other), "3002")["SensorHostInfo"]["HostId"]);
+
+            // A deleted node stays away from discovery; adding the loggers again brings back
+            // one that is allowed.
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, $"api/geonet/nodes/{n1}").StatusCode);
+            Get($"api/geonet/networks/addLoggers?networkId={network["NetworkId"]}&serialNumber=3000");
+            Assert.Null(Node(Nodes(network), "3001"));
+            _container.Resolve<ISettingsProvider>().UpsertSetting("GeoNetSensorNetworkService_3000", "AllowDeletedNode", "3001");
+            Get($"api/geonet/networks/addLoggers?networkId={network["NetworkId"]}&serialNumber=3000");
+            Assert.Equal(n1, (Guid)Node(Nodes(network), "3001")["SensorHostInfo"]["HostId"]);
+        }
+
+        [Fact]
+        public void SensorsAndChartsShowTheRecordedReadings()
+        {
+            StartWebStandIn();
+            var network = CreateNetwork("127.0.0.1:" + StartStandIn("Loggers", "geonet=127.0.0.1:{0}"));
+            var nodeId = DownloadAll(network)["SensorHostInfo"]["HostId"];
+            Assert.Equal("Reading", (string)Get($"api/geonet/nodes/defaultsensor?hostId={nodeId}&rawLocationName=Reading")["SeriesDescript"]["Id"]);
+            Put($"api/geonet/sensors/createsensors/{nodeId}", new[] { "Reading", "Thermistor" });
+            var assignments = Get($"api/geonet/nodes/{nodeId}/assignmentsensors");
+            Assert.Equal(2, assignments.Count());
+            var reading = assignments.Single(a => (string)a["Sensor"]["SeriesDescript"]["Id"] == "Reading");
+            Assert.Equal((string)reading["Sensor"]["SensorId"], (string)Get($"api/geonet/sensors/getsensor?sensorId={reading["Sensor"]["SensorId"]}")["SensorId"]);
+
+            // A chart with both sensors shows the readings of the last hour; one is taken off.
+            var chart = Put("api/geonet/nodes/chart", new { NodeId = nodeId, ChartName = "Pier", ChartType = "series", Visible = true });
+            foreach (var a in assignments)
+                Put($"api/geonet/nodes/{a["Assignment"]["Id"]}~{chart["Id"]}/addsensortochart");
+            var data = Get($"api/geonet/nodes/{nodeId}/chartdata?" + Range("rangeStartParam", DateTime.UtcNow.AddHours(-2), DateTime.UtcNow) + "&getMems=false").Single();
+            Assert.Equal(new[] { 6, 6 }, data["Data"].Select(d => d["Points"].Count()));
+            Send(HttpMethod.Delete, $"api/geonet/nodes/{reading["Assignment"]["Id"]}~{chart["Id"]}/deletesensorfromchart");
+            Assert.Single(Get($"api/geonet/nodes/{nodeId}/chartsensors").Single()["AssignmentSensors"]);
+            Assert.NotNull(Get($"api/geonet/nodes/{nodeId}/getRange")["StartDate"]);
+            var from = DateTime.UtcNow.AddHours(-1);
+            Put($"api/geonet/nodes/{nodeId}/putslider?rangeStartUtc={from:o}");
+            Assert.Equal(from, (DateTime)Get($"api/geonet/nodes/{nodeId}/getslider")["StartDate"], TimeSpan.FromSeconds(1));
+
+            // The raw readings of a day, and the batch zero taken from its first reading.
+            var raw = Get($"api/geonet/nodes/sensorrawdata?hostId={nodeId}&sensorId={reading["Sensor"]["SensorId"]}&date={DateTime.UtcNow.AddHours(-2):o}")["History"];
+            Assert.Equal(6, raw.Count());
+            Put($"api/geonet/nodes/{nodeId}/{DateTime.UtcNow.AddHours(-2):yyyy-MM-ddTHH:mm:ssZ}/putBatchZeroSensors", new[] { reading["Sensor"] });
+            Assert.Equal(Math.Round((double)raw[0]["Data"], 4), (double)Get($"api/geonet/sensors/getsensor?sensorId={reading["Sensor"]["SensorId"]}")["ZeroReading"], 4);
+
+            Put("api/geonet/nodes/chart", new { Id = (Guid)chart["Id"], NodeId = nodeId, ChartName = "Pier", ChartType = "series", Visible = false });
+            Assert.Empty(Get($"api/geonet/nodes/{nodeId}/chartdata?" + Range("rangeStartParam", DateTime.UtcNow.AddHours(-2), DateTime.UtcNow) + "&getMems=false"));
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, $"api/geonet/nodes/{chart["Id"]}/deletechart").StatusCode);
+
+            // A sensor's calibration sheet comes from the web stand-in.
+            Assert.Equal("PZ-4500", (string)Get("api/geonet/sensors/1236/calibration")["Model"]);
+        }
+
+        [Fact]
+        public void AGeoNetHostStoredUnderAnyOfItsNamesIsReadAsAGeoNetNode()
+        {
+            foreach (var name in new[] { "Geonet", "GEONETPROXY", "Node", "General", "gateway" })
+            {
+                var host = (GeoNetSensorHostInfo)GeoNetFactory.SensorHostInfoFactory(name, JsonConvert.SerializeObject(new { HostType = name, SerialNumber = "7" }));
+                Assert.Equal("7", host.SerialNumber);
+            }
+            Assert.Throws<ApplicationException>(() => GeoNetFactory.SensorHostInfoFactory("Deleted", "{}"));
+
+            // A network's nodes are found whatever project a transfer gave them.
+            var hosts = _container.Resolve<ISensorHostInfoRepository>();
+            hosts.UpsertHostInfo(new GeoNetSensorHostInfo { HostId = Guid.NewGuid(), HostType = HostType.Geonet.ToString(), HostSubType = "3000", SerialNumber = "3001", ProjectId = Guid.NewGuid() });
+            Assert.Equal("3001", hosts.GetHostInfos(HostType.Node.ToString(), "3000").Single().SerialNumber);
+        }
+
+        [Fact]
+        public void RefusesASecondNetworkWithTheSameSerialAndAnUnknownNetwork()
+        {
+            var address = "127.0.0.1:" + StartStandIn("Loggers", "geonet=127.0.0.1:{0}");
+            CreateNetwork(address);
+            var live = Get("api/geonet/networks/liveinfo?networkAddress=" + address);
+            live["Name"] = "Again";
+            Assert.Contains("already exists", Send(HttpMethod.Post, "api/geonet/networks", live).Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.NotFound, _client.GetAsync($"api/geonet/networks/{Guid.NewGuid()}/nodes").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, $"api/geonet/networks/{Guid.NewGuid()}").StatusCode);
+            Assert.False(_client.GetAsync("api/geonet/networks/liveinfo?networkAddress=127.0.0.1:" + new Uri(HttpApiTests.FreeLoopbackAddress()).Port).Result.IsSuccessStatusCode);
+        }
+    }
+}
