@@ -111,9 +111,15 @@ namespace Stubs.Loggers
             {
                 throw new ArgumentOutOfRangeException(nameof(start));
             }
+            var wasLogging = Logging;
             for (var i = 0; i < values.Length; i++)
             {
                 SetReg((ushort)(start + i), values[i]);
+            }
+            if (Logging && !wasLogging)
+            {
+                // Logging runs from this moment on, not from the next request.
+                ScanSince(Now);
             }
             if (start == PageRegister && values.Length == 1)
             {

@@ -3,6 +3,7 @@ using Agent.Core.SensorNetworks;
 using Agent.GeoNet.General;
 using Agent.GeoNet.LC2;
 using GarveVio.Api;
+using GarveVio.LC4.Proxy;
 using GK_LC_Lib;
 using System;
 using System.Collections.Generic;
@@ -83,14 +84,14 @@ namespace Agent.GeoNet.LC4
 
                         ApplicationLog.UseGlobalLogger(MessageLevel.Trace, "LCHostReader", $"Starting remainingUnread {iRemainingUnread}");
 
-                        // This cast throws if the factory returns a proxy that is not an LC2Proxy;
-                        // the catch block then records the message and rethrows.
-                        LC2Proxy lcProxy2 = (LC2Proxy)psudoLC;
+                        // The LC2 file settings are read from an LC2Proxy only; the LC4 proxy
+                        // reads its arrays by number alone.
+                        LC2Proxy lcProxy2 = psudoLC as LC2Proxy;
 
-                        bool verifyFile = !string.IsNullOrWhiteSpace(lcProxy2.GetId());
-                        Agent.Core.SensorNetworks.DateFormat.Type dateFormat = lcProxy2.GetDateFormat();
-                        Agent.Core.SensorNetworks.TimeFormat.Type timeFormat = lcProxy2.GetTimeFormat();
-                        uint maxReadings = lcProxy2.GetMaxReadings();
+                        bool verifyFile = lcProxy2 != null && !string.IsNullOrWhiteSpace(lcProxy2.GetId());
+                        Agent.Core.SensorNetworks.DateFormat.Type dateFormat = lcProxy2?.GetDateFormat() ?? default;
+                        Agent.Core.SensorNetworks.TimeFormat.Type timeFormat = lcProxy2?.GetTimeFormat() ?? default;
+                        uint maxReadings = lcProxy2?.GetMaxReadings() ?? 0;
 
                         var dataReadings = new List<LCDataReading>();
                         // The first call on this reader gets 2 seconds of batch reading and later
@@ -107,7 +108,7 @@ namespace Agent.GeoNet.LC4
                             ApplicationLog.UseGlobalLogger(MessageLevel.Trace, "LCHostReader", $"count {iCountToRead}");
 
 
-                            var arrayDatas = lcProxy2.GetArrays(iNextArrayToRead, iCountToRead, maxReadings, verifyFile, dateFormat, timeFormat);
+                            var arrayDatas = lcProxy2?.GetArrays(iNextArrayToRead, iCountToRead, maxReadings, verifyFile, dateFormat, timeFormat) ?? ((GarveVioLC4Proxy)psudoLC).GetArrays(iNextArrayToRead, iCountToRead);
 
 
                             foreach (var arrayData in arrayDatas)

@@ -32,11 +32,11 @@ namespace Agent.GeoNet.LC4
             var ids = new List<Guid>();
             foreach (Project project in projectRepository.GetAllProjects())
             {
-                foreach (ISensorHostInfo host in hostRepository.GetHostInfos(HostType.LC2.ToString(), null, project.Id).ToList())
+                foreach (ISensorHostInfo host in hostRepository.GetHostInfos(HostType.LC2.ToString(), null, project.Id).Concat(hostRepository.GetHostInfos(HostType.LC4.ToString(), null, project.Id)).ToList())
                 {
                     // Checks the type again before casting, since the cast to LCSensorHostInfo
                     // would throw for any other host type.
-                    if (host.HostType == HostType.LC2.ToString())
+                    if (host.HostType == HostType.LC2.ToString() || host.HostType == HostType.LC4.ToString())
                     {
                         var lc = (LCSensorHostInfo)host;
                         Schedule schedule = useExportSchedule ? lc.ExportSchedule : lc.DownloadSchedule;
