@@ -112,6 +112,12 @@ namespace GK_LC_Lib
                             int.Parse(incomingFields[fieldIx++]),     // month
                             int.Parse(incomingFields[fieldIx++]));    // day
                         break;
+                    case DateFormat.Type.MMDDYY:
+                        // MMdd then yyyy, as LogviewImporter.FixDataLine splits an archive date
+                        readingTime = new DateTime(int.Parse(incomingFields[fieldIx + 1]),
+                            int.Parse(incomingFields[fieldIx].Substring(0, 2)), int.Parse(incomingFields[fieldIx].Substring(2)));
+                        fieldIx += 2;
+                        break;
                     default:
                         throw new ApplicationException(string.Format("AgentDataArray CreateArray: unknown date format '{0}'", incomingDateFormat));
                 }

@@ -97,7 +97,9 @@ namespace Stubs.Loggers
                         lock (Sync)
                         {
                             CatchUp();
-                            reply = Answer(line.ToString().Trim());
+                            reply = Answer(line.ToString().TrimStart());
+                            // Scans start from the moment logging is switched on.
+                            CatchUp();
                         }
                         line.Clear();
                         var bytes = Encoding.ASCII.GetBytes(reply);
@@ -121,7 +123,8 @@ namespace Stubs.Loggers
 
         private string Answer(string command)
         {
-            var cmd = command.ToUpperInvariant();
+            // Only the ID keeps a trailing blank: "ID " clears it.
+            var cmd = command.TrimEnd().ToUpperInvariant();
             if (_confirmMemoryReset && cmd.Length > 0)
             {
                 _confirmMemoryReset = false;

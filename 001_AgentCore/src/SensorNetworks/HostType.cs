@@ -19,6 +19,7 @@ namespace Agent.Core.SensorNetworks
         GKLC4 = LC2,
         Logger2Ch = LC2,
         DataLogger = LC2,
+        LiquidCap = LC2,
         /// <summary>A four-channel LC4 data logger.</summary>
         LC4 = 3,
         Lc4 = LC4,
@@ -26,7 +27,6 @@ namespace Agent.Core.SensorNetworks
         Logger4Ch = LC4,
         NetworkSupervisor = 4,
         CG2Series = 5,
-        LiquidCap = 6,
         General = 7
     }
 }

@@ -255,7 +255,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         [Route("{projectId:Guid}/hostrecords")]
         public List<NodeListingRecordDto<LCSensorHostInfo>> GetHostRecordsForProject(Guid projectId, string hostType)
         {
-            var records = _hostRepository.GetHostInfos(hostType, null, projectId).ToList()
+            var records = _hostRepository.GetHostInfos(Enum.TryParse(hostType, out HostType kind) ? kind.ToString() : hostType, null, projectId).ToList()
                 .Select(sensorHostInfo => new NodeListingRecordDto<LCSensorHostInfo>((LCSensorHostInfo)sensorHostInfo))
                 .OrderByDescending(dto => dto.SensorHostInfo.Name).ToList();
             foreach (var record in records)
