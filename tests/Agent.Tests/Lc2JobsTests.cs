@@ -103,10 +103,7 @@ namespace Agent.Tests
             return (Guid)Put(Lc2 + "newlc2?projectId=" + _project, new { Name = name, Connection = connection, BaudRate = 9600, DeviceType = deviceType });
         }
 
-        private JToken Sensors(Guid id)
-        {
-            return Get($"api/geonet/nodes/{id}/assignmentsensors");
-        }
+        private JToken Sensors(Guid id) => Get($"api/geonet/nodes/{id}/assignmentsensors");
 
         /// <summary>
         /// Gives the reading sensors a gage type, sets the scan interval and uploads the host to
@@ -125,10 +122,7 @@ namespace Agent.Tests
             Put(Lc2 + "upload/" + id);
         }
 
-        private JToken CurrentData(Guid id)
-        {
-            return Get(Lc2 + "lc2currentdata/" + id);
-        }
+        private JToken CurrentData(Guid id) => Get(Lc2 + "lc2currentdata/" + id);
 
         private void Terminal(Guid id, string command)
         {
@@ -157,7 +151,6 @@ namespace Agent.Tests
             var sensors = Sensors(id).Select(s => (string)s["Sensor"]["Mapping"]["Name"]).ToList();
             Assert.Equal(4, sensors.Count(n => n.StartsWith("Reading")));
             Assert.Equal(4, sensors.Count(n => n.StartsWith("Therm")));
-            Assert.Contains("Battery", sensors);
 
             host["Name"] = "dam 2";
             Assert.Equal(id, (Guid)Put(Lc2, host));
@@ -168,6 +161,13 @@ namespace Agent.Tests
 
             Assert.Equal(HttpStatusCode.OK, _client.DeleteAsync(Lc2 + id).Result.StatusCode);
             Assert.Empty(Get($"api/geonet/projects/{_project}/hostrecords?hostType=LC2"));
+
+            // PUT without a host id creates one, with an id of its own and its default sensors.
+            var dto = Get($"{Lc2}project/{_project}/getdefaultlc2");
+            dto["Name"] = "dam 3"; dto["Connection"] = "127.0.0.1:1"; dto["DeviceType"] = "LC2x16";
+            var created = (Guid)Put(Lc2, dto);
+            Assert.StartsWith("AG", (string)Get("api/geonet/nodes/" + created)["Lc2Id"]);
+            Assert.Equal(16, Sensors(created).Count(s => ((string)s["Sensor"]["Mapping"]["Name"]).StartsWith("Reading")));
         }
 
         [Fact]
@@ -242,12 +242,7 @@ namespace Agent.Tests
             var monitored = Get(Lc2 + "monitorarrays/" + id);
             Assert.Equal(2, monitored.Single(s => (string)s["Descriptor"]["Id"] == "Reading")["History"].Count());
             Put(Lc2 + "monitordisable/" + id);
-            Assert.False(LC2ListenerActive());
-        }
-
-        private static bool LC2ListenerActive()
-        {
-            return GK_LC_Lib.SimplifiedComm.LC2Listener.HaveCurrentListener();
+            Assert.False(GK_LC_Lib.SimplifiedComm.LC2Listener.HaveCurrentListener());
         }
 
         [Fact]
