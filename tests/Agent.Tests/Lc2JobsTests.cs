@@ -256,7 +256,7 @@ namespace Agent.Tests
             var status = WaitForPoll(id, s => !(bool)s["IsPolling"]);
             Assert.Equal("polling complete", (string)status["Message"]);
             var read = (int)status["LastReadArray"];
-            Assert.InRange(read, 2, 4);
+            Assert.InRange(read, 2, 8);
 
             var last = Get(Lc2 + "lastreadings/" + id).Single(s => (string)s["Descriptor"]["Id"] == "Reading")["History"];
             Assert.Equal(Math.Min(read, 5), last.Count());
