@@ -246,6 +246,7 @@ namespace Agent.Tests
             Assert.Equal(4 * arrays, Lc4("daterangereadings/{0}/2020-01-01")
                 .Where(s => (string)s["Descriptor"]["Id"] == "Reading").Sum(s => s["History"].Count()));
 
+            Put("setlogging/{0}/false");
             Put("pointerstoend/{0}");
             Assert.Equal(14489, (int)Lc4("pollstatus/{0}")["LastReadArray"]);
             using (var device = Device())
