@@ -336,6 +336,17 @@ namespace Agent.Tests
             Assert.Empty(Get($"api/geonet/nodes/{nodeId}/chartdata?" + Range("rangeStartParam", DateTime.UtcNow.AddHours(-2), DateTime.UtcNow) + "&getMems=false"));
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, $"api/geonet/nodes/{chart["Id"]}/deletechart").StatusCode);
 
+            // A sensor is read by its key, updated, and put in a collection that it goes with.
+            var sensor = Get("api/geonet/sensors/" + reading["Sensor"]["SensorKey"]);
+            sensor["Description"] = "upstream";
+            var collection = Put($"api/geonet/nodes/{nodeId}/sensorcollection", new { NodeId = nodeId, Name = "String 1", Type = "Axis", MemsCollection = new { Calculation = "1" } });
+            sensor["CollectionId"] = collection["CollectionId"];
+            Put("api/geonet/sensors/updateSensor", sensor);
+            Assert.Equal("String 1", (string)Get($"api/geonet/sensors/{nodeId}/getCollectionsForNode").Single()["Name"]);
+            Assert.Equal("upstream", (string)Get($"api/geonet/sensors/{collection["CollectionId"]}/getSensorsForCollection").Single()["Description"]);
+            Send(HttpMethod.Delete, $"api/geonet/nodes/{collection["CollectionId"]}/sensorcollection");
+            Assert.Equal("Therm", (string)Get($"api/geonet/sensors/{nodeId}/getSensorsForNode").Single()["SeriesDescript"]["Id"]);
+
             // A sensor's calibration sheet comes from the web stand-in.
             Assert.Equal("PZ-4500", (string)Get("api/geonet/sensors/1236/calibration")["Model"]);
         }
