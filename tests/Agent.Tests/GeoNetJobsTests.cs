@@ -18,6 +18,7 @@ using Agent.Core.Settings;
 using Agent.Core.Settings.Sqlite;
 using Agent.GeoNet;
 using Agent.GeoNet.General;
+using GarveVio.Proxy.StorageClasses;
 using Agent.Windows.Service;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -365,6 +366,21 @@ namespace Agent.Tests
             var hosts = _container.Resolve<ISensorHostInfoRepository>();
             hosts.UpsertHostInfo(new GeoNetSensorHostInfo { HostId = Guid.NewGuid(), HostType = HostType.Geonet.ToString(), HostSubType = "3000", SerialNumber = "3001", ProjectId = Guid.NewGuid() });
             Assert.Equal("3001", hosts.GetHostInfos(HostType.Node.ToString(), "3000").Single().SerialNumber);
+        }
+
+        [Fact]
+        public void AtStartTheNodesOfAHostedNetworkGoBackADayToCollectAgain()
+        {
+            var hosts = _container.Resolve<ISensorHostInfoRepository>();
+            var network = new GeoNetSensorNetworkInfo { NetworkId = Guid.NewGuid(), Name = "Cloud", SerialNumber = 100010, Connection = "TOKEN:demotoken" };
+            _container.Resolve<IGeoNetSensorNetworkInfoRepository>().UpsertNetworkInfo(network);
+            var last = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+            var node = new GeoNetSensorHostInfo { HostId = Guid.NewGuid(), NetworkId = network.NetworkId, HostType = HostType.Geonet.ToString(), HostSubType = "100010", SerialNumber = "100011", LastGoodDataTime = last };
+            hosts.UpsertHostInfo(node);
+            ((ISensorHostReadingRepository)hosts).UpsertReadings(new[] { new GeoNetFullDataReading { HostId = node.HostId, Time = last, RawDatas = { new PartialRawData { Code = 0xD0, SerialNumber = 100011, SampleTime = last } } } });
+
+            new Agent.GeoNet.Sqlite.GeoNetSqliteNetworkRepository(AgentIdentity.Load(_dir), new InMemoryLogWriter(10), hosts).Initialize();
+            Assert.Equal(last.AddDays(-1), hosts.GetHostInfo(node.HostId).LastGoodDataTime);
         }
 
         [Fact]
