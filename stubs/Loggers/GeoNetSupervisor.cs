@@ -317,7 +317,7 @@ namespace Stubs.Loggers
             Put16(record, 24, (int)Wave(time, 4 + i, 80, 10));
             Put16(record, 26, (int)Wave(time, 5 + i, 21, 3));
             PutNodeFloat(record, 28, Wave(time, i, 2500 + 150 * i, 30));
-            Put16(record, 32, (int)Wave(time, 3 + i, 1800, 60));
+            Put16(record, 32, (int)Wave(time, 3 + i, 5000, 150));    // about 20 C on a 3 kOhm thermistor
             Put16(record, 34, 0);
             Put16(record, 36, NodeVersion);
             Put16(record, 38, ++_nodeArrayNumbers[i]);
@@ -338,7 +338,7 @@ namespace Stubs.Loggers
             PutNodeFloat(array, 12, Wave(time, i, 2500 + 150 * i, 30));
             PutNodeFloat(array, 16, -999999);
             PutNodeFloat(array, 20, -999999);
-            Put16(array, 24, (int)Wave(time, 3 + i, 1800, 60));
+            Put16(array, 24, (int)Wave(time, 3 + i, 5000, 150));    // about 20 C on a 3 kOhm thermistor
             return array;
         }
     }
