@@ -26,7 +26,7 @@ namespace Agent.Core.SensorNetworks
         LogCan4 = LC4,
         Logger4Ch = LC4,
         NetworkSupervisor = 4,
-        CG2Series = 5,
+        CG2Series = LC2,
         General = 7
     }
 }
