@@ -203,7 +203,7 @@ namespace GarveVio.Proxy
             DateTime ptime = PortalTimeZoneUtil.UtctoTZ(DateTime.UtcNow, PortalTimeZoneUtil.ReturnPortalTimezone(timezoneId));
             // The offset is taken at the current local time of that zone, so daylight saving in
             // force now is included. For example, a zone at UTC-5 gives -300.
-            Int16 utcOffsetMinutes = (short)TimeZoneInfo.FindSystemTimeZoneById(timezoneId).GetUtcOffset(ptime).TotalMinutes;
+            Int16 utcOffsetMinutes = (short)PortalTimeZoneUtil.customTimeZoneInfos.Find(o => o.Id == PortalTimeZoneUtil.ReturnPortalTimezone(timezoneId)).GetUtcOffset(ptime).TotalMinutes;
 
             var config = GetNetworkSettings(SerialNumber);
             config.Geonet.UtcOffset = utcOffsetMinutes;

@@ -1,8 +1,9 @@
 // Stand-in for the hosted-data JSON-RPC 2.0 server (NOT the real service): it answers the calls of
 // 014 CaltetixHostedDataNetworkProxy, built from the 012 ApiClasses (getLogger, findLoggers,
 // getAllPartialAddresses, getPartialPackets, configureLogger, uploadPartialPackets), from a small
-// in-memory network: one API token, one gateway and three nodes. Each node's partial packets are
-// computed from its serial number, its read-interval history and the time asked for.
+// in-memory model: one API token, a mesh gateway (older firmware) with three nodes, and a standalone
+// wired logger. Each logger's partial packets are computed from its serial number, firmware, its
+// read-interval history and the time asked for.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,6 +21,7 @@ namespace Stubs.WebServer
     {
         public uint Serial;
         public uint? Gateway;
+        public ushort Firmware;
         public JObject Configuration;
         public DateTime LastUpdate;
 
@@ -33,7 +35,7 @@ namespace Stubs.WebServer
         /// </summary>
         public readonly Dictionary<ushort, SortedDictionary<DateTime, byte[]>> Uploaded = new Dictionary<ushort, SortedDictionary<DateTime, byte[]>>();
 
-        public bool IsGateway => Gateway == null;
+        public bool IsGateway => Gateway == null && Channels == 0;
         public int Channels => Catalog.ChannelCount(Serial);
 
         /// <summary>
@@ -55,8 +57,15 @@ namespace Stubs.WebServer
         /// </summary>
         public const ushort FirmwareVersion = 1010;
 
+        /// <summary>
+        /// Firmware of the mesh gateway; below 1000 the agent maps the whole geonet block (deploy
+        /// period, radio times, mode, UTC offset) and reads battery and temperature as A/D counts.
+        /// </summary>
+        public const ushort MeshGatewayFirmware = 910;
+
         private const int PageSizeDefault = 100;
         private const uint GatewaySerial = 100010;
+        private const uint StandaloneSerial = 400014;
 
         private readonly object _lock = new object();
         private readonly string _token;
@@ -73,12 +82,13 @@ namespace Stubs.WebServer
             _token = token;
             // Readings exist from two days before the start, on the hour.
             var origin = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc).AddDays(-2);
-            foreach (uint serial in new uint[] { GatewaySerial, 100011, 100014, 100017 })
+            foreach (uint serial in new uint[] { GatewaySerial, 100011, 100014, 100017, StandaloneSerial })
             {
                 var logger = new HostedLogger
                 {
                     Serial = serial,
-                    Gateway = serial == GatewaySerial ? (uint?)null : GatewaySerial,
+                    Gateway = serial == GatewaySerial || serial == StandaloneSerial ? (uint?)null : GatewaySerial,
+                    Firmware = serial == GatewaySerial ? MeshGatewayFirmware : FirmwareVersion,
                     LastUpdate = origin,
                     Configuration = new JObject
                     {
@@ -187,8 +197,8 @@ namespace Stubs.WebServer
 
         private static string Iso(DateTime time) => time.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 
-        private static string NodeType(HostedLogger logger) => logger.IsGateway ? "gateway" : "node";
-        private static string DataType(HostedLogger logger) => logger.IsGateway ? "none" : "avw";
+        private static string NodeType(HostedLogger logger) => logger.IsGateway ? "gateway" : logger.Gateway == null ? "standalone" : "node";
+        private static string DataType(HostedLogger logger) => logger.Channels == 0 ? "none" : "avw";
 
         private JObject Properties(HostedLogger logger, DateTime now)
         {
@@ -197,19 +207,19 @@ namespace Stubs.WebServer
             {
                 ["channels"] = logger.Channels,
                 ["dataType"] = DataType(logger),
-                ["dataTypeDescription"] = logger.IsGateway ? "None" : "Vibrating wire",
+                ["dataTypeDescription"] = logger.Channels == 0 ? "None" : "Vibrating wire",
                 ["firmware"] = new JObject
                 {
                     ["latest"] = (FirmwareVersion + 2).ToString(CultureInfo.InvariantCulture),
                     ["lts"] = FirmwareVersion.ToString(CultureInfo.InvariantCulture),
-                    ["version"] = FirmwareVersion.ToString(CultureInfo.InvariantCulture)
+                    ["version"] = logger.Firmware.ToString(CultureInfo.InvariantCulture)
                 },
                 ["lastComm"] = Iso(last),
                 ["lastObservation"] = Iso(last),
                 ["lastUpdate"] = Iso(logger.LastUpdate),
                 ["model"] = Catalog.Model(logger.Serial),
                 ["nodeType"] = NodeType(logger),
-                ["nodeTypeDescription"] = logger.IsGateway ? "Gateway" : "Node"
+                ["nodeTypeDescription"] = logger.IsGateway ? "Gateway" : logger.Gateway == null ? "Standalone" : "Node"
             };
             if (logger.Gateway != null)
                 properties["gateway"] = logger.Gateway.Value.ToString(CultureInfo.InvariantCulture);
@@ -419,7 +429,8 @@ namespace Stubs.WebServer
         /// <summary>
         /// The 20 data bytes of one packet. Code 0xD0: configuration, battery (1/100 V), signal (%),
         /// logger temperature (1/100 degC), channel 1 frequency (Hz, float), channel 1 thermistor
-        /// (counts), aux battery, firmware version, array number. Codes 0xD1 on: three channel
+        /// (counts), aux battery, firmware version, array number; below firmware 1000, battery (half
+        /// the volts) and logger temperature are A/D counts. Codes 0xD1 on: three channel
         /// frequencies (floats, -999999 where the logger has no such channel), then three thermistor
         /// counts. Words are high byte first.
         /// </summary>
@@ -432,13 +443,16 @@ namespace Stubs.WebServer
             {
                 // Bit 0: network supervisor; bits 12-15: firmware node type (0 single, 3 multi-channel, 5 supervisor).
                 PutWord(p, 0, logger.IsGateway ? 0x5001 : logger.Channels == 1 ? 0x0000 : 0x3000);
-                PutWord(p, 2, Math.Max(300, 370 - (int)((t - Catalog.ShipDate(logger.Serial)).TotalDays / 50)));
+                double volts = Math.Max(3.0, 3.7 - (int)((t - Catalog.ShipDate(logger.Serial)).TotalDays / 50) / 100.0);
+                double celsius = 18 + 6 * Math.Cos(dayPhase);
+                bool counts = logger.Firmware < 1000;
+                PutWord(p, 2, (int)Math.Round(counts ? volts / 2 / 2.5 * 16384 : volts * 100));
                 PutWord(p, 4, (int)(60 + logger.Serial % 30 + 5 * Math.Sin(dayPhase)));
-                PutWord(p, 6, (short)(1800 + 600 * Math.Cos(dayPhase)));
+                PutWord(p, 6, (short)Math.Round(counts ? NodeTemperatureMillivolts(celsius) / 2500 * 16384 : celsius * 100));
                 PutFloat(p, 8, logger.Channels > 0 ? Frequency(logger, 0, t, dayPhase) : 0f);
                 PutWord(p, 12, logger.Channels > 0 ? ThermistorCounts(0, dayPhase) : 0);
                 PutWord(p, 14, 0);
-                PutWord(p, 16, FirmwareVersion);
+                PutWord(p, 16, logger.Firmware);
                 PutWord(p, 18, arrayNumber & 0xFFFF);
             }
             else
@@ -452,6 +466,16 @@ namespace Stubs.WebServer
                 }
             }
             return p;
+        }
+
+        /// <summary>
+        /// The millivolts of the node temperature sensor of older firmware (2.5 V reference, A/D
+        /// counts of 16384): mV = A (T - 30)^2 + B (T - 30) + C.
+        /// </summary>
+        private static double NodeTemperatureMillivolts(double celsius)
+        {
+            double t = celsius - 30;
+            return -0.00262 * t * t - 8.194 * t + 1324;
         }
 
         private static double SensorTemperature(int channel, double dayPhase) => 12 + 0.5 * channel + 2 * Math.Cos(dayPhase - 1);

@@ -401,7 +401,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             }
 
             // If the user is saving a cloud connection network, they can't change the settings so don't try to push the settings to the logger
-            if (newNetwork.Address.Contains(GeoNetSensorNetworkInfo.CloudConnectionPrefix))
+            if (newNetwork.Address.ToUpper().Contains(GeoNetSensorNetworkInfo.CloudConnectionPrefix.ToUpper()))
             {
                 var geoNetApi = GeoNetApi.GetApiForNetwork(newNetwork.Address, newNetwork.SerialNumber);
 

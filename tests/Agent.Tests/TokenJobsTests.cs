@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Agent.Core.Application;
+using Agent.Core.Exceptions;
+using Agent.Core.HttpApi;
+using Agent.Core.Logging;
+using Agent.Core.SensorNetworks;
+using Agent.Core.Services;
+using Agent.Core.Settings;
+using Agent.Core.Settings.Sqlite;
+using Agent.GeoNet;
+using Agent.Windows.Service;
+using GarveVio.Proxy.StorageClasses;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Unity;
+using Xunit;
+
+namespace Agent.Tests
+{
+    /// <summary>
+    /// Hosted-data (TOKEN:) networks through the HTTP API of the services that
+    /// AgentInitializer.LoadApplicationServices builds, against the stand-in web server, whose
+    /// address the setting Agent/DefaultApiUrl names as a user sets it.
+    /// </summary>
+    public class TokenJobsTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-token-" + Guid.NewGuid().ToString("N"));
+        private readonly string _token = Guid.NewGuid().ToString("N");
+        private readonly UnityContainer _container = new UnityContainer();
+        private readonly ApplicationServiceBus _bus;
+        private readonly HttpClient _client;
+        private readonly Process _web;
+        private readonly IWebProxy _savedProxy = WebRequest.DefaultWebProxy;
+
+        public TokenJobsTests()
+        {
+            var identity = AgentIdentity.Load(_dir);
+            var log = new InMemoryLogWriter(100);
+            var settings = new SqliteSettingsProvider(identity, log, null);
+            settings.Initialize();
+            ApplicationSettings.SetGlobalSettingsProvider(settings);
+            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
+                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { new ExceptionHandler(), log, settings, new NullWatchdog(), identity, _container })).ToList();
+            var address = HttpApiTests.FreeLoopbackAddress();
+            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(_container, address);
+            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
+            GeoNetSensorNetworkService.RefreshGeoNetNetworkServices(_bus, log);
+            _container.RegisterInstance<IApplicationServiceBus>(_bus);
+            _bus.Initialize();
+            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
+
+            // The stand-in, with a token of this test's own, also serves the logger-info host.
+            var web = "http://127.0.0.1:" + new Uri(HttpApiTests.FreeLoopbackAddress()).Port;
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "WebServer", "bin", "Release", "net48", "WebServer.exe");
+            _web = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {new Uri(web).Port} {_token}") { UseShellExecute = false, RedirectStandardOutput = true });
+            _web.StandardOutput.ReadLine();
+            WebRequest.DefaultWebProxy = new WebProxy(web);
+            Environment.SetEnvironmentVariable("http_proxy", web);
+            var url = new { Owner = "Agent", AppSetting = "DefaultApiUrl", Value = web + "/", Serialized = "{}" };
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/settings/updateadvancedsettings", new[] { url }).StatusCode);
+        }
+
+        public void Dispose()
+        {
+            _web.Kill();
+            WebRequest.DefaultWebProxy = _savedProxy;
+            Environment.SetEnvironmentVariable("http_proxy", null);
+            _client.Dispose();
+            _bus.Dispose();
+            // A poll that was under way may still write its last rows.
+            for (int i = 0; Directory.Exists(_dir); i++)
+            {
+                try
+                {
+                    Directory.Delete(_dir, true);
+                }
+                catch (IOException) when (i < 20)
+                {
+                    Thread.Sleep(250);
+                }
+            }
+        }
+
+        private JToken Get(string path)
+        {
+            var answer = _client.GetAsync(path).Result;
+            var text = answer.Content.ReadAsStringAsync().Result;
+            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
+            return JToken.Parse(text);
+        }
+
+        private HttpResponseMessage Send(HttpMethod method, string path, object body)
+        {
+            var request = new HttpRequestMessage(method, path)
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+            };
+            return _client.SendAsync(request).Result;
+        }
+
+        /// <summary>
+        /// Adds the network of a logger the token sees, as a user does from the cloud network list.
+        /// </summary>
+        private HttpResponseMessage AddNetwork(uint serialNumber, string token = null)
+        {
+            Send(HttpMethod.Put, "api/geonet/projects", new { Name = "Hosted" });
+            var network = Get("api/geonet/networks/defaultnetwork?projectId=" + Get("api/geonet/projects")[0]["Id"]);
+            network["Name"] = "Net " + serialNumber;
+            network["Address"] = "TOKEN:" + (token ?? _token);
+            network["SerialNumber"] = serialNumber;
+            return Send(HttpMethod.Post, "api/geonet/networks", network);
+        }
+
+        private JToken LiveSettings(uint serialNumber)
+        {
+            return Get($"api/geonet/networks/liveinfo?networkAddress=TOKEN:{_token}&serialNumber={serialNumber}")["Settings"];
+        }
+
+        [Fact]
+        public void ListsTheGatewaysAndStandaloneLoggersATokenSees()
+        {
+            var loggers = Get("api/geonet/networks/getcloudnetworks/" + _token);
+            Assert.Equal(new[] { "100010:gateway:100011,100014,100017", "400014:standalone:" },
+                loggers.Select(l => $"{l["serialId"]}:{l["properties"]["nodeType"]}:{string.Join(",", l["network"].Select(n => (string)n["serialId"]))}"));
+            Assert.Equal("8940-04C", (string)loggers[1]["properties"]["model"]);
+        }
+
+        [Fact]
+        public void ATokenNetworkListsItsNodesAndStoresTheirReadings()
+        {
+            Assert.Equal(HttpStatusCode.Created, AddNetwork(100010).StatusCode);
+            var networkId = (Guid)Get("api/geonet/projects/" + Get("api/geonet/projects")[0]["Id"] + "/networks")[0]["NetworkId"];
+            var nodes = Get($"api/geonet/networks/{networkId}/nodes").Select(n => n["SensorHostInfo"]).ToList();
+            Assert.Equal(new[] { "100010", "100011", "100014", "100017" }, nodes.Select(n => (string)n["SerialNumber"]).OrderBy(s => s));
+            var node = nodes.Single(n => (string)n["SerialNumber"] == "100014");
+            Assert.Equal("8900-04C", (string)node["Model"]);
+            // Two days of readings every 10 minutes.
+            Assert.InRange((int)node["ReadingsAvailable"], 288, 288 + 7);
+
+            Assert.True((int)Get($"api/geonet/networks/DownloadAll/{networkId}") > 4 * 288);
+            var readings = _container.Resolve<ISensorHostReadingRepository>();
+            var hostId = (Guid)node["HostId"];
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (readings.GetReadings<GeoNetFullDataReading>(hostId, DateTime.MinValue, DateTime.MaxValue, true).Length < (int)node["ReadingsAvailable"] && DateTime.UtcNow < until)
+                Thread.Sleep(500);
+            var stored = readings.GetReadings<GeoNetFullDataReading>(hostId, DateTime.MinValue, DateTime.MaxValue, true);
+            Assert.Equal((int)node["ReadingsAvailable"], stored.Length);
+            // Four channels come in the status packet and two packets of three channels each.
+            var last = stored.OrderBy(r => r.Time).Last();
+            Assert.Equal(new ushort[] { 0xD0, 0xD1, 0xD2 }, last.RawDatas.Select(p => p.Code).OrderBy(c => c));
+            Assert.Equal((uint)stored.Length, last.ArrayNumber);
+        }
+
+        [Fact]
+        public void ReadsAndChangesTheSettingsTimeScanRateAndDeployPeriod()
+        {
+            AddNetwork(100010);
+            AddNetwork(400014);
+            var networks = Get("api/geonet/projects/" + Get("api/geonet/projects")[0]["Id"] + "/networks").OrderBy(n => (uint)n["SerialNumber"]).ToList();
+            Assert.Equal(new[] { 10, 10 }, networks.Select(n => (int)n["Settings"]["ScanRate"]));
+            var mesh = LiveSettings(100010);
+            Assert.Equal(new[] { 10, 60, 0 }, new[] { (int)mesh["ScanRate"], (int)mesh["DeploymentTimeout"], (int)mesh["UtcOffsetMinutes"] });
+            Assert.Equal(179.5, (double)mesh["NormalNetworkDutySetting"]["OffTimeSeconds"]);
+
+            // The mesh gateway's time zone and deploy period, then the standalone logger's scan rate.
+            var network = networks[0];
+            network["TimezoneId"] = "Eastern Time";
+            var answer = Send(HttpMethod.Post, "api/geonet/networks/SetTime", network);
+            Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+            Assert.EndsWith("-05:00", (string)JToken.Parse(answer.Content.ReadAsStringAsync().Result)["NetworkTimeInNetworkTZ"]);
+            Assert.Equal(-300, (int)LiveSettings(100010)["UtcOffsetMinutes"]);
+            network = Get("api/geonet/networks/" + network["NetworkId"]);
+            network["Settings"]["DeploymentTimeout"] = 90;
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/networks/" + network["NetworkId"], network).StatusCode);
+            Assert.Equal(90, (int)LiveSettings(100010)["DeploymentTimeout"]);
+
+            network = Get("api/geonet/networks/" + networks[1]["NetworkId"]);
+            network["Settings"]["ScanRate"] = 30;
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/networks/" + network["NetworkId"], network).StatusCode);
+            Assert.Equal(30, (int)LiveSettings(400014)["ScanRate"]);
+            Assert.Equal(10, (int)LiveSettings(100010)["ScanRate"]);
+        }
+
+        [Fact]
+        public void AWrongTokenAnswersWithTheMappedError()
+        {
+            foreach (var answer in new[] { _client.GetAsync("api/geonet/networks/getcloudnetworks/wrong").Result, AddNetwork(100010, "wrong") })
+            {
+                Assert.Equal(HttpStatusCode.InternalServerError, answer.StatusCode);
+                Assert.Equal("This token was not recognized by the server", (string)JToken.Parse(answer.Content.ReadAsStringAsync().Result)["ExceptionMessage"]);
+            }
+            Assert.Empty(Get("api/geonet/projects/" + Get("api/geonet/projects")[0]["Id"] + "/networks"));
+        }
+    }
+}
