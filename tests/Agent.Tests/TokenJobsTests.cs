@@ -159,6 +159,17 @@ namespace Agent.Tests
             var last = stored.OrderBy(r => r.Time).Last();
             Assert.Equal(new ushort[] { 0xD0, 0xD1, 0xD2 }, last.RawDatas.Select(p => p.Code).OrderBy(c => c));
             Assert.Equal((uint)stored.Length, last.ArrayNumber);
+
+            // A chart of the node's first channel shows the readings the stand-in computed.
+            Assert.True(Send(HttpMethod.Put, $"api/geonet/sensors/createsensors/{hostId}", new[] { "Reading" }).IsSuccessStatusCode);
+            var chart = JToken.Parse(Send(HttpMethod.Put, "api/geonet/nodes/chart", new { NodeId = hostId, ChartName = "Pier", ChartType = "series", Visible = true }).Content.ReadAsStringAsync().Result);
+            var assignment = Get($"api/geonet/nodes/{hostId}/assignmentsensors").Single()["Assignment"]["Id"];
+            Assert.True(Send(HttpMethod.Put, $"api/geonet/nodes/{assignment}~{chart["Id"]}/addsensortochart", new object()).IsSuccessStatusCode);
+            var data = Get($"api/geonet/nodes/{hostId}/chartdata?rangeStartParam={DateTime.UtcNow.AddHours(-2):o}&rangeEndParam={DateTime.UtcNow:o}&getMems=false");
+            var points = data.Single()["Data"].Single()["Points"].Select(p => (double)p[1]).ToList();
+            Assert.InRange(points.Count, 11, 13);
+            // Digits f^2/1000 of the stand-in's 2256 Hz, swinging by up to 5 Hz.
+            Assert.All(points, p => Assert.InRange(Math.Sqrt(p * 1000), 2251, 2261));
         }
 
         [Fact]
@@ -177,8 +188,8 @@ namespace Agent.Tests
             network["TimezoneId"] = "Eastern Time";
             var answer = Send(HttpMethod.Post, "api/geonet/networks/SetTime", network);
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
-            Assert.EndsWith("-05:00", (string)JToken.Parse(answer.Content.ReadAsStringAsync().Result)["NetworkTimeInNetworkTZ"]);
-            Assert.Equal(-300, (int)LiveSettings(100010)["UtcOffsetMinutes"]);
+            Assert.Matches("-0[45]:00$", (string)JToken.Parse(answer.Content.ReadAsStringAsync().Result)["NetworkTimeInNetworkTZ"]);
+            Assert.Contains((int)LiveSettings(100010)["UtcOffsetMinutes"], new[] { -300, -240 });
             network = Get("api/geonet/networks/" + network["NetworkId"]);
             network["Settings"]["DeploymentTimeout"] = 90;
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/networks/" + network["NetworkId"], network).StatusCode);
