@@ -61,14 +61,15 @@ namespace Agent.GeoNet.HttpApi
             var directories = directory.Split('\\');
             var ndto = new JsTreeDto(new DirectoryInfo(directory));
 
+            var node = dto;
             for (var i = 1; i <= directories.Length - 1; i++)
             {
-                foreach (var subdto in dto.children)
+                foreach (var subdto in node.children)
                 {
                     if (subdto.text == directories[i])
                     {
-                        var j = dto.children.IndexOf(subdto);
-                        dto.children[j] = ndto;
+                        var j = node.children.IndexOf(subdto);
+                        if (i == directories.Length - 1) node.children[j] = ndto; else node = subdto;
                         break;
                     }
                 }
