@@ -13,12 +13,14 @@ namespace Agent.Core.SensorNetworks
         Node = GEONETPROXY,
         Gateway = GEONETPROXY,
         Host = GEONETPROXY,
+        General = GEONETPROXY,
         /// <summary>A two-channel LC2 data logger.</summary>
         LC2 = 2,
         LCMini = LC2,
         GKLC4 = LC2,
         Logger2Ch = LC2,
         DataLogger = LC2,
+        LiquidCap = LC2,
         /// <summary>A four-channel LC4 data logger.</summary>
         LC4 = 3,
         Lc4 = LC4,
@@ -26,7 +28,5 @@ namespace Agent.Core.SensorNetworks
         Logger4Ch = LC4,
         NetworkSupervisor = 4,
         CG2Series = 5,
-        LiquidCap = 6,
-        General = 7
     }
 }
