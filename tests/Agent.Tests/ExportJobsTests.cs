@@ -16,6 +16,7 @@ using Agent.Core.Logging;
 using Agent.Core.Services;
 using Agent.Core.Settings;
 using Agent.Core.Settings.Sqlite;
+using Agent.GeoNet;
 using Agent.Windows.Service;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -52,6 +53,7 @@ namespace Agent.Tests
             var address = HttpApiTests.FreeLoopbackAddress();
             services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(container, address);
             _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
+            GeoNetSensorNetworkService.RefreshGeoNetNetworkServices(_bus, log);
             container.RegisterInstance<IApplicationServiceBus>(_bus);
             _bus.Initialize();
             _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
@@ -126,6 +128,8 @@ namespace Agent.Tests
             var id = (Guid)JToken.Parse(Send(HttpMethod.Put, Lc2 + "newlc2?projectId=" + project,
                 new { Name = name, Connection = StartLogger("lc2"), BaudRate = 9600, DeviceType = "LC2x1" }).Content.ReadAsStringAsync().Result);
             var host = Get("api/geonet/nodes/" + id);
+            var gages = Get($"api/geonet/nodes/{id}/assignmentsensors").Where(g => ((string)g["Sensor"]["Mapping"]["Name"]).StartsWith("Reading"));
+            Send(HttpMethod.Put, Lc2 + "lcsensortypes", gages.Select(g => new { IsSensor = true, SensorId = (Guid)g["Assignment"]["SensorId"], SensorName = "4500" }));
             host["LogInterval"]["SingleIntervalSeconds"] = 3;
             Send(HttpMethod.Put, Lc2, host);
             Send(HttpMethod.Put, Lc2 + "upload/" + id);
@@ -152,12 +156,35 @@ namespace Agent.Tests
             host["ExportMetaData"] = false;
             Send(HttpMethod.Put, Lc2, host);
             var readings = Get($"{Lc2}daterangereadings/{id}/{DateTime.UtcNow.AddMinutes(-5):yyyy-MM-ddTHH:mm:ss}");
-
             Send(HttpMethod.Put, Lc2 + "exportnow/" + id);
             Assert.False(WaitFor(() => (bool)Get(Lc2 + "exportstatus/" + id), queued => !queued, 30));
+
+            // One line a reading: year, day of year, HHMM and seconds in local time, then the
+            // logger's battery, aux battery and temperature, the gage, the thermistor and the array.
             var lines = File.ReadAllLines(Path.Combine(exportDir, "dam 1.txt"));
-            Console.WriteLine(readings);
-            Console.WriteLine(string.Join("\n", lines));
+            Assert.StartsWith("Logger Name;Year;Julian Day;Hours and Minutes;Seconds;Battery Voltage(v);Aux Battery Voltage(v);Internal Temp(C);Reading (", lines[0]);
+            Assert.EndsWith(");Thermistor (C);Array", lines[0]);
+            Func<string, int, string> value = (series, n) => (double?)readings.Single(r => (string)r["Descriptor"]["Id"] == series)["History"][n]["Data"] is double v
+                ? v.ToString(series == "Reading" ? "F3" : series == "ArrayNumber" ? "F0" : "F2") : "";
+            var times = readings.Single(r => (string)r["Descriptor"]["Id"] == "ArrayNumber")["History"].Select(p => ((DateTime)p["TimeStamp"]).ToLocalTime()).ToList();
+            Assert.NotEmpty(times);
+            Assert.Equal(times.Select((t, n) => $"dam 1;{t:yyyy};{t.DayOfYear};{t:HHmm};{t:ss};" + string.Join(";", new[] { "Battery", "AuxBat", "NodeTemp", "Reading", "Therm", "ArrayNumber" }.Select(series => value(series, n)))),
+                lines.Skip(1));
+        }
+
+        /// <summary>A network on the stand-in supervisor, its nodes found and its readings downloaded.</summary>
+        private Guid NetworkWithReadings(Guid project, Action<JToken> settings = null)
+        {
+            string port;
+            do port = StartLogger("geonet", ",nodes=2"); while (port.Contains("8910"));
+            var live = Get("api/geonet/networks/liveinfo?networkAddress=" + port);
+            live["Name"] = "North Slope";
+            live["ProjectId"] = project;
+            settings?.Invoke(live);
+            var networkId = (Guid)JToken.Parse(Send(HttpMethod.Post, "api/geonet/networks", live).Content.ReadAsStringAsync().Result)["NetworkId"];
+            Get($"api/geonet/networks/DownloadAll/{networkId}");
+            WaitFor(() => Get($"api/geonet/networks/{networkId}/nodes"), n => n.Count(h => (DateTime)h["LastDateTime"] > DateTime.UtcNow.AddHours(-2)) >= 2);
+            return networkId;
         }
 
         [Fact]
@@ -165,54 +192,72 @@ namespace Agent.Tests
         {
             var exportDir = Directory.CreateDirectory(Path.Combine(_dir, "export")).FullName;
             StartAgent(Path.Combine(_dir, "agent"), "GeoNetExportService", "TimerIntervalMilliseconds", "1000");
-            var supervisor = StartLogger("geonet", ",nodes=2");
-            var project = Guid.NewGuid();
-            var network = Get("api/geonet/networks/defaultnetwork?projectId=" + project);
-            network["Name"] = "North Slope";
-            network["Address"] = supervisor;
-            network["SerialNumber"] = 3000;
-            network["TimezoneId"] = "UTC";
-            network["DownloadSchedule"]["ScheduleEnabled"] = true;
-            network["DownloadSchedule"]["Interval"] = 1;
-            network["ExportSchedule"]["ScheduleEnabled"] = true;
-            network["ExportSchedule"]["Interval"] = 1;
-            network["ExportPath"] = exportDir;
-            network["ExportQuotes"] = false;
-            var created = Send(HttpMethod.Post, "api/geonet/networks", network);
-            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
-            var networkId = (Guid)JToken.Parse(created.Content.ReadAsStringAsync().Result)["NetworkId"];
+            var networkId = NetworkWithReadings(NewProject("Dam"), live =>
+            {
+                live["TimezoneId"] = "UTC";
+                live["ExportPath"] = exportDir;
+                live["ExportQuotes"] = false;
+                live["ExportSchedule"]["ScheduleEnabled"] = true;
+                live["ExportSchedule"]["Interval"] = 1;
+            });
+            // A vibrating-wire gage and its thermistor on node 3001; the node export routes put them in the export.
+            var nodeId = (Guid)Get($"api/geonet/networks/{networkId}/nodes").Single(n => (string)n["SensorHostInfo"]["SerialNumber"] == "3001")["SensorHostInfo"]["HostId"];
+            Send(HttpMethod.Put, $"api/geonet/sensors/createsensors/{nodeId}", new[] { "Reading", "Thermistor" });
+            var candidates = Get($"api/geonet/nodes/{networkId}/3000/sensorsforaddingtoexport");
+            var node = candidates.Where(c => (string)c["nodeSerialNumber"] == "3001").Select(c => c["sensorInfoDto"]).ToList();
+            Send(HttpMethod.Put, $"api/geonet/nodes/{networkId}/addsensorstoexport", node.Select(c => c["SensorId"] + "~" + c["NodeId"]));
+            Assert.Equal(node.Select(c => (string)c["SensorId"]), Get($"api/geonet/nodes/{networkId}/sensorsforexport").Select(d => (string)d["sensorInfoDto"]["SensorId"]));
+
             var file = Path.Combine(exportDir, "North Slope.dat");
-            WaitFor(() => File.Exists(file), e => e, 240);
-            Console.WriteLine(Get($"api/geonet/networks/{networkId}/nodes"));
-            Console.WriteLine(File.ReadAllText(file));
+            var lines = WaitFor(() => File.Exists(file) ? File.ReadAllLines(file) : new string[0], l => l.Length > 4, 60);
+            Assert.Equal(new[] { "TOA5,GEONET,,", "TIMESTAMP,RECORD,3001_Reading_01,3001_Therm_01", "TS,RN,,", ",,Unknown,C" }, lines.Take(4));
+            Assert.All(lines.Skip(4).Select((l, n) => l.Split(',')), (f, n) =>
+            {
+                Assert.Equal((n + 1).ToString(), f[1]);
+                Assert.InRange(double.Parse(f[2], System.Globalization.CultureInfo.InvariantCulture), 1000, 20000);
+            });
+
+            // The history of the same range, downloaded and saved, holds the same lines.
+            var from = DateTime.UtcNow.AddDays(-1).ToString("o");
+            var to = DateTime.UtcNow.AddDays(1).ToString("o");
+            Func<string> history = () =>
+            {
+                Assert.Equal(3, (int)Get($"api/geonet/networks/{networkId}/historyTotal?rangeStartUtc={from}&rangeEndUtc={to}"));
+                WaitFor(() => (int)Get("api/geonet/networks/historyProgress"), done => done == 3, 30);
+                return _client.GetStringAsync($"api/geonet/networks/{networkId}/history?rangeStartUtc={from}&rangeEndUtc={to}").Result;
+            };
+            Assert.StartsWith(string.Join(Environment.NewLine, lines), history());
+            var saved = Path.Combine(_dir, "saved.csv");
+            Get($"api/geonet/networks/{networkId}/historyTotal?rangeStartUtc={from}&rangeEndUtc={to}");
+            WaitFor(() => (int)Get("api/geonet/networks/historyProgress"), done => done == 3, 30);
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/networks/saveexport?path=" + Uri.EscapeDataString(saved)).StatusCode);
+            Assert.Equal(lines, File.ReadAllLines(saved).Take(lines.Length));
         }
 
         [Fact]
-        public void DumpsANetworkAndLoadsItIntoAFreshAgent()
+        public void DumpsANetworkAndTheLC2sOfAProjectAndLoadsThemIntoAFreshAgent()
         {
             StartAgent(Path.Combine(_dir, "first"));
             var project = NewProject("Dam");
-            var live = Get("api/geonet/networks/liveinfo?networkAddress=" + StartLogger("geonet", ",nodes=2"));
-            live["Name"] = "North Slope";
-            live["ProjectId"] = project;
-            var networkId = (Guid)JToken.Parse(Send(HttpMethod.Post, "api/geonet/networks", live).Content.ReadAsStringAsync().Result)["NetworkId"];
-            var nodes = WaitFor(() => Get($"api/geonet/networks/{networkId}/nodes"), n => n.Count() == 3, 60);
-            var dump = Send(HttpMethod.Put, $"api/geonet/networks/{networkId}/dbDump?includeReadings=true&allLC2s=false&allGateways=false", _dir);
-            var file = (string)JToken.Parse(dump.Content.ReadAsStringAsync().Result);
-            Console.WriteLine(file);
+            var networkId = NetworkWithReadings(project);
+            var loggerId = PolledLogger(project, "dam 1");
+            Func<JToken> nodes = () => Get($"api/geonet/networks/{networkId}/nodes").Select(n => new JArray(n["SensorHostInfo"]["SerialNumber"], n["LastDateTime"])).OrderBy(n => (string)n[0]).Aggregate(new JArray(), (a, n) => { a.Add(n); return a; });
+            Func<JToken> readings = () => Get($"{Lc2}daterangereadings/{loggerId}/{DateTime.UtcNow.AddDays(-1):yyyy-MM-ddTHH:mm:ss}").Select(r => r["History"]).Aggregate(new JArray(), (a, h) => { a.Add(h); return a; });
+            var (nodesBefore, readingsBefore) = (nodes(), readings());
+            Assert.NotEmpty(readingsBefore[0]);
+            var dumps = new[] { $"{networkId}/dbDump?includeReadings=true&allLC2s=false", $"{project}/dbDump?includeReadings=true&allLC2s=true" }
+                .Select(d => (string)JToken.Parse(Send(HttpMethod.Put, $"api/geonet/networks/{d}&allGateways=false", _dir).Content.ReadAsStringAsync().Result)).ToList();
             StopAgent();
 
             StartAgent(Path.Combine(_dir, "second"));
             var into = NewProject("Dam");
-            var loaded = JToken.Parse(Send(HttpMethod.Put, $"api/geonet/networks/{into}/dbLoad/false", file).Content.ReadAsStringAsync().Result);
-            Console.WriteLine(loaded);
-            Assert.Equal("OK", (string)loaded["Status"]);
-            Assert.Equal(networkId, (Guid)loaded["NetworkId"]);
+            foreach (var dump in dumps)
+                Assert.Equal("OK", (string)JToken.Parse(Send(HttpMethod.Put, $"api/geonet/networks/{into}/dbLoad/false", dump).Content.ReadAsStringAsync().Result)["Status"]);
             var network = Get($"api/geonet/projects/{into}/networks").Single();
-            Assert.Equal(new object[] { "North Slope", 3000u }, new object[] { (string)network["Name"], (uint)network["SerialNumber"] });
-            var again = Get($"api/geonet/networks/{networkId}/nodes");
-            Assert.Equal(nodes.Select(n => (string)n["SensorHostInfo"]["SerialNumber"]).OrderBy(n => n), again.Select(n => (string)n["SensorHostInfo"]["SerialNumber"]).OrderBy(n => n));
-            Console.WriteLine(again);
+            Assert.Equal(new object[] { networkId, "North Slope", 3000u }, new object[] { (Guid)network["NetworkId"], (string)network["Name"], (uint)network["SerialNumber"] });
+            Assert.Equal(nodesBefore, nodes());
+            Assert.Equal("dam 1", (string)Get($"api/geonet/projects/{into}/hostrecords?hostType=LC2").Single()["SensorHostInfo"]["Name"]);
+            Assert.Equal(readingsBefore, readings());
         }
     }
 }
