@@ -37,7 +37,7 @@ namespace Agent.GeoNet.HttpApi.DTO
                           {
                               // Only entries whose attributes include Directory are added as
                               // children.
-                              if (File.GetAttributes(fs.FullName).ToString().Contains("Directory"))  //ignore all files that are not directories
+                              if (File.GetAttributes(fs.FullName).ToString().Contains("Directory") && !fs.Attributes.HasFlag(FileAttributes.ReparsePoint))  //ignore all files that are not directories, and links (on Mono a followed link can loop)
                               {
                                  children.Add(new JsTreeDto( fs ));  //we want to recurse through all Directories
                               }
