@@ -222,7 +222,7 @@ namespace Agent.GeoNet.HttpApi
       // The zero of every sensor on the matched line is cleared first, so the second read returns
       // deflections with no zero subtracted. Skipping this would store the difference from the old
       // zero.
-      foreach (var reading in oldReadings.Points)
+      foreach (var reading in oldReadings.Points.Where(p => p.SensorId != Guid.Empty)) // the anchor point has no sensor
       {
         var sensor = _geoNetSensorInfoRepository.GetSensorInfo(reading.SensorId);
         sensor.ZeroReading = 0;
@@ -231,11 +231,14 @@ namespace Agent.GeoNet.HttpApi
 
       // The same lookup is repeated after the zeroes are cleared. Its deflections are the raw
       // values that become the new zeroes.
-      var asOfNow = chartDataManager.GetInitialMemsData(nodeId, GetAssignmentSensors(nodeId, collectionId, axis), 20).FirstOrDefault(
+      // They are read as raw tilts (degrees, gage 1): the unit in which the converters subtract a zero.
+      var rawAxes = GetAssignmentSensors(nodeId, collectionId, axis);
+      rawAxes.ForEach(a => { a.Sensor.SeriesDescript.Id = Calculation.Angle; a.Sensor.OutputUnits = "deg"; a.Sensor.TiltGage = 1; });
+      var asOfNow = chartDataManager.GetInitialMemsData(nodeId, rawAxes, 20).FirstOrDefault(
                   line => line.SensorTime >= (asOfDateUtc - interpolationTargetGap) && line.SensorTime <= (asOfDateUtc + interpolationTargetGap)
       );
       var updates = new List<DTO.SensorInfoDto>();
-      foreach (var deflection in asOfNow.Points)
+      foreach (var deflection in asOfNow.Points.Where(p => p.SensorId != Guid.Empty))
       {
         var sensor = _geoNetSensorInfoRepository.GetSensorInfo(deflection.SensorId);
         // The deflection is rounded to 6 decimal places before it is stored; for example

@@ -13,7 +13,8 @@ namespace Stubs.Loggers
     /// extended register (p &lt;&lt; 16) + r, where the data arrays lie from 0x040000 on, 16
     /// registers (32 bytes) each. Every scan each node adds its 0xD0 and 0xD1 arrays at the
     /// write address. Node record 0 is the supervisor itself, which adds its base array only.
-    /// The clock runs in local time: UTC plus the time-zone offset in 3603.
+    /// The clock runs in local time: UTC plus the time-zone offset in 3603. The last MEMS-count
+    /// nodes are MEMS tilt strings (node type MEMSX) of MemsDrops drops, which add 0xD1 on (two drops an array).
     /// </summary>
     public class GeoNetSupervisor : ModbusDevice
     {
@@ -35,18 +36,21 @@ namespace Stubs.Loggers
         private const uint LastDataArray = 0x010BFFFF;
         private const uint RingArrays = (LastDataArray - FirstDataArray + 1) / 16;
         private const int NodeVersion = 800;
+        private const int MemsDrops = 4;
 
         private readonly ushort[] _registers = new ushort[0x10000];
         private readonly Dictionary<uint, ushort[]> _arrays = new Dictionary<uint, ushort[]>();
         private readonly uint[] _nodeSerials;
         private readonly ushort[] _nodeArrayNumbers;
+        private readonly int _memsNodes;
 
         /// <summary>
         /// With an image directory, also writes the memory image of the network as it stands at
         /// the start there (see WriteImage).
         /// </summary>
-        public GeoNetSupervisor(uint serialNumber, int nodes, string imageDirectory = null)
+        public GeoNetSupervisor(uint serialNumber, int nodes, string imageDirectory = null, int memsNodes = 0)
         {
+            _memsNodes = memsNodes;
             _nodeSerials = new uint[Math.Max(0, nodes) + 1];
             _nodeArrayNumbers = new ushort[_nodeSerials.Length];
             for (var i = 0; i < _nodeSerials.Length; i++)
@@ -250,7 +254,10 @@ namespace Stubs.Loggers
         {
             for (var i = 0; i < _nodeSerials.Length; i++)
             {
-                foreach (var array in new[] { NodeRecord(i, time).Skip(8).ToArray(), ReadingsArray(i, time) }.Take(i == 0 ? 1 : 2))
+                var arrays = IsMems(i)
+                    ? new[] { NodeRecord(i, time).Skip(8).ToArray() }.Concat(Enumerable.Range(1, MemsDrops / 2).Select(p => MemsArray(i, time, p))).ToArray()
+                    : new[] { NodeRecord(i, time).Skip(8).ToArray(), ReadingsArray(i, time) }.Take(i == 0 ? 1 : 2).ToArray();
+                foreach (var array in arrays)
                 {
                     var writeAddress = GetLong(WriteAddress, true);
                     if (writeAddress < FirstDataArray || writeAddress > LastDataArray)
@@ -312,7 +319,7 @@ namespace Stubs.Loggers
                 Put16(record, 2 * b, (int)((0x0013A20000000000UL | serial) >> (16 * b)));
             }
             DataArray(0xD0, serial, time).CopyTo(record, 8);
-            Put16(record, 20, i == 0 ? _registers[3593] : 0x3000);
+            Put16(record, 20, i == 0 ? _registers[3593] : IsMems(i) ? 0x4000 : 0x3000);
             Put16(record, 22, (int)Wave(time, 7 + i, 11800, 130));    // 16384 steps of 2.5 V on a 2:1 divider: 3.6 V
             Put16(record, 24, (int)Wave(time, 4 + i, 80, 10));
             Put16(record, 26, (int)Wave(time, 5 + i, 21, 3));
@@ -339,6 +346,28 @@ namespace Stubs.Loggers
             PutNodeFloat(array, 16, -999999);
             PutNodeFloat(array, 20, -999999);
             Put16(array, 24, (int)Wave(time, 3 + i, 5000, 150));    // about 20 C on a 3 kOhm thermistor
+            return array;
+        }
+
+        private bool IsMems(int i)
+        {
+            return i > 0 && i >= _nodeSerials.Length - _memsNodes;
+        }
+
+        /// <summary>
+        /// The MEMS array 0xD0 + p: for drops 2p-1 and 2p the tilts of axis A and axis B (floats,
+        /// degrees), then the two drops' temperatures (C * 100).
+        /// </summary>
+        private byte[] MemsArray(int i, DateTime time, int p)
+        {
+            var array = DataArray(0xD0 + p, _nodeSerials[i], time);
+            for (var d = 2 * p - 1; d <= 2 * p; d++)
+            {
+                var offset = 12 + 8 * (d + 1 - 2 * p);
+                PutNodeFloat(array, offset, Wave(time, 10 * i + d, 0.2 * d, 0.05));
+                PutNodeFloat(array, offset + 4, Wave(time, 10 * i + d + 5, -0.1 * d, 0.05));
+                Put16(array, 28 + 2 * (d + 1 - 2 * p), (int)Wave(time, 5 + i + d, 1800, 50));
+            }
             return array;
         }
     }

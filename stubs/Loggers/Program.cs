@@ -9,6 +9,7 @@
 //   lc4    serial=<number> (default 4001), type=<LC4LoggerType number 0-9> (default 0, VW4_TH4)
 //   geonet serial=<number> (default 3000), nodes=<node count> (default 3; serials follow the supervisor's),
 //          image=<directory> (writes a memory image there at the start: <serial>_ram.bin, <serial>_0.bin)
+//          mems=<count> (the last count nodes are MEMS tilt strings of 4 drops; default 0)
 // A kind may be given more than once to run several devices. The agent reaches each one through
 // the connection string host:port (a GeoNet port must not contain "8910", which selects Gen3).
 using System;
@@ -59,7 +60,7 @@ namespace Stubs.Loggers
                         device = new Lc4Logger(uint.Parse(Option(options, "serial", "4001")), int.Parse(Option(options, "type", "0")));
                         break;
                     case "geonet":
-                        device = new GeoNetSupervisor(uint.Parse(Option(options, "serial", "3000")), int.Parse(Option(options, "nodes", "3")), Option(options, "image", null));
+                        device = new GeoNetSupervisor(uint.Parse(Option(options, "serial", "3000")), int.Parse(Option(options, "nodes", "3")), Option(options, "image", null), int.Parse(Option(options, "mems", "0")));
                         break;
                     default:
                         Console.Error.WriteLine("unknown kind '{0}' (lc2, lc4 or geonet)", kindAndAddress[0]);

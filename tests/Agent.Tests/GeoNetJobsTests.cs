@@ -353,6 +353,38 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void AMemsStringIsZeroedAtOneOfItsReadings()
+        {
+            var network = CreateNetwork("127.0.0.1:" + StartStandIn("Loggers", "geonet=127.0.0.1:{0},mems=1"));
+            DownloadAll(network);
+            var nodeId = Node(Nodes(network), "3003")["SensorHostInfo"]["HostId"];
+            // A string of two drops, its axes made as the web client makes them: default sensors
+            // put in a collection with drop numbers and spacing, then stored with their assignments.
+            var collection = Put($"api/geonet/nodes/{nodeId}/sensorcollection", new { NodeId = nodeId, Name = "String 1", Type = "Axis",
+                MemsCollection = new { Calculation = "1", DropDirection = "0", DeflectionCalculationDirection = "0", SegmentCalculationType = "0", DropCount = "2", StringSpacing = "500", SpacingUnits = "mm", SensorUnits = "mm" } });
+            var axes = new[] { "AxisA_1", "AxisB_1", "AxisA_2", "AxisB_2" }.Select(name =>
+            {
+                var sensor = Get($"api/geonet/nodes/defaultsensor?hostId={nodeId}&rawLocationName={name}");
+                sensor["SensorId"] = null;
+                sensor["CollectionId"] = collection["CollectionId"];
+                sensor["DropNumber"] = name[6] - '0';
+                sensor["Spacing"] = 500;
+                sensor["OutputUnits"] = "mm";
+                return sensor;
+            }).ToArray();
+            Put($"api/geonet/sensors/{DateTime.UtcNow.AddDays(-1):yyyy-MM-ddTHH:mm:ssZ}/0001-01-01T00:00:00Z/batchNewSensorUpdate?copy=false", axes);
+            var memsReadings = $"api/geonet/nodes/{nodeId}/initialmemsreadings?collectionId={collection["CollectionId"]}";
+            var lines = Get(memsReadings);
+            Assert.Equal(6, lines.Count());
+            // Zeroed at the third reading, the drops read 0 there and not elsewhere.
+            var zeroes = Put($"api/geonet/nodes/{nodeId}/putmemszeroes?collectionId={collection["CollectionId"]}&asOfDate={(DateTime)lines[2]["SensorTime"]:o}");
+            Assert.Equal(4, zeroes.Count());
+            lines = Get(memsReadings);
+            Assert.All(lines[2]["Points"], p => Assert.Equal(0, (double)p["Deflection"], 3));
+            Assert.Contains(lines[0]["Points"], p => Math.Abs((double)p["Deflection"]) > 0.01);
+        }
+
+        [Fact]
         public void AGeoNetHostStoredUnderAnyOfItsNamesIsReadAsAGeoNetNode()
         {
             foreach (var name in new[] { "Geonet", "GEONETPROXY", "Node", "General", "gateway" })

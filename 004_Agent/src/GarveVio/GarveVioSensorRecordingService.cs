@@ -136,13 +136,13 @@ namespace Agent.GeoNet
                 LogWriter.AddEntry(new LogEntry(MessageLevel.Detail, ThisClassName,
                     $"    Started with {origCount} readings, after merging had {newCount} readings."));
             }
-            // Per-channel observations are written only for LC4 hosts; the device type is compared
-            // as its enum name string.
-            if (hostDevicetype == DeviceType.LC4.ToString())
+            // Per-channel observations are written only for LC4 and MEMS hosts (MEMS axes are read
+            // from them); the device type is compared as its enum name string.
+            if (hostDevicetype == DeviceType.LC4.ToString() || hostDevicetype == DeviceType.MEMS.ToString())
             {
                 if (readings != null)
                 {
-                    var map = ChannelMaps.GetDeviceMap(DeviceType.LC4);
+                    var map = ChannelMaps.GetDeviceMap(ChannelMaps.DeviceTypeFromString(hostDevicetype));
                     foreach (var rawDataLocation in map)
                     {
                         // Only readings that have a base array and carry this channel's code are
