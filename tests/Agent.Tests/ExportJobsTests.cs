@@ -1,26 +1,10 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Text;
 using System.Threading;
-using Agent.Core.Application;
-using Agent.Core.Exceptions;
-using Agent.Core.HttpApi;
-using Agent.Core.Logging;
-using Agent.Core.Services;
-using Agent.Core.Settings;
-using Agent.Core.Settings.Sqlite;
-using Agent.GeoNet;
-using Agent.Windows.Service;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Unity;
 using Xunit;
 
 namespace Agent.Tests
@@ -33,86 +17,24 @@ namespace Agent.Tests
     public class ExportJobsTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-export-" + Guid.NewGuid().ToString("N"));
-        private readonly List<Process> _stubs = new List<Process>();
-        private ApplicationServiceBus _bus;
-        private HttpClient _client;
+        private readonly AgentHarness _agent = new AgentHarness();
 
-        private void StartAgent(string dataDir, params string[] settings)
-        {
-            var identity = AgentIdentity.Load(dataDir);
-            var log = new InMemoryLogWriter(100);
-            var provider = new SqliteSettingsProvider(identity, log, null);
-            provider.Initialize();
-            for (int i = 0; i < settings.Length; i += 3)
-                provider.UpsertSetting(settings[i], settings[i + 1], settings[i + 2]);
-            ApplicationSettings.SetGlobalSettingsProvider(provider);
-            var container = new UnityContainer();
-            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
-                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new ExceptionHandler(), log, provider, new NullWatchdog(), identity, container })).ToList();
-            var address = HttpApiTests.FreeLoopbackAddress();
-            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(container, address);
-            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
-            GeoNetSensorNetworkService.RefreshGeoNetNetworkServices(_bus, log);
-            container.RegisterInstance<IApplicationServiceBus>(_bus);
-            _bus.Initialize();
-            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
-        }
+        private void StartAgent(string dataDir, params string[] settings) => _agent.Start(dataDir, settings);
 
-        private void StopAgent()
-        {
-            _client?.Dispose();
-            _bus?.Dispose();
-            _client = null;
-            _bus = null;
-        }
+        private void StopAgent() => _agent.Stop();
 
         public void Dispose()
         {
-            StopAgent();
-            foreach (var stub in _stubs)
-            {
-                stub.Kill();
-                stub.Dispose();
-            }
+            _agent.Dispose();
             Directory.Delete(_dir, true);
         }
 
         /// <summary>Starts the stand-in loggers on a free loopback port and returns "127.0.0.1:port".</summary>
-        private string StartLogger(string kind, string options = "")
-        {
-            var port = new Uri(HttpApiTests.FreeLoopbackAddress()).Port;
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "Loggers", "bin", "Release", "net48", "Loggers.exe");
-            var stub = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {kind}=127.0.0.1:{port}{options}") { UseShellExecute = false, RedirectStandardOutput = true });
-            _stubs.Add(stub);
-            stub.StandardOutput.ReadLine();
-            return "127.0.0.1:" + port;
-        }
+        private string StartLogger(string kind, string options = "") => "127.0.0.1:" + _agent.StartStandIn("Loggers", kind + "=127.0.0.1:{0}" + options);
 
-        private JToken Get(string path)
-        {
-            var answer = _client.GetAsync(path).Result;
-            var text = answer.Content.ReadAsStringAsync().Result;
-            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
-            return JToken.Parse(text);
-        }
+        private JToken Get(string path) => _agent.Get(path);
 
-        private HttpResponseMessage Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, path);
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            return _client.SendAsync(request).Result;
-        }
-
-        private static T WaitFor<T>(Func<T> probe, Func<T, bool> done, int seconds = 120)
-        {
-            var stop = DateTime.UtcNow.AddSeconds(seconds);
-            T value;
-            while (!done(value = probe()) && DateTime.UtcNow < stop)
-                Thread.Sleep(500);
-            return value;
-        }
+        private HttpResponseMessage Send(HttpMethod method, string path, object body = null) => _agent.Send(method, path, body);
 
         private Guid NewProject(string name)
         {
@@ -136,7 +58,7 @@ namespace Agent.Tests
             Send(HttpMethod.Put, $"{Lc2}setlogging/{id}/true");
             Thread.Sleep(8000);
             Send(HttpMethod.Put, Lc2 + "pollnow/" + id);
-            WaitFor(() => Get(Lc2 + "pollstatus/" + id), s => !(bool)s["IsPolling"], 30);
+            AgentHarness.WaitFor(() => Get(Lc2 + "pollstatus/" + id), s => !(bool)s["IsPolling"], 30);
             return id;
         }
 
@@ -157,7 +79,7 @@ namespace Agent.Tests
             Send(HttpMethod.Put, Lc2, host);
             var readings = Get($"{Lc2}daterangereadings/{id}/{DateTime.UtcNow.AddMinutes(-5):yyyy-MM-ddTHH:mm:ss}");
             Send(HttpMethod.Put, Lc2 + "exportnow/" + id);
-            Assert.False(WaitFor(() => (bool)Get(Lc2 + "exportstatus/" + id), queued => !queued, 30));
+            Assert.False(AgentHarness.WaitFor(() => (bool)Get(Lc2 + "exportstatus/" + id), queued => !queued, 30));
 
             // One line a reading: year, day of year, HHMM and seconds in local time, then the
             // logger's battery, aux battery and temperature, the gage, the thermistor and the array.
@@ -183,7 +105,7 @@ namespace Agent.Tests
             settings?.Invoke(live);
             var networkId = (Guid)JToken.Parse(Send(HttpMethod.Post, "api/geonet/networks", live).Content.ReadAsStringAsync().Result)["NetworkId"];
             Get($"api/geonet/networks/DownloadAll/{networkId}");
-            WaitFor(() => Get($"api/geonet/networks/{networkId}/nodes"), n => n.Count(h => (DateTime)h["LastDateTime"] > DateTime.UtcNow.AddHours(-2)) >= 2);
+            AgentHarness.WaitFor(() => Get($"api/geonet/networks/{networkId}/nodes"), n => n.Count(h => (DateTime)h["LastDateTime"] > DateTime.UtcNow.AddHours(-2)) >= 2);
             return networkId;
         }
 
@@ -209,7 +131,7 @@ namespace Agent.Tests
             Assert.Equal(node.Select(c => (string)c["SensorId"]), Get($"api/geonet/nodes/{networkId}/sensorsforexport").Select(d => (string)d["sensorInfoDto"]["SensorId"]));
 
             var file = Path.Combine(exportDir, "North Slope.dat");
-            var lines = WaitFor(() => File.Exists(file) ? File.ReadAllLines(file) : new string[0], l => l.Length > 4, 60);
+            var lines = AgentHarness.WaitFor(() => File.Exists(file) ? File.ReadAllLines(file) : new string[0], l => l.Length > 4, 60);
             Assert.Equal(new[] { "TOA5,GEONET,,", "TIMESTAMP,RECORD,3001_Reading_01,3001_Therm_01", "TS,RN,,", ",,Unknown,C" }, lines.Take(4));
             Assert.All(lines.Skip(4).Select((l, n) => l.Split(',')), (f, n) =>
             {
@@ -223,13 +145,13 @@ namespace Agent.Tests
             Func<string> history = () =>
             {
                 Assert.Equal(3, (int)Get($"api/geonet/networks/{networkId}/historyTotal?rangeStartUtc={from}&rangeEndUtc={to}"));
-                WaitFor(() => (int)Get("api/geonet/networks/historyProgress"), done => done == 3, 30);
-                return _client.GetStringAsync($"api/geonet/networks/{networkId}/history?rangeStartUtc={from}&rangeEndUtc={to}").Result;
+                AgentHarness.WaitFor(() => (int)Get("api/geonet/networks/historyProgress"), done => done == 3, 30);
+                return _agent.Client.GetStringAsync($"api/geonet/networks/{networkId}/history?rangeStartUtc={from}&rangeEndUtc={to}").Result;
             };
             Assert.StartsWith(string.Join(Environment.NewLine, lines), history());
             var saved = Path.Combine(_dir, "saved.csv");
             Get($"api/geonet/networks/{networkId}/historyTotal?rangeStartUtc={from}&rangeEndUtc={to}");
-            WaitFor(() => (int)Get("api/geonet/networks/historyProgress"), done => done == 3, 30);
+            AgentHarness.WaitFor(() => (int)Get("api/geonet/networks/historyProgress"), done => done == 3, 30);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/networks/saveexport?path=" + Uri.EscapeDataString(saved)).StatusCode);
             Assert.Equal(lines, File.ReadAllLines(saved).Take(lines.Length));
         }

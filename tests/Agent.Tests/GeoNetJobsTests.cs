@@ -1,25 +1,15 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
-using System.Text;
-using System.Threading;
 using Agent.Core.Application;
-using Agent.Core.Exceptions;
-using Agent.Core.HttpApi;
 using Agent.Core.Logging;
 using Agent.Core.SensorNetworks;
-using Agent.Core.Services;
 using Agent.Core.Settings;
-using Agent.Core.Settings.Sqlite;
 using Agent.GeoNet;
 using Agent.GeoNet.General;
 using GarveVio.Proxy.StorageClasses;
-using Agent.Windows.Service;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Unity;
@@ -35,37 +25,17 @@ namespace Agent.Tests
     public class GeoNetJobsTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-geonet-" + Guid.NewGuid().ToString("N"));
-        private readonly UnityContainer _container = new UnityContainer();
-        private readonly ApplicationServiceBus _bus;
-        private readonly HttpClient _client;
-        private readonly List<Process> _standIns = new List<Process>();
+        private readonly AgentHarness _agent = new AgentHarness();
         private readonly IWebProxy _savedProxy = WebRequest.DefaultWebProxy;
 
         public GeoNetJobsTests()
         {
-            var identity = AgentIdentity.Load(_dir);
-            var log = new InMemoryLogWriter(100);
-            var settings = new SqliteSettingsProvider(identity, log, null);
-            settings.Initialize();
-            ApplicationSettings.SetGlobalSettingsProvider(settings);
-            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
-                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new ExceptionHandler(), log, settings, new NullWatchdog(), identity, _container })).ToList();
-            var address = HttpApiTests.FreeLoopbackAddress();
-            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(_container, address);
-            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
-            // As AgentInitializer.LoadServiceBus does: the network services get the log writer.
-            GeoNetSensorNetworkService.RefreshGeoNetNetworkServices(_bus, log);
-            _container.RegisterInstance<IApplicationServiceBus>(_bus);
-            _bus.Initialize();
-            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
+            _agent.Start(_dir);
         }
 
         public void Dispose()
         {
-            _client.Dispose();
-            _bus.Dispose();
-            _standIns.ForEach(p => p.Kill());
+            _agent.Dispose();
             WebRequest.DefaultWebProxy = _savedProxy;
             Environment.SetEnvironmentVariable("http_proxy", null);
             Directory.Delete(_dir, true);
@@ -79,13 +49,9 @@ namespace Agent.Tests
             int port;
             do
             {
-                port = new Uri(HttpApiTests.FreeLoopbackAddress()).Port;
+                port = AgentHarness.FreePort();
             } while (port.ToString().Contains("8910"));
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", name, "bin", "Release", "net48", name + ".exe");
-            var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" " + string.Format(arguments, port)) { UseShellExecute = false, RedirectStandardOutput = true });
-            _standIns.Add(process);
-            process.StandardOutput.ReadLine();
-            return port;
+            return _agent.StartStandIn(name, arguments, port);
         }
 
         /// <summary>
@@ -99,29 +65,11 @@ namespace Agent.Tests
             Environment.SetEnvironmentVariable("http_proxy", proxy);
         }
 
-        private JToken Get(string path)
-        {
-            var answer = _client.GetAsync(path).Result;
-            var text = answer.Content.ReadAsStringAsync().Result;
-            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
-            return text.Length == 0 || text == "null" ? null : JToken.Parse(text);
-        }
+        private JToken Get(string path) => _agent.Get(path);
 
-        private HttpResponseMessage Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, path);
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            return _client.SendAsync(request).Result;
-        }
+        private HttpResponseMessage Send(HttpMethod method, string path, object body = null) => _agent.Send(method, path, body);
 
-        private JToken Put(string path, object body = null)
-        {
-            var answer = Send(HttpMethod.Put, path, body ?? new object());
-            var text = answer.Content.ReadAsStringAsync().Result;
-            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
-            return text.Length == 0 || text == "null" ? null : JToken.Parse(text);
-        }
+        private JToken Put(string path, object body = null) => AgentHarness.Read(Send(HttpMethod.Put, path, body ?? new object()), path);
 
         /// <summary>
         /// A network made as the web client makes one: the live settings of the address, a name
@@ -156,11 +104,7 @@ namespace Agent.Tests
         private JToken DownloadAll(JToken network)
         {
             Assert.InRange((int)Get($"api/geonet/networks/DownloadAll/{network["NetworkId"]}"), 40, 50);
-            var until = DateTime.UtcNow.AddSeconds(60);
-            JToken node;
-            while ((DateTime)(node = Node(Nodes(network), "3001"))["LastDateTime"] < DateTime.UtcNow.AddHours(-2) && DateTime.UtcNow < until)
-                Thread.Sleep(500);
-            return node;
+            return AgentHarness.WaitFor(() => Node(Nodes(network), "3001"), n => (DateTime)n["LastDateTime"] >= DateTime.UtcNow.AddHours(-2), 60);
         }
 
         private static string Range(string from, DateTime start, DateTime end)
@@ -246,7 +190,7 @@ namespace Agent.Tests
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, $"api/geonet/networks/{id}").StatusCode);
             Assert.Null(Get($"api/geonet/networks/{id}"));
             Assert.Empty(Get($"api/geonet/projects/{projectId}/networks"));
-            Assert.Empty(_container.Resolve<ISensorHostInfoRepository>().GetHostInfos(HostType.GeoNet.ToString(), "3000"));
+            Assert.Empty(_agent.Container.Resolve<ISensorHostInfoRepository>().GetHostInfos(HostType.GeoNet.ToString(), "3000"));
         }
 
         [Fact]
@@ -259,9 +203,7 @@ namespace Agent.Tests
             Assert.Equal(5000u, (uint)network["SerialNumber"]);
             Assert.Equal(new[] { "5000", "5001", "5002" }, Nodes(network).Select(n => (string)n["SensorHostInfo"]["SerialNumber"]).OrderBy(s => s));
             Get($"api/geonet/networks/DownloadAll/{network["NetworkId"]}");
-            var until = DateTime.UtcNow.AddSeconds(60);
-            while ((DateTime)Node(Nodes(network), "5002")["LastDateTime"] < DateTime.UtcNow.AddHours(-2) && DateTime.UtcNow < until)
-                Thread.Sleep(500);
+            AgentHarness.WaitFor(() => Node(Nodes(network), "5002"), n => (DateTime)n["LastDateTime"] >= DateTime.UtcNow.AddHours(-2), 60);
             Assert.InRange((DateTime)Node(Nodes(network), "5002")["LastDateTime"], DateTime.UtcNow.AddHours(-1), DateTime.UtcNow);
         }
 
@@ -296,7 +238,7 @@ namespace Agent.Tests
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, $"api/geonet/nodes/{n1}").StatusCode);
             Get($"api/geonet/networks/addLoggers?networkId={network["NetworkId"]}&serialNumber=3000");
             Assert.Null(Node(Nodes(network), "3001"));
-            _container.Resolve<ISettingsProvider>().UpsertSetting("GeoNetSensorNetworkService_3000", "AllowDeletedNode", "3001");
+            _agent.Container.Resolve<ISettingsProvider>().UpsertSetting("GeoNetSensorNetworkService_3000", "AllowDeletedNode", "3001");
             Get($"api/geonet/networks/addLoggers?networkId={network["NetworkId"]}&serialNumber=3000");
             Assert.Equal(n1, (Guid)Node(Nodes(network), "3001")["SensorHostInfo"]["HostId"]);
         }
@@ -395,7 +337,7 @@ namespace Agent.Tests
             Assert.Throws<ApplicationException>(() => GeoNetFactory.SensorHostInfoFactory("Deleted", "{}"));
 
             // A network's nodes are found whatever project a transfer gave them.
-            var hosts = _container.Resolve<ISensorHostInfoRepository>();
+            var hosts = _agent.Container.Resolve<ISensorHostInfoRepository>();
             hosts.UpsertHostInfo(new GeoNetSensorHostInfo { HostId = Guid.NewGuid(), HostType = HostType.Geonet.ToString(), HostSubType = "3000", SerialNumber = "3001", ProjectId = Guid.NewGuid() });
             Assert.Equal("3001", hosts.GetHostInfos(HostType.Node.ToString(), "3000").Single().SerialNumber);
         }
@@ -403,9 +345,9 @@ namespace Agent.Tests
         [Fact]
         public void AtStartTheNodesOfAHostedNetworkGoBackADayToCollectAgain()
         {
-            var hosts = _container.Resolve<ISensorHostInfoRepository>();
+            var hosts = _agent.Container.Resolve<ISensorHostInfoRepository>();
             var network = new GeoNetSensorNetworkInfo { NetworkId = Guid.NewGuid(), Name = "Cloud", SerialNumber = 100010, Connection = "TOKEN:demotoken" };
-            _container.Resolve<IGeoNetSensorNetworkInfoRepository>().UpsertNetworkInfo(network);
+            _agent.Container.Resolve<IGeoNetSensorNetworkInfoRepository>().UpsertNetworkInfo(network);
             var last = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
             var node = new GeoNetSensorHostInfo { HostId = Guid.NewGuid(), NetworkId = network.NetworkId, HostType = HostType.Geonet.ToString(), HostSubType = "100010", SerialNumber = "100011", LastGoodDataTime = last };
             hosts.UpsertHostInfo(node);
@@ -423,9 +365,9 @@ namespace Agent.Tests
             var live = Get("api/geonet/networks/liveinfo?networkAddress=" + address);
             live["Name"] = "Again";
             Assert.Contains("already exists", Send(HttpMethod.Post, "api/geonet/networks", live).Content.ReadAsStringAsync().Result);
-            Assert.Equal(HttpStatusCode.NotFound, _client.GetAsync($"api/geonet/networks/{Guid.NewGuid()}/nodes").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, _agent.Client.GetAsync($"api/geonet/networks/{Guid.NewGuid()}/nodes").Result.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, $"api/geonet/networks/{Guid.NewGuid()}").StatusCode);
-            Assert.False(_client.GetAsync("api/geonet/networks/liveinfo?networkAddress=127.0.0.1:" + new Uri(HttpApiTests.FreeLoopbackAddress()).Port).Result.IsSuccessStatusCode);
+            Assert.False(_agent.Client.GetAsync("api/geonet/networks/liveinfo?networkAddress=127.0.0.1:" + new Uri(HttpApiTests.FreeLoopbackAddress()).Port).Result.IsSuccessStatusCode);
         }
     }
 }

@@ -1,27 +1,14 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
-using System.Text;
-using System.Threading;
 using Agent.Core.Alerts;
-using Agent.Core.Application;
-using Agent.Core.Exceptions;
-using Agent.Core.HttpApi;
-using Agent.Core.Logging;
 using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
-using Agent.Core.Services;
 using Agent.Core.Settings;
-using Agent.Core.Settings.Sqlite;
 using Agent.GeoNet;
 using Agent.GeoNet.General;
-using Agent.Windows.Service;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Unity;
 using Xunit;
@@ -35,55 +22,29 @@ namespace Agent.Tests
     public class JobsTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-jobs-" + Guid.NewGuid().ToString("N"));
-        private readonly UnityContainer _container = new UnityContainer();
-        private readonly ApplicationServiceBus _bus;
-        private readonly HttpClient _client;
+        private readonly AgentHarness _agent = new AgentHarness();
 
         public JobsTests()
         {
-            var identity = AgentIdentity.Load(_dir);
-            var log = new InMemoryLogWriter(100);
-            var settings = new SqliteSettingsProvider(identity, log, null);
-            settings.Initialize();
-            ApplicationSettings.SetGlobalSettingsProvider(settings);
-            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
-                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new ExceptionHandler(), log, settings, new NullWatchdog(), identity, _container })).ToList();
-            // The same HTTP API service on a port of this test's own.
-            var address = HttpApiTests.FreeLoopbackAddress();
-            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(_container, address);
-            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
-            _container.RegisterInstance<IApplicationServiceBus>(_bus);
-            _bus.Initialize();
-            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
+            _agent.Start(_dir);
         }
 
         public void Dispose()
         {
-            _client.Dispose();
-            _bus.Dispose();
+            _agent.Dispose();
             Directory.Delete(_dir, true);
         }
 
-        private JToken Get(string path)
-        {
-            return JToken.Parse(_client.GetStringAsync(path).Result);
-        }
+        private JToken Get(string path) => _agent.Get(path);
 
-        private HttpResponseMessage Send(HttpMethod method, string path, object body = null)
-        {
-            var request = new HttpRequestMessage(method, path);
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            return _client.SendAsync(request).Result;
-        }
+        private HttpResponseMessage Send(HttpMethod method, string path, object body = null) => _agent.Send(method, path, body);
 
         [Fact]
         public void ServesTheWebClientFiles()
         {
             foreach (var file in new[] { "app.js:application/javascript", "app.css:text/css", "modernizr.js:application/javascript" })
             {
-                var answer = _client.GetAsync(file.Split(':')[0]).Result;
+                var answer = _agent.Client.GetAsync(file.Split(':')[0]).Result;
                 Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
                 Assert.Equal(file.Split(':')[1], answer.Content.Headers.ContentType.MediaType);
                 Assert.NotEmpty(answer.Content.ReadAsStringAsync().Result);
@@ -109,7 +70,7 @@ namespace Agent.Tests
 
             var projectId = Guid.NewGuid();
             Assert.Equal(projectId, (Guid)Get("api/geonet/networks/defaultnetwork?projectId=" + projectId)["ProjectId"]);
-            Assert.Equal(HttpStatusCode.BadRequest, _client.GetAsync("api/geonet/networks/defaultnetwork?projectId=").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, _agent.Client.GetAsync("api/geonet/networks/defaultnetwork?projectId=").Result.StatusCode);
             var lc2 = Get($"api/geonet/lc2s/project/{projectId}/getdefaultlc2");
             var lc4 = Get($"api/geonet/lc4s/project/{projectId}/getdefaultlc4");
             Assert.Equal(new[] { projectId, projectId }, new[] { (Guid)lc2["ProjectId"], (Guid)lc4["ProjectId"] });
@@ -132,7 +93,7 @@ namespace Agent.Tests
             Assert.Equal(2, Get("api/geonet/projects").Count());
 
             // A network and an LC2 logger in the project.
-            _container.Resolve<IGeoNetSensorNetworkInfoRepository>().UpsertNetworkInfo(
+            _agent.Container.Resolve<IGeoNetSensorNetworkInfoRepository>().UpsertNetworkInfo(
                 new GeoNetSensorNetworkInfo { NetworkId = Guid.NewGuid(), ProjectId = id, Name = "North Slope", SerialNumber = 3000, Connection = "127.0.0.1:1" });
             Assert.Equal("North Slope", (string)Get($"api/geonet/projects/{id}/networks").Single()["Name"]);
             var logger = new { LC2Id = "AG1", Name = "logger 1", Connection = "127.0.0.1:1", BaudRate = 9600, DeviceType = "LC2x4" };
@@ -149,8 +110,8 @@ namespace Agent.Tests
         [Fact]
         public void RejectsAnUnknownProjectAndAProjectWithoutName()
         {
-            Assert.Equal(HttpStatusCode.NotFound, _client.GetAsync("api/geonet/projects/" + Guid.NewGuid()).Result.StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, _client.GetAsync("api/geonet/projects/not-a-guid").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, _agent.Client.GetAsync("api/geonet/projects/" + Guid.NewGuid()).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, _agent.Client.GetAsync("api/geonet/projects/not-a-guid").Result.StatusCode);
             Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Put, "api/geonet/projects", new { Description = "no name" }).StatusCode);
             Assert.Empty(Get("api/geonet/projects"));
         }
@@ -185,7 +146,7 @@ namespace Agent.Tests
             Assert.Equal(new[] { "2", "1" }, JArray.Parse(counts).Select(c => (string)c["AlertCount"]));
 
             // Deleting an alert deletes its faults.
-            var faults = _container.Resolve<ISensorHostFaultRepository>();
+            var faults = _agent.Container.Resolve<ISensorHostFaultRepository>();
             faults.UpsertFaultInfo(new SensorHostFaultInfo { Message = "high" }, 1, null, alertId);
             faults.UpsertFaultInfo(new SensorHostFaultInfo { Message = "high" }, 2, null, alertId);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Delete, "api/geonet/alerts/PopAlert/" + alertId).StatusCode);
@@ -212,26 +173,14 @@ namespace Agent.Tests
                 Environment.SetEnvironmentVariable("http_proxy", noServer);
                 Assert.Contains("unable to contact", (string)Get("api/geonet/projects/agentversion"));
 
-                var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "WebServer", "bin", "Release", "net48", "WebServer.exe");
-                var port = new Uri(noServer).Port;
-                using (var web = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true }))
+                _agent.StartStandIn("WebServer", "{0}", new Uri(noServer).Port);
+                // Asked more often than the two connections a host gets at a time.
+                for (int i = 0; i < 3; i++)
                 {
-                    try
-                    {
-                        web.StandardOutput.ReadLine();
-                        // Asked more often than the two connections a host gets at a time.
-                        for (int i = 0; i < 3; i++)
-                        {
-                            Assert.Contains("is now available", (string)Get("api/geonet/projects/agentversion"));
-                            Assert.Equal(HttpStatusCode.NoContent, _client.GetAsync("api/geonet/projects/firmwareversionalerts").Result.StatusCode);
-                        }
-                        Assert.NotEmpty((string)Get("chucknorris"));
-                    }
-                    finally
-                    {
-                        web.Kill();
-                    }
+                    Assert.Contains("is now available", (string)Get("api/geonet/projects/agentversion"));
+                    Assert.Equal(HttpStatusCode.NoContent, _agent.Client.GetAsync("api/geonet/projects/firmwareversionalerts").Result.StatusCode);
                 }
+                Assert.NotEmpty((string)Get("chucknorris"));
             }
             finally
             {

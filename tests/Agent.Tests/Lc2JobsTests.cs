@@ -1,26 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
-using Agent.Core.Application;
-using Agent.Core.Exceptions;
-using Agent.Core.HttpApi;
-using Agent.Core.Logging;
 using Agent.Core.Misc;
-using Agent.Core.Services;
-using Agent.Core.Settings;
-using Agent.Core.Settings.Sqlite;
 using Agent.Core.SensorNetworks;
 using GarveVio.Api;
-using Agent.Windows.Service;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Unity;
 using Xunit;
 
 namespace Agent.Tests
@@ -32,69 +20,29 @@ namespace Agent.Tests
     public class Lc2JobsTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-lc2-" + Guid.NewGuid().ToString("N"));
-        private readonly UnityContainer _container = new UnityContainer();
-        private readonly ApplicationServiceBus _bus;
-        private readonly HttpClient _client;
-        private readonly List<Process> _loggers = new List<Process>();
+        private readonly AgentHarness _agent = new AgentHarness();
         private readonly Guid _project = Guid.NewGuid();
 
         public Lc2JobsTests()
         {
-            var identity = AgentIdentity.Load(_dir);
-            var log = new InMemoryLogWriter(100);
-            var settings = new SqliteSettingsProvider(identity, log, null);
-            settings.Initialize();
-            ApplicationSettings.SetGlobalSettingsProvider(settings);
-            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
-                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new ExceptionHandler(), log, settings, new NullWatchdog(), identity, _container })).ToList();
-            var address = HttpApiTests.FreeLoopbackAddress();
-            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(_container, address);
-            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
-            _container.RegisterInstance<IApplicationServiceBus>(_bus);
-            _bus.Initialize();
-            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address), Timeout = TimeSpan.FromMinutes(2) };
+            _agent.Start(_dir);
+            _agent.Client.Timeout = TimeSpan.FromMinutes(2);
         }
 
         public void Dispose()
         {
-            _loggers.ForEach(p => p.Kill());
-            _client.Dispose();
-            _bus.Dispose();
+            _agent.Dispose();
             Directory.Delete(_dir, true);
         }
 
         /// <summary>
         /// Starts a stand-in LC2 logger and gives its connection string.
         /// </summary>
-        private string StartLogger(string options = "")
-        {
-            var port = new Uri(HttpApiTests.FreeLoopbackAddress()).Port;
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "Loggers", "bin", "Release", "net48", "Loggers.exe");
-            var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" lc2=127.0.0.1:{port}{options}") { UseShellExecute = false, RedirectStandardOutput = true });
-            _loggers.Add(process);
-            process.StandardOutput.ReadLine();
-            return "127.0.0.1:" + port;
-        }
+        private string StartLogger(string options = "") => "127.0.0.1:" + _agent.StartStandIn("Loggers", "lc2=127.0.0.1:{0}" + options);
 
-        private JToken Get(string path)
-        {
-            var answer = _client.GetAsync(path).Result;
-            var text = answer.Content.ReadAsStringAsync().Result;
-            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
-            return text.Length == 0 ? null : JToken.Parse(text);
-        }
+        private JToken Get(string path) => _agent.Get(path);
 
-        private JToken Put(string path, object body = null)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Put, path);
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            var answer = _client.SendAsync(request).Result;
-            var text = answer.Content.ReadAsStringAsync().Result;
-            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
-            return text.Length == 0 ? null : JToken.Parse(text);
-        }
+        private JToken Put(string path, object body = null) => AgentHarness.Read(_agent.Send(HttpMethod.Put, path, body), path);
 
         private const string Lc2 = "api/geonet/lc2s/";
 
@@ -132,13 +80,7 @@ namespace Agent.Tests
 
         private JToken WaitForPoll(Guid id, Func<JToken, bool> done)
         {
-            var status = Get(Lc2 + "pollstatus/" + id);
-            for (int i = 0; i < 60 && !done(status); i++)
-            {
-                System.Threading.Thread.Sleep(500);
-                status = Get(Lc2 + "pollstatus/" + id);
-            }
-            return status;
+            return AgentHarness.WaitFor(() => Get(Lc2 + "pollstatus/" + id), done, 30);
         }
 
         [Fact]
@@ -157,9 +99,9 @@ namespace Agent.Tests
             Assert.Equal("dam 2", (string)Get($"api/geonet/projects/{_project}/hostrecords?hostType=LC2").Single()["SensorHostInfo"]["Name"]);
             Assert.Equal(sensors.Count, Sensors(id).Count());
             host["DeviceType"] = "LC2x16";
-            Assert.Equal(HttpStatusCode.InternalServerError, _client.PutAsync(Lc2, new StringContent(host.ToString(), Encoding.UTF8, "application/json")).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, _agent.Client.PutAsync(Lc2, new StringContent(host.ToString(), Encoding.UTF8, "application/json")).Result.StatusCode);
 
-            Assert.Equal(HttpStatusCode.OK, _client.DeleteAsync(Lc2 + id).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, _agent.Client.DeleteAsync(Lc2 + id).Result.StatusCode);
             Assert.Empty(Get($"api/geonet/projects/{_project}/hostrecords?hostType=LC2"));
 
             // PUT without a host id creates one, with an id of its own and its default sensors.
@@ -182,7 +124,7 @@ namespace Agent.Tests
             // Attaching writes the host's id (DL becomes AG) to the logger; a wrong type is refused.
             var dto = Get($"{Lc2}project/{_project}/getdefaultlc2");
             dto["Name"] = "attached"; dto["Connection"] = connection; dto["BaudRate"] = 9600; dto["Lc2Id"] = "DL123"; dto["DeviceType"] = "LC2x1";
-            Assert.Equal(HttpStatusCode.InternalServerError, _client.PutAsync(Lc2 + "attachlc2", new StringContent(dto.ToString(), Encoding.UTF8, "application/json")).Result.StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, _agent.Client.PutAsync(Lc2 + "attachlc2", new StringContent(dto.ToString(), Encoding.UTF8, "application/json")).Result.StatusCode);
             dto["DeviceType"] = "LC2x4";
             var attached = Put(Lc2 + "attachlc2", dto);
             Assert.Equal("AG123", (string)attached["Lc2Id"]);

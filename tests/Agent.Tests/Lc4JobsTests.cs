@@ -1,28 +1,15 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Reflection;
-using System.Text;
 using System.Threading;
-using Agent.Core.Application;
-using Agent.Core.Exceptions;
-using Agent.Core.HttpApi;
-using Agent.Core.Logging;
 using Agent.Core.SensorNetworks;
-using Agent.Core.Services;
-using Agent.Core.Settings;
-using Agent.Core.Settings.Sqlite;
 using Agent.GeoNet;
 using Agent.GeoNet.General;
 using Agent.GeoNet.HttpApi.DTO;
 using Agent.GeoNet.LC2;
 using Agent.GeoNet.LC4;
-using Agent.Windows.Service;
 using GarveVio.LC4.Proxy;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -38,37 +25,15 @@ namespace Agent.Tests
     public class Lc4JobsTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-lc4-" + Guid.NewGuid().ToString("N"));
-        private readonly UnityContainer _container = new UnityContainer();
-        private readonly ApplicationServiceBus _bus;
-        private readonly HttpClient _client;
-        private readonly Process _logger;
+        private readonly AgentHarness _agent = new AgentHarness();
         private readonly Guid _host;
 
         public Lc4JobsTests()
         {
-            var identity = AgentIdentity.Load(_dir);
-            var log = new InMemoryLogWriter(100);
-            var settings = new SqliteSettingsProvider(identity, log, null);
-            settings.Initialize();
-            ApplicationSettings.SetGlobalSettingsProvider(settings);
-            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
-                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new ExceptionHandler(), log, settings, new NullWatchdog(), identity, _container })).ToList();
-            var address = HttpApiTests.FreeLoopbackAddress();
-            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(_container, address);
-            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
-            _container.RegisterInstance<IApplicationServiceBus>(_bus);
-            _bus.Initialize();
-            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
+            _agent.Start(_dir);
 
             // The stand-in LC4 (serial 4001, VW4_TH4) on a loopback port of this test's own.
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "Loggers", "bin", "Release", "net48", "Loggers.exe");
-            _logger = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" lc4=127.0.0.1:{port}") { UseShellExecute = false, RedirectStandardOutput = true });
-            _logger.StandardOutput.ReadLine();
+            var port = _agent.StartStandIn("Loggers", "lc4=127.0.0.1:{0}");
 
             // The host as the lc4s default makes it, stored with its default sensors.
             Call(HttpMethod.Put, "api/geonet/projects", new { Name = "Dam" });
@@ -80,16 +45,13 @@ namespace Agent.Tests
             dto.DeviceType = DeviceType.LC4_VW4_TH4.ToString();
             dto.Connection = "127.0.0.1:" + port;
             var host = dto.ToLcSensorHostInfo(null);
-            _container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
-            SensorCreator.CreateDefaultSensors(host, _container.Resolve<IGeonetSensorInfoRepository>(), _container.Resolve<IGeoNetSeriesAssignmentInfoRepository>());
+            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
+            SensorCreator.CreateDefaultSensors(host, _agent.Container.Resolve<IGeonetSensorInfoRepository>(), _agent.Container.Resolve<IGeoNetSeriesAssignmentInfoRepository>());
         }
 
         public void Dispose()
         {
-            _logger.Kill();
-            _logger.Dispose();
-            _client.Dispose();
-            _bus.Dispose();
+            _agent.Dispose();
             Directory.Delete(_dir, true);
         }
 
@@ -104,10 +66,7 @@ namespace Agent.Tests
         /// </summary>
         private string Call(HttpMethod method, string path, object body = null, bool fails = false)
         {
-            var request = new HttpRequestMessage(method, string.Format(path, _host));
-            if (body != null)
-                request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-            var answer = _client.SendAsync(request).Result;
+            var answer = _agent.Send(method, string.Format(path, _host), body);
             var text = answer.Content.ReadAsStringAsync().Result;
             Assert.True(answer.IsSuccessStatusCode != fails, path + ": " + text);
             return text;
@@ -119,7 +78,7 @@ namespace Agent.Tests
 
         private JToken Lc4(string path) => Get("api/geonet/lc4s/" + path);
 
-        private LCSensorHostInfo Host() => (LCSensorHostInfo)_container.Resolve<ISensorHostInfoRepository>().GetHostInfo(_host);
+        private LCSensorHostInfo Host() => (LCSensorHostInfo)_agent.Container.Resolve<ISensorHostInfoRepository>().GetHostInfo(_host);
 
         /// <summary>
         /// The project's own proxy on the stand-in, to see what a job left on the logger.
@@ -133,7 +92,7 @@ namespace Agent.Tests
         {
             var host = Host();
             host.LogInterval.SingleIntervalSeconds = 3;
-            _container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
+            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
             Put("upload/{0}");
             Put("setlogging/{0}/true");
             Thread.Sleep(6500);
@@ -142,10 +101,7 @@ namespace Agent.Tests
         private JToken PollNow()
         {
             Put("pollnow/{0}");
-            var status = Lc4("pollstatus/{0}");
-            for (var i = 0; i < 100 && (bool)status["IsPolling"]; i++, Thread.Sleep(100))
-                status = Lc4("pollstatus/{0}");
-            return status;
+            return AgentHarness.WaitFor(() => Lc4("pollstatus/{0}"), s => !(bool)s["IsPolling"], 10);
         }
 
         [Fact]
@@ -182,7 +138,7 @@ namespace Agent.Tests
                 Assert.Equal(Guid.Empty, device.GetId());
             // A blank ID is this host's until a download record exists; then it is bad.
             Assert.Equal("match", (string)Lc4("lc4currentdata/{0}")["idStatus"]);
-            _container.Resolve<IDownloadRepository>().UpsertDownloadInfo(new Download(_host));
+            _agent.Container.Resolve<IDownloadRepository>().UpsertDownloadInfo(new Download(_host));
             Assert.Equal("bad", (string)Lc4("lc4currentdata/{0}")["idStatus"]);
         }
 
@@ -192,8 +148,8 @@ namespace Agent.Tests
             var host = Host();
             host.LogInterval.SingleIntervalSeconds = 90;
             host.PendingChanges = true;
-            _container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
-            var sensors = _container.Resolve<IGeonetSensorInfoRepository>().GetSensorInfoForNode(_host);
+            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
+            var sensors = _agent.Container.Resolve<IGeonetSensorInfoRepository>().GetSensorInfoForNode(_host);
             var gage2 = sensors.Single(s => s.MappingRawDataLocation.IsReading() && s.LCChannelNumber == 2).SensorInfoId;
             var therm3 = sensors.Single(s => s.MappingRawDataLocation.IsThermistor() && s.LCChannelNumber == 3).SensorInfoId;
             Call(HttpMethod.Put, "api/geonet/lc4s/lcsensortypes", new object[] { new { IsSensor = true, SensorId = gage2, SensorName = "4100" }, new { IsSensor = false, SensorId = therm3, ThermType = 2 } });
@@ -213,7 +169,7 @@ namespace Agent.Tests
             host = Host();
             host.LogInterval.SingleIntervalSeconds = 30;
             host.PendingChanges = true;
-            _container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
+            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
             Assert.Contains("Agent host expected ID " + _host, Refused("upload/{0}"));
             Assert.True(Host().PendingChanges);
             using (var device = Device())
@@ -264,11 +220,10 @@ namespace Agent.Tests
             var host = Host();
             host.DownloadSchedule = new Schedule { ScheduleEnabled = true, ScheduleType = ScheduleType.INTERVAL, Interval = 1, Frequency = Frequency.MINUTE,
                 BaseTime = DateTime.UtcNow.AddHours(-1), LastCompletionTime = DateTime.UtcNow.AddHours(-1) };
-            _container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
-            var polling = _bus.GetService<LCPollingService>();
+            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
+            var polling = _agent.Bus.GetService<LCPollingService>();
             polling.FireNow();
-            for (var i = 0; i < 100 && _container.Resolve<IDownloadRepository>().GetDownloadInfo(_host) == null; i++)
-                Thread.Sleep(100);
+            AgentHarness.WaitFor(() => _agent.Container.Resolve<IDownloadRepository>().GetDownloadInfo(_host), d => d != null, 10);
             Assert.InRange((int)Lc4("pollstatus/{0}")["LastReadArray"], 1, 3);
 
             polling.AddHostToPoll(_host);
@@ -284,7 +239,7 @@ namespace Agent.Tests
             Assert.Equal(_host, (Guid)Get("api/geonet/nodes/{0}")["HostId"]);
             var projectId = Host().ProjectId;
             Call(HttpMethod.Delete, "api/geonet/projects/" + projectId);
-            Assert.Null(_container.Resolve<ISensorHostInfoRepository>().GetHostInfo(_host));
+            Assert.Null(_agent.Container.Resolve<ISensorHostInfoRepository>().GetHostInfo(_host));
         }
 
         [Fact]
@@ -292,10 +247,10 @@ namespace Agent.Tests
         {
             var host = Host();
             host.SerialNumber = "4002";
-            _container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
+            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
             Assert.Contains("LC4 serial number '4001' does not match configured serial number '4002'", Refused("setid/{0}"));
             Call(HttpMethod.Delete, "api/geonet/lc4s/{0}");
-            Assert.Null(_container.Resolve<ISensorHostInfoRepository>().GetHostInfo(_host));
+            Assert.Null(_agent.Container.Resolve<ISensorHostInfoRepository>().GetHostInfo(_host));
         }
     }
 }

@@ -1,25 +1,11 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
-using System.Text;
 using System.Threading;
-using Agent.Core.Application;
-using Agent.Core.Exceptions;
-using Agent.Core.HttpApi;
-using Agent.Core.Logging;
 using Agent.Core.SensorNetworks;
-using Agent.Core.Services;
-using Agent.Core.Settings;
-using Agent.Core.Settings.Sqlite;
-using Agent.GeoNet;
-using Agent.Windows.Service;
 using GarveVio.Proxy.StorageClasses;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Unity;
 using Xunit;
@@ -35,35 +21,15 @@ namespace Agent.Tests
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-token-" + Guid.NewGuid().ToString("N"));
         private readonly string _token = Guid.NewGuid().ToString("N");
-        private readonly UnityContainer _container = new UnityContainer();
-        private readonly ApplicationServiceBus _bus;
-        private readonly HttpClient _client;
-        private readonly Process _web;
+        private readonly AgentHarness _agent = new AgentHarness();
         private readonly IWebProxy _savedProxy = WebRequest.DefaultWebProxy;
 
         public TokenJobsTests()
         {
-            var identity = AgentIdentity.Load(_dir);
-            var log = new InMemoryLogWriter(100);
-            var settings = new SqliteSettingsProvider(identity, log, null);
-            settings.Initialize();
-            ApplicationSettings.SetGlobalSettingsProvider(settings);
-            var services = ((IEnumerable<IApplicationService>)typeof(AgentInitializer)
-                .GetMethod("LoadApplicationServices", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new ExceptionHandler(), log, settings, new NullWatchdog(), identity, _container })).ToList();
-            var address = HttpApiTests.FreeLoopbackAddress();
-            services[services.FindIndex(s => s is HttpApiService)] = new HttpApiService(_container, address);
-            _bus = new ApplicationServiceBus(() => services, new ExceptionStrategies(), log);
-            GeoNetSensorNetworkService.RefreshGeoNetNetworkServices(_bus, log);
-            _container.RegisterInstance<IApplicationServiceBus>(_bus);
-            _bus.Initialize();
-            _client = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri(address) };
+            _agent.Start(_dir);
 
             // The stand-in, with a token of this test's own, also serves the logger-info host.
-            var web = "http://127.0.0.1:" + new Uri(HttpApiTests.FreeLoopbackAddress()).Port;
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "WebServer", "bin", "Release", "net48", "WebServer.exe");
-            _web = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {new Uri(web).Port} {_token}") { UseShellExecute = false, RedirectStandardOutput = true });
-            _web.StandardOutput.ReadLine();
+            var web = "http://127.0.0.1:" + _agent.StartStandIn("WebServer", "{0} " + _token);
             WebRequest.DefaultWebProxy = new WebProxy(web);
             Environment.SetEnvironmentVariable("http_proxy", web);
             var url = new { Owner = "Agent", AppSetting = "DefaultApiUrl", Value = web + "/", Serialized = "{}" };
@@ -72,11 +38,9 @@ namespace Agent.Tests
 
         public void Dispose()
         {
-            _web.Kill();
+            _agent.Dispose();
             WebRequest.DefaultWebProxy = _savedProxy;
             Environment.SetEnvironmentVariable("http_proxy", null);
-            _client.Dispose();
-            _bus.Dispose();
             // A poll that was under way may still write its last rows.
             for (int i = 0; Directory.Exists(_dir); i++)
             {
@@ -91,22 +55,9 @@ namespace Agent.Tests
             }
         }
 
-        private JToken Get(string path)
-        {
-            var answer = _client.GetAsync(path).Result;
-            var text = answer.Content.ReadAsStringAsync().Result;
-            Assert.True(answer.IsSuccessStatusCode, path + ": " + text);
-            return JToken.Parse(text);
-        }
+        private JToken Get(string path) => _agent.Get(path);
 
-        private HttpResponseMessage Send(HttpMethod method, string path, object body)
-        {
-            var request = new HttpRequestMessage(method, path)
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
-            };
-            return _client.SendAsync(request).Result;
-        }
+        private HttpResponseMessage Send(HttpMethod method, string path, object body) => _agent.Send(method, path, body);
 
         /// <summary>
         /// Adds the network of a logger the token sees, as a user does from the cloud network list.
@@ -148,11 +99,9 @@ namespace Agent.Tests
             Assert.InRange((int)node["ReadingsAvailable"], 288, 288 + 7);
 
             Assert.True((int)Get($"api/geonet/networks/DownloadAll/{networkId}") > 4 * 288);
-            var readings = _container.Resolve<ISensorHostReadingRepository>();
+            var readings = _agent.Container.Resolve<ISensorHostReadingRepository>();
             var hostId = (Guid)node["HostId"];
-            var until = DateTime.UtcNow.AddSeconds(60);
-            while (readings.GetReadings<GeoNetFullDataReading>(hostId, DateTime.MinValue, DateTime.MaxValue, true).Length < (int)node["ReadingsAvailable"] && DateTime.UtcNow < until)
-                Thread.Sleep(500);
+            AgentHarness.WaitFor(() => readings.GetReadings<GeoNetFullDataReading>(hostId, DateTime.MinValue, DateTime.MaxValue, true).Length, n => n >= (int)node["ReadingsAvailable"], 60);
             var stored = readings.GetReadings<GeoNetFullDataReading>(hostId, DateTime.MinValue, DateTime.MaxValue, true);
             Assert.Equal((int)node["ReadingsAvailable"], stored.Length);
             // Four channels come in the status packet and two packets of three channels each.
@@ -205,7 +154,7 @@ namespace Agent.Tests
         [Fact]
         public void AWrongTokenAnswersWithTheMappedError()
         {
-            foreach (var answer in new[] { _client.GetAsync("api/geonet/networks/getcloudnetworks/wrong").Result, AddNetwork(100010, "wrong") })
+            foreach (var answer in new[] { _agent.Client.GetAsync("api/geonet/networks/getcloudnetworks/wrong").Result, AddNetwork(100010, "wrong") })
             {
                 Assert.Equal(HttpStatusCode.InternalServerError, answer.StatusCode);
                 Assert.Equal("This token was not recognized by the server", (string)JToken.Parse(answer.Content.ReadAsStringAsync().Result)["ExceptionMessage"]);
