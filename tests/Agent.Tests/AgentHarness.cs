@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
@@ -32,6 +33,8 @@ namespace Agent.Tests
     internal sealed class AgentHarness : IDisposable
     {
         private readonly List<Process> _standIns = new List<Process>();
+        private IWebProxy _savedProxy;
+        private bool _proxied;
 
         public UnityContainer Container { get; private set; }
 
@@ -86,6 +89,24 @@ namespace Agent.Tests
                 standIn.Dispose();
             }
             Stop();
+            if (_proxied)
+            {
+                WebRequest.DefaultWebProxy = _savedProxy;
+                Environment.SetEnvironmentVariable("http_proxy", null);
+            }
+        }
+
+        /// <summary>
+        /// Sends the agent's outside web requests through <paramref name="proxy"/> until Dispose
+        /// (WebRequest takes the default proxy, HttpClient the environment's).
+        /// </summary>
+        public void UseWebProxy(string proxy)
+        {
+            if (!_proxied)
+                _savedProxy = WebRequest.DefaultWebProxy;
+            _proxied = true;
+            WebRequest.DefaultWebProxy = new WebProxy(proxy);
+            Environment.SetEnvironmentVariable("http_proxy", proxy);
         }
 
         /// <summary>

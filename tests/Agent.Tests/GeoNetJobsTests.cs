@@ -26,7 +26,6 @@ namespace Agent.Tests
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-geonet-" + Guid.NewGuid().ToString("N"));
         private readonly AgentHarness _agent = new AgentHarness();
-        private readonly IWebProxy _savedProxy = WebRequest.DefaultWebProxy;
 
         public GeoNetJobsTests()
         {
@@ -36,8 +35,6 @@ namespace Agent.Tests
         public void Dispose()
         {
             _agent.Dispose();
-            WebRequest.DefaultWebProxy = _savedProxy;
-            Environment.SetEnvironmentVariable("http_proxy", null);
             Directory.Delete(_dir, true);
         }
 
@@ -55,14 +52,11 @@ namespace Agent.Tests
         }
 
         /// <summary>
-        /// Web requests of the agent go to the stand-in web server (WebRequest takes the default
-        /// proxy, HttpClient the environment's).
+        /// Web requests of the agent go to the stand-in web server.
         /// </summary>
         private void StartWebStandIn()
         {
-            var proxy = "http://127.0.0.1:" + StartStandIn("WebServer", "{0}");
-            WebRequest.DefaultWebProxy = new WebProxy(proxy);
-            Environment.SetEnvironmentVariable("http_proxy", proxy);
+            _agent.UseWebProxy("http://127.0.0.1:" + StartStandIn("WebServer", "{0}"));
         }
 
         private JToken Get(string path) => _agent.Get(path);

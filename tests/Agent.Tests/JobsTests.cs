@@ -165,28 +165,17 @@ namespace Agent.Tests
         public void ChecksForUpdatesAndTellsAJokeThroughTheWebStandIn()
         {
             var noServer = HttpApiTests.FreeLoopbackAddress();
-            var saved = WebRequest.DefaultWebProxy;
-            try
-            {
-                // WebRequest takes the default proxy, HttpClient the environment's.
-                WebRequest.DefaultWebProxy = new WebProxy(noServer);
-                Environment.SetEnvironmentVariable("http_proxy", noServer);
-                Assert.Contains("unable to contact", (string)Get("api/geonet/projects/agentversion"));
+            _agent.UseWebProxy(noServer);
+            Assert.Contains("unable to contact", (string)Get("api/geonet/projects/agentversion"));
 
-                _agent.StartStandIn("WebServer", "{0}", new Uri(noServer).Port);
-                // Asked more often than the two connections a host gets at a time.
-                for (int i = 0; i < 3; i++)
-                {
-                    Assert.Contains("is now available", (string)Get("api/geonet/projects/agentversion"));
-                    Assert.Equal(HttpStatusCode.NoContent, _agent.Client.GetAsync("api/geonet/projects/firmwareversionalerts").Result.StatusCode);
-                }
-                Assert.NotEmpty((string)Get("chucknorris"));
-            }
-            finally
+            _agent.StartStandIn("WebServer", "{0}", new Uri(noServer).Port);
+            // Asked more often than the two connections a host gets at a time.
+            for (int i = 0; i < 3; i++)
             {
-                WebRequest.DefaultWebProxy = saved;
-                Environment.SetEnvironmentVariable("http_proxy", null);
+                Assert.Contains("is now available", (string)Get("api/geonet/projects/agentversion"));
+                Assert.Equal(HttpStatusCode.NoContent, _agent.Client.GetAsync("api/geonet/projects/firmwareversionalerts").Result.StatusCode);
             }
+            Assert.NotEmpty((string)Get("chucknorris"));
         }
     }
 }

@@ -22,7 +22,6 @@ namespace Agent.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-token-" + Guid.NewGuid().ToString("N"));
         private readonly string _token = Guid.NewGuid().ToString("N");
         private readonly AgentHarness _agent = new AgentHarness();
-        private readonly IWebProxy _savedProxy = WebRequest.DefaultWebProxy;
 
         public TokenJobsTests()
         {
@@ -30,8 +29,7 @@ namespace Agent.Tests
 
             // The stand-in, with a token of this test's own, also serves the logger-info host.
             var web = "http://127.0.0.1:" + _agent.StartStandIn("WebServer", "{0} " + _token);
-            WebRequest.DefaultWebProxy = new WebProxy(web);
-            Environment.SetEnvironmentVariable("http_proxy", web);
+            _agent.UseWebProxy(web);
             var url = new { Owner = "Agent", AppSetting = "DefaultApiUrl", Value = web + "/", Serialized = "{}" };
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/settings/updateadvancedsettings", new[] { url }).StatusCode);
         }
@@ -39,8 +37,6 @@ namespace Agent.Tests
         public void Dispose()
         {
             _agent.Dispose();
-            WebRequest.DefaultWebProxy = _savedProxy;
-            Environment.SetEnvironmentVariable("http_proxy", null);
             // A poll that was under way may still write its last rows.
             for (int i = 0; Directory.Exists(_dir); i++)
             {
