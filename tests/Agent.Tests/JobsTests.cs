@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Agent.Core.Alerts;
+using Agent.Core.Logging;
 using Agent.Core.Misc;
 using Agent.Core.SensorNetworks;
 using Agent.Core.Settings;
@@ -54,7 +55,13 @@ namespace Agent.Tests
         [Fact]
         public void ServesTheReferenceLists()
         {
-            Assert.Equal(10, Get("api/geonet/mappings/").Select(m => (string)m["deviceType"]).Distinct().Count());
+            var mappings = Get("api/geonet/mappings/");
+            // Each by its main name, the name hosts are stored under.
+            Assert.Equal(new[] { "GeoNet", "AVW", "MEMS", "ThermString", "Node", "MUX", "LC2x1", "LC2x4", "LC2x16", "TiltTwoAxes" },
+                mappings.Select(m => (string)m["deviceType"]));
+            foreach (var flag in new[] { "isMems:MEMS", "isAddressableThermistor:ThermString", "isSupervisor:GeoNet", "isTiltTwoAxes:TiltTwoAxes" })
+                Assert.Equal(new[] { flag.Split(':')[1] }, mappings.Where(m => (bool)m[flag.Split(':')[0]]).Select(m => (string)m["deviceType"]));
+            Assert.Equal(PortalTimeZoneUtil.OutputTimezones().Select(z => z.Id), Get("api/geonet/timezones").Select(z => (string)z["Id"]));
             var units = Get("api/geonet/units/");
             Assert.Equal(Enum.GetValues(typeof(Units)).Length, units["UnitTypes"].Count());
             Assert.Equal(Enum.GetNames(typeof(UnitCategory)), units["UnitCategory"].Select(c => (string)c));
@@ -127,6 +134,22 @@ namespace Agent.Tests
             days.Value = "3";
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/settings/updateadvancedsettings", new[] { days }).StatusCode);
             Assert.Equal("3", (string)Get("api/geonet/settings").Single(s => (string)s["AppSetting"] == "RecollectDataRangeDays")["Value"]);
+
+            // The log filter follows its settings without a restart: Verbose entries pass while
+            // MaximumMessageLevel is Verbose, and stop when it is Warning again.
+            var log = ApplicationLog.GetDefault(null);
+            var file = Path.Combine(_dir, "agentLog.txt");
+            var writer = new TextFileLogWriter(file);
+            log.LogWriters.Add(writer);
+            ApplicationLog.InitDefault(log, _agent.Container.Resolve<ISettingsProvider>());
+            foreach (var level in new[] { "Warning", "Verbose", "Warning" })
+            {
+                var maximum = new Setting { Owner = "Agent.Core.Logging.MessageLevelLogFilter", AppSetting = "MaximumMessageLevel", Value = level, Serialized = "{}" };
+                Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/settings/updateadvancedsettings", new[] { maximum }).StatusCode);
+                log.AddEntry(new LogEntry(MessageLevel.Verbose, "JobsTests", "at " + level));
+            }
+            log.LogWriters.Remove(writer);
+            Assert.Equal(new[] { "JobsTests: at Verbose" }, File.ReadAllLines(file).Select(l => l.Substring(l.IndexOf("JobsTests"))));
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "api/geonet/settings", new Setting[0]).StatusCode);
         }
 

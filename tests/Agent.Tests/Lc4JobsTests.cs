@@ -8,7 +8,6 @@ using Agent.Core.SensorNetworks;
 using Agent.GeoNet;
 using Agent.GeoNet.General;
 using Agent.GeoNet.HttpApi.DTO;
-using Agent.GeoNet.LC2;
 using Agent.GeoNet.LC4;
 using GarveVio.LC4.Proxy;
 using Newtonsoft.Json;
@@ -27,6 +26,7 @@ namespace Agent.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "agent-lc4-" + Guid.NewGuid().ToString("N"));
         private readonly AgentHarness _agent = new AgentHarness();
         private readonly Guid _host;
+        private readonly LCSensorHostDto _dto;
 
         public Lc4JobsTests()
         {
@@ -35,18 +35,15 @@ namespace Agent.Tests
             // The stand-in LC4 (serial 4001, VW4_TH4) on a loopback port of this test's own.
             var port = _agent.StartStandIn("Loggers", "lc4=127.0.0.1:{0}");
 
-            // The host as the lc4s default makes it, stored with its default sensors.
+            // The host as the lc4s default makes it, filled in and created through PUT lc4s.
             Call(HttpMethod.Put, "api/geonet/projects", new { Name = "Dam" });
             var projectId = (Guid)Get("api/geonet/projects").Single()["Id"];
-            var dto = JsonConvert.DeserializeObject<LCSensorHostDto>(Get($"api/geonet/lc4s/project/{projectId}/getdefaultlc4").ToString());
-            dto.HostId = _host = Guid.NewGuid();
-            dto.Name = "lc4";
-            dto.SerialNumber = "4001";
-            dto.DeviceType = DeviceType.LC4_VW4_TH4.ToString();
-            dto.Connection = "127.0.0.1:" + port;
-            var host = dto.ToLcSensorHostInfo(null);
-            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
-            SensorCreator.CreateDefaultSensors(host, _agent.Container.Resolve<IGeonetSensorInfoRepository>(), _agent.Container.Resolve<IGeoNetSeriesAssignmentInfoRepository>());
+            _dto = JsonConvert.DeserializeObject<LCSensorHostDto>(Get($"api/geonet/lc4s/project/{projectId}/getdefaultlc4").ToString());
+            _dto.Name = "lc4";
+            _dto.SerialNumber = "4001";
+            _dto.DeviceType = DeviceType.LC4_VW4_TH4.ToString();
+            _dto.Connection = "127.0.0.1:" + port;
+            _host = JsonConvert.DeserializeObject<Guid>(Call(HttpMethod.Put, "api/geonet/lc4s", _dto));
         }
 
         public void Dispose()
@@ -243,11 +240,14 @@ namespace Agent.Tests
         }
 
         [Fact]
-        public void DeletesTheHostAndRefusesALoggerWithAnotherSerialNumber()
+        public void UpdatesTheHostButNotItsTypeDeletesItAndRefusesALoggerWithAnotherSerialNumber()
         {
-            var host = Host();
-            host.SerialNumber = "4002";
-            _agent.Container.Resolve<ISensorHostInfoRepository>().UpsertHostInfo(host);
+            _dto.HostId = _host;
+            _dto.SerialNumber = "4002";
+            Call(HttpMethod.Put, "api/geonet/lc4s", _dto);
+            _dto.DeviceType = DeviceType.LC4_VW8.ToString();
+            Assert.Contains("device type should never be changed", Call(HttpMethod.Put, "api/geonet/lc4s", _dto, fails: true));
+            Assert.Equal(DeviceType.LC4_VW4_TH4.ToString(), Host().DeviceType);
             Assert.Contains("LC4 serial number '4001' does not match configured serial number '4002'", Refused("setid/{0}"));
             Call(HttpMethod.Delete, "api/geonet/lc4s/{0}");
             Assert.Null(_agent.Container.Resolve<ISensorHostInfoRepository>().GetHostInfo(_host));

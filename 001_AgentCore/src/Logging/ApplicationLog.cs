@@ -23,7 +23,8 @@ namespace Agent.Core.Logging
 
         /// <summary>
         /// Applies the settings of the filters named in SettingsDefaults: the message level filter,
-        /// the white and black source filters and the communications filter.
+        /// the white and black source filters and the communications filter. The filters read the
+        /// settings as each entry is filtered, so a changed setting applies to the next entry.
         /// </summary>
         public static void InitDefault(IApplicationLog applicationLog, ISettingsProvider settings)
         {
@@ -34,21 +35,15 @@ namespace Agent.Core.Logging
             Func<string, bool> enabled = owner => string.Equals(get(owner, "IsEnabled"), "true", StringComparison.OrdinalIgnoreCase);
             Func<string, string[]> tokens = owner => (get(owner, "SourceFilterTokens") ?? "")
                 .Split(new[] { ',', ';', ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            Func<LogEntry, string, bool> named = (e, owner) => tokens(owner).Any(t => (e.Source ?? "").Contains(t));
 
-            var filters = new List<Func<LogEntry, bool>>();
-            if (enabled("MessageLevelLogFilter") && Enum.TryParse(get("MessageLevelLogFilter", "MaximumMessageLevel"), out MessageLevel maximum))
-                filters.Add(e => e.Level <= maximum);
-            if (enabled("WhiteSourceLogFilter"))
+            log.Filters = new List<Func<LogEntry, bool>>
             {
-                var white = tokens("WhiteSourceLogFilter");
-                filters.Add(e => white.Any(t => (e.Source ?? "").Contains(t)));
-            }
-            foreach (var owner in new[] { "BlackSourceLogFilter", "BlackCommFilter" }.Where(enabled))
-            {
-                var black = tokens(owner);
-                filters.Add(e => !black.Any(t => (e.Source ?? "").Contains(t)));
-            }
-            log.Filters = filters;
+                e => !enabled("MessageLevelLogFilter") || !Enum.TryParse(get("MessageLevelLogFilter", "MaximumMessageLevel"), out MessageLevel maximum)
+                     || e.Level <= maximum,
+                e => !enabled("WhiteSourceLogFilter") || named(e, "WhiteSourceLogFilter"),
+                e => !new[] { "BlackSourceLogFilter", "BlackCommFilter" }.Where(enabled).Any(owner => named(e, owner))
+            };
         }
 
         public static void SetGlobalLogger(ILogWriter logWriter)

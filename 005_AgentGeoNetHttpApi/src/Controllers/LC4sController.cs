@@ -45,6 +45,14 @@ namespace Agent.GeoNet.HttpApi.Controllers
             return new LCSensorHostDto(projectId, HostType.LogCan4);
         }
 
+        [Route("")]
+        public Guid PutLC4(LCSensorHostDto lcDto)
+        {
+            var deviceType = GeoNetSensorHostInfo.HostDeviceType(lcDto.DeviceType);
+            var typeInfo = LC4DeviceTypeInfo.LC4DeviceTypeToTypeInfo[deviceType];
+            return PutLC(lcDto, typeInfo);
+        }
+
         [Route("lc4currentdata/{hostId:Guid}")]
         public LCCurrentDataDto GetLC4CurrentData(Guid hostId)
         {
