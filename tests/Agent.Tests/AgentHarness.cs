@@ -117,6 +117,11 @@ namespace Agent.Tests
         {
             if (port == 0)
                 port = FreePort();
+            // The stand-ins take readings on the clock's 10-minute marks; a test that counts them
+            // starts clear of the next mark.
+            var toMark = 600 - DateTime.UtcNow.TimeOfDay.TotalSeconds % 600;
+            if (toMark < 45)
+                Thread.Sleep(TimeSpan.FromSeconds(toMark + 1));
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", name, "bin", "Release", "net48", name + ".exe");
             var process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" " + string.Format(arguments, port)) { UseShellExecute = false, RedirectStandardOutput = true });
             _standIns.Add(process);
