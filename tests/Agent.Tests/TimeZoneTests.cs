@@ -22,6 +22,9 @@ namespace Agent.Tests
             Assert.Equal(new DateTime(2026, 1, 1, 12, 0, 0), PortalTimeZoneUtil.TZtoUtc(new DateTime(2026, 1, 1, 4, 0, 0), "Pacific Time"));
             // A southern zone has its daylight saving time across the new year.
             Assert.Equal(new DateTime(2026, 1, 1, 23, 0, 0), PortalTimeZoneUtil.UtctoTZ(new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc), "Canberra, Melbourne, Sydney"));
+            // Lisbon keeps UTC in winter; Eastern Time kept daylight saving time in 2000, when Indiana had none.
+            Assert.Equal(new DateTime(2026, 1, 1, 12, 0, 0), PortalTimeZoneUtil.UtctoTZ(new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc), "Lisbon"));
+            Assert.Equal(new DateTime(2000, 7, 1, 8, 0, 0), PortalTimeZoneUtil.UtctoTZ(new DateTime(2000, 7, 1, 12, 0, 0, DateTimeKind.Utc), "Eastern Time"));
             // The machine's zone id may be an IANA id (Mono), which resolves through its Windows id.
             Assert.Equal("Pacific Time", PortalTimeZoneUtil.ReturnPortalTimezone("America/Los_Angeles"));
         }
