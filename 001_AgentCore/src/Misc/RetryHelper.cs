@@ -57,8 +57,7 @@ namespace Agent.Core.Misc
         public static void RetryOnException(Action mainAction, int maxRetries, int intervalBetweenRetries_mS)
         {
             // maxRetries counts total attempts: 3 allows up to 3 calls, with sleeps only between
-            // them. With maxRetries of 0 or less, one failure decrements past zero without
-            // rethrowing, and the method returns normally.
+            // them. With maxRetries of 0 or less, the first failure is rethrown at once.
             do
             {
                 try
@@ -70,7 +69,7 @@ namespace Agent.Core.Misc
                 {
                     // If we reach the maximum number of failures, rethrow the exception for the caller to handle.
                     // This is usefull for anyone using this function as they can decide on a further course of action.
-                    if (--maxRetries == 0)
+                    if (--maxRetries <= 0)
                     {
                         Console.WriteLine(e);
                         // A bare throw keeps the original stack trace.
@@ -124,7 +123,7 @@ namespace Agent.Core.Misc
                 {
                     // If we reach the maximum number of failures, rethrow the exception for the caller to handle.
                     // This is usefull for anyone using this function as they can decide on a further course of action.
-                    if (--maxRetries == 0)
+                    if (--maxRetries <= 0)
                     {
                         Console.WriteLine(e);
                         throw;
@@ -165,7 +164,7 @@ namespace Agent.Core.Misc
                 {
                     // If we reach the maximum number of failures, rethrow the exception for the caller to handle.
                     // This is usefull for anyone using this function as they can decide on a further course of action.
-                    if (--maxRetries == 0)
+                    if (--maxRetries <= 0)
                     {
                         throw;
                     }
