@@ -76,7 +76,14 @@ namespace Agent.GeoNet
                         var hostSubType = host.HostInfo.HostSubType;
                         var hostDevicetype = host.HostInfo.DeviceType;
                         var hostId = host.HostInfo.HostId;
-                        RecordOneAggregate(aggregator, hostName, hostSubType, hostDevicetype, hostId);
+                        try
+                        {
+                            RecordOneAggregate(aggregator, hostName, hostSubType, hostDevicetype, hostId);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogWriter.AddEntry(new LogEntry(MessageLevel.Error, ThisClassName, $"Recording readings for host {hostName} failed: {ex}"));
+                        }
                     }
                 } //foreach (var service in services)
             } //try
