@@ -42,8 +42,8 @@ namespace Agent.GeoNet.ExportWriter
         public DateTime LastRecordDateTime()
         {
             // Only the first field of the last line is read. If the file ends in a header line or
-            // a blank line, DateTime.Parse throws FormatException, which this catch does not
-            // handle.
+            // a blank line, DateTime.Parse throws FormatException, and every time is treated as
+            // new.
             if (File.Exists(filePath))
             {
                 try
@@ -56,6 +56,10 @@ namespace Agent.GeoNet.ExportWriter
                 {
                     // Last() on an empty file throws InvalidOperationException, so every time is
                     // treated as new.
+                    return DateTime.MinValue;
+                }
+                catch (FormatException)
+                {
                     return DateTime.MinValue;
                 }
             }
@@ -73,10 +77,10 @@ namespace Agent.GeoNet.ExportWriter
             }
 
             string[] newHeader =quoted? BuildFileHeaderQCSV(seriesList): BuildFileHeaderPlain(seriesList);
-            string[] existingHeader = ReadFileHeaders();
-            int recordNumber = LastRecordNumber();
+            string[] existingHeader = appendFile ? ReadFileHeaders() : new string[4];
+            int recordNumber = appendFile ? LastRecordNumber() : 0;
 
-            DateTime lastDateTime = LastRecordDateTime();
+            DateTime lastDateTime = appendFile ? LastRecordDateTime() : DateTime.MinValue;
 
             var seriesDateRanges = GetSeriesDateRanges(seriesList);
             using (StreamWriter filestream = new StreamWriter(filePath, appendFile))
