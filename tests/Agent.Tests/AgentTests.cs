@@ -194,7 +194,7 @@ namespace Agent.Tests
             var quoted = Path.Combine(_dir, "LC-B.csv");
             new LCExportWriter("Dam", new LCSensorHostInfo { Name = "LC-B" }, 60, false, false, LCExportService.FileFormat.CSV,
                 LCExportService.DateFormat.ISO, LCExportService.TimeFormat.HHMM, ";", true, quoted, true).WriteDataFile(series.Skip(3).ToList());
-            Assert.Equal("\"LC-B\";\"" + t1.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + "\";\"2000.123\";\"20.50\";\"41\"", File.ReadLines(quoted).First());
+            Assert.Equal("\"LC-B\";\"" + t1.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + "\";\"\";\"\";\"\";\"2000.123\";\"20.50\";\"41\"", File.ReadLines(quoted).First());
         }
 
         [Fact]

@@ -444,13 +444,13 @@ namespace Agent.GeoNet.ExportWriter
 					case LCExportService.DateFormat.SERIAL:
 						dateTime = new DateTime(1900, 1, 1);
 						// The serial day count is in token 2, after the name and year.
-						dateTime = dateTime.AddDays(Single.Parse(tokens[2]));
+						dateTime = dateTime.AddDays(Double.Parse(tokens[2]));
 						break;
 					case LCExportService.DateFormat.SERIAL_X:
 						dateTime = new DateTime(1900, 1, 1);
 						// SERIAL_X counts from two days before 1900-01-01, matching the -2 day
 						// offset in GetDateTimeFields.
-						dateTime = dateTime.AddDays(Single.Parse(tokens[2]) - 2.0);
+						dateTime = dateTime.AddDays(Double.Parse(tokens[2]) - 2.0);
 						break;
 					case LCExportService.DateFormat.YEAR_DOY:
 						dateTime = new DateTime(Int32.Parse(tokens[i++]), 1, 1);
@@ -557,8 +557,8 @@ namespace Agent.GeoNet.ExportWriter
 			private readonly List<Int32> ReadingIndices;
 			private readonly List<Int32> ThermistorIndices;
 			/// <summary>
-			/// Holds only the single-instance node series that were found; a missing one is left
-			/// out of the row instead of leaving an empty column.
+			/// Holds the single-instance node series indices; a missing one is kept as -1 and
+			/// written as an empty column so the row matches the header.
 			/// </summary>
 			private List<Int32> NodeIndices = new List<Int32>();
 
@@ -598,7 +598,7 @@ namespace Agent.GeoNet.ExportWriter
 				ThermistorIndices = GetSensorIndices(global::GarveVio.Api.SeriesDescriptors.Calculation.Therm);
 
 				// check for any unknown ids
-				if ((NodeIndices.Count + ReadingIndices.Count + ThermistorIndices.Count + 1) != seriesList.Count)
+				if ((NodeIndices.Count(n => n >= 0) + ReadingIndices.Count + ThermistorIndices.Count + 1) != seriesList.Count)
 				{
 					throw new ApplicationException("LCExportWriter DataWriter(): number of fields to be written <> number of datasets");
 				}
@@ -611,10 +611,7 @@ namespace Agent.GeoNet.ExportWriter
 			private void AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation c)
 			{
 				Int32 idx = GetSensorIndex(c);
-				if (idx >= 0)
-				{
-					NodeIndices.Add(idx);
-				}
+				NodeIndices.Add(idx);
 			}
 
 			/// <summary>
