@@ -154,6 +154,14 @@ namespace Agent.Tests
             AgentHarness.WaitFor(() => (int)Get("api/geonet/networks/historyProgress"), done => done == 3, 30);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, "api/geonet/networks/saveexport?path=" + Uri.EscapeDataString(saved)).StatusCode);
             Assert.Equal(lines, File.ReadAllLines(saved).Take(lines.Length));
+
+            // A gage named with a letter of two bytes in UTF-8 comes back whole.
+            var gage = Get($"api/geonet/sensors/{nodeId}/getSensorsForNode").First(s => (string)s["SeriesDescript"]["Id"] == "Reading");
+            gage["Name"] = gage["SeriesDescript"]["DisplayName"] = "Piézo";
+            Send(HttpMethod.Put, "api/geonet/sensors/updateSensor", gage);
+            var renamed = history();
+            Assert.Contains("3001_Piézo", renamed);
+            Assert.DoesNotContain("\0", renamed);
         }
 
         [Fact]

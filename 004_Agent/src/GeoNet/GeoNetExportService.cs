@@ -235,10 +235,10 @@ namespace Agent.GeoNet
                         }
 
                         var data = new char[bytesNeeded];
-                        // Read counts chars, not bytes, so with multibyte text the tail of the
-                        // buffer can stay as null chars.
-                        streamReader.Read(data, 0, data.Length);
-                        FileContentsStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(data));
+                        // Read counts chars, not bytes, so with multibyte text fewer chars than the
+                        // buffer holds come back; only those are encoded.
+                        var charsRead = streamReader.Read(data, 0, data.Length);
+                        FileContentsStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(data, 0, charsRead));
                     }
                     ++HostsExportedSoFar;
                 }
