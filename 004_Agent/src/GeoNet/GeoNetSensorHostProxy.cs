@@ -85,8 +85,8 @@ namespace Agent.GeoNet
                 new LogEntry(MessageLevel.Debug, ThisClassName,
                     $"got {fullDataReadings.Count} readings from node {HostInfo.SerialNumber}"));
 
-            // Returns false on both paths, even when readings were received.
-            return false;
+            // Returns true when readings were received.
+            return true;
         }
 
         public DateTime LastGoodCommunicationTime { get; private set; }
