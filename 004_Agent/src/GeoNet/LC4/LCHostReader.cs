@@ -58,6 +58,7 @@ namespace Agent.GeoNet.LC4
             ApplicationLog.UseGlobalLogger(MessageLevel.Trace, "LCHostReader", $"GetReading entered for host '{HostInfo.Name}'");
 
             bool result;
+            uint lastStoredArray = Download.LastReadArray;
             try
             {
                 using (ILCProxy psudoLC = GeoNetFactory.LCProxyFactory(HostInfo))
@@ -125,9 +126,9 @@ namespace Agent.GeoNet.LC4
                                 Download.LastReadArray = arrayData.ArrayNum;
                             }
 
-                            // Advances by the requested count, not by how many arrays came back,
-                            // so a short batch makes the next request skip ahead.
-                            iNextArrayToRead += iCountToRead;
+                            // Continues after the last array actually returned, so a short batch
+                            // does not make the next request skip ahead.
+                            iNextArrayToRead = Download.LastReadArray + 1;
                             iRemainingUnread -= iCountToRead;
 
                             ApplicationLog.UseGlobalLogger(MessageLevel.Trace, "LCHostReader", $"remaining unread after loop {iRemainingUnread}");
@@ -136,9 +137,10 @@ namespace Agent.GeoNet.LC4
 
 
                         // Readings are stored only after the loop ends. An exception in any batch
-                        // loses every reading gathered so far in this call, while the record
-                        // written in the catch block carries the already advanced LastReadArray.
+                        // loses every reading gathered so far in this call, so the record
+                        // written in the catch block carries the last stored LastReadArray.
                         _readingRepository.UpsertReadings(dataReadings);
+                        lastStoredArray = Download.LastReadArray;
 
                         Download.NumberOfArraysRead += (uint)dataReadings.Count;
                         UpdateGoodDownload();
@@ -162,6 +164,7 @@ namespace Agent.GeoNet.LC4
                 // this poll stopped.
                 if (Download != null)
                 {
+                    Download.LastReadArray = lastStoredArray;
                     Download.LastUpdated = DateTime.UtcNow;
                     Download.Message = "Exception polling LC: " + e.Message;
                     _networkRepository.UpsertDownloadInfo(Download);
