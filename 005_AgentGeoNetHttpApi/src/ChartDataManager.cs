@@ -108,7 +108,7 @@ namespace Agent.GeoNet.HttpApi
                 // Each series adds the previous accumulated series by position, using Zip. Both
                 // lists come from the same intersected timestamps, so positions correspond, and
                 // Zip truncates to the shorter list. A null on either side gives null.
-                if (previousPoints.Points.Count > 0)
+                if (accumulate && previousPoints.Points.Count > 0)
                     points.Points = points.Points.Zip(previousPoints.Points, (first, second) => new[] { first[0], (first[1] != null && second[1] != null) ? first[1] + second[1] : null }).ToList();
                 var sensor = chartSeriesDto.ChartWithSensors.GetSensorByAssignmentId(points.AssignmentId);
                 points.Alerts = GetAlertsForSensor(sensor, dataSeries.DataSeries.History, false)
@@ -524,7 +524,7 @@ namespace Agent.GeoNet.HttpApi
             // The candidate span is split into 8 equal intervals, giving at most one line per
             // interval. Intervals with no candidate produce no line, so fewer than 8 lines can be
             // returned.
-            var targetInterval = new TimeSpan((rangeEndUtc.Ticks - rangeStartUtc.Ticks) / 8);
+            var targetInterval = new TimeSpan(Math.Max(1, (rangeEndUtc.Ticks - rangeStartUtc.Ticks) / 8));
             for (var lineIndex = 0; lineIndex < 8; lineIndex++)
             {
                 var targetTime = rangeStartUtc.AddTicks(targetInterval.Ticks * lineIndex);
@@ -535,7 +535,7 @@ namespace Agent.GeoNet.HttpApi
                     continue;
                 }
                 // Up to 5 attempts are made per interval. The retarget moves halfway toward the
-                // last candidate, which can pick the same candidate again.
+                // last candidate, and a candidate that gave an invalid series is not tried again.
                 for (var retryCount = 0; retryCount < 5; retryCount++)
                 {
                     var bestCandidate = bestCandidates.OrderBy(t => Math.Abs((t.TimeStamp - targetTime).Ticks))
@@ -545,6 +545,12 @@ namespace Agent.GeoNet.HttpApi
                     if (IsValidSeries(observations))
                     {
                         observationsForLines.Add(observations);
+                        break;
+                    }
+
+                    bestCandidates.Remove(bestCandidate);
+                    if (!bestCandidates.Any())
+                    {
                         break;
                     }
 
