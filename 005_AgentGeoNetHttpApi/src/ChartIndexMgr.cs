@@ -244,6 +244,10 @@ namespace Agent.GeoNet.HttpApi
                 int numPoints = dswSensor.DataSeries.History.Count;
                 dswSensor.NumberOfPoints = numPoints;
                 _numberPoints += numPoints;
+                if (_dataPoint == null && _index < _numberPoints)
+                {
+                    AdvanceIndex(0);
+                }
             }
 
             public double Elevation()
