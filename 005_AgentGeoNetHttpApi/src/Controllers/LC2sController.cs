@@ -525,10 +525,16 @@ namespace Agent.GeoNet.HttpApi.Controllers
                 bool wasLogging = proxy.GetLogging();
                 if (wasLogging)
                     proxy.SetLogging(false);
-                batteries.Add(proxy.GetMainVoltage());
-                batteries.Add(proxy.GetLithiumVoltage());
-                if (wasLogging)
-                    proxy.SetLogging(true);
+                try
+                {
+                    batteries.Add(proxy.GetMainVoltage());
+                    batteries.Add(proxy.GetLithiumVoltage());
+                }
+                finally
+                {
+                    if (wasLogging)
+                        proxy.SetLogging(true);
+                }
             }
 
             return batteries;
@@ -617,9 +623,15 @@ namespace Agent.GeoNet.HttpApi.Controllers
                     proxy.SetLogging(false);
                     Thread.Sleep(1000);
                 }
-                proxy.SetCurrentTime(DateTime.Now);
-                if (logging)
-                    proxy.SetLogging(true);
+                try
+                {
+                    proxy.SetCurrentTime(DateTime.Now);
+                }
+                finally
+                {
+                    if (logging)
+                        proxy.SetLogging(true);
+                }
                 if(logging != proxy.GetLogging())
                     throw new ApplicationException("USERREMINDER Please check that the logger is in the desired state. The logger was active while trying to set the time.");
             }
