@@ -211,6 +211,16 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void MovesThePointersToTheEndBeforeTheFirstDownload()
+        {
+            Put("setid/{0}");
+            Put("pointerstoend/{0}");
+            Assert.Equal(14489, (int)Lc4("pollstatus/{0}")["LastReadArray"]);
+            using (var device = Device())
+                Assert.Equal(0u, device.GetUnreadArraysCount(14490));
+        }
+
+        [Fact]
         public void PollsOnTheDownloadScheduleAndCancelsAQueuedPoll()
         {
             Log();

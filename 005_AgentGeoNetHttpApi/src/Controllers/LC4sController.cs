@@ -409,8 +409,10 @@ namespace Agent.GeoNet.HttpApi.Controllers
 
                 // The stored download record must move to the same read pointer as the logger, or
                 // the next download would start from the old position. A host with no download
-                // record makes this throw after the logger has already been written.
+                // record yet gets a new one.
                 var download = _downloadRepository.GetDownloadInfo(hostId);
+                if (download == null)
+                    download = new Download(hostId);
                 download.LastReadArray = readPointerValue;
 
                 download.LastUpdated = DateTime.UtcNow;
