@@ -228,9 +228,8 @@ namespace Agent.GeoNet.HttpApi.Controllers
             //If any of the series don't get that timestamp, insert a new datapoint of a null value. 
 
             var maxDataPoints = dataSeries.Max(ds => ds.History.Count);
-            // maxDataPoints is fixed before the loop runs. Inserts can push a series past that
-            // count, so trailing points beyond the original maximum are never checked for
-            // alignment.
+            // maxDataPoints is recomputed after each index, because inserts can push a series
+            // past the earlier count and those trailing points still need alignment.
             for (int iPoint = 0; iPoint < maxDataPoints; iPoint++)
             {
                 // This takes the earliest timestamp among the series that still have a point at
@@ -244,6 +243,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                     if (ds.History.Count <= iPoint || ds.History[iPoint].TimeStamp > dt)
                         ds.History.Insert(iPoint, new DataPoint { Data = null, ReadingId = 0, ArrayNumber = 0, TimeStamp = dt });
                 }
+                maxDataPoints = dataSeries.Max(ds => ds.History.Count);
             }
         }
     }
