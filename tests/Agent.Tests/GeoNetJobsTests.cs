@@ -161,6 +161,9 @@ namespace Agent.Tests
             Assert.InRange(DateTimeOffset.Parse(tokyo).UtcDateTime, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
             var live = Get($"api/geonet/networks/liveinfo?networkAddress=127.0.0.1:{port}&serialNumber=3000");
             Assert.Equal(540, (int)live["Settings"]["UtcOffsetMinutes"]);
+            // A network that can't be reached is no success.
+            network["Address"] = "127.0.0.1:1";
+            Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "api/geonet/networks/SetTime", network).StatusCode);
 
             // An update renames the network and writes its new scan rate to the supervisor.
             live["Name"] = "South";

@@ -96,7 +96,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             catch (Exception e)
             {
                 _result = BadRequest("SetNetworkTime failed: " + e.Message);
-                return updatedNetwork;
+                throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.BadRequest, "SetNetworkTime failed: " + e.Message));
             }
         }
 
@@ -233,7 +233,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                 ExportQuotes = true,
                 DownloadSchedule = new ScheduleDto(),
                 ExportSchedule = new ScheduleDto(),
-                TimezoneId = PortalTimeZoneUtil.customTimeZoneInfos.Find(o => o.Id.Equals(PortalTimeZoneUtil.ReturnPortalTimezone(TimeZoneInfo.Local.Id))).Id,
+                TimezoneId = PortalTimeZoneUtil.customTimeZoneInfos.Find(o => o.Id.Equals(PortalTimeZoneUtil.ReturnPortalTimezone(TimeZoneInfo.Local.Id)))?.Id,
             };
         }
         //convert tzId to UTC offset
@@ -257,7 +257,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         {
             foreach (var t in PortalTimeZoneUtil.OutputTimezones())
             {
-                if ((Int16)t.BaseUtcOffset.TotalMinutes == utcOffset)
+                if ((Int16)t.GetUtcOffset(DateTime.UtcNow).TotalMinutes == utcOffset)
                 {
                     return t.Id;
                 }
@@ -382,7 +382,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         {
             if (String.IsNullOrEmpty(newNetwork.TimezoneId))
             {
-                newNetwork.TimezoneId = PortalTimeZoneUtil.GetCurrentTimezoneInfo().Id;
+                newNetwork.TimezoneId = PortalTimeZoneUtil.GetCurrentTimezoneInfo()?.Id;
             }
             // Don't allow the same serial number to be stored in the database in two networks
             var existingNetwork = _geoNetworkInfoRepository.GetAllNetworkInfos().FirstOrDefault(net => net.SerialNumber == newNetwork.SerialNumber);
