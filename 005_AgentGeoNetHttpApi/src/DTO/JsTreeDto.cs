@@ -23,12 +23,12 @@ namespace Agent.GeoNet.HttpApi.DTO
         {
             try {
                  text = fsi.Name.Replace("\\", ""); //get the last part of the file path and remove backslash
-                 FileAttributes attr = File.GetAttributes(fsi.ToString());
+                 FileAttributes attr = File.GetAttributes(fsi.FullName);
                  children = new List<JsTreeDto>();
 
                  // Listing directories here throws for a non-directory path, before the attribute
                  // check runs.
-                 List<string> Files = new List<string>(Directory.EnumerateDirectories(fsi.ToString()));
+                 List<string> Files = new List<string>(Directory.EnumerateDirectories(fsi.FullName));
                  
                  if (attr.HasFlag(FileAttributes.Directory)) { //its a folder, so make a new jstreedto
                           DirectoryInfo di = fsi as DirectoryInfo;
