@@ -201,13 +201,14 @@ namespace Agent.GeoNet.HttpApi.DTO
                 var sensorInfoToUnitsMap = sensorInfos.ToDictionary(s => s.SensorInfoId, s => s.OutputUnits);
                 foreach (var alert in alertsThatApply)
                 {
-                    // Each alert's faults are added to the same list, so only the last fault added
-                    // so far gets this alert's SoundAlarm.
-                    justDisplayFaults.AddRange(alert.CheckFaults(sensorInfoToUnitsMap[alert.SensorInfoId], series.History));
-                    if (justDisplayFaults.Count > 0)
+                    // Each fault this alert yields gets this alert's SoundAlarm before it is added
+                    // to the shared list.
+                    var alertFaults = alert.CheckFaults(sensorInfoToUnitsMap[alert.SensorInfoId], series.History).ToList();
+                    foreach (var fault in alertFaults)
                     {
-                        justDisplayFaults[justDisplayFaults.Count - 1].SoundAlarm = alert.SoundAlarm;
+                        fault.SoundAlarm = alert.SoundAlarm;
                     }
+                    justDisplayFaults.AddRange(alertFaults);
                 }
                 var exInstance = new ChannelDescriptionHistoryAlertsDto
                 {
