@@ -48,7 +48,7 @@ namespace Agent.GeoNet.HttpApi.DTO
 		/// </summary>
 		private string CheckValue(string name, RadioValueDto valueDto)
 		{
-			if (valueDto.Value == null)
+			if (valueDto?.Value == null)
 			{
 				return "'" + name + "' must have a value";
 			}
