@@ -493,20 +493,21 @@ namespace Agent.GeoNet.HttpApi
             // serial number is escaped, and null becomes an empty query value.
             string tempURI = "http://calibration.example/apiv1/" + tempSensorType + "/?sn=" + Uri.EscapeDataString(sensorNumber ?? string.Empty);
 
-            // The HttpClient is static and shared by every request. Clearing and re-adding Accept
-            // on its default headers therefore touches state other concurrent calls also read.
-            httpClient.DefaultRequestHeaders.Accept.Clear( );
-            httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json") );
+            // The HttpClient is static and shared by every request, so the Accept header is set
+            // on each request message rather than on its default headers.
+            var request = new HttpRequestMessage(HttpMethod.Get, tempURI);
+            request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json") );
 
-            response = await httpClient.GetAsync( tempURI );
+            response = await httpClient.SendAsync( request );
 
             // Any status other than 404 ends the search, including server errors, which then
-            // surface from EnsureSuccessStatusCode. If every type answers 404, the last 404
-            // reaches EnsureSuccessStatusCode too.
+            // surface from EnsureSuccessStatusCode. If every type answers 404, null is returned.
             if (response.StatusCode != System.Net.HttpStatusCode.NotFound)
                break;
          }
 
+         if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            return null;
          response.EnsureSuccessStatusCode();
          return await response.Content.ReadAsStringAsync();
       }
