@@ -159,7 +159,7 @@ namespace Agent.GeoNet.Sqlite
                     // The machine's local zone is mapped to the portal's naming, and the matching
                     // entry is looked up in the portal list.
                     i.TimezoneId = PortalTimeZoneUtil.customTimeZoneInfos.Find(
-                        o => o.Id.Equals(PortalTimeZoneUtil.ReturnPortalTimezone(TimeZoneInfo.Local.Id))).Id;
+                        o => o.Id.Equals(PortalTimeZoneUtil.ReturnPortalTimezone(TimeZoneInfo.Local.Id)))?.Id;
                     UpsertNetworkInfo(i);
                 }
             }
@@ -921,9 +921,9 @@ namespace Agent.GeoNet.Sqlite
                         {
                             var assignmentInfo = new GeoNetSeriesAssignmentInfo();
                             assignmentInfo.Id = int.Parse(dataReader[0].ToString());
-                            // Any value other than "0" counts as attached here, unlike the
-                            // bool.Parse used in GetAllSeriesAssignmentInfos.
-                            assignmentInfo.CurrentlyAttached = dataReader[1].ToString() != "0" ? true : false;
+                            // The value is converted whether the reader returns a bool or a
+                            // number, unlike the bool.Parse used in GetAllSeriesAssignmentInfos.
+                            assignmentInfo.CurrentlyAttached = Convert.ToBoolean(dataReader[1]);
                             assignmentInfo.SensorId = Guid.Parse(dataReader[2].ToString());
                             assignmentInfo.NodeId = Guid.Parse(dataReader[3].ToString());
                             assignmentInfo.SensorKey = dataReader[4].ToString();
@@ -961,7 +961,7 @@ namespace Agent.GeoNet.Sqlite
                         {
                             var assignmentInfo = new GeoNetSeriesAssignmentInfo();
                             assignmentInfo.Id = int.Parse(dataReader[0].ToString());
-                            assignmentInfo.CurrentlyAttached = dataReader[1].ToString() != "0" ? true : false;
+                            assignmentInfo.CurrentlyAttached = Convert.ToBoolean(dataReader[1]);
                             assignmentInfo.SensorId = Guid.Parse(dataReader[2].ToString());
                             assignmentInfo.NodeId = Guid.Parse(dataReader[3].ToString());
                             assignmentInfo.SensorKey = dataReader[4].ToString();
@@ -1437,7 +1437,7 @@ namespace Agent.GeoNet.Sqlite
             return new GeoNetSeriesAssignmentInfo()
             {
                 Id = int.Parse(reader["Id"].ToString()),
-                CurrentlyAttached = reader["CurrentlyAttached"].ToString() == "0" ? false : true,
+                CurrentlyAttached = Convert.ToBoolean(reader["CurrentlyAttached"]),
                 SensorId = Guid.Parse(reader["SensorId"].ToString()),
                 NodeId = Guid.Parse(reader["HostId"].ToString()),
                 SensorKey = reader["SensorKey"].ToString(),
