@@ -215,9 +215,9 @@ namespace GarveVio.LC4.Proxy.StorageClasses
         }
 
         /// <summary>
-        /// Uses local time, while DateAndTime reads the fields back as UTC.
+        /// Uses UTC time, matching DateAndTime, which reads the fields back as UTC.
         /// </summary>
-        public LC4CurrentDateTimeField() : this(DateTime.Now) { }
+        public LC4CurrentDateTimeField() : this(DateTime.UtcNow) { }
 
         public DateTime DateAndTime
         {
