@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Linq;
+using System.Globalization;
 using System.Collections.Generic;
 using Agent.Core.Settings;
 using ProtocolHelper.TCP;
@@ -477,8 +478,8 @@ namespace Caltetix.Server
                 ApplicationLog.UseGlobalLogger(MessageLevel.Error, ThisClassName, ex.Message);
             }
 
-            // Any timestamp present in two series makes ToDictionary throw.
-            return bulkObservations.ToDictionary(obs => obs.time, obs => obs.value);
+            // A timestamp present in two series keeps a single value.
+            return bulkObservations.GroupBy(obs => obs.time).ToDictionary(g => g.Key, g => g.First().value);
         }
 
         public static Dictionary<DateTime, double> GetObservationsOnly (DataSeriesParams parameters, int count, bool ascending)
@@ -593,7 +594,7 @@ namespace Caltetix.Server
                 string row = entry.Key.ToString("yyyy-MM-dd HH:mm");
                 foreach(string type in nodeTypes)
                 {
-                    row += "," + (entry.Value.ContainsKey(type) ? entry.Value[type].ToString() : ""); //add value or empty (for average down the column) if type not in that time grouping
+                    row += "," + (entry.Value.ContainsKey(type) ? entry.Value[type].ToString(CultureInfo.InvariantCulture) : ""); //add value or empty (for average down the column) if type not in that time grouping
                 }
                 sw.WriteLine(row);
             }
