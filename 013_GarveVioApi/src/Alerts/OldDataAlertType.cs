@@ -47,8 +47,19 @@ namespace GarveVio.Api.Alerts
                     faults.Add(fault);
                 }
             }
-            // An empty list throws here. Timestamps are compared against UtcNow, so they must be
+            // Timestamps are compared against UtcNow, so they must be
             // in UTC.
+            if (points.Count == 0)
+            {
+                faults.Add(new Fault()
+                               {
+                                   IsAcknowledge = true,
+                                   Message = String.Format("Data is older than {0} minutes", Variable),
+                                   Type = _displayName,
+                                   x = DateTime.UtcNow.GetJavascriptTicks()
+                               });
+                return faults;
+            }
             var previous = points.Last();
             var minutesSinceLastRead = (DateTime.UtcNow - previous.TimeStamp).TotalMinutes;
             if (minutesSinceLastRead > Variable)
