@@ -23,7 +23,7 @@ namespace GarveVio.Api.Converters
             {
                 // The cast to short reinterprets the count as signed, then hundredths of a degree
                 // C. For example, 65436 becomes -100, which is -1.00 °C.
-                var shortCounts = (short) counts;
+                var shortCounts = unchecked((short) (int) counts);
                 return TempInOutputUnits(shortCounts/100.0);
             }
             else
