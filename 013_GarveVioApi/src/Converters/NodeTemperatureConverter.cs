@@ -56,6 +56,7 @@ namespace GarveVio.Api.Converters
             {
                 // Older firmware sends an A/D count that is scaled against a 2.5 V reference and
                 // then run through the quadratic below.
+                if (counts == null) return null;
                 var volts = new BitsToVoltsConverter(SensorHost, Resolution, 2.5, SensorInfo).Convert((int) counts);
                 if (volts != null)
                     return NodeRawTemperatureToDegrees((double) volts);
