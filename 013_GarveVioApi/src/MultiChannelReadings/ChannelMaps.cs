@@ -31,6 +31,7 @@ namespace GarveVio.Api.MultiChannelReadings
 		/// so the add order there must match the enum order.
 		/// </summary>
 		private static List<List<RawDataLocation>> _masterList;
+		private static readonly object MasterListLock = new object();
 
 		public static readonly Dictionary<DeviceType, string> GeoNetDeviceTypeNames = new Dictionary<DeviceType, string>
 		{
@@ -208,11 +209,11 @@ namespace GarveVio.Api.MultiChannelReadings
 			Dictionary<ConfigInfo.FirmwareNodeType, DeviceType> mapFirmwareNodeTypeToDeviceType = new Dictionary<ConfigInfo.FirmwareNodeType, DeviceType>
 			{
 				{ ConfigInfo.FirmwareNodeType.Single, DeviceType.Node },
-				{ ConfigInfo.FirmwareNodeType.Mux, DeviceType.Node },
+				{ ConfigInfo.FirmwareNodeType.Mux, DeviceType.MUX },
 				{ ConfigInfo.FirmwareNodeType.Sixteen, DeviceType.MUX },
 				{ ConfigInfo.FirmwareNodeType.MEMS, DeviceType.AVW },
 				{ ConfigInfo.FirmwareNodeType.MEMSX, DeviceType.MEMS },
-				{ ConfigInfo.FirmwareNodeType.Supervisor, DeviceType.ThermString }
+				{ ConfigInfo.FirmwareNodeType.Supervisor, DeviceType.GeoNet }
 			};
 
 			if (!mapFirmwareNodeTypeToDeviceType.ContainsKey(nodeType))
@@ -297,11 +298,13 @@ namespace GarveVio.Api.MultiChannelReadings
 		}
 
 		/// <summary>
-		/// The null check and the assignment are not locked, so two threads arriving first can both
-		/// build the list.
+		/// The null check and the build run under one lock, so the list is built once and is
+		/// never seen while partly filled.
 		/// </summary>
 		private static void PopulateMasterList()
 		{
+			lock (MasterListLock)
+			{
 			if (_masterList != null)
 			{
 				return;
@@ -436,6 +439,7 @@ namespace GarveVio.Api.MultiChannelReadings
 
 			// MapIndex.LC2x16
 			_masterList.Add(OneLCType(16, 16));
+			}
 		}
 
 		private static List<RawDataLocation> SortByNameThenPartialIndex(List<RawDataLocation> list)
