@@ -410,7 +410,7 @@ namespace GarveVio.Api
                     // Wrap detection runs unless the AutomaticWrapReset setting says otherwise.
                     // The setting must parse as a bool, otherwise the parse error is converted and
                     // thrown.
-                    if (bool.Parse(_settings.GetSetting(ThisClassName, "AutomaticWrapReset", true.ToString())))
+                    if (bool.Parse(_settings?.GetSetting(ThisClassName, "AutomaticWrapReset", true.ToString()) ?? true.ToString()))
                     {
                         wasReset = CheckLastReadArrayResetCondition(arrayNumber, result);
                     }
@@ -465,7 +465,7 @@ namespace GarveVio.Api
                     }
                     // The default threshold is 50,000 arrays. The setting must parse as an int,
                     // and a parse failure is logged and treated as no wrap.
-                    var threshold = int.Parse(_settings.GetSetting(ThisClassName, "ExcessiveDataThreshold", 50e3.ToString()));
+                    var threshold = int.Parse(_settings?.GetSetting(ThisClassName, "ExcessiveDataThreshold", 50e3.ToString()) ?? 50e3.ToString());
                     if (_currentProxy.ArrayCountByNumber(arrayNumber) > threshold)
                     {
                         ApplicationLog.UseGlobalLogger(MessageLevel.Info, ThisClassName, ">>>>> high data count <<<<<");
