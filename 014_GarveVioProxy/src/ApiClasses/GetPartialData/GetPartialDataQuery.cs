@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using GarveVio.Proxy.ApiClasses.Configuration;
 
 namespace GarveVio.Proxy.ApiClasses.GetPartialData
@@ -37,8 +38,8 @@ namespace GarveVio.Proxy.ApiClasses.GetPartialData
 		{
 			// The "Z" is a literal letter, so the time is not converted; pass UTC values, e.g.
 			// 2024-01-02T03:04:05Z.
-			@params.startDate = start.ToString("yyyy-MM-ddTHH:mm:ssZ");
-			@params.endDate = stop.ToString("yyyy-MM-ddTHH:mm:ssZ");
+			@params.startDate = start.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+			@params.endDate = stop.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
 		}
 	}
 }
