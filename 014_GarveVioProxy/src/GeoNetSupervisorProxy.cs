@@ -218,11 +218,11 @@ namespace GarveVio.Proxy
                     return;
                 WriteProtectedMemory( ()=>
                                       {
-                                          // The casts truncate toward zero; an off time of 800 s
-                                          // is stored as 80000, which does not fit in a ushort and
-                                          // wraps.
+                                          // The casts truncate toward zero; an off time above
+                                          // 655.35 s does not fit in the register and is held at
+                                          // its largest value.
                                           MetaData.NormalOnTime  = (ushort) (value.OnTimeSeconds*1000.0);
-                                          MetaData.NormalOffTime = (ushort) (value.OffTimeSeconds*100.0);
+                                          MetaData.NormalOffTime = (ushort) Math.Min(value.OffTimeSeconds*100.0, ushort.MaxValue);
                                       } );
             }
         }
@@ -239,7 +239,7 @@ namespace GarveVio.Proxy
                 WriteProtectedMemory( ()=>
                                       {
                                           MetaData.DeployOnTime  = (ushort) (value.OnTimeSeconds*1000.0);
-                                          MetaData.DeployOffTime = (ushort) (value.OffTimeSeconds*100.0);
+                                          MetaData.DeployOffTime = (ushort) Math.Min(value.OffTimeSeconds*100.0, ushort.MaxValue);
                                       } );
             }
         }
@@ -383,8 +383,10 @@ namespace GarveVio.Proxy
                 if ( value.NormalNetworkDutySetting != null )
                 {
                     RadioDutyCycleNormal = value.NormalNetworkDutySetting;
-                    RadioDutyCycleDeploy = new NetworkDutyCycle(value.NormalNetworkDutySetting.OnTimeSeconds, 8.7);
+                    RadioDutyCycleDeploy = value.DeployNetworkDutySetting ?? new NetworkDutyCycle(value.NormalNetworkDutySetting.OnTimeSeconds, 8.7);
                 }
+                else if ( value.DeployNetworkDutySetting != null )
+                    RadioDutyCycleDeploy = value.DeployNetworkDutySetting;
                 // The time-zone offset and mode are always written, even when the other fields are
                 // left unset.
                 GlobalData.TimeZoneOffsetMinutes = value.UtcOffsetMinutes;

@@ -171,6 +171,14 @@ namespace Agent.Tests
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, $"api/geonet/networks/{id}", live).StatusCode);
             Assert.Equal("South", (string)Get($"api/geonet/networks/{id}")["Name"]);
             Assert.Equal(20, (int)Get($"api/geonet/networks/liveinfo?networkAddress=127.0.0.1:{port}&serialNumber=3000")["Settings"]["ScanRate"]);
+            // An off time past what the supervisor's register holds (655.35 s) is held at that, and
+            // the deploy duty cycle given is the one written.
+            live["Settings"]["NormalNetworkDutySetting"]["OffTimeSeconds"] = 700;
+            live["Settings"]["DeployNetworkDutySetting"]["OffTimeSeconds"] = 20;
+            Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Put, $"api/geonet/networks/{id}", live).StatusCode);
+            var duty = Get($"api/geonet/networks/liveinfo?networkAddress=127.0.0.1:{port}&serialNumber=3000")["Settings"];
+            Assert.Equal(655.35, (double)duty["NormalNetworkDutySetting"]["OffTimeSeconds"], 2);
+            Assert.Equal(20, (double)duty["DeployNetworkDutySetting"]["OffTimeSeconds"], 2);
 
             var radio = Get($"api/geonet/networks/{id}/radio");
             Assert.Null(Put($"api/geonet/networks/{id}/radio", radio));
