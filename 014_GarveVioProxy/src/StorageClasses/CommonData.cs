@@ -43,12 +43,13 @@ namespace GarveVio.Proxy.StorageClasses
             {
                 var temp = _batteryVoltage.Value;
 
-                // Raw values above 2800 are multiplied by 3.3 and truncated, e.g. 3000 gives 9900.
-                // Raw values above 19859 no longer fit in a ushort.
+                // Raw values above 2800 are scaled by 3300/2800, e.g. 3000 gives 3535.
+                // Results that no longer fit in a ushort are held at ushort.MaxValue.
                 if(temp > 2800)
                 {
                     //this value is scaled to 2800=3.3V
-                    temp = (ushort)(temp*3.3);
+                    var scaled = temp * 3300 / 2800;
+                    temp = scaled > ushort.MaxValue ? ushort.MaxValue : (ushort)scaled;
                 }
                 return temp;
             }
