@@ -28,7 +28,7 @@ namespace GK_LC_Lib
         }
 
         static readonly Mutex _lockLC2 = new Mutex();
-        static bool _lc2Locked = false;
+        bool _lc2Locked = false;
 
         /// <summary>
         /// Constructor/Destructor associated Using Block will prevent communication Confusion
