@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace GK_LC_Lib.SimplifiedComm
@@ -66,12 +67,12 @@ namespace GK_LC_Lib.SimplifiedComm
             if (!match.Success)
                 throw new ApplicationException($"Set Gage:linear regex match fail on '{line}'");
 
-            // The regex has already checked these groups are numeric. double.Parse still uses the
-            // current culture, so a comma-decimal culture can misread a value such as "0.5".
+            // The regex has already checked these groups are numeric. The values are parsed with
+            // the invariant culture, so a value such as "0.5" reads the same on every machine.
             GageType = int.Parse(match.Groups[1].Value);
-            Zero = double.Parse(match.Groups[2].Value);
-            Factor = double.Parse(match.Groups[3].Value);
-            Offset = double.Parse(match.Groups[4].Value);
+            Zero = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+            Factor = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
+            Offset = double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -86,9 +87,9 @@ namespace GK_LC_Lib.SimplifiedComm
 
             // GageType is shared by both forms, so whichever line is parsed last sets it.
             GageType = int.Parse(match.Groups[1].Value);
-            PolyA = double.Parse(match.Groups[2].Value);
-            PolyB = double.Parse(match.Groups[3].Value);
-            PolyC = double.Parse(match.Groups[4].Value);
+            PolyA = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
+            PolyB = double.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture);
+            PolyC = double.Parse(match.Groups[4].Value, CultureInfo.InvariantCulture);
         }
     }
 }
