@@ -28,8 +28,8 @@ namespace GK_LC_Lib.SimplifiedComm
         {
             var lin = linear ? "L" : "P";
             // Values are sent with six decimal places, e.g. 1.5 becomes "1.500000". The format
-            // uses the current culture.
-            var cmd = $"G{channel}/{lin}/{gageType}/{ZeroA:F6}/{FactorB:F6}/{OffsetC:F6}";
+            // uses the invariant culture.
+            var cmd = System.FormattableString.Invariant($"G{channel}/{lin}/{gageType}/{ZeroA:F6}/{FactorB:F6}/{OffsetC:F6}");
             // The last argument is true only for gage type 0, and its meaning is set by the base
             // SendAndReceive.
             SendAndReceive(cmd, true, gageType == 0);
