@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 
 namespace GK_LC_Lib.SimplifiedComm
 {
@@ -25,7 +26,7 @@ namespace GK_LC_Lib.SimplifiedComm
         {
             // There is no linear/poly letter here, unlike the multiple set, e.g.
             // "G4/0.000000/1.000000/0.000000".
-            var command = $"G{gageType}/{ZeroA:F6}/{FactorB:F6}/{OffsetC:F6}";
+            var command = string.Format(CultureInfo.InvariantCulture, "G{0}/{1:F6}/{2:F6}/{3:F6}", gageType, ZeroA, FactorB, OffsetC);
             var line = SendReceiveMatchGetLine(command,firstLinePattern);
             // The unit reports which form it applied, so that decides the parse, not the caller.
             if (line.Contains("ZR"))
