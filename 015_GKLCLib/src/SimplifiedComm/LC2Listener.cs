@@ -147,7 +147,10 @@ namespace GK_LC_Lib.SimplifiedComm
             {
                 // Clearing the static first lets the next GetListener build a fresh listener even
                 // while this one is being torn down.
-                Listener = null;
+                if (Listener == this)
+                {
+                    Listener = null;
+                }
                 // The fields are cleared before disposal so calls arriving from other threads see
                 // null and skip the work.
                 var tmpTimer = _timer;
