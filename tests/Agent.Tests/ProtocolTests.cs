@@ -54,6 +54,21 @@ namespace Agent.Tests
         }
 
         [Fact]
+        public void AnLC2ConnectionResetByTheLoggerDoesNotEndTheProgram()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var transport = new GK_LC_Lib.SimplifiedComm.NetworkTransport("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            transport.Open();
+            using (var logger = listener.AcceptSocket())
+                logger.LingerState = new LingerOption(true, 0); // closing resets the connection
+            // The transport's pending receive ends on a pool thread meanwhile.
+            Thread.Sleep(500);
+            transport.Close();
+            listener.Stop();
+        }
+
+        [Fact]
         public void LC2ArrayLinesAreParsedInTheLoggersLayouts()
         {
             var julian = new LC2ArrayData("LOG1,2024,032,1430,05,3.61,21.5,2543.2,-999999.0,21.3,-99.9,17",

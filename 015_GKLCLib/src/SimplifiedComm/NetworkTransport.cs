@@ -98,6 +98,10 @@ namespace GK_LC_Lib.SimplifiedComm
             {
                 // Expected at end of run when socket closed.
             }
+            catch (SocketException ex)
+            {
+                ApplicationLog.UseGlobalLogger(MessageLevel.Error, className, $"NetworkTransport NetReadHandler error: {ex.Message}");
+            }
 
         }
 
