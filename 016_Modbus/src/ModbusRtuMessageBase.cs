@@ -20,6 +20,7 @@ namespace Modbus
         private readonly ByteDataField _crcLsb = new ByteDataField();
 
         private byte[] _rawData;
+        private List<IDataField> _payloadFields;
         public const int MessageBaseOverhead = 4;
 
         protected ModbusRtuMessageBase(byte address, byte command)
@@ -72,6 +73,14 @@ namespace Modbus
         public void UnPack(byte[] array)
         {
             // State is reset on every call so that a reused object does not keep an earlier error.
+            FieldList.Remove(_crcMsb);
+            FieldList.Remove(_crcLsb);
+            if (_payloadFields != null)
+            {
+                FieldList.RemoveRange(2, FieldList.Count - 2);
+                FieldList.AddRange(_payloadFields);
+                _payloadFields = null;
+            }
             _errorCodeReceived = false;
             LastError = string.Empty;
 
@@ -100,6 +109,7 @@ namespace Modbus
 
                 // Drops the expected payload fields and keeps only address and command, so the
                 // field list now describes the error frame.
+                _payloadFields = FieldList.GetRange(2, FieldList.Count - 2);
                 FieldList.RemoveRange( 2, (FieldList.Count - 2));
 
                 FieldList.Add(commandCode);
@@ -118,7 +128,7 @@ namespace Modbus
             }
 
             // The checksum fields are added only while unpacking; after a successful unpack they
-            // stay in the list, so calling UnPack again appends them a second time.
+            // stay in the list until the next call to UnPack removes them.
             FieldList.Add(_crcMsb);
             FieldList.Add(_crcLsb);
 
