@@ -40,7 +40,7 @@ namespace Modbus
                     return (ushort)(ExpectedResponseLength() + MessageBaseOverhead + 1);
                 case 0x06:
                 case 0x10:
-                    return (ushort)(ExpectedResponseLength() + MessageBaseOverhead);
+                    return (ushort)(MessageBaseOverhead + 4);
             }
 
             throw new Exception("unknown message function code");
