@@ -81,12 +81,12 @@ namespace Modbus.Registers
         }
 
         /// <summary>
-        /// Only Value changes here; the words are not re-split, so Pack still writes the value from
-        /// the last construction or unpack.
+        /// Parses the setting text into Value and re-splits the words, so Pack writes the new value.
         /// </summary>
         public override void Update()
         {
             Value = ulong.Parse(SettingValue);
+            ValueToFields();
         }
     }
 }
