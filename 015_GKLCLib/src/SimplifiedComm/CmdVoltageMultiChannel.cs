@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace GK_LC_Lib.SimplifiedComm
 {
@@ -44,7 +45,7 @@ namespace GK_LC_Lib.SimplifiedComm
 
             // A BatteryType value outside these three throws KeyNotFoundException.
             var match = SendReceiveAndMatch(dict[battery], firstLinePattern);
-            Voltage = double.Parse(match.Groups[1].Value);
+            Voltage = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
         }
     }
 }

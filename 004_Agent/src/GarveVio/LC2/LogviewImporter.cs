@@ -703,7 +703,7 @@ namespace Agent.GeoNet.LC2
         {
             try
             {
-                return Double.Parse(value);
+                return Double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch
             {
