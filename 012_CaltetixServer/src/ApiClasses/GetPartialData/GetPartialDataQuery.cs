@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace Caltetix.Server.ApiClasses.GetPartialData
 {
@@ -25,8 +26,8 @@ namespace Caltetix.Server.ApiClasses.GetPartialData
         {
             // The format string puts a literal Z after the clock time but does not convert to UTC,
             // so the caller must pass UTC values for the suffix to be true.
-            @params.startDate = start.ToString("yyyy-MM-ddTHH:mm:ssZ");
-            @params.endDate = stop.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            @params.startDate = start.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
+            @params.endDate = stop.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
     }
 }
