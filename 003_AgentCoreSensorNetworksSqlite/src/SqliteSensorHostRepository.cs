@@ -118,10 +118,10 @@ namespace Agent.Core.SensorNetworks.Sqlite
             VerifyColumn("SensorHostInfo", "ProjectId", colCreateSql);
             // This must come after VerifyColumn, because the later upserts and updates write
             // ProjectId.
-            var hasNullDeviceType = ReallyGetALLHostInfos()
+            var hostsWithEmptyDeviceType = ReallyGetALLHostInfos()
                 .Where(x => x.DeviceType == String.Empty)
                 .ToList();
-            foreach (var sensorHost in hasNullDeviceType)
+            foreach (var sensorHost in hostsWithEmptyDeviceType)
             {
                 DeleteHostInfo(sensorHost.HostId);
             }
@@ -803,7 +803,7 @@ namespace Agent.Core.SensorNetworks.Sqlite
             return JsonConvert.DeserializeObject<TReading>(dataReader["Serialized"].ToString());
         }
 
-        public TReading GetMostRecentUsableReadingFfs<TReading>(Guid nodeId, DateTime startTime)
+        public TReading GetMostRecentUsableReading<TReading>(Guid nodeId, DateTime startTime)
             where TReading : ISensorHostReading, new()
         {
             List<TReading> readings = null;
@@ -1171,7 +1171,7 @@ namespace Agent.Core.SensorNetworks.Sqlite
         public void InsertObservations(RawDataLocation map, Guid hostId, ICollection<GeoNetFullDataReading> readings)
         {
             var observations = new List<Observation>();
-            var version = new GeoNetSensorHostInfo
+            var hostInfo = new GeoNetSensorHostInfo
             {
                 HostId = hostId,
                 DeviceType = DeviceType.T3.ToString()
@@ -1208,11 +1208,11 @@ namespace Agent.Core.SensorNetworks.Sqlite
                     // reading's own Version. A null conversion result drops that reading.
                     if (gnSensorInfo.SensorChannel == 0)
                     {
-                        // version is shared across the loop and updated per reading before the
+                        // hostInfo is shared across the loop and updated per reading before the
                         // converter is built.
-                        version.Version = reading.Version;
+                        hostInfo.Version = reading.Version;
 
-                        var converter = new DigitalTemperatureConverter(version, gnSensorInfo);
+                        var converter = new DigitalTemperatureConverter(hostInfo, gnSensorInfo);
                         double? result = converter.Convert(value);
                         if (!result.HasValue)
                             continue;

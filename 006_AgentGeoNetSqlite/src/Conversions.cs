@@ -120,18 +120,18 @@ namespace Agent.GeoNet.Sqlite
                             // are rolled back. Other connection types keep their time.
                             if (networkInfo.Connection.ToUpper().StartsWith("TOKEN:") || networkInfo.Connection.ToUpper().StartsWith("DTOKEN:"))
                             {
-                                GeoNetFullDataReading originLastReading = readingRepo.GetMostRecentUsableReadingFfs<GeoNetFullDataReading>(host.HostId, DateTime.UtcNow);
+                                GeoNetFullDataReading originLastReading = readingRepo.GetMostRecentUsableReading<GeoNetFullDataReading>(host.HostId, DateTime.UtcNow);
                                 // A host with no usable reading before now has nothing to measure
                                 // from, and is left unchanged.
                                 if (originLastReading != null)
                                 {
-                                    DateTime durationCurTime = originLastReading.Time;
+                                    DateTime lastReadingTime = originLastReading.Time;
                                     DateTime rangeStartTime = DateTime.MinValue;
                                     // Subtracting the range from a time within that many days of
                                     // DateTime.MinValue would throw. Such readings are skipped.
                                     // Elsewhere, a last reading at noon with a range of 1 gives
                                     // noon of the day before.
-                                    if (durationCurTime > rangeStartTime.AddDays(int.Parse(ApplicationSettings.GetGlobalSettingsProvider().GetSetting("Agent.Geonet.Sqlite.Conversions", "RecollectDataRangeDays", 1.ToString()))))
+                                    if (lastReadingTime > rangeStartTime.AddDays(int.Parse(ApplicationSettings.GetGlobalSettingsProvider().GetSetting("Agent.Geonet.Sqlite.Conversions", "RecollectDataRangeDays", 1.ToString()))))
                                     {
                                         rangeStartTime = originLastReading.Time;
                                         DateTime potentialLastGoodDataTime = rangeStartTime.AddDays(-1 * int.Parse(ApplicationSettings.GetGlobalSettingsProvider().GetSetting("Agent.Geonet.Sqlite.Conversions", "RecollectDataRangeDays", 1.ToString())));

@@ -356,13 +356,10 @@ namespace Agent.GeoNet.Sqlite
             }
         }
 
-        /// <summary>
-        /// The parameter named sensorId is used as the network ID.
-        /// </summary>
-        public void DeleteNetworkInfo(Guid sensorId)
+        public void DeleteNetworkInfo(Guid networkId)
         {
             SQLiteCommand command = BuildDeleteNetworkInfoCommand();
-            command.Parameters["@NetworkId"].Value = sensorId;
+            command.Parameters["@NetworkId"].Value = networkId;
 
             base.ExecuteNonQuery(command);
         }
@@ -466,7 +463,7 @@ namespace Agent.GeoNet.Sqlite
 
             command.Parameters.Add("@SensorInfoId", DbType.String);
 
-            IGeoNetSensorInfo networkInfo = null;
+            IGeoNetSensorInfo sensorInfo = null;
 
             using (SQLiteConnection connection = GetConnection())
             {
@@ -483,13 +480,13 @@ namespace Agent.GeoNet.Sqlite
                         {
                             // Unlike GetAllSensorInfos, the Timestamp column is not applied here,
                             // so the timestamp comes from the JSON.
-                            networkInfo = JsonConvert.DeserializeObject<GeoNetSensorInfo>(dataReader[0].ToString());
+                            sensorInfo = JsonConvert.DeserializeObject<GeoNetSensorInfo>(dataReader[0].ToString());
                         }
                     }
                 }
             }
 
-            return networkInfo;
+            return sensorInfo;
         }
 
         /// <summary>
@@ -1845,10 +1842,10 @@ namespace Agent.GeoNet.Sqlite
             // Only hosts of the MEMS device type are back-filled. Sensors on other hosts keep NULL
             // channels.
             var hosts = sensorHostRepository.GetHostInfos(HostType.Host.ToString()).Where(o => o.DeviceType == Agent.Core.SensorNetworks.DeviceType.mems.ToString()).ToList();
-            var sensorInfo = sensorInfoRepository.GetAllSensorInfos().ToList();
+            var sensorInfos = sensorInfoRepository.GetAllSensorInfos().ToList();
             foreach (var sensorHost in hosts)
             {
-                foreach (var sensor in sensorInfo.ToList().Where(o => o.ParentHostId == sensorHost.HostId))
+                foreach (var sensor in sensorInfos.ToList().Where(o => o.ParentHostId == sensorHost.HostId))
                 {
                     // identify MEMS series by their display name
                     if (sensor.SeriesDescript.DisplayName.Contains("AxisA") || sensor.SeriesDescript.DisplayName.Contains("AxisB") || sensor.SeriesDescript.DisplayName.Contains("MEMSTherm"))
@@ -1910,7 +1907,7 @@ namespace Agent.GeoNet.Sqlite
             command.Parameters.Add("@LoggerChannel", DbType.Int64);
             command.Parameters.Add("@SensorChannel", DbType.Int64);
 
-            var networkInfo = new List<IGeoNetSensorInfo>();
+            var sensorInfos = new List<IGeoNetSensorInfo>();
 
             using (SQLiteConnection connection = GetConnection())
             {
@@ -1929,13 +1926,13 @@ namespace Agent.GeoNet.Sqlite
                         {
                             var json = dataReader[0].ToString();
                             var info = JsonConvert.DeserializeObject<GeoNetSensorInfo>(json);
-                            networkInfo.Add(info);
+                            sensorInfos.Add(info);
                         }
                     }
                 }
             }
 
-            return networkInfo;
+            return sensorInfos;
         }
     }
 }

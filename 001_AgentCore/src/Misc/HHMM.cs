@@ -63,8 +63,8 @@ namespace Agent.Core.Misc
             // one in force today.
             DateTime timeToConvert = new DateTime(now.Year, now.Month, now.Day, hhmm[0], hhmm[1], now.Second, DateTimeKind.Utc);
             DateTime ourTimeConverted = timeToConvert.ToLocalTime();
-            TimeSpan timespanUtc = ourTimeConverted.TimeOfDay;
-            string strHHMM_local = string.Format("{0:D2}:{1:D2}", timespanUtc.Hours, timespanUtc.Minutes);
+            TimeSpan localTimeOfDay = ourTimeConverted.TimeOfDay;
+            string strHHMM_local = string.Format("{0:D2}:{1:D2}", localTimeOfDay.Hours, localTimeOfDay.Minutes);
 
             return strHHMM_local;
         }

@@ -77,7 +77,7 @@ namespace Agent.Core.Misc
             // portal names can share one Windows zone, for example Edinburgh/London and Dublin.
             // Each of those still becomes its own custom zone. A repeated key in this initializer
             // would throw inside the static constructor and leave the whole type unusable.
-            Dictionary<string, TimeZoneInfo> t1 = new Dictionary<string, TimeZoneInfo>()
+            Dictionary<string, TimeZoneInfo> portalZones = new Dictionary<string, TimeZoneInfo>()
             {
                 { "Midway Island, Samoa", timeZoneInfos.Find(o=>o.Id.Equals("UTC-11")) },
                 { "Hawaii", timeZoneInfos.Find(o=>o.Id.Equals("Hawaiian Standard Time")) },
@@ -160,29 +160,29 @@ namespace Agent.Core.Misc
             };
             // Iteration follows dictionary order. That order is irrelevant because the list is
             // sorted afterwards.
-            foreach (KeyValuePair<string, TimeZoneInfo> v1 in t1)
+            foreach (KeyValuePair<string, TimeZoneInfo> portalZone in portalZones)
             {
                 // Find returns null when a Windows zone id is not installed on this machine. That
                 // portal name is then skipped, so it is absent from customTimeZoneInfos, and any
                 // later lookup of it finds nothing.
-                if (v1.Value != null)
+                if (portalZone.Value != null)
                 {
-                    string negOffset = "";
-                    string posOffset = "";
+                    string standardHours = "";
+                    string daylightHours = "";
                     // Hours takes the sign of the whole offset, and negative numbers already print
                     // their own minus sign. That is why only this branch leaves out the "+".
-                    if (v1.Value.BaseUtcOffset.Hours < 0)
+                    if (portalZone.Value.BaseUtcOffset.Hours < 0)
                     {
-                        negOffset = v1.Value.BaseUtcOffset.Hours.ToString();
-                        posOffset = (v1.Value.BaseUtcOffset.Hours + 1).ToString();
+                        standardHours = portalZone.Value.BaseUtcOffset.Hours.ToString();
+                        daylightHours = (portalZone.Value.BaseUtcOffset.Hours + 1).ToString();
                     }
                     else
                     {
                         // The daylight label is simply the base hour plus one, and the hour is not
                         // zero-padded. For example, +05:30 gives "(GMT+5:30)" and "(GMT+6:30)". A
                         // zero offset also takes this branch and shows as "+0".
-                        negOffset = "+" + v1.Value.BaseUtcOffset.Hours.ToString();
-                        posOffset = "+" + (v1.Value.BaseUtcOffset.Hours + 1).ToString();
+                        standardHours = "+" + portalZone.Value.BaseUtcOffset.Hours.ToString();
+                        daylightHours = "+" + (portalZone.Value.BaseUtcOffset.Hours + 1).ToString();
                     }
                     // The id, standard name and display name are all the portal name, so every
                     // later lookup matches on the portal name, never the Windows id. Only the
@@ -190,7 +190,7 @@ namespace Agent.Core.Misc
                     // standard time and "(GMT-9:00) Hawaii" for daylight time. Passing
                     // !SupportsDaylightSavingTime as the last argument makes a zone without DST
                     // ignore the copied adjustment rules.
-                    customTimeZoneInfos.Add(TimeZoneInfo.CreateCustomTimeZone(v1.Key, v1.Value.BaseUtcOffset, v1.Key, "(GMT" + negOffset + ":" + v1.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + v1.Key, "(GMT" + posOffset + ":" + v1.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + v1.Key, ianaRules.ContainsKey(v1.Value.Id) ? ianaRules[v1.Value.Id] : v1.Value.GetAdjustmentRules(), !v1.Value.SupportsDaylightSavingTime));
+                    customTimeZoneInfos.Add(TimeZoneInfo.CreateCustomTimeZone(portalZone.Key, portalZone.Value.BaseUtcOffset, portalZone.Key, "(GMT" + standardHours + ":" + portalZone.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + portalZone.Key, "(GMT" + daylightHours + ":" + portalZone.Value.BaseUtcOffset.Minutes.ToString().PadLeft(2, '0') + ") " + portalZone.Key, ianaRules.ContainsKey(portalZone.Value.Id) ? ianaRules[portalZone.Value.Id] : portalZone.Value.GetAdjustmentRules(), !portalZone.Value.SupportsDaylightSavingTime));
                 }
             }
             // The list is ordered by each zone's offset at the moment the type is first used, so
@@ -212,7 +212,7 @@ namespace Agent.Core.Misc
             // call accepts either form. The two groups must never share a string, or the
             // initializer throws. Every value must be a key of the table in the static
             // constructor, or the result matches no custom zone.
-            Dictionary<string, string> t1 = new Dictionary<string, string>()
+            Dictionary<string, string> portalNameLookup = new Dictionary<string, string>()
             {
                 { "(UTC-12:00) International Date Line West", "Fiji Islands" },
                 { "(UTC-11:00) Coordinated Universal Time-11", "Midway Island, Samoa" },
@@ -501,15 +501,15 @@ namespace Agent.Core.Misc
             // The lookup uses the default string comparer, so it is exact and case-sensitive. A
             // display name with different wording or spacing falls through unchanged. A null
             // argument makes ContainsKey throw.
-            if (t1.ContainsKey(tzToLookup))
+            if (portalNameLookup.ContainsKey(tzToLookup))
             {
-                return t1[tzToLookup];
+                return portalNameLookup[tzToLookup];
             }
             // Mono on Linux gives IANA ids, such as TimeZoneInfo.Local.Id "Etc/UTC"; such an id is
             // looked up by its Windows id.
-            if (TZConvert.TryIanaToWindows(tzToLookup, out string windowsId) && t1.ContainsKey(windowsId))
+            if (TZConvert.TryIanaToWindows(tzToLookup, out string windowsId) && portalNameLookup.ContainsKey(windowsId))
             {
-                return t1[windowsId];
+                return portalNameLookup[windowsId];
             }
             // An unknown name is returned as given rather than signalling failure. Callers can
             // only detect a miss when a later search of customTimeZoneInfos finds nothing.

@@ -21,7 +21,7 @@ namespace Agent.Core.SensorNetworks
         TReading[] GetReadings<TReading>(Guid sensorHostId, DateTime startTime, DateTime endTime, bool includeUnusable)
             where TReading : ISensorHostReading, new();
         TReading[] GetReadings<TReading>(Guid sensorHostId) where TReading : ISensorHostReading, new();
-        TReading GetMostRecentUsableReadingFfs<TReading>(Guid nodeId, DateTime startTime) where TReading : ISensorHostReading, new();
+        TReading GetMostRecentUsableReading<TReading>(Guid nodeId, DateTime startTime) where TReading : ISensorHostReading, new();
         TReading GetPreviousReading<TReading>(Guid nodeId, DateTime startTime) where TReading : ISensorHostReading, new();
         TReading GetFirstNodeReading<TReading>(Guid nodeId) where TReading : ISensorHostReading, new();
         List<TReading> GetReadingsAfterReadingId<TReading>(ulong readingId, List<Guid> nodeIds) where TReading : ISensorHostReading;

@@ -301,7 +301,7 @@ namespace Agent.GeoNet
             }
 
             //figure out the last good reading time
-            var mostRecent = _readingRepository.GetMostRecentUsableReadingFfs<GeoNetFullDataReading>(sensorHostInfo.HostId, DateTime.UtcNow);
+            var mostRecent = _readingRepository.GetMostRecentUsableReading<GeoNetFullDataReading>(sensorHostInfo.HostId, DateTime.UtcNow);
             DateTime dbMaxTime = sensorHostInfo.LastGoodDataTime;
             DateTime liveMaxTime = sensorHostProxy.HostInfo.LastGoodDataTime;
             if (mostRecent != null)

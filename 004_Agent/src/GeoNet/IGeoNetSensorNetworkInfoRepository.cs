@@ -13,7 +13,7 @@ namespace Agent.GeoNet
 		IGeoNetSensorNetworkInfo GetNetworkInfo(Guid networkId);
 		void UpsertNetworkInfo(IGeoNetSensorNetworkInfo networkInfo);
 		void UpdateLastPollTime(Guid networkId, DateTime lastPollCompleted);
-		void DeleteNetworkInfo(Guid sensorId);
+		void DeleteNetworkInfo(Guid networkId);
 		int GetVersion();
 		void ConvertMEMSPartialRawDataToObservations();
 		/// <summary>
