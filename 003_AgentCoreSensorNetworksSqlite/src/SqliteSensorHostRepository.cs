@@ -1046,8 +1046,7 @@ namespace Agent.Core.SensorNetworks.Sqlite
             dbCommand.Parameters.Add("@HostId", DbType.String).Value = nodeId.ToString();
             dbCommand.Parameters.Add("@StartTime", DbType.String).Value = startTime.Ticks;
             dbCommand.Parameters.Add("@EndTime", DbType.String).Value = endTime.Ticks;
-            var times = ExecuteQuery(dbCommand, GetDateTimeRowHandler);
-            return times;
+            return ExecuteQuery(dbCommand, GetDateTimeRowHandler);
         }
 
         #region observations

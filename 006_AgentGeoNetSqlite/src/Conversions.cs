@@ -337,7 +337,7 @@ namespace Agent.GeoNet.Sqlite
                 // Only these three calculations get a new output unit. The others keep their unit
                 // but still get a rebuilt description.
                 Dictionary<Calculation, Units> newUnits = new Dictionary<Calculation, Units>() { { Calculation.Inclination, Units.degrees },  { Calculation.InvertedTorque, Units.cmH2O },  { Calculation.StrainSegment, Units.degrees } };
-                if (newUnits.TryGetValue(((SeriesDescription)sensorInfo.SeriesDescript).Id, out Units unit))
+                if (newUnits.TryGetValue(sensorInfo.SeriesDescript.Id, out Units unit))
                 {
                     sensorInfo.OutputUnits = unit;
                 }

@@ -214,10 +214,8 @@ namespace Agent.GeoNet.Sqlite
 
         private SQLiteCommand BuildGetNetworkInfosCommand()
         {
-            SQLiteCommand command = new SQLiteCommand(
+            return new SQLiteCommand(
                 "SELECT Serialized FROM NetworkInfo;");
-
-            return command;
         }
 
         /// <summary>
@@ -394,10 +392,8 @@ namespace Agent.GeoNet.Sqlite
 
         private SQLiteCommand BuildGetSensorInfosCommand()
         {
-            SQLiteCommand command = new SQLiteCommand(
+            return new SQLiteCommand(
                 "SELECT Serialized, Timestamp FROM SensorInfo;");
-
-            return command;
         }
 
         public IGeoNetSensorInfo[] GetAllSensorInfos()
@@ -778,14 +774,12 @@ namespace Agent.GeoNet.Sqlite
         /// </summary>
         private SQLiteCommand BuildGetSeriesAssignmentInfoCommand()
         {
-            SQLiteCommand command = new SQLiteCommand(
+            return new SQLiteCommand(
                 "SELECT A.Id, CurrentlyAttached, SensorId, C.HostId, SensorKey, Chart, ChartName, Start, End " +
                 " FROM Assignment A " +
                 " JOIN AssignmentChart AC ON A.Id = AC.AssignmentId " +
                 " JOIN Chart C ON AC.ChartId = C.Id " +
                 " WHERE Deleted = 0 ORDER BY Chart, A.Id;");
-
-            return command;
         }
 
         private SQLiteCommand BuildGetNodeSeriesAssignmentInfoCommand()
@@ -1040,7 +1034,7 @@ namespace Agent.GeoNet.Sqlite
         /// </summary>
         private ChartInfo HandleChartRow(SQLiteDataReader reader)
         {
-            var chart = new ChartInfo()
+            return new ChartInfo()
             {
                 Id = Guid.Parse(reader["Id"].ToString()),
                 Chart = uint.Parse(reader["Chart"].ToString()),
@@ -1050,13 +1044,11 @@ namespace Agent.GeoNet.Sqlite
                 MemsAxis = reader["MemsAxis"].ToString(),
                 Visible = bool.Parse(reader["Visible"].ToString())
             };
-            return chart;
         }
         public List<ChartInfo> GetAllCharts()
         {
             var command = new SQLiteCommand("SELECT * FROM Chart");
-            var charts = ExecuteQuery(command, HandleChartRow);
-            return charts;
+            return ExecuteQuery(command, HandleChartRow);
         }
         private SQLiteCommand BuildUpsertSeriesAssignmentInfoCommand()
         {
@@ -1303,8 +1295,7 @@ namespace Agent.GeoNet.Sqlite
             // AUTOINCREMENT assigns Id on insert, so it has to be read back by SensorKey.
             command = new SQLiteCommand("SELECT id FROM Assignment WHERE SensorKey = @SensorKey;");
             command.Parameters.Add("@SensorKey", DbType.String).Value = assignment.SensorKey;
-            var id = ExecuteQuery(command, (reader) => int.Parse(reader["id"].ToString())).FirstOrDefault();
-            return id;
+            return ExecuteQuery(command, (reader) => int.Parse(reader["id"].ToString())).FirstOrDefault();
         }
 
         public void UpsertAssignmentChart(AssignmentChart assignmentChart)
@@ -1636,7 +1627,7 @@ namespace Agent.GeoNet.Sqlite
         private Project HandleProjectRow(SQLiteDataReader reader)
         {
             var createdDateTimeString = reader["CreatedDateTime"].ToString();
-            var project = new Project()
+            return new Project()
             {
                 Id = Guid.Parse(reader["Id"].ToString()),
                 Name = reader["Name"].ToString(),
@@ -1648,14 +1639,12 @@ namespace Agent.GeoNet.Sqlite
                     DateTimeStyles.RoundtripKind),
 
             };
-            return project;
         }
 
         public List<Project> GetAllProjects()
         {
             var command = new SQLiteCommand("SELECT * FROM Project");
-            var project = ExecuteQuery(command, HandleProjectRow);
-            return project;
+            return ExecuteQuery(command, HandleProjectRow);
         }
 
         public void CreateDownloadTable()

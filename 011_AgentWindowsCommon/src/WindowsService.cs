@@ -34,13 +34,11 @@ namespace Agent.Windows.Common
             // Each OpenSubKey is chained with ?. so a missing key at any level yields null instead
             // of throwing; the cast returns null too when the value is absent. Opened keys are not
             // disposed here.
-            string address = (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE")
+            return (string)Registry.LocalMachine.OpenSubKey(@"SOFTWARE")
                 ?.OpenSubKey(@"Caltetix")
                 ?.OpenSubKey(@"GeoNet")
                 ?.OpenSubKey(@"HttpService")
                 ?.GetValue(@"HttpApiAddress", null);
-
-            return address;
         }
     }
 }

@@ -44,9 +44,7 @@ namespace Agent.Core.Misc
             DateTime timeToConvert = new DateTime(now.Year, now.Month, now.Day, hhmm[0], hhmm[1], now.Second, DateTimeKind.Local);
             DateTime ourTimeConverted = timeToConvert.ToUniversalTime();
             TimeSpan timespanUtc = ourTimeConverted.TimeOfDay;
-            string strHHMM_utc = string.Format("{0:D2}:{1:D2}", timespanUtc.Hours, timespanUtc.Minutes);
-
-            return strHHMM_utc;
+            return string.Format("{0:D2}:{1:D2}", timespanUtc.Hours, timespanUtc.Minutes);
         }
 
         public static string utcToLocal(string hhmmString)
@@ -64,9 +62,7 @@ namespace Agent.Core.Misc
             DateTime timeToConvert = new DateTime(now.Year, now.Month, now.Day, hhmm[0], hhmm[1], now.Second, DateTimeKind.Utc);
             DateTime ourTimeConverted = timeToConvert.ToLocalTime();
             TimeSpan localTimeOfDay = ourTimeConverted.TimeOfDay;
-            string strHHMM_local = string.Format("{0:D2}:{1:D2}", localTimeOfDay.Hours, localTimeOfDay.Minutes);
-
-            return strHHMM_local;
+            return string.Format("{0:D2}:{1:D2}", localTimeOfDay.Hours, localTimeOfDay.Minutes);
         }
     }
 }

@@ -329,14 +329,13 @@ namespace Agent.Core.Settings
         /// </summary>
         public static SerializedSettings GetStandardDefault()
         {
-            SerializedSettings standard = new SerializedSettings(null,   /*minValue */
+            return new SerializedSettings(null,   /*minValue */
                                           null,   /* maxValue */          
                                           null,   /* defaultvalue */
                                           null,   /* list */
                                           true,   /* allow editing */
                                           false,  /* restart required */
                                           SettingsDataType.String); // stringtype
-            return standard;
         }
 
     }
