@@ -89,10 +89,10 @@ namespace Agent.GeoNet
 		private bool NewReadingsWithOldDate(Guid networkId, ExportFileInfo exportFileInfo, DateTime lastReadingDateUtc)
 		{
 			// Only hosts that have sensors marked for export on this network are queried.
-			var exportedAssemblies = sensorRepository
+			var exportedHostIds = sensorRepository
 				.GetSensorsForExportByNetwork(networkId)
 				.Select(se => se.HostId);
-            var hostIds = new HashSet<Guid>(exportedAssemblies);
+            var hostIds = new HashSet<Guid>(exportedHostIds);
             var newReadings = readingRepository.GetReadingsAfterReadingId<global::GarveVio.Proxy.StorageClasses.GeoNetFullDataReading>(exportFileInfo.lastReadingId, hostIds.ToList());
 			foreach (var reading in newReadings)
 			{

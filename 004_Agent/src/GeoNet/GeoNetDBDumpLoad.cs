@@ -35,10 +35,10 @@ namespace Agent.GeoNet
 
 			if (allGateways)
 			{
-				var sourceNetworkIds = _sourceRepos.NetworkInfoRepository.GetAllNetworkInfos()
+				var sourceNetworkInfos = _sourceRepos.NetworkInfoRepository.GetAllNetworkInfos()
 					.Where(network => network.ProjectId == sourceId)
 					.ToList();
-				foreach (var networkInfo in sourceNetworkIds)
+				foreach (var networkInfo in sourceNetworkInfos)
 				{
 					// The source objects are changed in place before they are upserted, so callers
 					// that still hold them see the new ProjectId.

@@ -371,17 +371,17 @@ namespace Agent.GeoNet
             if (_sensorHostRepository.GetHostInfos(HostType, HostSubtype)
                     .FirstOrDefault(o => o.SerialNumber == proxy.HostInfo.SerialNumber) is null)
             {
-                var tmp = _sensorHostRepository.GetHostInfos("Deleted", "Deleted")
+                var deletedHostInfo = _sensorHostRepository.GetHostInfos("Deleted", "Deleted")
                     .FirstOrDefault(o => o.SerialNumber == proxy.HostInfo.SerialNumber && o.HostSubType == HostSubtype);
                 // test only for host in deleted state
-                if (tmp is not null)
+                if (deletedHostInfo is not null)
                 {
                     // test for allowed override 
-                    if (AddSerialNumber().Contains(proxy.HostInfo.SerialNumber))
+                    if (TakeAllowedDeletedNodeSetting().Contains(proxy.HostInfo.SerialNumber))
                     {
                         // Writing the deleted record back through the repository is what brings
                         // the host back. After that the proxy is added below like any other.
-                        _sensorHostRepository.UpsertHostInfo(tmp);
+                        _sensorHostRepository.UpsertHostInfo(deletedHostInfo);
                     }
                     else
                     {
@@ -685,7 +685,7 @@ namespace Agent.GeoNet
             return (initialLiveProxyCount != LiveProxies.Count);
         }
 
-        private string AddSerialNumber()
+        private string TakeAllowedDeletedNodeSetting()
         {
             var toBeAdded = SettingsProvider.GetSetting(ThisClassName, "AllowDeletedNode", string.Empty);
             // Reading the override also clears it, so a deleted host is let back in on one

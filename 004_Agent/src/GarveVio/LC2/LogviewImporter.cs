@@ -182,7 +182,7 @@ namespace Agent.GeoNet.LC2
         /// Read the data for the project
         /// </summary>
         private void ReadData(ZipArchive zip, 
-            IDownloadRepository networkRepository, IGeonetSensorInfoRepository sensorRepository, 
+            IDownloadRepository downloadRepository, IGeonetSensorInfoRepository sensorRepository, 
             ISensorHostReadingRepository readingRepository, IGeoNetSeriesAssignmentInfoRepository assignmentRepository)
         {
             // Entries are taken in descending full-name order, so data files are read from the
@@ -213,7 +213,7 @@ namespace Agent.GeoNet.LC2
                     List<LCDataReading> importReadings = new List<LCDataReading>();
 
                     // Update the DownloadInfo information as we import.
-                    Download downloadInfo = networkRepository.GetDownloadInfo(hostId);
+                    Download downloadInfo = downloadRepository.GetDownloadInfo(hostId);
                     // A host with no download record starts at zero arrays read. An existing
                     // record is added to, not replaced.
                     if (downloadInfo == null)
@@ -255,7 +255,7 @@ namespace Agent.GeoNet.LC2
                     downloadInfo.NumberOfArraysRead += (uint)importReadings.Count;
                     downloadInfo.LastUpdated = DateTime.UtcNow;
                     downloadInfo.Message = "Imported from LogView";
-                    networkRepository.UpsertDownloadInfo(downloadInfo);
+                    downloadRepository.UpsertDownloadInfo(downloadInfo);
                     // Series start dates are set one minute before the first imported reading, so
                     // that reading falls inside the series. This relies on the .dat lines being in
                     // time order.
@@ -653,11 +653,11 @@ namespace Agent.GeoNet.LC2
             if (sequence < 0)
                 return;
 
-            int length = Parseint(value, -1);
-            if (length < 0)
+            int iterations = Parseint(value, -1);
+            if (iterations < 0)
                 return;
 
-            GetInterval(intervals, (uint)sequence).Iterations = (uint)length;
+            GetInterval(intervals, (uint)sequence).Iterations = (uint)iterations;
         }
 
 

@@ -58,9 +58,9 @@ namespace Agent.GeoNet.LC4
 
             var assignments = new List<IGeoNetSeriesAssignmentInfo>();
             // Assignments of all sensors are pooled into one list for the converter.
-            foreach (var provider in sensors)
+            foreach (var sensor in sensors)
             {
-                 assignments.AddRange(_assignmentRepository.GetAssignmentsForSensor(provider.SensorInfoId));
+                 assignments.AddRange(_assignmentRepository.GetAssignmentsForSensor(sensor.SensorInfoId));
             }
 
 

@@ -160,11 +160,11 @@ namespace Agent.GeoNet.ExportWriter
 				// Lines 2 and 3 (scan interval and collection date) change between runs, so
 				// ValidateFileInternal skips them when comparing.
 				metaData.Add("Collection Date:" + FirstDate(seriesList));
-				Int32 acc = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.Reading);
-				Int32 pressure = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.Therm);
+				Int32 readingSeriesCount = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.Reading);
+				Int32 thermistorSeriesCount = seriesList.Count(s => s.Descriptor.Id == global::GarveVio.Api.SeriesDescriptors.Calculation.Therm);
 				// The sensor count is the larger of the accelerometer and thermistor series
 				// counts, not their sum; for example 12 accelerometers and 4 thermistors give 12.
-				metaData.Add(String.Format("Number of Sensors:{0}", Math.Max(acc, pressure)));
+				metaData.Add(String.Format("Number of Sensors:{0}", Math.Max(readingSeriesCount, thermistorSeriesCount)));
 			}
 
 			return metaData;
@@ -768,10 +768,10 @@ namespace Agent.GeoNet.ExportWriter
 
 				Int32 dayOffset = (exportDateFormat == LCExportService.DateFormat.SERIAL_X) ? -2 : 0;
 
-				DateTime twelveOhThree = new DateTime(1900, 1, 1).AddDays(dayOffset);
+				DateTime serialDateEpoch = new DateTime(1900, 1, 1).AddDays(dayOffset);
 				if (exportDateFormat == LCExportService.DateFormat.SERIAL || exportDateFormat == LCExportService.DateFormat.SERIAL_X)
 				{
-					TimeSpan days = nextTime.Subtract(twelveOhThree);
+					TimeSpan days = nextTime.Subtract(serialDateEpoch);
 					// Fractional days since the epoch, to six decimals, which is about 0.09-second
 					// resolution.
 					dateTimeFields.Add(String.Format("{0:F6}", days.TotalDays));

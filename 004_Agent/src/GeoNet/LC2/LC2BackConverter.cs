@@ -67,10 +67,10 @@ namespace Agent.GeoNet.LC2
 
             // The sign is flipped unless LC_R1_R0 is set, inverting the forward linear
             // calculation.
-            int r1R2CF = sensor.LC_R1_R0 ? 1 : -1;
+            int r1R0Sign = sensor.LC_R1_R0 ? 1 : -1;
             double? zeroReading = sensor.ZeroReading;
             // Any null term makes the result null, and then the stored value is left unchanged.
-            double? numerator = r1R2CF * (rawDigits - sensor.Offset);
+            double? numerator = r1R0Sign * (rawDigits - sensor.Offset);
             double? denominator = sensor.Multiplier * sensor.LinearGageFactor;
             double? digits = numerator / denominator;
             rawDigits = zeroReading + digits;
@@ -100,25 +100,25 @@ namespace Agent.GeoNet.LC2
             }
 
             //Test for linear, for linear A would equal zero
-            double frequency;
+            double digits;
             // With A at zero the equation is linear; B at zero then gives an infinite or NaN
             // result.
             if (polynomialA == 0.0)
             {
-                frequency = (-c.Value / polynomialB.Value);
+                digits = (-c.Value / polynomialB.Value);
             }
             else
             {
-                frequency = SolveViaQuadraticFormula(sensor, polynomialA.Value,
+                digits = SolveViaQuadraticFormula(sensor, polynomialA.Value,
                                                              polynomialB.Value, c.Value);
             }
 
             // A negative result, including the -1 for a negative discriminant, clears the stored
             // reading.
-            if (frequency >= 0)
+            if (digits >= 0)
             {
-                double? digits = Utility.DigitsToFrequency(frequency);
-                sensor.MappingRawDataLocation.SetLCReadingRawData(dataReading, digits);
+                double? frequency = Utility.DigitsToFrequency(digits);
+                sensor.MappingRawDataLocation.SetLCReadingRawData(dataReading, frequency);
             }
             else
             {
@@ -135,15 +135,15 @@ namespace Agent.GeoNet.LC2
                                                 double c)
         {
             // The -1 returned for a negative discriminant is treated as no solution by the caller.
-            double insidePart = (b * b) - (4.0 * a * c);
-            if (insidePart < 0.0)
+            double discriminant = (b * b) - (4.0 * a * c);
+            if (discriminant < 0.0)
             {
                 return -1;
             }
 
-            double squared = Math.Sqrt(insidePart);
-            double x1 = ((-b) + squared) / (2 * a);
-            double x2 = ((-b) - squared) / (2 * a);
+            double squareRoot = Math.Sqrt(discriminant);
+            double x1 = ((-b) + squareRoot) / (2 * a);
+            double x2 = ((-b) - squareRoot) / (2 * a);
 
             //Determine which value to use
             ReadingSensor readingSensor;

@@ -19,7 +19,7 @@ namespace Agent.GeoNet.LC4
     {
         #region contructors / privates
         private readonly ISensorHostReadingRepository _readingRepository;
-        private readonly IDownloadRepository _networkRepository;
+        private readonly IDownloadRepository _downloadRepository;
         private readonly IGeonetSensorInfoRepository _sensorRepository;
 
         public DateTime LastGoodCommunicationTime { get; private set; }
@@ -29,14 +29,14 @@ namespace Agent.GeoNet.LC4
 
         public bool firstDownload { get; }
 
-        public LCHostReader(ISensorHostReadingRepository readingRepository, IDownloadRepository networkRepository, IGeonetSensorInfoRepository sensorRepository, LCSensorHostInfo hostInfo)
+        public LCHostReader(ISensorHostReadingRepository readingRepository, IDownloadRepository downloadRepository, IGeonetSensorInfoRepository sensorRepository, LCSensorHostInfo hostInfo)
         {
             _readingRepository = readingRepository;
-            _networkRepository = networkRepository;
+            _downloadRepository = downloadRepository;
             _sensorRepository = sensorRepository;
 
             HostInfo = hostInfo;
-            Download = _networkRepository.GetDownloadInfo(HostInfo.HostId);
+            Download = _downloadRepository.GetDownloadInfo(HostInfo.HostId);
             // True only when the repository held no download record for this host; the polling
             // service uses it to move sensor start dates back after this reader's downloads.
             firstDownload = (Download == null);
@@ -167,7 +167,7 @@ namespace Agent.GeoNet.LC4
                     Download.LastReadArray = lastStoredArray;
                     Download.LastUpdated = DateTime.UtcNow;
                     Download.Message = "Exception polling LC: " + e.Message;
-                    _networkRepository.UpsertDownloadInfo(Download);
+                    _downloadRepository.UpsertDownloadInfo(Download);
                 }
                 throw;
             }
@@ -179,7 +179,7 @@ namespace Agent.GeoNet.LC4
         {
             Download.LastUpdated = DateTime.UtcNow;
             Download.Message = "polling complete";
-            _networkRepository.UpsertDownloadInfo(Download);
+            _downloadRepository.UpsertDownloadInfo(Download);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Agent.GeoNet.LC4
         #region properties and contructors / privates
         private readonly IGeonetSensorInfoRepository _sensorRepository;
         private readonly IProjectRepository _projectRepository;
-        private readonly IDownloadRepository _networkRepository;
+        private readonly IDownloadRepository _downloadRepository;
         private readonly ISensorHostInfoRepository _hostRepository;
         private readonly ISensorHostReadingRepository _readingRepository;
         private readonly IGeoNetSeriesAssignmentInfoRepository _assignmentRepository;
@@ -62,14 +62,14 @@ namespace Agent.GeoNet.LC4
         private readonly List<LCHostReader> hostsToPoll = new List<LCHostReader>();
 
         public LCPollingService(ISettingsProvider settingsProvider, ILogWriter logWriter, Action<Exception> handleException, IApplicationWatchdog applicationWatchdog,
-                                  IApplicationSemaphoreService applicationSemaphoreService, IProjectRepository projectRepository, IDownloadRepository networkRepository,
+                                  IApplicationSemaphoreService applicationSemaphoreService, IProjectRepository projectRepository, IDownloadRepository downloadRepository,
                                   ISensorHostInfoRepository hostRepository, ISensorHostReadingRepository readingRepository, IGeoNetSeriesAssignmentInfoRepository assignmentRepository,
                                   IGeonetSensorInfoRepository sensorRepository)
                                : base(settingsProvider, logWriter, handleException, applicationWatchdog, applicationSemaphoreService)
         {
             IsEnabled = true;
             _projectRepository = projectRepository;
-            _networkRepository = networkRepository;
+            _downloadRepository = downloadRepository;
             _hostRepository = hostRepository;
             _readingRepository = readingRepository;
             _assignmentRepository = assignmentRepository;
@@ -102,9 +102,9 @@ namespace Agent.GeoNet.LC4
                 foreach (Guid hostId in hostIds)
                     AddHostToPoll(hostId);
             }
-            catch (Exception hi)
+            catch (Exception ex)
             {
-                ApplicationLog.UseGlobalLogger(MessageLevel.Error, ThisClassName, $"DoWorkOnTimer: Exception: '{hi}'");
+                ApplicationLog.UseGlobalLogger(MessageLevel.Error, ThisClassName, $"DoWorkOnTimer: Exception: '{ex}'");
             }
 
             // Runs outside the try so queued hosts are still polled when the schedule lookup
@@ -148,14 +148,14 @@ namespace Agent.GeoNet.LC4
 
                 deleteList.Clear();
             }
-            catch (Exception he86)
+            catch (Exception ex)
             {
                 // A host whose read throws is dropped from the queue so it cannot fail on every
                 // tick. The loop stops there, so hosts later in the list wait for the next tick.
                 if (currentHostId != null)
                     RemoveHostToPoll(currentHostId.Value);
 
-                HandleException(he86);
+                HandleException(ex);
             }
             finally
             {
@@ -181,11 +181,11 @@ namespace Agent.GeoNet.LC4
         /// </summary>
         void UpdateHostSensorStartDates(Guid hostId)
         {
-            var lR = _readingRepository.GetFirstNodeReading<LCDataReading>(hostId);
-            if (lR == null)
+            var firstReading = _readingRepository.GetFirstNodeReading<LCDataReading>(hostId);
+            if (firstReading == null)
                 return;
 
-            DateTime firstReadingTime = lR.Time;
+            DateTime firstReadingTime = firstReading.Time;
 
             var assigmentForNode = _assignmentRepository.GetAllAssignments().Where(a => a.NodeId == hostId).ToList();
 
@@ -228,7 +228,7 @@ namespace Agent.GeoNet.LC4
                 // host and the count in step with the list.
                 if (!hostsToPoll.Any(h => h.HostInfo.HostId == hostId))
                 {
-                    hostsToPoll.Add(new LCHostReader(_readingRepository, _networkRepository, _sensorRepository, hostInfo));
+                    hostsToPoll.Add(new LCHostReader(_readingRepository, _downloadRepository, _sensorRepository, hostInfo));
                     _numberOfHostsToPoll += 1;
                 }
             }
