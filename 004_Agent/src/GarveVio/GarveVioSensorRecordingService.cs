@@ -115,8 +115,7 @@ namespace Agent.GeoNet
                 var minTime = readings[0].Time;
                 var maxTime = readings[readings.Length - 1].Time;
                 var dbReadings = SensorHostReadingRepo.GetReadings<GeoNetFullDataReading>(aggregator.HostId, minTime, maxTime, true);
-                var dbReadingsAny = dbReadings.Any();
-                if (dbReadingsAny)
+                if (dbReadings.Any())
                 {
                     // Merging happens only when stored readings overlap the window; otherwise the
                     // new batch is written as it is.
@@ -188,8 +187,7 @@ namespace Agent.GeoNet
         {
             // Two raw values are equal when serial number, sample time and code all match; other
             // fields are ignored.
-            bool result = x.SerialNumber == y.SerialNumber && x.SampleTime == y.SampleTime && x.Code == y.Code;
-            return result;
+            return x.SerialNumber == y.SerialNumber && x.SampleTime == y.SampleTime && x.Code == y.Code;
         }
 
         public int GetHashCode(PartialRawData obj)

@@ -80,7 +80,7 @@ namespace Agent.GeoNet
 			ApplicationLog.UseGlobalLogger(MessageLevel.TRACE, ClassName, $"ExportReadingsTracker: update entry for network {networkId}");
 
 			// An empty reading table gives id 0, so every later reading counts as new.
-			info.lastReadingId = (ulong?)readingRepository.GetMaxReadingId() ?? 0;
+			info.lastReadingId = readingRepository.GetMaxReadingId() ?? 0;
 
 			var file = new System.IO.FileInfo(filePath);
 			info.length = (ulong)file.Length;

@@ -312,7 +312,7 @@ namespace Agent.GeoNet
             for (series = 0; series < history.Length; ++series)
             {
                 // Only the first TimeRange series is used; with none, nothing is removed.
-                if (((SeriesDescription)history[series].Descriptor).Id == Calculation.ArrayNumber)
+                if (history[series].Descriptor.Id == Calculation.ArrayNumber)
                 {
                     break;
                 }

@@ -585,7 +585,7 @@ namespace Agent.GeoNet.LC2
                     // use a one-based suffix, so index 3 maps to "Reading_4".
                     string channelType = singleSensor ? "Reading" : "Reading_" + (partialIndex + 1);
                     sensor.MappingRawDataLocation = new global::GarveVio.Api.MultiChannelReadings.RawDataLocation(channelType, partialIndex);
-                    ((global::GarveVio.Api.SeriesDescriptors.SeriesDescription)sensor.SeriesDescript).Id = GeoNetSensorInfo.DataMappingToCalculation(channelType, null, null);
+                    sensor.SeriesDescript.Id = GeoNetSensorInfo.DataMappingToCalculation(channelType, null, null);
 
                     break;
                 case "thermType":

@@ -610,8 +610,7 @@ namespace Agent.GeoNet.ExportWriter
 			/// <param name="c">type</param>
 			private void AddNodeIndex(global::GarveVio.Api.SeriesDescriptors.Calculation c)
 			{
-				Int32 idx = GetSensorIndex(c);
-				NodeIndices.Add(idx);
+				NodeIndices.Add(GetSensorIndex(c));
 			}
 
 			/// <summary>

@@ -42,7 +42,7 @@ namespace Agent.GeoNet.LC2
                 sensor.LCThermistorType = NoThermistor; // not a thermistor
 
                 // create line color scheme corresponding to the Agent saved charts.
-                ((SeriesDescription)sensor.SeriesDescript).ColorCode = defaultLineColor[displayOrder % defaultLineColor.Length];
+                sensor.SeriesDescript.ColorCode = defaultLineColor[displayOrder % defaultLineColor.Length];
                 sensorRepository.UpsertSensorInfo(sensor);
                 sensorList.Add(sensor);
 
