@@ -43,7 +43,7 @@ namespace Agent.GeoNet
                 partialReadings.Where(o => o.SerialNumber == uint.Parse(HostInfo.SerialNumber)).ToList();
 
             // Readings with code 208 are counted as bad and deducted from ReadingsAvailable.
-            var badReadingsCount = hostReadings.Count(a => a.Code == 208);
+            var badReadingsCount = hostReadings.Count(a => a.Code == GeoNetFullDataReading.BaseArrayCode);
             // The subtraction is done in long, so with 3 available and 5 bad it gives -2, which
             // Math.Max raises to 0.
             HostInfo.ReadingsAvailable = (uint)Math.Max(0, HostInfo.ReadingsAvailable - badReadingsCount);

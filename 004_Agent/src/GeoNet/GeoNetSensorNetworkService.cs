@@ -655,7 +655,7 @@ namespace Agent.GeoNet
                     // Only records with these codes carry enough node information to build a
                     // proxy. Serial numbers that only appear on other record types are logged as
                     // missing.
-                    if (data.Code == 0xd0 || data.Code == 0xf8)
+                    if (data.Code == GeoNetFullDataReading.BaseArrayCode || data.Code == 0xf8)
                     {
                         serialNumbersMissingProxies.Remove(data.SerialNumber);
                         // should only be one tail!

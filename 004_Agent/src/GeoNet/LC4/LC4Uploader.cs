@@ -192,8 +192,8 @@ namespace Agent.GeoNet.LC4
             ModbusControl1 modbusControl1 = controlData.GetModbusControl1();
             // Bits 2048 and 4096 are checked; if either is set, start and stop are disabled and
             // the device is given 2 seconds before timers are written.
-            if (modbusControl1.Enabled(2048) ||
-                modbusControl1.Enabled(4096))
+            if (modbusControl1.Enabled(ModbusControl1.BIT_START) ||
+                modbusControl1.Enabled(ModbusControl1.BIT_STOP))
             {
                 modbusControl1.EnableStart(false);
                 modbusControl1.EnableStop(false);
@@ -269,7 +269,7 @@ namespace Agent.GeoNet.LC4
         {
             // Bit 32 is checked; when it is set and the host uses a single interval, tables are
             // disabled with a 3 second settle.
-            if (control1.Enabled(32) && _LC4Host.LogInterval.Type == GK_LC_Lib.LogIntervalType.Single)
+            if (control1.Enabled(ModbusControl1.BIT_LOGINTERVALS) && _LC4Host.LogInterval.Type == GK_LC_Lib.LogIntervalType.Single)
             {
                 control1.EnableLogIntervals(false);
                 _lc4Proxy.WriteModbusControl1(control1);
