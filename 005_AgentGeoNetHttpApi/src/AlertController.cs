@@ -30,9 +30,9 @@ namespace Agent.GeoNet.HttpApi
         [Route("")]
         public AlertInfoDto[] GetAllAlerts()
         {
-            var retval = _geoNetAlertInfoRepository.GetAllAlertInfos();
+            var alertInfos = _geoNetAlertInfoRepository.GetAllAlertInfos();
             var ret = new List<AlertInfoDto>();
-            foreach (ISensorHostAlertInfo alertInfo in retval)
+            foreach (ISensorHostAlertInfo alertInfo in alertInfos)
             {
                 ret.Add(new AlertInfoDto(alertInfo));
             }
@@ -56,9 +56,9 @@ namespace Agent.GeoNet.HttpApi
         [Route("All/{sensorId:Guid}")]
         public AlertInfoDto[] GetAlerts(Guid sensorId)
         {
-            var retval = _geoNetAlertInfoRepository.GetAlertInfos(sensorId);
+            var alertInfos = _geoNetAlertInfoRepository.GetAlertInfos(sensorId);
             var ret = new List<AlertInfoDto>();
-            foreach (ISensorHostAlertInfo alertInfo in retval)
+            foreach (ISensorHostAlertInfo alertInfo in alertInfos)
             {
                 ret.Add(new AlertInfoDto(alertInfo));
             }
@@ -81,8 +81,8 @@ namespace Agent.GeoNet.HttpApi
         public IHttpActionResult PutAlertsForSensor(AlertInfoDto[] alerts, string sensorId)
         {
             // A sensorId that is not a GUID throws before anything is deleted.
-            Guid params_id = Guid.Parse(sensorId);
-            _geoNetAlertInfoRepository.DeleteAlertsForSensor(params_id);
+            Guid sensorGuid = Guid.Parse(sensorId);
+            _geoNetAlertInfoRepository.DeleteAlertsForSensor(sensorGuid);
             foreach (AlertInfoDto alert in alerts)
             {
                 var geoNetAlertInfo = new SensorHostAlertInfo()

@@ -268,11 +268,11 @@ namespace Agent.GeoNet.HttpApi
                 var observationWithSensors = new List<ObservationWithSensor>();
                 foreach (var item in set)
                 {
-                    var sensor = _sensorInfoRepository.GetSensorInfosByChannels(nodeId, item.LoggerChannel, item.SensorChannel);
+                    var sensorsOnChannels = _sensorInfoRepository.GetSensorInfosByChannels(nodeId, item.LoggerChannel, item.SensorChannel);
                     // Picks the sensor on these channels that belongs to the deflection
                     // collection. It is null when none does, and such observations are dropped
                     // later.
-                    observationWithSensors.Add(new ObservationWithSensor {Observation = item, Sensor = sensor.Find(sensorInfos => sensorInfos.CollectionId == deflectionCollection.CollectionId) });
+                    observationWithSensors.Add(new ObservationWithSensor {Observation = item, Sensor = sensorsOnChannels.Find(sensorInfo => sensorInfo.CollectionId == deflectionCollection.CollectionId) });
                 }
                 observationWithSensorsList.Add(observationWithSensors);
             }
@@ -403,9 +403,9 @@ namespace Agent.GeoNet.HttpApi
             data.Add(pointsAndSensor);
             pointsAndSensor.SensorTime = chartIndexMgr.DropMgrs.First().CurrentDropTime();
             var dropValues = new List<DropValue>();
-            foreach (var _dropMgr in chartIndexMgr.DropMgrs)
+            foreach (var dropMgr in chartIndexMgr.DropMgrs)
             {
-                dropValues.Add(new DropValue(_dropMgr.Elevation(), _dropMgr.CurrentValue().Value, _dropMgr.CurrentSensorInfo()));
+                dropValues.Add(new DropValue(dropMgr.Elevation(), dropMgr.CurrentValue().Value, dropMgr.CurrentSensorInfo()));
             }
             // Drops are reordered so that running accumulation starts from the calculation end.
             if (memsCollection.DeflectionCalculationDirection != memsCollection.DropDirection)
@@ -424,18 +424,18 @@ namespace Agent.GeoNet.HttpApi
                 };
                 pointsAndSensor.Points.Add(point);
             }
-            var firstSensor = dropValues.FirstOrDefault();
-            if (firstSensor.sensorInfo.Spacing != null)
+            var firstDropValue = dropValues.FirstOrDefault();
+            if (firstDropValue.sensorInfo.Spacing != null)
             {
-                var adjBefore = -((double)firstSensor.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
+                var adjBefore = -((double)firstDropValue.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
                 var point = new PointAndSensor
                 {
-                    Elevation = firstSensor.elevation + adjBefore,
+                    Elevation = firstDropValue.elevation + adjBefore,
                     Deflection = 0
                 };
                 // The anchor is skipped when it would sit within 0.1 of the first drop's
                 // elevation.
-                if (Math.Abs(point.Elevation - firstSensor.elevation) > 0.1)
+                if (Math.Abs(point.Elevation - firstDropValue.elevation) > 0.1)
                     pointsAndSensor.Points.Add(point);
             }
             // Points are ordered by ascending elevation for plotting.
@@ -675,13 +675,13 @@ namespace Agent.GeoNet.HttpApi
             // Adds an anchor point with zero deflection one sensor spacing beyond the first drop
             // value, so the profile starts from zero. FirstOrDefault on a struct yields default
             // fields when the list is empty, so sensorInfo is checked for null.
-            var firstSensor = dropValues.FirstOrDefault();
-            if (firstSensor.sensorInfo != null && firstSensor.sensorInfo.Spacing != null)
+            var firstDropValue = dropValues.FirstOrDefault();
+            if (firstDropValue.sensorInfo != null && firstDropValue.sensorInfo.Spacing != null)
             {
-                var adjBefore = -((double)firstSensor.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
+                var adjBefore = -((double)firstDropValue.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
                 var point = new PointAndSensor
                 {
-                    Elevation = firstSensor.elevation + adjBefore,
+                    Elevation = firstDropValue.elevation + adjBefore,
                     Deflection = 0
                 };
                 pointsAndSensor.Points.Add(point);
@@ -713,8 +713,8 @@ namespace Agent.GeoNet.HttpApi
                 // null.
                 var conversionFactor = UnitsExtensions.ConversionFactor[memsCollection.SpacingUnits.ToUnitValue()][observationWithSensor.Sensor.OutputUnits];
                 var segmentSpacing = observationWithSensor.Sensor.Spacing * spacingMultiplier;
-                var calcInRadUnits = Math.Sin(angleInRad);
-                var distance = segmentSpacing * calcInRadUnits;
+                var sineOfAngle = Math.Sin(angleInRad);
+                var distance = segmentSpacing * sineOfAngle;
                 result = distance * conversionFactor;
             }
             catch (Exception)

@@ -117,16 +117,16 @@ namespace Agent.GeoNet.HttpApi
         /// </summary>
         public void AdvanceAllIndices(int numRemaining)
         {
-            int num = int.MaxValue;
+            int fewestPointsLeft = int.MaxValue;
             foreach (DropMgr dropMgr in DropMgrs)
             {
-                int tempNum = dropMgr.NumberOfPoints() - dropMgr.CurrentIndex() - 1;
-                if (tempNum < num)
+                int pointsLeft = dropMgr.NumberOfPoints() - dropMgr.CurrentIndex() - 1;
+                if (pointsLeft < fewestPointsLeft)
                 {
-                    num = tempNum;
+                    fewestPointsLeft = pointsLeft;
                 }
             }
-            int numToAdvance = num / numRemaining;
+            int numToAdvance = fewestPointsLeft / numRemaining;
             // The step is never below 1, so the loop moves forward even when fewer points remain
             // than requested.
             if (numToAdvance <= 0)

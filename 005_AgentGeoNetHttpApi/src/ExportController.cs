@@ -59,7 +59,7 @@ namespace Agent.GeoNet.HttpApi
         {
             directory = directory.Replace('.', '\\');
             var directories = directory.Split('\\');
-            var ndto = new JsTreeDto(new DirectoryInfo(directory));
+            var subDirectoryDto = new JsTreeDto(new DirectoryInfo(directory));
 
             var node = dto;
             for (var i = 1; i <= directories.Length - 1; i++)
@@ -69,7 +69,7 @@ namespace Agent.GeoNet.HttpApi
                     if (subdto.text == directories[i])
                     {
                         var j = node.children.IndexOf(subdto);
-                        if (i == directories.Length - 1) node.children[j] = ndto; else node = subdto;
+                        if (i == directories.Length - 1) node.children[j] = subDirectoryDto; else node = subdto;
                         break;
                     }
                 }

@@ -200,10 +200,10 @@ namespace Agent.GeoNet.HttpApi
       var asOfDateUtc = asOfDate.ToUniversalTime();
       // The A and B axes are zeroed in two separate passes against the same UTC instant. The
       // result lists the A sensors first, then the B sensors.
-      var packageA = SetAxisZeroes(nodeId, collectionId, asOfDateUtc, "A"); 
-      var packageB = SetAxisZeroes(nodeId, collectionId, asOfDateUtc, "B"); 
-      packageA.AddRange(packageB);
-      return packageA;
+      var axisAUpdates = SetAxisZeroes(nodeId, collectionId, asOfDateUtc, "A"); 
+      var axisBUpdates = SetAxisZeroes(nodeId, collectionId, asOfDateUtc, "B"); 
+      axisAUpdates.AddRange(axisBUpdates);
+      return axisAUpdates;
     }
 
     private List<DTO.SensorInfoDto> SetAxisZeroes(Guid nodeId, Guid collectionId, DateTime asOfDateUtc, string axis)
@@ -234,11 +234,11 @@ namespace Agent.GeoNet.HttpApi
       // They are read as raw tilts (degrees, gage 1): the unit in which the converters subtract a zero.
       var rawAxes = GetAssignmentSensors(nodeId, collectionId, axis);
       rawAxes.ForEach(a => { a.Sensor.SeriesDescript.Id = Calculation.Angle; a.Sensor.OutputUnits = "deg"; a.Sensor.TiltGage = 1; });
-      var asOfNow = chartDataManager.GetInitialMemsData(nodeId, rawAxes, 20).FirstOrDefault(
+      var rawLine = chartDataManager.GetInitialMemsData(nodeId, rawAxes, 20).FirstOrDefault(
                   line => line.SensorTime >= (asOfDateUtc - interpolationTargetGap) && line.SensorTime <= (asOfDateUtc + interpolationTargetGap)
       );
       var updates = new List<DTO.SensorInfoDto>();
-      foreach (var deflection in asOfNow.Points.Where(p => p.SensorId != Guid.Empty))
+      foreach (var deflection in rawLine.Points.Where(p => p.SensorId != Guid.Empty))
       {
         var sensor = _geoNetSensorInfoRepository.GetSensorInfo(deflection.SensorId);
         // The deflection is rounded to 6 decimal places before it is stored; for example
@@ -344,10 +344,10 @@ namespace Agent.GeoNet.HttpApi
       var collectionIdMap = new Dictionary<Guid, Guid>();
       foreach (var collection in _geoNetSensorInfoRepository.GetSensorCollectionsForNode(templateHostId))
       {
-        var tempCollectionId = Guid.NewGuid();
+        var newCollectionId = Guid.NewGuid();
         var newCollection = new SensorCollection()
         {
-          CollectionId = tempCollectionId,
+          CollectionId = newCollectionId,
 
           Name = collection.Name,
           NodeId = nodeId,
@@ -356,7 +356,7 @@ namespace Agent.GeoNet.HttpApi
         };
         // Old-to-new id maps let the cloned sensors and chart links point at the copies, not at
         // the template's rows.
-        collectionIdMap[collection.CollectionId.Value] = tempCollectionId;
+        collectionIdMap[collection.CollectionId.Value] = newCollectionId;
         _geoNetSensorInfoRepository.UpsertSensorCollection(newCollection);
       }
 
@@ -457,9 +457,9 @@ namespace Agent.GeoNet.HttpApi
       ).ToArray();
       var nodeIdHost = _geoNetHostInfoRepository.GetHostInfo(nodeId);
       var result = new List<DTO.TemplateDto>();
-      foreach (var type in allHosts)
+      foreach (var subTypeHost in allHosts)
       {
-        var sameHostTypes = _geoNetHostInfoRepository.GetHostInfos(nodeIdHost.HostType, type.HostSubType, nodeIdHost.ProjectId);
+        var sameHostTypes = _geoNetHostInfoRepository.GetHostInfos(nodeIdHost.HostType, subTypeHost.HostSubType, nodeIdHost.ProjectId);
         // Only hosts in the same project, of the same host type and on a channel map that matches
         // the node's map, and that have a template name, are offered as templates.
         var sameMapHosts = sameHostTypes.Where(hi => ChannelMaps.UsesSameMapIndex(hi.DeviceType, nodeIdHost.DeviceType));

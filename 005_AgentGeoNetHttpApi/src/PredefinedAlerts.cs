@@ -71,9 +71,9 @@ namespace Agent.GeoNet.HttpApi
             }
             // The window is the scan rate times three, at least 10 minutes. A 2 minute scan gives
             // 6, raised to 10; a 15 minute scan gives 45.
-            long minutesSinceLastDownload = ( ( uint ) scanRateMinutes ) * OldDataThresholdMultiplier;
-            minutesSinceLastDownload = minutesSinceLastDownload < 10 ? 10 : minutesSinceLastDownload;
-            return ( DateTime.UtcNow.Subtract( lastDownloadFromSupervisor ).TotalMinutes + minutesSinceLastDownload );
+            long staleWindowMinutes = ( ( uint ) scanRateMinutes ) * OldDataThresholdMultiplier;
+            staleWindowMinutes = staleWindowMinutes < 10 ? 10 : staleWindowMinutes;
+            return ( DateTime.UtcNow.Subtract( lastDownloadFromSupervisor ).TotalMinutes + staleWindowMinutes );
         }  
     }
 }

@@ -118,25 +118,25 @@ namespace Agent.GeoNet.HttpApi
          var dtoList = new List<SensorInfoDto>();
          var sensorList = _geoNetSensorInfoRepository.GetSensorInfoForNode(Guid.Parse(nodeId));
          var assignList = new List<Assignment>();
-         SensorsAndAssignments sensAssign = new SensorsAndAssignments();
+         SensorsAndAssignments sensorsAndAssignments = new SensorsAndAssignments();
 
          foreach (var sensor in sensorList)
          {
             dtoList.Add(new SensorInfoDto(sensor));
             // assignList is kept index-aligned with dtoList, one assignment lookup per sensor.
-            var ass = _geoNetSeriesAssignmentInfoRepository.GetAssignment(sensor.SensorInfoId.ToString());
-            assignList.Add(ass);
+            var assignment = _geoNetSeriesAssignmentInfoRepository.GetAssignment(sensor.SensorInfoId.ToString());
+            assignList.Add(assignment);
          }
          foreach (var item in dtoList)
          {
             GetAlertCount(item);
          }
 
-         sensAssign.sensorDtoList = dtoList;
-         sensAssign.assignmentList = assignList;
+         sensorsAndAssignments.sensorDtoList = dtoList;
+         sensorsAndAssignments.assignmentList = assignList;
 
       
-         return sensAssign;
+         return sensorsAndAssignments;
       }
 
       /// <summary>
@@ -487,15 +487,15 @@ namespace Agent.GeoNet.HttpApi
       private async Task<string> FetchCalibration(string sensorNumber)
       {
          HttpResponseMessage response = new HttpResponseMessage( );
-         foreach (string tempSensorType in SensorTypeList)
+         foreach (string sensorType in SensorTypeList)
          {
             // Each type in SensorTypeList is tried in order until one does not answer 404. The
             // serial number is escaped, and null becomes an empty query value.
-            string tempURI = "http://calibration.example/apiv1/" + tempSensorType + "/?sn=" + Uri.EscapeDataString(sensorNumber ?? string.Empty);
+            string calibrationUri = "http://calibration.example/apiv1/" + sensorType + "/?sn=" + Uri.EscapeDataString(sensorNumber ?? string.Empty);
 
             // The HttpClient is static and shared by every request, so the Accept header is set
             // on each request message rather than on its default headers.
-            var request = new HttpRequestMessage(HttpMethod.Get, tempURI);
+            var request = new HttpRequestMessage(HttpMethod.Get, calibrationUri);
             request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json") );
 
             response = await httpClient.SendAsync( request );
@@ -515,28 +515,28 @@ namespace Agent.GeoNet.HttpApi
       [Route("getAlertCount")]
       public SensorDisplayDto[] PutSensorAlertCount(SensorDisplayDto[] sensorDisplayDtos)
       {
-         int tempAlertCount = 0;
+         int alertCount = 0;
          var alerts = new ISensorHostAlertInfo[] { };
-         foreach (var tempSensorInfoDto in sensorDisplayDtos)
+         foreach (var sensorDisplayDto in sensorDisplayDtos)
          {
             // A collection's count is the sum over its member sensors. For example, members with
             // 2, 0 and 3 alerts give "5". Counts are sent as strings.
-            if (tempSensorInfoDto.IsCollection)
+            if (sensorDisplayDto.IsCollection)
             {
-               tempAlertCount = 0;
-               foreach (var item in GetSensorsForCollection(tempSensorInfoDto.Id))
+               alertCount = 0;
+               foreach (var item in GetSensorsForCollection(sensorDisplayDto.Id))
                {
                   alerts = _geoNetAlertInfoRepository.GetAlertInfos(Guid.Parse(item.SensorId));
-                  tempAlertCount = tempAlertCount + alerts.Length;
+                  alertCount = alertCount + alerts.Length;
                }
-               tempSensorInfoDto.AlertCount = tempAlertCount.ToString();
+               sensorDisplayDto.AlertCount = alertCount.ToString();
             }
             else
             {
-               alerts = _geoNetAlertInfoRepository.GetAlertInfos(Guid.Parse(tempSensorInfoDto.Id));
-               tempAlertCount = alerts.Length;
+               alerts = _geoNetAlertInfoRepository.GetAlertInfos(Guid.Parse(sensorDisplayDto.Id));
+               alertCount = alerts.Length;
             }
-            tempSensorInfoDto.AlertCount = tempAlertCount.ToString();
+            sensorDisplayDto.AlertCount = alertCount.ToString();
          }
          return sensorDisplayDtos;
       }

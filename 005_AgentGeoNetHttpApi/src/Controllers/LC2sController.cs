@@ -392,11 +392,11 @@ namespace Agent.GeoNet.HttpApi.Controllers
             {
                 returnObj.idStatus = LCCurrentDataDto.IDStatus.bad.ToString();
                 var hosts = _hostRepository.GetAllButDeletedHostInfos();
-                foreach (var host2 in hosts)
+                foreach (var otherHost in hosts)
                 {
-                    if (host2.HostType == HostType.GKLC4.ToString())
+                    if (otherHost.HostType == HostType.GKLC4.ToString())
                     {
-                        var lc2Host = (LCSensorHostInfo) host2;
+                        var lc2Host = (LCSensorHostInfo) otherHost;
                         if (lc2Host.Lc2Id == returnObj.Id)
                         {
                             returnObj.existingHostId = lc2Host.HostId;

@@ -287,11 +287,11 @@ namespace Agent.GeoNet.HttpApi.Controllers
             // later upload must find this host's own ID on the device.
             var expectedHostId = hostInfo.NeverUploaded ? Guid.Empty : hostId;
 
-            var seriesInfo = _geoNetSensorInfoRepository.GetSensorInfoForNode(hostId);
+            var sensorInfos = _geoNetSensorInfoRepository.GetSensorInfoForNode(hostId);
 
             using (var proxy = new GarveVioLC4Proxy(hostInfo, hostInfo.Connection, false, expectedHostId))
             {
-                var uploader = new LC4Uploader(_logWriter, hostInfo, proxy, seriesInfo);
+                var uploader = new LC4Uploader(_logWriter, hostInfo, proxy, sensorInfos);
                 uploader.Upload();
 
                 // The flags are cleared and saved only after Upload returns, so an upload that

@@ -104,8 +104,8 @@ namespace Agent.GeoNet.HttpApi.Controllers
         {
             var TZInfo = PortalTimeZoneUtil.customTimeZoneInfos.Find(o => o.Id.Equals(PortalTimeZoneUtil.ReturnPortalTimezone(timezoneId)));
 
-            var dto = new DateTimeOffset(dateTime, TZInfo.GetUtcOffset(dateTime));
-            return dto.ToString("yyyy-MM-dd HH:mm:ss zzz");
+            var offsetTime = new DateTimeOffset(dateTime, TZInfo.GetUtcOffset(dateTime));
+            return offsetTime.ToString("yyyy-MM-dd HH:mm:ss zzz");
         }
 
 
@@ -146,12 +146,12 @@ namespace Agent.GeoNet.HttpApi.Controllers
                     return -1;
                 }
 
-                var old_totalReadings = service.ReadingsAvailable;
+                var readingsAvailable = service.ReadingsAvailable;
 
-                if (old_totalReadings < 0)
+                if (readingsAvailable < 0)
                     throw new Exception("Could not read number of available arrays");
 
-                totalReadings = old_totalReadings;
+                totalReadings = readingsAvailable;
             }
             return totalReadings;
         }
@@ -316,12 +316,12 @@ namespace Agent.GeoNet.HttpApi.Controllers
             var settings = geoNetApi.NetworkSettings;
             if (geoNetApi.AirplaneMode)
                 settings.validScanRates = wiredValidScanRates;
-            var result = GeoNetApi.GetLoggerInfo(serialNumber.ToString()).Result;
-            if (result?.Model != null && result?.Model.StartsWith("894") == true)
+            var loggerInfo = GeoNetApi.GetLoggerInfo(serialNumber.ToString()).Result;
+            if (loggerInfo?.Model != null && loggerInfo?.Model.StartsWith("894") == true)
             {
                 settings.validScanRates = wiredValidScanRates;
             }
-            if (result?.Model != null && result?.Model.StartsWith("895") == true)
+            if (loggerInfo?.Model != null && loggerInfo?.Model.StartsWith("895") == true)
             {
                 settings.validScanRates = satelliteValidScanRates;
             }
@@ -584,7 +584,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             foreach (var nodeDto in networkNodes)
             {
                 nodeDto.RetrieveChartCount(_geoNetSeriesAssignmentRepository);
-                nodeDto.PopulateSingularDataPoints2(_geoNetReadingRepository, _geoNetSensorInfoRepository, _projectRepository, networkInfo.ScanRateMinutes, networkInfo.DownloadSchedule.LastCompletionTime);
+                nodeDto.PopulateSingularDataPoints(_geoNetReadingRepository, _geoNetSensorInfoRepository, _projectRepository, networkInfo.ScanRateMinutes, networkInfo.DownloadSchedule.LastCompletionTime);
             }
 
             var service = _serviceBus.GetServices<GeoNetSensorNetworkService>()
@@ -728,7 +728,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         [Route("{projectId:Guid}/dbLoad/{loadOnlyNetworkSettings}")]
         public StatusAndMessage DbLoad(Guid projectId, bool loadOnlyNetworkSettings, [FromBody]String filePath)
         {
-            string tempDirectory = null;
+            string tempFilePath = null;
             try
             {
                 var fileInfo = new FileInfo(filePath);
@@ -741,13 +741,13 @@ namespace Agent.GeoNet.HttpApi.Controllers
                     };
                 }
                 // Copy the database to a temporary file location so we can work with it there
-                tempDirectory = Path.GetTempFileName();
-                File.Copy(filePath, tempDirectory, true);
+                tempFilePath = Path.GetTempFileName();
+                File.Copy(filePath, tempFilePath, true);
                 // Create repositories holder for the source of the data transfer
                 IRepositoriesHolder sourceRepos = _repositoriesHolder.CreateRepositoriesHolder();
                 try
                 {
-                    sourceRepos.CreateRepositoryInstances(tempDirectory);
+                    sourceRepos.CreateRepositoryInstances(tempFilePath);
                 }
                 catch (Exception e)
                 {
@@ -819,8 +819,8 @@ namespace Agent.GeoNet.HttpApi.Controllers
             finally
             {
                 // Delete any temporary file that was created
-                if (tempDirectory != null)
-                    File.Delete(tempDirectory);
+                if (tempFilePath != null)
+                    File.Delete(tempFilePath);
             }
         }
         private string LoadedMessage(int numNetworks, int numHosts)
@@ -1023,17 +1023,17 @@ namespace Agent.GeoNet.HttpApi.Controllers
         }
         private IHttpActionResult WriteNewNetworkSettingsToLiveNetwork(NetworkInfoDto newNetwork)
         {
-            var op = _serviceBus.GetService<GlobalSemaphoreService>();
+            var globalSemaphore = _serviceBus.GetService<GlobalSemaphoreService>();
             _networkInfo = newNetwork;
-            op.SynchronizeThread(WriteNewNetworkSettingsToLiveNetwork);
+            globalSemaphore.SynchronizeThread(WriteNewNetworkSettingsToLiveNetwork);
             return _result;
         }
 
         private IHttpActionResult WriteExistingNetworkSettingsToLiveNetwork(NetworkInfoDto newNetwork)
         {
-            var op = _serviceBus.GetService<GlobalSemaphoreService>();
+            var globalSemaphore = _serviceBus.GetService<GlobalSemaphoreService>();
             _networkInfo = newNetwork;
-            op.SynchronizeThread(WriteExistingNetworkSettingsToLiveNetwork);
+            globalSemaphore.SynchronizeThread(WriteExistingNetworkSettingsToLiveNetwork);
             return _result;
         }
 
@@ -1096,17 +1096,17 @@ namespace Agent.GeoNet.HttpApi.Controllers
                 throw new NetworkServiceNotCreatedForGeoNetNetworkException();
         }
 
-        private void DeleteHost(Guid lc4id)
+        private void DeleteHost(Guid hostId)
         {
-            var op = _serviceBus.GetService<GlobalSemaphoreService>();
+            var globalSemaphore = _serviceBus.GetService<GlobalSemaphoreService>();
             var del = new DeleteHost(
                                      _downloadRepository,
                                      _geoNodeInfoRepository,
                                      _geoNetSensorInfoRepository,
                                      _geoNetSeriesAssignmentRepository,
                                      _alertInfoRepository,
-                                     lc4id);
-            op.SynchronizeThread(del.Delete);
+                                     hostId);
+            globalSemaphore.SynchronizeThread(del.Delete);
         }
     }
 }

@@ -224,14 +224,14 @@ namespace Agent.GeoNet.HttpApi.Controllers
                     AssignmentSensors = new List<AssignmentSensorDto>()
                 };
                 chartsWithSensors.Add(chartWithSensors);
-                foreach (var as1 in chartIdToInUseAssignments[chartInfo.Id])
+                foreach (var assignment in chartIdToInUseAssignments[chartInfo.Id])
                 {
-                    if (as1.StartDate <= rangeEndUtc && (as1.EndDate >= rangeStartUtc || as1.EndDate < DateTime.MinValue.AddDays(10)))
+                    if (assignment.StartDate <= rangeEndUtc && (assignment.EndDate >= rangeStartUtc || assignment.EndDate < DateTime.MinValue.AddDays(10)))
                     {
                         chartWithSensors.AssignmentSensors.Add(new AssignmentSensorDto
                         {
-                            Assignment = as1,
-                            Sensor = new SensorInfoDto(nodeSensors[as1.SensorId])
+                            Assignment = assignment,
+                            Sensor = new SensorInfoDto(nodeSensors[assignment.SensorId])
                         });
                     }
                 }
@@ -295,18 +295,18 @@ namespace Agent.GeoNet.HttpApi.Controllers
 
         void DeleteNetwork(Guid networkId)
         {
-            SynchronizedControllerOperations jazz = new SynchronizedControllerOperations(_geoNetworkInfoRepository,
+            SynchronizedControllerOperations deleteNetworkOps = new SynchronizedControllerOperations(_geoNetworkInfoRepository,
                 _serviceBus, _hostRepository, _geoNetSensorInfoRepository, _seriesAssignmentRepository,
                 _geoNetReadingRepository, _alertInfoRepository, _settingsProvider, _repositoriesHolder, _downloadRepository, _projectRepository);
-            jazz.SourceId = networkId;
-            _serviceBus.GetService<GlobalSemaphoreService>().SynchronizeThread(jazz.DeleteNetwork);
+            deleteNetworkOps.SourceId = networkId;
+            _serviceBus.GetService<GlobalSemaphoreService>().SynchronizeThread(deleteNetworkOps.DeleteNetwork);
         }
 
-        private void DeleteHost(Guid lc4id)
+        private void DeleteHost(Guid hostId)
         {
             var semapService = _serviceBus.GetService<GlobalSemaphoreService>();
-            var deleteLC4Action = new General.DeleteHost(_downloadRepository, _hostRepository, _geoNetSensorInfoRepository, _seriesAssignmentRepository, _alertInfoRepository, lc4id);
-            semapService.SynchronizeThread(deleteLC4Action.Delete);
+            var deleteHostAction = new General.DeleteHost(_downloadRepository, _hostRepository, _geoNetSensorInfoRepository, _seriesAssignmentRepository, _alertInfoRepository, hostId);
+            semapService.SynchronizeThread(deleteHostAction.Delete);
         }
     }
 }

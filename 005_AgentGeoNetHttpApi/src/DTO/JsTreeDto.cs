@@ -28,7 +28,7 @@ namespace Agent.GeoNet.HttpApi.DTO
 
                  // Listing directories here throws for a non-directory path, before the attribute
                  // check runs.
-                 List<string> Files = new List<string>(Directory.EnumerateDirectories(fsi.FullName));
+                 List<string> subDirectoryPaths = new List<string>(Directory.EnumerateDirectories(fsi.FullName));
                  
                  if (attr.HasFlag(FileAttributes.Directory)) { //its a folder, so make a new jstreedto
                           DirectoryInfo di = fsi as DirectoryInfo;

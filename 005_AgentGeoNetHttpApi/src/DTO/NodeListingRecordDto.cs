@@ -49,7 +49,7 @@ namespace Agent.GeoNet.HttpApi.DTO
 
         /// <summary>
         /// Builds the signal, battery and auxiliary battery descriptors from the host at once;
-        /// DataPoints stays empty until PopulateSingularDataPoints2 runs.
+        /// DataPoints stays empty until PopulateSingularDataPoints runs.
         /// </summary>
         public NodeListingRecordDto(TSensorHost sensorHostInfo)
         {
@@ -82,7 +82,7 @@ namespace Agent.GeoNet.HttpApi.DTO
         /// Fills DataPoints with the latest value of the battery, signal and auxiliary battery
         /// series, and sets the firmware alert from the newest reading.
         /// </summary>
-        public void PopulateSingularDataPoints2(ISensorHostReadingRepository geoNetReadingRepository, IGeonetSensorInfoRepository geoNetSensorInfoRepository, IProjectRepository geoNetProjectRepository, uint? scanRateMinutes, DateTime lastCompletionTime)
+        public void PopulateSingularDataPoints(ISensorHostReadingRepository geoNetReadingRepository, IGeonetSensorInfoRepository geoNetSensorInfoRepository, IProjectRepository geoNetProjectRepository, uint? scanRateMinutes, DateTime lastCompletionTime)
         {
             var seriesAssignmentsList = new List<IGeoNetSeriesAssignmentInfo>();
             // Artificial assignments cover every date from DateTime.MinValue to ten years ahead,
@@ -100,8 +100,8 @@ namespace Agent.GeoNet.HttpApi.DTO
             });
             seriesAssignmentsList.Add(new GeoNetSeriesAssignmentInfo { Id = 0, Chart = 0, CurrentlyAttached = true, NodeId = SensorHostInfo.HostId, SensorId = SignalDescriptor.SensorInfoId, SensorKey = SignalDescriptor.SeriesDescript.SensorKey, EndDate = DateTime.UtcNow.Date.AddYears(10).Date, StartDate = DateTime.MinValue.Date });
             var seriesAssignments = seriesAssignmentsList;
-            var auxilliaryBatteryArray = new GeoNetSeriesAssignmentInfo { Id = 0, Chart = 0, CurrentlyAttached = true, NodeId = SensorHostInfo.HostId, SensorId = AuxilliaryBatteryDescriptor.SensorInfoId, SensorKey = AuxilliaryBatteryDescriptor.SeriesDescript.SensorKey, EndDate = DateTime.UtcNow.Date.AddYears(10).Date, StartDate = DateTime.MinValue.Date };
-            seriesAssignmentsList.Add(auxilliaryBatteryArray);
+            var auxiliaryBatteryAssignment = new GeoNetSeriesAssignmentInfo { Id = 0, Chart = 0, CurrentlyAttached = true, NodeId = SensorHostInfo.HostId, SensorId = AuxilliaryBatteryDescriptor.SensorInfoId, SensorKey = AuxilliaryBatteryDescriptor.SeriesDescript.SensorKey, EndDate = DateTime.UtcNow.Date.AddYears(10).Date, StartDate = DateTime.MinValue.Date };
+            seriesAssignmentsList.Add(auxiliaryBatteryAssignment);
 
             // The order of the list matters: GetMostRecentDataSeriesWithFaults reads the sensor
             // collection from the first entry.
@@ -210,7 +210,7 @@ namespace Agent.GeoNet.HttpApi.DTO
                     }
                     justDisplayFaults.AddRange(alertFaults);
                 }
-                var exInstance = new ChannelDescriptionHistoryAlertsDto
+                var channelDto = new ChannelDescriptionHistoryAlertsDto
                 {
                     Id = series.Id,
                     Description = new ChannelDisplayDescriptionDto(series.Descriptor),
@@ -230,7 +230,7 @@ namespace Agent.GeoNet.HttpApi.DTO
                         SoundAlarm = f.SoundAlarm
                     }).ToArray()
                 };
-                instances.Add(exInstance);
+                instances.Add(channelDto);
             }
 
             return instances.ToArray();
