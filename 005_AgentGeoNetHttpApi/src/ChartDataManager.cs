@@ -318,7 +318,7 @@ namespace Agent.GeoNet.HttpApi
                 .Select(a => (IGeoNetSensorInfo)a.Sensor.ToSensorInfo())
                 .ToList();
             var assignments = assignmentSensors
-                .Select(a => (IGeoNetSeriesAssignmentInfo)ToAssignmentInfo(a.Assignment))
+                .Select(a => ToAssignmentInfo(a.Assignment))
                 .ToList();
             // Setting ZeroReading to 0 disables the zero offset for deviation charts. These sensor
             // objects are built fresh from the DTOs for this call.
@@ -427,7 +427,7 @@ namespace Agent.GeoNet.HttpApi
             var firstDropValue = dropValues.FirstOrDefault();
             if (firstDropValue.sensorInfo.Spacing != null)
             {
-                var adjBefore = -((double)firstDropValue.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
+                var adjBefore = -(firstDropValue.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
                 var point = new PointAndSensor
                 {
                     Elevation = firstDropValue.elevation + adjBefore,
@@ -678,7 +678,7 @@ namespace Agent.GeoNet.HttpApi
             var firstDropValue = dropValues.FirstOrDefault();
             if (firstDropValue.sensorInfo != null && firstDropValue.sensorInfo.Spacing != null)
             {
-                var adjBefore = -((double)firstDropValue.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
+                var adjBefore = -(firstDropValue.sensorInfo.Spacing.Value * deflectionDirectionMultiplier);
                 var point = new PointAndSensor
                 {
                     Elevation = firstDropValue.elevation + adjBefore,
@@ -696,7 +696,7 @@ namespace Agent.GeoNet.HttpApi
             var angleInRad = degrees / DegreesPerRadian;
             // Angle-type series are reported as an angle in the sensor's output units rather than
             // as a distance. For example, 0.001 rad becomes about 206.26 arcseconds.
-            if (((SeriesDescription)observationWithSensor.Sensor.SeriesDescript).Id == Calculation.Angle)
+            if (observationWithSensor.Sensor.SeriesDescript.Id == Calculation.Angle)
             {
                 return observationWithSensor.Sensor.OutputUnits switch
                 {

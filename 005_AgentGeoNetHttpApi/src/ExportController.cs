@@ -46,8 +46,7 @@ namespace Agent.GeoNet.HttpApi
                 var drive = new DriveInfo(d);
                 if (drive.IsReady)
                 {
-                    dto = new JsTreeDto(new DirectoryInfo(d));
-                    return dto;
+                    return new JsTreeDto(new DirectoryInfo(d));
                 }
             }
 

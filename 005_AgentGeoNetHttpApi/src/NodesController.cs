@@ -711,8 +711,7 @@ namespace Agent.GeoNet.HttpApi
       var sensorInfo = _geoNetSensorInfoRepository.GetSensorInfo(sensorId);
       if (sensorInfo == null)
       {
-        DataSeries result = new DataSeries(new SeriesDisplayDescription());
-        return result;
+        return new DataSeries(new SeriesDisplayDescription());
       }
       // A copy of the sensor is set to an identity calibration with no zero, so the series shows
       // the raw value. This sensor object is never saved.
@@ -766,8 +765,7 @@ namespace Agent.GeoNet.HttpApi
     {
       date = date.ToUniversalTime();
 
-      var datetimes = _geoNetReadingRepository.GetDateTimesForHost(hostId, date, date.AddDays(1));
-      return datetimes;
+      return _geoNetReadingRepository.GetDateTimesForHost(hostId, date, date.AddDays(1));
     }
 
     [Route("{nodeId:Guid}/{selectedDate:DateTime}/putBatchZeroSensors")]
@@ -832,7 +830,7 @@ namespace Agent.GeoNet.HttpApi
     {
       foreach (DTO.ChartMemsDto chartMems in charts)
       {
-        var firstPoint = new DTO.PointAndSensor { Deflection = (float)0, Elevation = -55 };
+        var firstPoint = new DTO.PointAndSensor { Deflection = 0, Elevation = -55 };
         foreach (var line in chartMems.Data)
         {
           line.Points.Insert(0, firstPoint);
@@ -1093,10 +1091,7 @@ namespace Agent.GeoNet.HttpApi
       }
 
       // The list is sorted by node name and then by sensor name.
-      SensorExportDetail[] sensorExportArray = sensorExportDetails.OrderBy(s => s.nodeName).ThenBy(s => s.sensorInfoDto.Name).ToArray();
-
-      // send back to model
-      return sensorExportArray;
+      return sensorExportDetails.OrderBy(s => s.nodeName).ThenBy(s => s.sensorInfoDto.Name).ToArray();
     }
 
     [Route("batchUpdateSensorsExport")]

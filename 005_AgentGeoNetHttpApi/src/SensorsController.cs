@@ -416,8 +416,7 @@ namespace Agent.GeoNet.HttpApi
       [Route("updateAssignment")]
       public Assignment PutAssignment(Assignment assignment)
       {
-         int result = _geoNetSeriesAssignmentInfoRepository.UpsertAssignment(assignment);
-         assignment.Id = result;
+         assignment.Id = _geoNetSeriesAssignmentInfoRepository.UpsertAssignment(assignment);
          return assignment;
       }
 
@@ -463,8 +462,7 @@ namespace Agent.GeoNet.HttpApi
             if (json == null) {
                return null;
             }
-            var sensorCal = JsonConvert.DeserializeObject<SensorCalibrationDto>(json);
-            return sensorCal;
+            return JsonConvert.DeserializeObject<SensorCalibrationDto>(json);
          }
          catch (JsonSerializationException)
          {

@@ -79,9 +79,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
             var deviceType = GeoNetSensorHostInfo.HostDeviceType(data.DeviceType);
             var typeInfo = LC2DeviceTypeInfo.LC2DeviceTypeToTypeInfo[deviceType];
 
-            Guid hostId = PutLC(lc, typeInfo);
-
-            return hostId;
+            return PutLC(lc, typeInfo);
         }
         
         [Route("attachlc2")]
@@ -740,8 +738,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
         {
             LCSensorHostInfo hostInfo = (LCSensorHostInfo)_hostRepository.GetHostInfo(hostId);
             LC2Listener listener = LC2Listener.GetListener(hostInfo, hostInfo.BaudRate);
-            string lines = listener.ReturnNewData();
-            return lines;
+            return listener.ReturnNewData();
         }
 
         [Route("monitorenable/{hostId:Guid}")]

@@ -250,8 +250,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
 
             var listReadings = new List<ISensorHostReading>(readings);
 
-            var dataSeries = ConvertReadingsToDataSeries(hostId, listReadings);
-            return dataSeries;
+            return ConvertReadingsToDataSeries(hostId, listReadings);
         }
 
 

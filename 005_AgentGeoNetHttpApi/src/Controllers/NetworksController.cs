@@ -305,8 +305,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                     throw;
                 }
             }
-            var result = new NetworkInfoDto(knownNetworkInfo) { NetworkTimeInNetworkTZ = networkTimeString };
-            return result;
+            return new NetworkInfoDto(knownNetworkInfo) { NetworkTimeInNetworkTZ = networkTimeString };
         }
 
         private NetworkInfoDto GetUnKnownNetworkInfo(string networkAddress, uint serialNumber)

@@ -99,7 +99,6 @@ namespace Agent.GeoNet.HttpApi.DTO
                 SensorKey = BatteryDescriptor.SeriesDescript.SensorKey
             });
             seriesAssignmentsList.Add(new GeoNetSeriesAssignmentInfo { Id = 0, Chart = 0, CurrentlyAttached = true, NodeId = SensorHostInfo.HostId, SensorId = SignalDescriptor.SensorInfoId, SensorKey = SignalDescriptor.SeriesDescript.SensorKey, EndDate = DateTime.UtcNow.Date.AddYears(10).Date, StartDate = DateTime.MinValue.Date });
-            var seriesAssignments = seriesAssignmentsList;
             var auxiliaryBatteryAssignment = new GeoNetSeriesAssignmentInfo { Id = 0, Chart = 0, CurrentlyAttached = true, NodeId = SensorHostInfo.HostId, SensorId = AuxilliaryBatteryDescriptor.SensorInfoId, SensorKey = AuxilliaryBatteryDescriptor.SeriesDescript.SensorKey, EndDate = DateTime.UtcNow.Date.AddYears(10).Date, StartDate = DateTime.MinValue.Date };
             seriesAssignmentsList.Add(auxiliaryBatteryAssignment);
 
@@ -124,7 +123,7 @@ namespace Agent.GeoNet.HttpApi.DTO
                 FirmwareVersion = null;
                 FirmwareVersionAlert = "";
             }
-            DataPoints = GetMostRecentDataSeriesWithFaults(geoNetSensorInfoRepository, rawReadings, SensorHostInfo, seriesAssignments.ToArray(), sensorInfos, alerts.ToArray(), scanRateMinutes, lastCompletionTime).ToList();
+            DataPoints = GetMostRecentDataSeriesWithFaults(geoNetSensorInfoRepository, rawReadings, SensorHostInfo, seriesAssignmentsList.ToArray(), sensorInfos, alerts.ToArray(), scanRateMinutes, lastCompletionTime).ToList();
         }
 
         public void SetLastReadingDateTime(ISensorHostReadingRepository readingRepository)

@@ -73,8 +73,7 @@ namespace Agent.GeoNet.HttpApi.DTO
             // GetSensorIdFromSensorKey read back.
             SensorKey = info.ParentHostId + "~" + info.SensorInfoId;
             Equation = EquationDisplayBuilder.BuildEquationString(info);
-            // Casts to SeriesDescription, so another implementation of the interface throws here.
-            Color = ((SeriesDescription)info.SeriesDescript).ColorCode;
+            Color = info.SeriesDescript.ColorCode;
 			Spacing = info.Spacing;
 			DropNumber = info.DropNumber;
 			// Alert count starts at 0 here.
@@ -143,7 +142,7 @@ namespace Agent.GeoNet.HttpApi.DTO
 
 		    // Replaces the series description copied above with one built from the key and the new
 		    // info.
-		    info.SeriesDescript = SeriesDescriptionFactory.CreateDisplayDescription(SensorKey, (IGeoNetSensorInfo)info);
+		    info.SeriesDescript = SeriesDescriptionFactory.CreateDisplayDescription(SensorKey, info);
 			return info;
 	    }
 
@@ -157,7 +156,7 @@ namespace Agent.GeoNet.HttpApi.DTO
 				Guid guid;
 				if (Guid.TryParse(SensorId, out guid))
 				{
-					return (Guid?) guid;
+					return guid;
 				}
 				return null;
 			}
@@ -172,7 +171,7 @@ namespace Agent.GeoNet.HttpApi.DTO
 				Guid guid;
 				if (Guid.TryParse(NodeId, out guid))
 				{
-					return (Guid?)guid;
+					return guid;
 				}
 				return null;
 			}
