@@ -163,14 +163,14 @@ namespace Agent.GeoNet.HttpApi
             chartMemsDto.Data = new List<MemsLineDataDto>();
             // Uses the node's collection whose Calculation is "1". The result is not null-checked,
             // so a node without one throws here.
-            var deflectionCollection = GetSensorCollections(chartMemsDto.ChartWithSensors.AssignmentSensors[0].Assignment.NodeId).Find(x => x.MemsCollection.Calculation == "1");
+            var deflectionCollection = GetSensorCollections(chartMemsDto.ChartWithSensors.AssignmentSensors[0].Assignment.NodeId).Find(x => x.MemsCollection.Calculation == MemsCollection.CALCULATION_DEFLECTION);
             chartMemsDto.UnitsString = deflectionCollection.MemsCollection.SpacingUnits;
             chartMemsDto.SensorUnitsString = deflectionCollection.MemsCollection.SensorUnits;
             chartMemsDto.groundElevation = deflectionCollection.MemsCollection.GroundElevation;
 
             // SegmentCalculationType "1" builds lines from raw observations selected across the
             // range. Other types build lines from assignment data series.
-            if (deflectionCollection.MemsCollection.SegmentCalculationType == "1")
+            if (deflectionCollection.MemsCollection.SegmentCalculationType == MemsCollection.SEGMENTCALCULATIONTYPE_AVERAGING)
             {
                 var seriesCandidates = GetSeriesCandidates(chartMemsDto.ChartWithSensors.AssignmentSensors[0].Assignment.NodeId,
                     rangeStartUtc, rangeEndUtc, chartMemsDto.ChartWithSensors.AssignmentSensors[0].Sensor.SensorChannel.Value);
@@ -214,12 +214,12 @@ namespace Agent.GeoNet.HttpApi
             DateTime rangeEndUtc, int numberOfLines, bool accumulate)
         {
             chartMemsDto.Data = new List<MemsLineDataDto>();
-            var deflectionCollection = GetSensorCollections(chartMemsDto.ChartWithSensors.AssignmentSensors[0].Assignment.NodeId).Find(x => x.MemsCollection.Calculation == "1");
+            var deflectionCollection = GetSensorCollections(chartMemsDto.ChartWithSensors.AssignmentSensors[0].Assignment.NodeId).Find(x => x.MemsCollection.Calculation == MemsCollection.CALCULATION_DEFLECTION);
             chartMemsDto.UnitsString = deflectionCollection.MemsCollection.SpacingUnits;
             chartMemsDto.SensorUnitsString = deflectionCollection.MemsCollection.SensorUnits;
             chartMemsDto.groundElevation = deflectionCollection.MemsCollection.GroundElevation;
 
-            if (deflectionCollection.MemsCollection.SegmentCalculationType == "1")
+            if (deflectionCollection.MemsCollection.SegmentCalculationType == MemsCollection.SEGMENTCALCULATIONTYPE_AVERAGING)
             {
                 var seriesCandidates = GetSeriesCandidates(chartMemsDto.ChartWithSensors.AssignmentSensors[0].Assignment.NodeId,
                     rangeStartUtc, rangeEndUtc, chartMemsDto.ChartWithSensors.AssignmentSensors[0].Sensor.SensorChannel.Value);

@@ -659,7 +659,7 @@ namespace Agent.GeoNet.HttpApi
           chart.ChartType == "memsdeviationincremental" ||
           chart.ChartType == "memsdeviationcumulative")
       {
-        AttachMemsSensorsToChart(chart.NodeId, chart, chart.MemsAxis, "1");
+        AttachMemsSensorsToChart(chart.NodeId, chart, chart.MemsAxis, MemsCollection.CALCULATION_DEFLECTION);
       }
 
       return chart;
@@ -668,7 +668,7 @@ namespace Agent.GeoNet.HttpApi
     private void AttachMemsSensorsToChart(Guid nodeId, ChartInfo chart, string axis, string collectionType)
     {
       List<SensorCollection> sensorCollections = _geoNetSensorInfoRepository.GetSensorCollectionsForNode(nodeId).Where(
-        sc => sc.Type == "Axis" && sc.MemsCollection.Calculation == collectionType).ToList();
+        sc => sc.Type == SensorCollection.TypeMEMS && sc.MemsCollection.Calculation == collectionType).ToList();
 
       // A node must have exactly one such collection. Zero or several collections throw an
       // exception before any link is changed.
@@ -1016,7 +1016,7 @@ namespace Agent.GeoNet.HttpApi
             chart.ChartType == "memsdeviationcumulative"
           )
         {
-          AttachMemsSensorsToChart(chart.NodeId, chart, chart.MemsAxis, "1");
+          AttachMemsSensorsToChart(chart.NodeId, chart, chart.MemsAxis, MemsCollection.CALCULATION_DEFLECTION);
         }
       }
     }

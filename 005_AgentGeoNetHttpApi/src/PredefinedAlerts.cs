@@ -44,7 +44,7 @@ namespace Agent.GeoNet.HttpApi
                 if ( sensor.SeriesDescript.Id == Calculation.SignalStrength ) {
                     // The old-data alert starts at -1, so the alert exists without an active
                     // threshold until the user sets one.
-                    var alertInfo = new OldDataAlert {SensorInfoId = sensor.SensorInfoId, Value = -1}; //set value to have alert=but not default when user first triggers alarms
+                    var alertInfo = new OldDataAlert {SensorInfoId = sensor.SensorInfoId, Value = NoThreshold}; //set value to have alert=but not default when user first triggers alarms
                     alerts.Add( alertInfo );
                 }
                 if ( sensor.SeriesDescript.Id == Calculation.SignalStrength ) {

@@ -750,7 +750,7 @@ namespace Agent.GeoNet.HttpApi.Controllers
                 }
                 catch (Exception e)
                 {
-                    ApplicationLog.UseGlobalLogger(Agent.Core.Logging.MessageLevel.Debug, "NetworksController",
+                    ApplicationLog.UseGlobalLogger(Agent.Core.Logging.MessageLevel.Debug, ThisClassName,
                                                    string.Format("Exception checking transfer file to load: {0} ", e));
                     // Opening the file as a LiteDb database failed - we've been given a file that isn't a network transfer database file.
                     throw new ApplicationException("File to load is not a database transfer file");
