@@ -139,7 +139,6 @@ namespace Agent.GeoNet.HttpApi.Controllers
 
             if (service != null)
             {
-                // GIASID 1929
                 // detect if there are no proxies. This means a network was created without saving, and should update before proceeding
                 if(service.LiveProxies.Count == 0)
                 {
