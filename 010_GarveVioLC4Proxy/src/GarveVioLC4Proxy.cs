@@ -978,8 +978,8 @@ namespace GarveVio.LC4.Proxy
 
             SetLC4_Page(CTRL_REGS_PAGE);
             const ushort PROTECTED_START_REGISTER = 32129;
-            const ushort PROTECTED_15_REGISTERS = 8;
-            LogArray(Read16bitArray(PROTECTED_START_REGISTER, PROTECTED_15_REGISTERS), "Protected registers 7D81: ");
+            const ushort PROTECTED_REGISTER_COUNT = 8;
+            LogArray(Read16bitArray(PROTECTED_START_REGISTER, PROTECTED_REGISTER_COUNT), "Protected registers 7D81: ");
 
             uint serialNumber = Transport.ReadLongRegister(NODE, 32133, TRIES, RETRY_MS);
             LogString(String.Format("Serial number is {0} decimal, {1:X} hex", serialNumber, serialNumber));

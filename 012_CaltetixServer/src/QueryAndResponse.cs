@@ -56,12 +56,12 @@ namespace Caltetix.Server
                 JObject restructeredJObject = JObject.Parse(JsonConvert.SerializeObject(query, setting));
                 // The request must serialize a "params" object, otherwise this cast yields null
                 // and the loop throws.
-                var x = (JObject)restructeredJObject["params"];
+                var paramsObject = (JObject)restructeredJObject["params"];
                 foreach (var item in omitParameters)
                 {
                     // Every listed name must exist under params; Property returns null for an
                     // unknown name and Remove then throws.
-                    x.Property(item).Remove();
+                    paramsObject.Property(item).Remove();
                 }
                 serializedQueryStr = restructeredJObject.ToString();
             }

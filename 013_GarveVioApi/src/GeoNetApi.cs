@@ -274,10 +274,10 @@ namespace GarveVio.Api
             {
                 // Non-numeric serial numbers make int.Parse throw; that error, like any HTTP or
                 // JSON failure, is logged and returns null.
-                string logger = await GetLoggerInfo(int.Parse(serialNumber));
-                if (logger != null)
+                string loggerJson = await GetLoggerInfo(int.Parse(serialNumber));
+                if (loggerJson != null)
                 {
-                    var newLogger = JsonConvert.DeserializeObject<LoggerInfo>(logger);
+                    var newLogger = JsonConvert.DeserializeObject<LoggerInfo>(loggerJson);
                    
                     return newLogger;
                 }

@@ -547,7 +547,7 @@ namespace GarveVio.Api
             // The host must be non-null, since HostId and DeviceType are read from it. Each
             // initializer assignment goes through a setter, but no handler can be attached yet, so
             // none of them is observed.
-            var me = new GeoNetSensorInfo
+            var sensorInfo = new GeoNetSensorInfo
             {
                 Name = "Default",
                 SerialNumber = "0",
@@ -603,14 +603,14 @@ namespace GarveVio.Api
                 // Host and collection are passed as null, so AdjustCalculation returns the parsed
                 // value unchanged. The default branch below therefore sees MemsTherm or AVWTherm
                 // only when the raw name itself spells that enum member.
-                me.SeriesDescript.Id = DataMappingToCalculation(dataLocation.Name, null, null);
+                sensorInfo.SeriesDescript.Id = DataMappingToCalculation(dataLocation.Name, null, null);
                 // The chained assignment gives the sensor and its series the same padded name.
-                me.SeriesDescript.DisplayName = me.Name = BuildSensorName(dataLocation.Name);
-                me.MappingRawDataLocation = dataLocation;
+                sensorInfo.SeriesDescript.DisplayName = sensorInfo.Name = BuildSensorName(dataLocation.Name);
+                sensorInfo.MappingRawDataLocation = dataLocation;
 
                 // Three places is the default for mapped channels. Battery and thermistor branches
                 // lower it to 1.
-                me.SeriesDescript.DisplayDecimalPlaces = 3;
+                sensorInfo.SeriesDescript.DisplayDecimalPlaces = 3;
 
                 // default unit conversions for display
                 switch (dataLocation.Name)
@@ -619,32 +619,32 @@ namespace GarveVio.Api
                     case "AuxBat":
                         // The chained assignment keeps series units and output units both as
                         // Volts.
-                        me.SeriesDescript.Units = me.OutputUnits = Units.Volts;
-                        me.InputUnits = Units.Volts;
-                        me.SeriesDescript.DisplayDecimalPlaces = 1;
+                        sensorInfo.SeriesDescript.Units = sensorInfo.OutputUnits = Units.Volts;
+                        sensorInfo.InputUnits = Units.Volts;
+                        sensorInfo.SeriesDescript.DisplayDecimalPlaces = 1;
 
                         break;
 
                     // NodeTemp is set up as a thermistor whatever calculation its name parsed to.
                     case "NodeTemp":
-                        SetupTherm(me);
+                        SetupTherm(sensorInfo);
                         break;
 
                     default:
 
                         // thermistor: celcius
-                        if (me.SeriesDescript.Id == Calculation.Therm || 
-                            me.SeriesDescript.Id == Calculation.MemsTherm ||
-                            me.SeriesDescript.Id == Calculation.AVWTherm)
+                        if (sensorInfo.SeriesDescript.Id == Calculation.Therm || 
+                            sensorInfo.SeriesDescript.Id == Calculation.MemsTherm ||
+                            sensorInfo.SeriesDescript.Id == Calculation.AVWTherm)
                         {
-                            SetupTherm(me);
+                            SetupTherm(sensorInfo);
                         }
                         break;
 
                 }
             }
             
-            return me;
+            return sensorInfo;
         }
 
         /// <summary>

@@ -139,7 +139,7 @@ namespace GarveVio.Api.MultiChannelReadings
                 if (raw.Code - 208 == PartialIndex)
                 {
                     // Offset counts 16-bit words, so offset 3 starts at byte 6.
-                    uint it = Offset * 2;
+                    uint byteOffset = Offset * 2;
                     switch (Size)
                     {
                         case ChannelSize.Full:
@@ -151,7 +151,7 @@ namespace GarveVio.Api.MultiChannelReadings
                                             : Int32ByteOrder.Little
                                     );
 
-                            fof.UnPack(raw.RawData, ref it);
+                            fof.UnPack(raw.RawData, ref byteOffset);
                             ret = fof.Value;
                             // -999999 is the no-data marker for full-width values.
                             if (ret == -999999)
@@ -159,7 +159,7 @@ namespace GarveVio.Api.MultiChannelReadings
                             break;
                         case ChannelSize.Half:
                             var ushortField = new UInt16DataField(true);
-                            ushortField.UnPack(raw.RawData, ref it);
+                            ushortField.UnPack(raw.RawData, ref byteOffset);
                             ret = ushortField.Value;
                             break;
                         case ChannelSize.Double:
