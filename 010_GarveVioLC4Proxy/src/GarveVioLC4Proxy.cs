@@ -649,8 +649,7 @@ namespace GarveVio.LC4.Proxy
         /// <returns>Intervals table</returns>
         public IntervalsTableData ReadIntervalsTable()
         {
-            var intervalsTableData = new IntervalsTableData();
-            return (IntervalsTableData)ReadConfigData(32242, intervalsTableData);
+            return (IntervalsTableData)ReadConfigData(32242, new IntervalsTableData());
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace GarveVio.LC4.Proxy
         public LC4DataReading(Guid hostId, ILCArrayData lcDataArray)
         {
             HostId = hostId;
-            ArrayNumber = (uint)lcDataArray.ArrayNum;
+            ArrayNumber = lcDataArray.ArrayNum;
             Time = lcDataArray.GetReadingDateTimeUtc();
             Battery = lcDataArray.GetBatteryVoltage();
             AuxBattery = lcDataArray.GetAuxBatteryVoltage();
@@ -26,8 +26,7 @@ namespace GarveVio.LC4.Proxy
             {
                 // Raw digits are turned into a frequency before storing, so Readings holds
                 // frequencies rather than the logger's digit values.
-                var r = Utility.DigitsToFrequency(lcDataArray.GetReading(index));
-                Readings.Add(r);
+                Readings.Add(Utility.DigitsToFrequency(lcDataArray.GetReading(index)));
             }
 
             Thermistors = new List<float?>();

@@ -430,7 +430,7 @@ namespace Caltetix.Server
             }
 
             // Flatten to List
-            return obsList.ToList().OrderBy(o => o.id).ToList().Select(obsResponse => obsResponse.result).ToList();
+            return obsList.OrderBy(o => o.id).Select(obsResponse => obsResponse.result).ToList();
 
         }
 
@@ -543,8 +543,7 @@ namespace Caltetix.Server
 
         private static string NormalizeString(string input)
         {
-            var normalized = input.Replace("-", "");
-            return normalized;
+            return input.Replace("-", "");
         }
 
         /// <summary>

@@ -277,9 +277,7 @@ namespace GarveVio.Api
                 string loggerJson = await GetLoggerInfo(int.Parse(serialNumber));
                 if (loggerJson != null)
                 {
-                    var newLogger = JsonConvert.DeserializeObject<LoggerInfo>(loggerJson);
-                   
-                    return newLogger;
+                    return JsonConvert.DeserializeObject<LoggerInfo>(loggerJson);
                 }
 
                 return null;

@@ -144,7 +144,7 @@ namespace GarveVio.Api
         {
             var dataSeries = new DataSeries(sensorInfo.SeriesDescript);
 
-            var versionGroups = readings.ToArray().ToList().GroupBy(o => o.Version).ToList();
+            var versionGroups = readings.GroupBy(o => o.Version).ToList();
             foreach (var group in versionGroups)
             {
                 // This changes state on the shared host object, which is seen by later callers and

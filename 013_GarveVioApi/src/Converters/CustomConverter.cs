@@ -152,8 +152,7 @@ namespace GarveVio.Api.Converters
                 return;
             foreach (var dataPoint in linearSeries)
             {
-                var dataValue = (dataPoint.Data * SensorInfo.Multiplier) + SensorInfo.Offset;
-                dataPoint.Data = dataValue;
+                dataPoint.Data = (dataPoint.Data * SensorInfo.Multiplier) + SensorInfo.Offset;
             }
         }
     }

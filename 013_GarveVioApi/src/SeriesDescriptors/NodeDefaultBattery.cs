@@ -19,7 +19,7 @@ namespace GarveVio.Api.SeriesDescriptors
 
             // The calibration below is an identity: offset 0, multiplier 1, polynomial 0 + 1x +
             // 0x², so 3.612 V stays 3.612 V.
-            var nodeSensor = new GeoNetSensorInfo()
+            return new GeoNetSensorInfo()
             {
                 Name = "NodeSensor",
                 SerialNumber = sensorHost.SerialNumber,
@@ -52,8 +52,6 @@ namespace GarveVio.Api.SeriesDescriptors
                 PolynomialC = 0.0,
                 Timestamp = DateTime.UtcNow
             };
-
-            return nodeSensor;
         }
 
         /// <summary>
@@ -66,7 +64,7 @@ namespace GarveVio.Api.SeriesDescriptors
             // one.
             var sensorInfoId = Guid.NewGuid();
 
-            var nodeSensor = new GeoNetSensorInfo()
+            return new GeoNetSensorInfo()
             {
                 Name = "NodeSensor",
                 SerialNumber = sensorHost.SerialNumber,
@@ -99,8 +97,6 @@ namespace GarveVio.Api.SeriesDescriptors
                 PolynomialC = 0.0,
                 Timestamp = DateTime.UtcNow
             };
-
-            return nodeSensor;
         }
     }
 }

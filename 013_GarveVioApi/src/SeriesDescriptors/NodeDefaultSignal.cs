@@ -19,7 +19,7 @@ namespace GarveVio.Api.SeriesDescriptors
 
             // The calibration fields below form an identity transform: offset 0, multiplier 1,
             // gauge factor 1 and polynomial 0 + 1x + 0x², so 57 % stays 57 %.
-            var nodeSensor = new GeoNetSensorInfo()
+            return new GeoNetSensorInfo()
             {
                 Name = "NodeSensor",
                 SerialNumber = sensorHost.SerialNumber,
@@ -52,8 +52,6 @@ namespace GarveVio.Api.SeriesDescriptors
                 PolynomialC = 0.0,
                 Timestamp = DateTime.UtcNow
             };
-
-            return nodeSensor;
         }
     }
 }

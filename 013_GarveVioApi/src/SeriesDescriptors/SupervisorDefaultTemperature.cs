@@ -14,7 +14,7 @@ namespace GarveVio.Api.SeriesDescriptors
 		public static GeoNetSensorInfo GetDefaultTemperatureSensorInfo(ISensorHostInfo sensorHost)
 		{
 			Guid sensorInfoID = Guid.NewGuid();
-			GeoNetSensorInfo sensorInfo = new GeoNetSensorInfo
+			return new GeoNetSensorInfo
 			{
 				Name = "NodeSensor",
 				SerialNumber = sensorHost.SerialNumber,
@@ -47,8 +47,6 @@ namespace GarveVio.Api.SeriesDescriptors
 				PolynomialC = 0.0,
 				Timestamp = DateTime.UtcNow
 			};
-
-			return sensorInfo;
 		}
 	}
 }
