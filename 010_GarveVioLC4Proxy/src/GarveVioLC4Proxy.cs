@@ -178,7 +178,7 @@ namespace GarveVio.LC4.Proxy
         private void CheckSerialNumber(string expectedSerialNumber)
         {
             // address of serial number
-            uint serialNumber = Read32bitArray(32133, 1)[0];
+            uint serialNumber = Read32bitArray((ushort)LC4_ControlRegisters.SerialNumberMSW, 1)[0];
 
             // uint.Parse throws if the configured serial number is not a plain unsigned integer.
             if (serialNumber != uint.Parse(expectedSerialNumber))
@@ -218,7 +218,7 @@ namespace GarveVio.LC4.Proxy
             // control access sets the page first.
             SetLC4_Page(CTRL_REGS_PAGE);
             _commonData = new LC4ControlRegData();
-            var cmdQuery = new CommonDataQuery(NODE, 32054, _commonData.RegisterLength());
+            var cmdQuery = new CommonDataQuery(NODE, (ushort)LC4_ControlRegisters.LC4_Control, _commonData.RegisterLength());
             var cmdReply = new CommonDataResponse(_commonData);
             _transport.SendAndReceive(cmdQuery, cmdReply, TRIES, RETRY_MS);
             commonDataLastReadUtc = DateTime.UtcNow;
@@ -251,7 +251,7 @@ namespace GarveVio.LC4.Proxy
         {
             var id = new LC4IdDataField();
             var data = new LC4_16BitArray(id);
-            ReadConfigData((ushort)32170, data);
+            ReadConfigData((ushort)LC4_ControlRegisters.LoggerID, data);
             return id.GetId();
         }
 
@@ -264,7 +264,7 @@ namespace GarveVio.LC4.Proxy
             var idData = new LC4IdDataField();
             idData.SetId(id);
             var data = new LC4_16BitArray(idData);
-            WriteConfigData("ID", data, (ushort)32170);
+            WriteConfigData("ID", data, (ushort)LC4_ControlRegisters.LoggerID);
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace GarveVio.LC4.Proxy
         public bool GetLogging()
         {
             // Snapshot/logging bit
-            return ReadModbusControl1().Enabled(0x8000);
+            return ReadModbusControl1().Enabled(ModbusControl1.BIT_LOGGING);
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace GarveVio.LC4.Proxy
             Thread.Sleep(RETRY_MS);
 
             // Read the 6 registers for date and time
-            var cmdQuery = new CommonDataQuery(NODE, 32142, 6);
+            var cmdQuery = new CommonDataQuery(NODE, (ushort)LC4_ControlRegisters.RtcCurrentTimeYear, (ushort)LC4CurrentDateTimeField.RegisterCount);
             var cmdReply = new CommonDataResponse(new LC4CurrentDateTimeField());
             Transport.SendAndReceive(cmdQuery, cmdReply, TRIES, RETRY_MS);
 
@@ -361,7 +361,7 @@ namespace GarveVio.LC4.Proxy
             var t = new LC4CurrentDateTimeField {DateAndTime = time};
             // The time registers are written first and the RTC load is triggered afterwards.
             // Reversing these steps would load stale values into the clock.
-            Transport.WriteBlock(NODE, 32142, t.ByteData, TRIES, RETRY_MS);
+            Transport.WriteBlock(NODE, (ushort)LC4_ControlRegisters.RtcCurrentTimeYear, t.ByteData, TRIES, RETRY_MS);
 
             // Tell the LC4 to set its RTC from the current time
             var modeBits = ReadModbusControl1();
@@ -478,7 +478,7 @@ namespace GarveVio.LC4.Proxy
             ModbusControl1 control1 = ReadModbusControl1();
             // If the X bit is already set, a reading is in progress, so we just wait for it
             // instead of requesting another.
-            if (!control1.Enabled(0x4000))
+            if (!control1.Enabled(ModbusControl1.BIT_TAKE_X))
             {
                 control1.TakeXReading();
                 WriteModbusControl1(control1);
@@ -489,7 +489,7 @@ namespace GarveVio.LC4.Proxy
             {
                 Thread.Sleep(500);
                 control1 = ReadModbusControl1();
-                if (!control1.Enabled(0x4000))
+                if (!control1.Enabled(ModbusControl1.BIT_TAKE_X))
                 {
                     // Read the X reading.
                     return GetXReading();
@@ -534,7 +534,7 @@ namespace GarveVio.LC4.Proxy
             // Every read refreshes the cached copy in _commonData, which keeps GetCommonData
             // consistent with the register.
             SetLC4_Page(CTRL_REGS_PAGE);
-            ushort val = (ushort)Transport.ReadSingleRegister(NODE, 32140, TRIES, RETRY_MS);
+            ushort val = (ushort)Transport.ReadSingleRegister(NODE, (ushort)LC4_ControlRegisters.ModbusStatusControl1, TRIES, RETRY_MS);
 
             // Cache this in common data, if available.
             if (_commonData != null)
@@ -553,13 +553,13 @@ namespace GarveVio.LC4.Proxy
             if (_commonData != null)
                 _commonData.SetModbusControl1(control1.GetIntegerValue());
             // No read comes first here, so callers pass the full register value they want stored.
-            Transport.WriteSingleRegister(NODE, 32140, (short)control1.GetIntegerValue(), TRIES, RETRY_MS);
+            Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.ModbusStatusControl1, (short)control1.GetIntegerValue(), TRIES, RETRY_MS);
         }
 
         private ModbusControl2 ReadModbusControl2()
         {
             SetLC4_Page(CTRL_REGS_PAGE);
-            ushort val = (ushort)Transport.ReadSingleRegister(NODE, 32141, TRIES, RETRY_MS);
+            ushort val = (ushort)Transport.ReadSingleRegister(NODE, (ushort)LC4_ControlRegisters.ModbusStatusControl2, TRIES, RETRY_MS);
 
             // Cache this in common data, if available.
             if (_commonData != null)
@@ -569,30 +569,30 @@ namespace GarveVio.LC4.Proxy
 
         private void WriteModbusControl2(ModbusControl2 control2)
         {
-            Transport.WriteSingleRegister(NODE, 32141, (short)control2.GetIntegerValue(), TRIES, RETRY_MS);
+            Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.ModbusStatusControl2, (short)control2.GetIntegerValue(), TRIES, RETRY_MS);
         }
 
         public LC4_SensorChansFloatArrayData GageFactors
         {
-            get { return GetParams(32344, ref _gageFactors); }
+            get { return GetParams((ushort)LC4_ControlRegisters.CH1_GageFactor, ref _gageFactors); }
             set
             {
                 // Assigning null only clears the cache, which makes the next get read the value
                 // from the logger. Nothing is written to the LC4.
                 if ((_gageFactors = value) == null)
                     return;
-                WriteConfigData("GageFactors", _gageFactors, 32344);
+                WriteConfigData("GageFactors", _gageFactors, (ushort)LC4_ControlRegisters.CH1_GageFactor);
             }
         }
 
         public LC4_SensorChansFloatArrayData GageOffsets
         {
-            get { return GetParams(32408, ref _gageOffsets); }
+            get { return GetParams((ushort)LC4_ControlRegisters.CH1_GageOffset, ref _gageOffsets); }
             set
             {
                 if ((_gageOffsets = value) == null)
                     return;
-                WriteConfigData("GageOffsets", _gageOffsets, 32408);
+                WriteConfigData("GageOffsets", _gageOffsets, (ushort)LC4_ControlRegisters.CH1_GageOffset);
             }
         }
 
@@ -602,7 +602,7 @@ namespace GarveVio.LC4.Proxy
             {
                 // The cached value is returned while it exists. Setting the property to null
                 // forces a fresh read.
-                _gageTypes = GetGageOrThermData(_gageTypes, 32178, SensorGroupTypes.GAGE);
+                _gageTypes = GetGageOrThermData(_gageTypes, (ushort)LC4_ControlRegisters.CH1_GageType, SensorGroupTypes.GAGE);
                 return _gageTypes;
             }
             set
@@ -610,14 +610,14 @@ namespace GarveVio.LC4.Proxy
                 _gageTypes = value;
                 if (_gageTypes == null)
                     return;
-                WriteConfigData("GageTypes", _gageTypes, 32178);
+                WriteConfigData("GageTypes", _gageTypes, (ushort)LC4_ControlRegisters.CH1_GageType);
 
                 // The enable registers hold one bit per channel, covering channels 1 to 16 and
                 // channels 17 to 32. They are written after the type table so that they match it.
                 short bitmask = GetSensorBitmask(_gageTypes.SensorTypes, 0);
-                Transport.WriteSingleRegister(NODE, 32151, bitmask, TRIES, RETRY_MS);
+                Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.MuxEnable_1_16, bitmask, TRIES, RETRY_MS);
                 bitmask = GetSensorBitmask(_gageTypes.SensorTypes, 16);
-                Transport.WriteSingleRegister(NODE, 32152, bitmask, TRIES, RETRY_MS);
+                Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.MuxEnable_17_32, bitmask, TRIES, RETRY_MS);
             }
         }
 
@@ -625,7 +625,7 @@ namespace GarveVio.LC4.Proxy
         {
             get
             {
-                _thermTypes = GetGageOrThermData(_thermTypes, 32210, SensorGroupTypes.THERMISTOR);
+                _thermTypes = GetGageOrThermData(_thermTypes, (ushort)LC4_ControlRegisters.CH1_TH, SensorGroupTypes.THERMISTOR);
                 return _thermTypes;
             }
             set
@@ -633,12 +633,12 @@ namespace GarveVio.LC4.Proxy
                 _thermTypes = value;
                 if (_thermTypes == null)
                     return;
-                WriteConfigData("ThermTypes", _thermTypes, 32210);
+                WriteConfigData("ThermTypes", _thermTypes, (ushort)LC4_ControlRegisters.CH1_TH);
 
                 short bitmask = GetSensorBitmask(_thermTypes.SensorTypes, 0);
-                Transport.WriteSingleRegister(NODE, 32696, bitmask, TRIES, RETRY_MS);
+                Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.THMUX_ENABLE1_16, bitmask, TRIES, RETRY_MS);
                 bitmask = GetSensorBitmask(_thermTypes.SensorTypes, 16);
-                Transport.WriteSingleRegister(NODE, 32697, bitmask, TRIES, RETRY_MS);
+                Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.THMUX_ENABLE17_32, bitmask, TRIES, RETRY_MS);
             }
         }
 
@@ -649,7 +649,7 @@ namespace GarveVio.LC4.Proxy
         /// <returns>Intervals table</returns>
         public IntervalsTableData ReadIntervalsTable()
         {
-            return (IntervalsTableData)ReadConfigData(32242, new IntervalsTableData());
+            return (IntervalsTableData)ReadConfigData((ushort)LC4_ControlRegisters.LogIt1, new IntervalsTableData());
         }
 
         /// <summary>
@@ -659,23 +659,23 @@ namespace GarveVio.LC4.Proxy
         /// <param name="table">Intervals table</param>
         public void StoreIntervalsTable(IntervalsTableData table)
         {
-            WriteConfigData("StoreIntervalsTable", table, 32242);
+            WriteConfigData("StoreIntervalsTable", table, (ushort)LC4_ControlRegisters.LogIt1);
 
             // You gotta do these too.
             var data1 = new LC4_16BitArray(table.logIt);
             // The first interval's logIt value is copied into each of the mirrored counter and
             // master register blocks, so the logger begins with counters that match the new table.
-            WriteConfigData("StoreIntervalsTable-LogItRemain1", data1, 32063);
-            WriteConfigData("StoreIntervalsTable-SingleLogItRemain1", data1, 32069);
-            WriteConfigData("StoreIntervalsTable-LogIt1_MASTER", data1, 32075);
-            WriteConfigData("StoreIntervalsTable-SingleLogIt1_MASTER", data1, 32081);
-            WriteConfigData("StoreIntervalsTable-LogItRemain1_MASTER", data1, 32087);
-            WriteConfigData("StoreIntervalsTable-SingleLogItRemain1_MASTER", data1, 32093);
+            WriteConfigData("StoreIntervalsTable-LogItRemain1", data1, (ushort)LC4_ControlRegisters.LogItRemain1);
+            WriteConfigData("StoreIntervalsTable-SingleLogItRemain1", data1, (ushort)LC4_ControlRegisters.SingleLogItRemain1);
+            WriteConfigData("StoreIntervalsTable-LogIt1_MASTER", data1, (ushort)LC4_ControlRegisters.LogIt1_MASTER);
+            WriteConfigData("StoreIntervalsTable-SingleLogIt1_MASTER", data1, (ushort)LC4_ControlRegisters.SingleLogIt1_MASTER);
+            WriteConfigData("StoreIntervalsTable-LogItRemain1_MASTER", data1, (ushort)LC4_ControlRegisters.LogItRemain1_MASTER);
+            WriteConfigData("StoreIntervalsTable-SingleLogItRemain1_MASTER", data1, (ushort)LC4_ControlRegisters.SingleLogItRemain1_MASTER);
             
             // The interval length goes into both 32-bit blocks, at 32099 and at 32111.
             var data2 = new LC4_32BitArray(table.logIntLength);
-            WriteConfigData("StoreIntervalsTable-LogIntLength1MSW", data2, 32099);
-            WriteConfigData("StoreIntervalsTable-LogIntLength1MSW", data2, 32111);
+            WriteConfigData("StoreIntervalsTable-LogIntLength1MSW", data2, (ushort)LC4_ControlRegisters.LogIntLength1_MASTER);
+            WriteConfigData("StoreIntervalsTable-LogIntLength1MSW", data2, (ushort)LC4_ControlRegisters.SingleLogIntLength1_MASTER);
         }
 
         private ushort[] Read16bitArray(ushort address, int num16BitRegisters)
@@ -728,7 +728,7 @@ namespace GarveVio.LC4.Proxy
             if (data == null)
             {
                 SetLC4_Page(CTRL_REGS_PAGE);
-                var cmdQuery = new CommonDataQuery(NODE, startRegister, 32);
+                var cmdQuery = new CommonDataQuery(NODE, startRegister, (ushort)LC4_GageOrThermTypesData.RegisterCount);
                 var cmdReply = new CommonDataResponse(new LC4_GageOrThermTypesData(type));
                 Transport.SendAndReceive(cmdQuery, cmdReply, TRIES, RETRY_MS);
                 data = (LC4_GageOrThermTypesData)cmdReply.Data;
@@ -763,19 +763,19 @@ namespace GarveVio.LC4.Proxy
         /// </summary>
         public LC4_SensorChansFloatArrayData ZeroReadings
         {
-            get { return GetParams(32280, ref _zeroReadings); }
+            get { return GetParams((ushort)LC4_ControlRegisters.CH1_ZeroReading, ref _zeroReadings); }
             set
             {
                 if ((_zeroReadings = value) == null)
                     return;
-                WriteConfigData("ZeroReadings", _zeroReadings, 32280);
+                WriteConfigData("ZeroReadings", _zeroReadings, (ushort)LC4_ControlRegisters.CH1_ZeroReading);
             }
         }
 
         public void SetLinearCalc()
         {
-            Transport.WriteSingleRegister(NODE, 32153, 0, TRIES, RETRY_MS);
-            Transport.WriteSingleRegister(NODE, 32154, 0, TRIES, RETRY_MS);
+            Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.MuxConv_1_16, 0, TRIES, RETRY_MS);
+            Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.MuxConv_17_32, 0, TRIES, RETRY_MS);
         }
 
         private LC4Transport Transport
@@ -980,7 +980,7 @@ namespace GarveVio.LC4.Proxy
             const ushort PROTECTED_REGISTER_COUNT = 8;
             LogArray(Read16bitArray(PROTECTED_START_REGISTER, PROTECTED_REGISTER_COUNT), "Protected registers 7D81: ");
 
-            uint serialNumber = Transport.ReadLongRegister(NODE, 32133, TRIES, RETRY_MS);
+            uint serialNumber = Transport.ReadLongRegister(NODE, (ushort)LC4_ControlRegisters.SerialNumberMSW, TRIES, RETRY_MS);
             LogString(String.Format("Serial number is {0} decimal, {1:X} hex", serialNumber, serialNumber));
 
             LogString(String.Format("ID is {0}", GetId()));
@@ -992,9 +992,9 @@ namespace GarveVio.LC4.Proxy
             if (types != null)
                 LogArray(types.SensorTypes, "Gage Types");
 
-            var vals = Transport.ReadSingleRegister(NODE, 32151, TRIES, RETRY_MS);
+            var vals = Transport.ReadSingleRegister(NODE, (ushort)LC4_ControlRegisters.MuxEnable_1_16, TRIES, RETRY_MS);
             LogString(String.Format("Gage enable 1-16:   {0:x4}", vals));
-            vals = Transport.ReadSingleRegister(NODE, 32152, TRIES, RETRY_MS);
+            vals = Transport.ReadSingleRegister(NODE, (ushort)LC4_ControlRegisters.MuxEnable_17_32, TRIES, RETRY_MS);
             LogString(String.Format("Gage enable 17-32:  {0:x4}", vals));
 
             ThermTypes = null;
@@ -1002,21 +1002,21 @@ namespace GarveVio.LC4.Proxy
             if (types != null)
                 LogArray(types.SensorTypes, "Thermistor Types");
 
-            vals = Transport.ReadSingleRegister(NODE, 32696, TRIES, RETRY_MS);
+            vals = Transport.ReadSingleRegister(NODE, (ushort)LC4_ControlRegisters.THMUX_ENABLE1_16, TRIES, RETRY_MS);
             LogString(String.Format("Thermistor enable 1-16:   {0:x4}", vals));
-            vals = Transport.ReadSingleRegister(NODE, 32697, TRIES, RETRY_MS);
+            vals = Transport.ReadSingleRegister(NODE, (ushort)LC4_ControlRegisters.THMUX_ENABLE17_32, TRIES, RETRY_MS);
             LogString(String.Format("Thermistor enable 17-32:  {0:x4}", vals));
 
             (ReadIntervalsTable()).LogDebugInfo();
 
-            LogArray(Read16bitArray(32063, 6), "LogItRemain1-6: ");
-            LogArray(Read16bitArray(32069, 6), "SingleLogItRemain1-6: ");
-            LogArray(Read16bitArray(32075, 6), "LogIt1MASTER -6: ");
-            LogArray(Read16bitArray(32081, 6), "SingleLogIt1_MASTER -6: ");
-            LogArray(Read16bitArray(32087, 6), "LogItRemain1_MASTER -6: ");
-            LogArray(Read16bitArray(32093, 6), "SingleLogItRemain1_MASTER -6: ");
-            LogArray(Read32bitArray(32099, 6), "LogIntLength1_MASTER -6: ");
-            LogArray(Read32bitArray(32111, 6), "SingleLogIntLength1_MASTER -6: ");
+            LogArray(Read16bitArray((ushort)LC4_ControlRegisters.LogItRemain1, IntervalsTableData.NumIntervals), "LogItRemain1-6: ");
+            LogArray(Read16bitArray((ushort)LC4_ControlRegisters.SingleLogItRemain1, IntervalsTableData.NumIntervals), "SingleLogItRemain1-6: ");
+            LogArray(Read16bitArray((ushort)LC4_ControlRegisters.LogIt1_MASTER, IntervalsTableData.NumIntervals), "LogIt1MASTER -6: ");
+            LogArray(Read16bitArray((ushort)LC4_ControlRegisters.SingleLogIt1_MASTER, IntervalsTableData.NumIntervals), "SingleLogIt1_MASTER -6: ");
+            LogArray(Read16bitArray((ushort)LC4_ControlRegisters.LogItRemain1_MASTER, IntervalsTableData.NumIntervals), "LogItRemain1_MASTER -6: ");
+            LogArray(Read16bitArray((ushort)LC4_ControlRegisters.SingleLogItRemain1_MASTER, IntervalsTableData.NumIntervals), "SingleLogItRemain1_MASTER -6: ");
+            LogArray(Read32bitArray((ushort)LC4_ControlRegisters.LogIntLength1_MASTER, IntervalsTableData.NumIntervals), "LogIntLength1_MASTER -6: ");
+            LogArray(Read32bitArray((ushort)LC4_ControlRegisters.SingleLogIntLength1_MASTER, IntervalsTableData.NumIntervals), "SingleLogIntLength1_MASTER -6: ");
 
             var gageFactors = GageFactors;
             LogArray(gageFactors.FloatArray, "Gage factors (should all be 1): ");
@@ -1075,7 +1075,7 @@ namespace GarveVio.LC4.Proxy
             
             // This uses _transport directly. That field is only known to be non-null because
             // ReadModbusControl2 above already went through Transport.
-            short val = _transport.ReadSingleRegister(NODE, 32062, TRIES, RETRY_MS);
+            short val = _transport.ReadSingleRegister(NODE, (ushort)LC4_ControlRegisters.BatteryReading, TRIES, RETRY_MS);
             // This scales a 12-bit count on a 2.5 V reference, then applies the divider for the
             // chosen source. For example, 2048 on the coin cell gives 1.25 * 1.44 = 1.8 V.
             return 2.5f * val / 4096 * divisor;
@@ -1087,7 +1087,7 @@ namespace GarveVio.LC4.Proxy
                 return myParams;
 
             SetLC4_Page(CTRL_REGS_PAGE);
-            var cmdQuery = new CommonDataQuery(NODE, paramAddress, 64);
+            var cmdQuery = new CommonDataQuery(NODE, paramAddress, (ushort)LC4_SensorChansFloatArrayData.RegisterCount);
             var cmdReply = new CommonDataResponse(new LC4_SensorChansFloatArrayData());
             Transport.SendAndReceive(cmdQuery, cmdReply, TRIES, RETRY_MS);
             myParams = (LC4_SensorChansFloatArrayData)cmdReply.Data;
@@ -1118,7 +1118,7 @@ namespace GarveVio.LC4.Proxy
         {
             // All register addresses after this call refer to the selected page, and page 7 is the
             // one that holds the control registers.
-            Transport.WriteSingleRegister(NODE, 32139, (short) pageNum, TRIES, RETRY_MS);
+            Transport.WriteSingleRegister(NODE, (ushort)LC4_ControlRegisters.ModbusPage, (short) pageNum, TRIES, RETRY_MS);
         }
 
         #region members

@@ -532,7 +532,7 @@ namespace GarveVio.Api
                 // overridden. Any other id, including AVWTherm and non-thermistor calculations,
                 // becomes a manual one whenever the collection has a MemsCollection.
                 if (collection.MemsCollection != null)
-                    id = (collection.MemsCollection.Calculation == "1") ? Calculation.Deflection : Calculation.Angle;
+                    id = (collection.MemsCollection.Calculation == MemsCollection.CALCULATION_DEFLECTION) ? Calculation.Deflection : Calculation.Angle;
             }
 
             return id;

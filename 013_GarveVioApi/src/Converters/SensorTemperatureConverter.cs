@@ -26,7 +26,7 @@ namespace GarveVio.Api.Converters
             // ResistanceFromVolts.
             if (counts == null || counts == 0) return null;
 
-            double? volts = new BitsToVoltsConverter(SensorHost, Resolution, 2.5, SensorInfo).Convert(counts);
+            double? volts = new BitsToVoltsConverter(SensorHost, Resolution, _vRef, SensorInfo).Convert(counts);
             double resistance;
             if (volts == null)
                 return null;

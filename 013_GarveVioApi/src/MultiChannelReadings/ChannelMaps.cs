@@ -239,7 +239,7 @@ namespace GarveVio.Api.MultiChannelReadings
 			get
 			{
 				PopulateMasterList();
-				return _masterList[0];
+				return _masterList[(int)MapIndex.BASE];
 			}
 		}
 

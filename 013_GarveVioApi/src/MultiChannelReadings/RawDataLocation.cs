@@ -42,7 +42,7 @@ namespace GarveVio.Api.MultiChannelReadings
         /// </summary>
         public ushort Code
         {
-            get { return (ushort) (PartialIndex + 208); }
+            get { return (ushort) (PartialIndex + GeoNetFullDataReading.BaseArrayCode); }
         }
         /// <summary>
         /// Compares every field, so two locations with the same name but a different offset or size
@@ -136,7 +136,7 @@ namespace GarveVio.Api.MultiChannelReadings
             {
                 // Blocks are matched by code, and the last matching block wins when codes repeat;
                 // with no match the result is null.
-                if (raw.Code - 208 == PartialIndex)
+                if (raw.Code - GeoNetFullDataReading.BaseArrayCode == PartialIndex)
                 {
                     // Offset counts 16-bit words, so offset 3 starts at byte 6.
                     uint byteOffset = Offset * 2;
@@ -146,7 +146,7 @@ namespace GarveVio.Api.MultiChannelReadings
                             // Older firmware, and version 1015 or below on node type 4, packs
                             // floats in SBE order; everything else is little-endian.
                             var fof = new FloatOrderField(
-                                        reading.Version < 1000 || (reading.Version <= 1015 && (uint)reading.ConfigValue.GetFirmwareNodeType() == 4u)
+                                        reading.Version < 1000 || (reading.Version <= 1015 && reading.ConfigValue.GetFirmwareNodeType() == ConfigInfo.FirmwareNodeType.MEMSX)
                                             ? Int32ByteOrder.SBE
                                             : Int32ByteOrder.Little
                                     );
