@@ -437,8 +437,8 @@ namespace GarveVio.Proxy
                 query.@params.address = address;
 
                 var response = new GetPartialDataResponse();
-                var qap = new QueryAndResponse<GetPartialDataQuery, GetPartialDataResponse>(port, FinishedReadCriteria);
-                qap.SendAndReceive(query, ref response);
+                var qr = new QueryAndResponse<GetPartialDataQuery, GetPartialDataResponse>(port, FinishedReadCriteria);
+                qr.SendAndReceive(query, ref response);
                 ApplicationLog.UseGlobalLogger(MessageLevel.debug, ThisClassName, $"{response.result.totalPages} arrays available for {address}");
                 total_count += response.result.totalPages;
             }
@@ -486,8 +486,8 @@ namespace GarveVio.Proxy
             rq.@params.pageSize = 1;
 
             var response = new GetPartialDataResponse();
-            var qrna = new QueryAndResponse<GetPartialDataQuery, GetPartialDataResponse>(port, FinishedReadCriteria);
-            qrna.SendAndReceive(rq, ref response);
+            var qr = new QueryAndResponse<GetPartialDataQuery, GetPartialDataResponse>(port, FinishedReadCriteria);
+            qr.SendAndReceive(rq, ref response);
 
             NodeInfo ni = null;
 

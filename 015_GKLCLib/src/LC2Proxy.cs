@@ -250,8 +250,8 @@ namespace GK_LC_Lib
             // without another wake sequence.
             _transport.LC2IsAwake();
 
-            CmdResetMemory2 command2 = new CmdResetMemory2(_transport);
-            command2.SendAndReceive();
+            CmdResetMemoryConfirm confirmCommand = new CmdResetMemoryConfirm(_transport);
+            confirmCommand.SendAndReceive();
         }
 
         /// <summary>
@@ -285,11 +285,11 @@ namespace GK_LC_Lib
             readingCmd.SendAndReceive();
             // A non-blank logger ID tells the parser the reading carries an ID field. That costs
             // an extra ID query, plus date and time format queries, on every reading.
-            bool useSensorDAT = !string.IsNullOrWhiteSpace(GetId());
+            bool hasId = !string.IsNullOrWhiteSpace(GetId());
 
             return new LC2ArrayData(
                 readingCmd.Reading, GetDateFormat(),
-                GetTimeFormat(), useSensorDAT, NumSensors(_deviceType));
+                GetTimeFormat(), hasId, NumSensors(_deviceType));
         }
 
 

@@ -16,8 +16,8 @@ namespace Modbus
         //make sure you create the default through the constructor
         private readonly ByteDataField _dropAddress = new ByteDataField();
         protected ByteDataField Command = new ByteDataField(DefaultCommandCode);
-        private readonly ByteDataField _crcMsb = new ByteDataField();
-        private readonly ByteDataField _crcLsb = new ByteDataField();
+        private readonly ByteDataField _crcLow = new ByteDataField();
+        private readonly ByteDataField _crcHigh = new ByteDataField();
 
         private byte[] _rawData;
         private List<IDataField> _payloadFields;
@@ -73,8 +73,8 @@ namespace Modbus
         public void UnPack(byte[] array)
         {
             // State is reset on every call so that a reused object does not keep an earlier error.
-            FieldList.Remove(_crcMsb);
-            FieldList.Remove(_crcLsb);
+            FieldList.Remove(_crcLow);
+            FieldList.Remove(_crcHigh);
             if (_payloadFields != null)
             {
                 FieldList.RemoveRange(2, FieldList.Count - 2);
@@ -95,26 +95,26 @@ namespace Modbus
             {
                 // The fields are read by index without checking the length, so a reply shorter
                 // than 5 bytes throws here.
-                var commandCode = new ByteDataField(array[2]);
-                var errReason = new ByteDataField(array[3]);
-                var crcMsb = new ByteDataField(array[4]);
+                var exceptionCode = new ByteDataField(array[2]);
+                var crcLow = new ByteDataField(array[3]);
+                var crcHigh = new ByteDataField(array[4]);
 
-                if (!ErrorCodes.ErrorLookup.ContainsKey(commandCode.Value))
+                if (!ErrorCodes.ErrorLookup.ContainsKey(exceptionCode.Value))
                 {
-                    LastError = string.Format("Unknown error code {0}", commandCode.Value);
+                    LastError = string.Format("Unknown error code {0}", exceptionCode.Value);
                     return;
                 }
 
-                LastError = ErrorCodes.ErrorLookup[commandCode.Value];
+                LastError = ErrorCodes.ErrorLookup[exceptionCode.Value];
 
                 // Drops the expected payload fields and keeps only address and command, so the
                 // field list now describes the error frame.
                 _payloadFields = FieldList.GetRange(2, FieldList.Count - 2);
                 FieldList.RemoveRange( 2, (FieldList.Count - 2));
 
-                FieldList.Add(commandCode);
-                FieldList.Add(errReason);
-                FieldList.Add(crcMsb);
+                FieldList.Add(exceptionCode);
+                FieldList.Add(crcLow);
+                FieldList.Add(crcHigh);
 
                 _errorCodeReceived = true;
                 return;
@@ -129,8 +129,8 @@ namespace Modbus
 
             // The checksum fields are added only while unpacking; after a successful unpack they
             // stay in the list until the next call to UnPack removes them.
-            FieldList.Add(_crcMsb);
-            FieldList.Add(_crcLsb);
+            FieldList.Add(_crcLow);
+            FieldList.Add(_crcHigh);
 
             uint index = 0;
             try

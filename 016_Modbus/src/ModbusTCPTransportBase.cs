@@ -19,12 +19,12 @@ namespace Modbus
         }
 
 
-        private byte[] SendAndReceive(byte[] request, int tries, int coolDown_mS)
+        private byte[] SendAndReceive(byte[] request, int tries, int timeoutMs)
         {
-            return PortManager.SendAndReceive(request, FinishedReadCriteria, tries, coolDown_mS);
+            return PortManager.SendAndReceive(request, FinishedReadCriteria, tries, timeoutMs);
         }
 
-        protected void SendAndReceive(ModbusTCPMessageBase query, ModbusTCPMessageBase response, int tries, int coolDown_mS)
+        protected void SendAndReceive(ModbusTCPMessageBase query, ModbusTCPMessageBase response, int tries, int timeoutMs)
         {
             if (query == null || response == null)
             {
@@ -33,14 +33,14 @@ namespace Modbus
 
             // The id increments without locking, so concurrent calls may get the same id.
             query.TransactionId = transactionId++;
-            response.UnPack(PortManager.SendAndReceive(query.AsBytes(), FinishedReadCriteria, tries, coolDown_mS));
+            response.UnPack(PortManager.SendAndReceive(query.AsBytes(), FinishedReadCriteria, tries, timeoutMs));
         }
 
         public ushort ReadRegister(ushort address)
         {
             var request = new ReadRegisterRequest(address);
             var response = new ReadRegisterResponse();
-            // Each helper makes two tries with a 10 ms cool-down.
+            // Each helper makes two tries with a 10 ms timeout.
             SendAndReceive(request, response, 2, 10);
 
             return response.Value;

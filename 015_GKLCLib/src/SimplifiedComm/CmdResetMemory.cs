@@ -11,7 +11,7 @@ namespace GK_LC_Lib.SimplifiedComm
         private const string firstLinePattern = @"Are you sure(Y/N)?";
 
        /// <summary>
-       /// Step one of two: "R" only asks for confirmation. CmdResetMemory2 must follow to clear the
+       /// Step one of two: "R" only asks for confirmation. CmdResetMemoryConfirm must follow to clear the
        /// memory.
        /// </summary>
        public CmdResetMemory(ILC2Transport transport) : base(transport, firstLinePattern, DefaultTimeoutMS/2)
@@ -29,11 +29,11 @@ namespace GK_LC_Lib.SimplifiedComm
     /// <summary>
     /// Step two: sends "Y" to confirm after CmdResetMemory.
     /// </summary>
-    public class CmdResetMemory2 : CommandBase
+    public class CmdResetMemoryConfirm : CommandBase
     {
         private const string firstLinePattern = @"Memory cleared";
 
-        public CmdResetMemory2(ILC2Transport transport) : base(transport, firstLinePattern, DefaultTimeoutMS + 1000)
+        public CmdResetMemoryConfirm(ILC2Transport transport) : base(transport, firstLinePattern, DefaultTimeoutMS + 1000)
         {
         }
 

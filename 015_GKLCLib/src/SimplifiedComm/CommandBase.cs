@@ -131,7 +131,7 @@ namespace GK_LC_Lib.SimplifiedComm
         }
 
         /// <summary>
-        /// This is the same as SendAndReceive2... except it also handles CR-ending and data-received events.
+        /// This is the same as SendWithRetries... except it also handles CR-ending and data-received events.
         /// </summary>
         /// <param name="message">What to send.</param>
         /// <param name="appendCR">Append a CR to the message.</param>
@@ -150,7 +150,7 @@ namespace GK_LC_Lib.SimplifiedComm
                 // Removing first keeps the handler from being attached twice if a previous
                 // exchange left it subscribed.
                 _transport.DataReceivedEvent -= GotData;
-                return SendAndReceive2(message);
+                return SendWithRetries(message);
             }
             finally
             {
@@ -221,7 +221,7 @@ namespace GK_LC_Lib.SimplifiedComm
         /// likely did not set the right communiction parameters (like NoEcho),
         /// or it's possible the speed you instantiated the object with is not
         /// correct.</returns>
-        private string SendAndReceive2(string message)
+        private string SendWithRetries(string message)
         {
             for (var i = 0; i < NumberTries; i++)
             {
@@ -253,7 +253,7 @@ namespace GK_LC_Lib.SimplifiedComm
                         return ReceivedData;
                     }
                 }
-                Agent.Core.Logging.ApplicationLog.UseGlobalLogger(Agent.Core.Logging.MessageLevel.Debug, Agent.Core.Logging.BlackCommFilter.Source, $"CommandBase SendAndReceive2 timeout, will retry");
+                Agent.Core.Logging.ApplicationLog.UseGlobalLogger(Agent.Core.Logging.MessageLevel.Debug, Agent.Core.Logging.BlackCommFilter.Source, $"CommandBase SendWithRetries timeout, will retry");
                 // Keeps the partial reply of the last failed try for the caller to inspect.
                 RetryData = ReceivedData;
                 ReceivedData = "";
