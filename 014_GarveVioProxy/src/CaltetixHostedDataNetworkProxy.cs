@@ -412,9 +412,7 @@ namespace GarveVio.Proxy
             qar.SendAndReceive(query, ref response);
 
             // Addresses are sorted so they are requested in a stable order.
-            var addresses = response.result.addresses.OrderBy(x => x).ToList();
-
-            return addresses.ToArray();
+            return response.result.addresses.OrderBy(x => x).ToArray();
         }
 
         /// <summary>
@@ -576,7 +574,7 @@ namespace GarveVio.Proxy
                 // 1000 the full geonet block is mapped, otherwise only the scan rate.
                 if (Int32.Parse(Version) < 1000)
                 {
-                    var ns = new NetworkSettings()
+                    return new NetworkSettings()
                     {
                         ScanRate = (uint)config.Logging.ReadInterval,
                         DeploymentTimeout = (uint)config.Geonet.DeploymentPeriod,
@@ -586,16 +584,13 @@ namespace GarveVio.Proxy
                         Mode = (config.Geonet.DeploymentMode == 1) ? OperationalMode.Deploy : OperationalMode.Normal,
                         UtcOffsetMinutes = (short)config.Geonet.UtcOffset
                     };
-                    return ns;
                 }
                 else
                 {
-                    var ns = new NetworkSettings()
+                    return new NetworkSettings()
                     {
                         ScanRate = (uint)config.Logging.ReadInterval
                     };
-
-                    return ns;
                 }
             }
 
@@ -613,8 +608,8 @@ namespace GarveVio.Proxy
                     // 179.5 s becomes 17950. The casts truncate any fraction below those units.
                     config.Geonet.RadioOnTime = (int)(value.NormalNetworkDutySetting.OnTimeSeconds * 1000);
                     config.Geonet.RadioOffTime = (int)(value.NormalNetworkDutySetting.OffTimeSeconds * 100);
-                    config.Geonet.DeploymentMode = (short)((value.Mode == OperationalMode.Normal) ? 0 : 1);
-                    config.Geonet.UtcOffset = (short)value.UtcOffsetMinutes;
+                    config.Geonet.DeploymentMode = (value.Mode == OperationalMode.Normal) ? 0 : 1;
+                    config.Geonet.UtcOffset = value.UtcOffsetMinutes;
                 }
                 else
                 {

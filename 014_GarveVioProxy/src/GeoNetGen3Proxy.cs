@@ -309,8 +309,7 @@ namespace GarveVio.Proxy
 
 		public List<PartialRawData> GetAllData(int count)
 		{
-			var obs = _proxy.ReadAllObs(count, false);
-			return this.ConvertObservationsToPartialData(obs);
+			return ConvertObservationsToPartialData(_proxy.ReadAllObs(count, false));
 
 		}
 		#endregion

@@ -122,10 +122,9 @@ namespace GarveVio.Proxy
                 {
                     var value = (ushort)Transport.ReadSingleRegister(1, 3640, 1, 100);
                     var ro = new RadioOptions(value);
-                    var result = ro.Mode;
                     // Transitional states are reported as the mode being entered, so callers only
                     // ever see Deploy, Normal or Unknown.
-                    switch ( result )
+                    switch ( ro.Mode )
                     {
                     case OperationalMode.Deploy:
                     case OperationalMode.ToDeploy:

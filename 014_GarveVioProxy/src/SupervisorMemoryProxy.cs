@@ -140,9 +140,8 @@ namespace GarveVio.Proxy
                 uint offset = 0;
                 normalRadioOnTime.UnPack(file, ref offset);
                 normalPercentage.UnPack(file, ref offset);
-                var dutyCycle = new NetworkDutyCycle((normalPercentage.Value / (double)1000),
+                return new NetworkDutyCycle((normalPercentage.Value / (double)1000),
                     (normalRadioOnTime.Value / (double)100));
-                return dutyCycle;
             }
             set
             {
@@ -163,9 +162,8 @@ namespace GarveVio.Proxy
                 uint offset = 0;
                 deployRadioOnTime.UnPack(file, ref offset);
                 deployPercentage.UnPack(file, ref offset);
-                var dutyCycle = new NetworkDutyCycle((deployPercentage.Value / (double)1000),
+                return new NetworkDutyCycle((deployPercentage.Value / (double)1000),
                     (deployRadioOnTime.Value / (double)100));
-                return dutyCycle;
             }
             set
             {
@@ -226,8 +224,7 @@ namespace GarveVio.Proxy
                 DataFieldBase<ushort> buffer = new UInt16DataField(true);
                 uint offset = 0;
                 buffer.UnPack(file, ref offset);
-                var deployTimeout = (ushort)(buffer.Value / 60);
-                return deployTimeout;
+                return (ushort)(buffer.Value / 60);
             }
             set
             {
@@ -346,9 +343,9 @@ namespace GarveVio.Proxy
             get
             {
                 // Each member is read from the file again on every get.
-                var  setting = new NetworkSettings
+                return new NetworkSettings
                 {
-                    ScanRate = (uint)ScanIntervalMinutes,
+                    ScanRate = ScanIntervalMinutes,
                     DeploymentTimeout = DeployPeriodMinutes,
                     Channel = GetChannelNumber(),
                     NormalNetworkDutySetting = RadioDutyCycleNormal,
@@ -356,7 +353,6 @@ namespace GarveVio.Proxy
                     Mode = Mode,
                     UtcOffsetMinutes = GlobalData.TimeZoneOffsetMinutes
                 };
-                return setting;
             }
             set
             {

@@ -779,15 +779,12 @@ namespace GK_LC_Lib
                 return;
             }
 
-            UInt32 arrayIndex = startArray;
-            UInt32 arraysToRead = count;
-
             // Array numbers are truncated to 16 bits and increment once per returned array. This
             // relies on the block not wrapping past maxArrays, which the caller splits out.
-            ushort arrayNumber = (UInt16)arrayIndex;
+            ushort arrayNumber = (UInt16)startArray;
 
             CmdDisplayArrays cmd = new CmdDisplayArrays(_transport);
-            cmd.SendAndReceive( arraysToRead );
+            cmd.SendAndReceive( count );
             foreach ( string rawReading in cmd.Arrays ) {
                 arrays.Add( new LC2ArrayData(
                     rawReading, dateFormat, timeFormat, hasId,

@@ -249,7 +249,7 @@ namespace GarveVio.Proxy.StorageClasses
             get
             {
                 // Reads three registers starting at 3604 (0x0E14).
-                ReadHoldingRegistersQuery query = new ReadHoldingRegistersQuery((ushort)BusAddress, 3604, 3);
+                ReadHoldingRegistersQuery query = new ReadHoldingRegistersQuery(BusAddress, 3604, 3);
                 SystemTimeResponse response = new SystemTimeResponse();
                 _transport().SendAndReceive(query, response, 2, 2000);
                 if (response.IsValid())

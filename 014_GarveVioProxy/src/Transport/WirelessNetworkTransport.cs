@@ -24,13 +24,12 @@ namespace GarveVio.Proxy.Transport
 
             // 115200 baud with 1000 ms read and 500 ms write timeouts. DefaultBaudRate must stay
             // equal to this rate.
-            var configParams = new SerialPortParameters(115200)
+            return new SerialPortParameters(115200)
             {
                 Name = portName,
                 ReadTimeout = 1000,
                 WriteTimeout = 500,
             };
-            return configParams;
         }
 
         protected override SerialPortParameters DefaultParameters(string portName)

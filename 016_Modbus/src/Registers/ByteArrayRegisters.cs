@@ -53,8 +53,7 @@ namespace Modbus.Registers
         /// </summary>
         public override void UnPack(byte[] array, ref uint offset)
         {
-            int o = (int)offset;
-            Buffer.BlockCopy(array, o, Value, 0, Value.Length);
+            Buffer.BlockCopy(array, (int)offset, Value, 0, Value.Length);
             offset += (uint)Value.Length;
         }
 

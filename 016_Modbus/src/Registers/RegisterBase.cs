@@ -30,9 +30,7 @@ namespace Modbus.Registers
                 // SignificantDigits is used as the number of decimal places, e.g. "3.14159" with 2
                 // gives "3.14". Text that does not parse as a number gives null, and so does a
                 // null value.
-                var dispvalue =
-                    double.TryParse(_displayValue, out displayValue) ?  Math.Round( displayValue, (int)SignificantDigits).ToString():null;
-                return dispvalue;
+                return double.TryParse(_displayValue, out displayValue) ?  Math.Round( displayValue, (int)SignificantDigits).ToString():null;
             }
             set
             {
@@ -53,10 +51,9 @@ namespace Modbus.Registers
                 double displayValue;
                 // This parses and rounds the already rounded DisplayValue again with the same
                 // digits. The result is the same string, and it is null when DisplayValue is null.
-                var dispvalue = double.TryParse(DisplayValue, out displayValue)
+                return double.TryParse(DisplayValue, out displayValue)
                     ? Math.Round(displayValue, (int)SignificantDigits).ToString()
                     : null;
-                return dispvalue;
             }
         }
         public string FullDisplayValue => _displayValue;
