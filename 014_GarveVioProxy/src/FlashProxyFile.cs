@@ -23,7 +23,7 @@ namespace GarveVio.Proxy
 			StartArray = uint.Parse(Info.Name.Replace(".bin","").Split('_')[1]);
 			// Each array takes 32 bytes of file, so a 320-byte file starting at 120 ends at array
 			// 129.
-			EndArray = (uint)(StartArray + (Info.Length / 32) - 1);
+			EndArray = (uint)(StartArray + (Info.Length / DataCommon.ArrayBytes) - 1);
 		}
 	}
 }

@@ -233,7 +233,7 @@ namespace GarveVio.Proxy
 			{
 				// Code 208 records carry node details; only the first one seen for each serial
 				// number is kept.
-				if ((rd.Code == 208) && retList.FirstOrDefault(o => o.SerialNumber == rd.SerialNumber) == null)
+				if ((rd.Code == GeoNetFullDataReading.BaseArrayCode) && retList.FirstOrDefault(o => o.SerialNumber == rd.SerialNumber) == null)
 				{
 					var ni = new NodeInfo();
 					ni.UnPackWithPartialData(rd);

@@ -120,7 +120,7 @@ namespace GarveVio.Proxy
                 // operational mode is in the RadioOptions as of version 789
                 if ( ver >= 789 )
                 {
-                    var value = (ushort)Transport.ReadSingleRegister(1, 3640, 1, 100);
+                    var value = (ushort)Transport.ReadSingleRegister(1, (ushort)NetInfoRegister.RadioTypeAndControl, 1, 100);
                     var ro = new RadioOptions(value);
                     // Transitional states are reported as the mode being entered, so callers only
                     // ever see Deploy, Normal or Unknown.
@@ -169,7 +169,7 @@ namespace GarveVio.Proxy
                 // operational mode is in the RadioOptions as of version 789
                 if ( ver >= 789 )
                 {
-                    var regValue = (ushort)Transport.ReadSingleRegister(1, 3640, 1, 100);
+                    var regValue = (ushort)Transport.ReadSingleRegister(1, (ushort)NetInfoRegister.RadioTypeAndControl, 1, 100);
                     var ro = new RadioOptions(regValue);
                     // Leaving early when the mode already matches avoids a needless protected
                     // write and a dropped network-info cache.
@@ -179,7 +179,7 @@ namespace GarveVio.Proxy
                     // The register is written back whole, so the other radio option bits read
                     // above are kept.
                     ro.Refresh = true;
-                    WriteProtectedMemory(() => Transport.WriteSingleRegister(1, 3640, ro.Value));
+                    WriteProtectedMemory(() => Transport.WriteSingleRegister(1, (ushort)NetInfoRegister.RadioTypeAndControl, ro.Value));
                     // Dropping the cache forces the node count and network status to be read again
                     // after the mode change.
                     _netInfo = null;       // if we change the network mode we need to re-read the network status from Information page #0
@@ -263,7 +263,7 @@ namespace GarveVio.Proxy
                                           // The register and the cached metadata are both written
                                           // so a read right after sees the new period; 60 minutes
                                           // is written as 3600.
-                                          Transport.WriteSingleRegister(1, 3631, (short)(value * 60), 3, 200);
+                                          Transport.WriteSingleRegister(1, (ushort)TableAddresses.TimeoutR, (short)(value * 60), 3, 200);
                                           MetaData.DeployPeriodSeconds = (ushort)(value * 60);
                                       });
             }

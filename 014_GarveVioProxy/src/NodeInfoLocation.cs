@@ -1,3 +1,6 @@
+using GarveVio.Proxy.StorageClasses;
+using GarveVio.Proxy.Transport;
+
 namespace GarveVio.Proxy
 {
     public class NodeInfoLocation
@@ -14,7 +17,7 @@ namespace GarveVio.Proxy
         {
             // Each node's record takes 20 registers starting at 3709; index 2 gives 3749. Indexes
             // above 3091 overflow the ushort.
-            get { return (ushort)(3709 + Index * 20); }
+            get { return (ushort)((int)ExtRegister.FirstNodeInfo + Index * NodeInfo.RegisterCount); }
         }
     }
 }

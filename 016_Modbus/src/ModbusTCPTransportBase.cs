@@ -106,7 +106,7 @@ namespace Modbus
                 return false;
             }
             // At least 9 bytes are needed before the length word can be read.
-            if (data.Length < 9) //header + register count to read
+            if (data.Length < ModbusTCPMessageBase.MinimumLength) //header + register count to read
             {
                 return false;
             }

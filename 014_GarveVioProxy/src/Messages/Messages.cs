@@ -1,5 +1,6 @@
 using GarveVio.Proxy.DataFieldTypes;
 using GarveVio.Proxy.StorageClasses;
+using GarveVio.Proxy.Transport;
 using ProtocolHelper.DataFieldTypes;
 using Modbus;
 
@@ -12,7 +13,7 @@ namespace GarveVio.Proxy.Messages
     internal class CommonDataQuery : ModbusRtuMessageQueryBase
     {
         public CommonDataQuery(byte address)
-            : base(address, 0x0E77, 6)
+            : base(address, (ushort)CurrentDataTable.FirstRegister, 6)
         {
         }
     }
@@ -51,7 +52,7 @@ namespace GarveVio.Proxy.Messages
         /// Reads 24 registers starting at 0x0E00.
         /// </summary>
         public GlobalDataQuery(byte address)
-            : base(address, 0x0E00, 24)
+            : base(address, (ushort)GlobalRegister.FirmwareVersionMajor, 24)
         { }
     }
 
@@ -91,7 +92,7 @@ namespace GarveVio.Proxy.Messages
         /// Reads 32 registers starting at 0x0E18.
         /// </summary>
         public MetaDataQuery(byte address)
-            : base(address, 0x0E18, 32)
+            : base(address, (ushort)MetaRegister.FirstRegister, 32)
         {
         }
     }
@@ -129,7 +130,7 @@ namespace GarveVio.Proxy.Messages
         /// </summary>
         /// <param name="address"></param>
         public NetInfoQuery(byte address)
-            : base(address, 0x0E38, 63)
+            : base(address, (ushort)NetInfoRegister.FirstRegister, 63)
         {
         }
 
@@ -184,7 +185,7 @@ namespace GarveVio.Proxy.Messages
         /// NodeInfo.RegisterCount.
         /// </summary>
         public NodeInfoQuery(byte address, ushort parameterAddress)
-            : base(address, parameterAddress, 20)
+            : base(address, parameterAddress, NodeInfo.RegisterCount)
         {
         }
     }

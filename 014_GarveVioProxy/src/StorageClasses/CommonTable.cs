@@ -29,7 +29,7 @@ namespace GarveVio.Proxy.StorageClasses
         {
             // Returns the raw register value, without the rescaling above 2800 that
             // CommonData.BatteryVoltage applies.
-            return (ushort)transport.ReadSingleRegister((byte)modbusAddress, 3703, 3, 200);
+            return (ushort)transport.ReadSingleRegister((byte)modbusAddress, (ushort)CurrentDataTable.BatteryVoltage, 3, 200);
         }
     }
 }

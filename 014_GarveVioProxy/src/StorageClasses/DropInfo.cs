@@ -31,7 +31,7 @@ namespace GarveVio.Proxy.StorageClasses
             RegisterStartAddress = 0x7600;
             // The page register (3607) is set to 0 before the first Refresh, the same reset
             // GlobalInfo does before its block query.
-            _transport.WriteSingleRegister(BusAddress, 3607, 0, 3, 500);
+            _transport.WriteSingleRegister(BusAddress, (ushort)GlobalRegister.Page, 0, 3, 500);
             Refresh();
         }
     }

@@ -49,7 +49,7 @@ namespace GarveVio.Proxy.StorageClasses
             BusAddress = (byte)nodeAddress;
             // The page register (3607) goes back to 0 before the block query, so the query reads
             // page zero.
-            _transport().WriteSingleRegister(BusAddress, 3607, 0, 3, 500);
+            _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.Page, 0, 3, 500);
             GlobalDataQuery q = new GlobalDataQuery(BusAddress);
             // The response is built around this instance, so the reply fills the fields of the
             // Data list in their listed order.
@@ -157,7 +157,7 @@ namespace GarveVio.Proxy.StorageClasses
             {
                 // Major and minor sit in consecutive registers 0x0E00 (3584) and 0x0E01 (3585),
                 // just below the usage register at 3586.
-                ushort registerAddress = 0x0E00;
+                ushort registerAddress = (ushort)GlobalRegister.FirmwareVersionMajor;
                 _firmwareVersionMajor.Value = Read(registerAddress++);
                 _firmwareVersionMinor.Value = Read(registerAddress++);
                 // The minor value is read and cached, but the returned string shows only the major
@@ -222,7 +222,7 @@ namespace GarveVio.Proxy.StorageClasses
             // RadioUsage always restores page 0.
             UInt16 temp = Page;
             Page = 0x6E0C;
-            _transport().WriteSingleRegister(BusAddress, 3596, code, 3, 500);
+            _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.Command, code, 3, 500);
             Page = temp;
         }
 
@@ -236,7 +236,7 @@ namespace GarveVio.Proxy.StorageClasses
             {
                 // Negative offsets go out in two's complement, e.g. -300 as 0xFED4. The cache
                 // changes only after the write returns.
-                _transport().WriteSingleRegister(BusAddress, 3603, (ushort)value);
+                _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.TzOffset, (ushort)value);
                 _timeZoneOffsetMinutes.Value = value;
             }
         }
@@ -249,7 +249,7 @@ namespace GarveVio.Proxy.StorageClasses
             get
             {
                 // Reads three registers starting at 3604 (0x0E14).
-                ReadHoldingRegistersQuery query = new ReadHoldingRegistersQuery(BusAddress, 3604, 3);
+                ReadHoldingRegistersQuery query = new ReadHoldingRegistersQuery(BusAddress, (ushort)GlobalRegister.DateTimeSm, 3);
                 SystemTimeResponse response = new SystemTimeResponse();
                 _transport().SendAndReceive(query, response, 2, 2000);
                 if (response.IsValid())
@@ -269,7 +269,7 @@ namespace GarveVio.Proxy.StorageClasses
                 ApplicationLog.UseGlobalLogger(MessageLevel.VerboseDebug, "GlobalInfo", string.Format("{0}", value));
                 // The time written is one second later than the value given, e.g. 12:00:00 is sent
                 // as 12:00:01.
-                ModbusRtuWriteBlockQuery clockWriteRequest = new ModbusRtuWriteBlockQuery(BusAddress, 3604, new CaltetixDateTimeField(value.AddSeconds(1)).AsBytes());
+                ModbusRtuWriteBlockQuery clockWriteRequest = new ModbusRtuWriteBlockQuery(BusAddress, (ushort)GlobalRegister.DateTimeSm, new CaltetixDateTimeField(value.AddSeconds(1)).AsBytes());
                 SetDateTimeResponse clockWriteResponse = new SetDateTimeResponse();
                 _transport().SendAndReceive(clockWriteRequest, clockWriteResponse, 3, 500);
             }
@@ -318,14 +318,14 @@ namespace GarveVio.Proxy.StorageClasses
         {
             get
             {
-                _configuration.Value = (UInt16)_transport().ReadSingleRegister(BusAddress, 3593, 3, 500);
+                _configuration.Value = (UInt16)_transport().ReadSingleRegister(BusAddress, (ushort)GlobalRegister.Config, 3, 500);
                 return _configuration.Value;
             }
             set
             {
                 // The page is switched to 0x6E0C before the write and left there afterwards.
                 Page = 0x6E0C;
-                _transport().WriteSingleRegister(BusAddress, 3593, (short)value, 3, 500);
+                _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.Config, (short)value, 3, 500);
                 _configuration.Value = value;
             }
         }
@@ -348,7 +348,7 @@ namespace GarveVio.Proxy.StorageClasses
             {
                 // Only the low byte is sent, e.g. 0x1234 goes out as 0x34; the cached value is not
                 // updated.
-                _transport().WriteSingleRegister(BusAddress, 3598, (short)(value & 0x00FF), 3, 200);
+                _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.RTCCal, (short)(value & 0x00FF), 3, 200);
             }
         }
 
@@ -371,7 +371,7 @@ namespace GarveVio.Proxy.StorageClasses
             {
                 // This uses an explicit query and response pair instead of WriteSingleRegister,
                 // and the cached value is left unchanged.
-                ModbusRtuWriteSingleQuery query = new ModbusRtuWriteSingleQuery(BusAddress, 3601, (short)value);
+                ModbusRtuWriteSingleQuery query = new ModbusRtuWriteSingleQuery(BusAddress, (ushort)GlobalRegister.ModbusTimeout, (short)value);
                 PresetSingleRegisterResponse response = new PresetSingleRegisterResponse();
                 _transport().SendAndReceive(query, response, 3, 1000);
             }
@@ -386,7 +386,7 @@ namespace GarveVio.Proxy.StorageClasses
             set
             {
                 // Values above 32767 are sent as their bit pattern, e.g. 40000 as -25536.
-                _transport().WriteSingleRegister(BusAddress, 3602, (short)value, 3, 500);
+                _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.ScanRateTemp, (short)value, 3, 500);
                 _scanRateTemp.Value = value;
             }
         }
@@ -399,7 +399,7 @@ namespace GarveVio.Proxy.StorageClasses
             get { return _alarmTimeMinutes.Value; }
             set
             {
-                _transport().WriteSingleRegister(BusAddress, 3594, (short)value, 3, 200);
+                _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.AlarmMinutes, (short)value, 3, 200);
             }
         }
 
@@ -412,7 +412,7 @@ namespace GarveVio.Proxy.StorageClasses
             {
                 // Write-only. The cache is updated only after the write returns.
                 DebugHelper.LogCommMessage(string.Format("writing slottime {0}", value));
-                _transport().WriteSingleRegister(BusAddress, 3592, (short)value, 3, 500);
+                _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.Nslottime, (short)value, 3, 500);
                 _nSlotTime.Value = value;
                 // no delay, we are hoping this starts the next MAC operation in
                 // a predictable way.
@@ -428,14 +428,14 @@ namespace GarveVio.Proxy.StorageClasses
             get
             {
                 // Every read goes to the device and refreshes the cached page.
-                _page.Value = (UInt16)_transport().ReadSingleRegister(BusAddress, 3607, 3, 500);
+                _page.Value = (UInt16)_transport().ReadSingleRegister(BusAddress, (ushort)GlobalRegister.Page, 3, 500);
                 DebugHelper.LogCommMessage(string.Format("reading page {0}", _page.Value));
                 return _page.Value;
             }
             set
             {
                 DebugHelper.LogCommMessage(string.Format("writing page {0}", value));
-                _transport().WriteSingleRegister(BusAddress, 3607, (short)value, 3, 500);
+                _transport().WriteSingleRegister(BusAddress, (ushort)GlobalRegister.Page, (short)value, 3, 500);
                 _page.Value = value;
                 // no delay, we are hoping this starts the next MAC operation in
                 // a predictable way.

@@ -37,7 +37,7 @@ namespace GarveVio.Proxy.StorageClasses
             // wake before network info request
             getCurrentTransport()
                 .WriteSingleRegister(
-                    (byte)nodeAddress, 0x0E17,
+                    (byte)nodeAddress, (ushort)GlobalRegister.Page,
                     0, 3, 500);
             // Request and response are built after the wake write, so the query goes out only once
             // the node has been prodded at register 0x0E17 with 3 tries and a 500 ms timeout.
@@ -378,7 +378,7 @@ namespace GarveVio.Proxy.StorageClasses
         {
             // Only records with code 0xD0 carry this payload layout; any other code is rejected
             // rather than decoded as garbage.
-            if (data == null || data.Code != 0xD0)
+            if (data == null || data.Code != GeoNetFullDataReading.BaseArrayCode)
             {
                 throw new ArgumentException("null or wrong data type");
             }
@@ -488,7 +488,7 @@ namespace GarveVio.Proxy.StorageClasses
             // The 32 bytes are 2 for the code, 20 for RawData, and the remaining 10 for the serial
             // number and time fields this Pack writes; a different RawData size overruns or
             // underfills the buffer.
-            var data = new byte[32];
+            var data = new byte[DataCommon.ArrayBytes];
             uint offset = 0;
             Pack(data, ref offset);
             return data;
@@ -536,7 +536,7 @@ namespace GarveVio.Proxy.StorageClasses
             }
             // Only 0xD0 records have a version word inside the payload; other codes leave Version
             // unchanged.
-            if (Code != 0xD0)
+            if (Code != GeoNetFullDataReading.BaseArrayCode)
             {
                 return;
             }
