@@ -95,7 +95,6 @@ namespace Agent.GeoNet.HttpApi.Controllers
             }
             catch (Exception e)
             {
-                _result = BadRequest("SetNetworkTime failed: " + e.Message);
                 throw new HttpResponseException(Request.CreateErrorResponse(HttpStatusCode.BadRequest, "SetNetworkTime failed: " + e.Message));
             }
         }

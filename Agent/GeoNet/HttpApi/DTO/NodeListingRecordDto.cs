@@ -200,14 +200,8 @@ namespace Agent.GeoNet.HttpApi.DTO
                 var sensorInfoToUnitsMap = sensorInfos.ToDictionary(s => s.SensorInfoId, s => s.OutputUnits);
                 foreach (var alert in alertsThatApply)
                 {
-                    // Each fault this alert yields gets this alert's SoundAlarm before it is added
-                    // to the shared list.
-                    var alertFaults = alert.CheckFaults(sensorInfoToUnitsMap[alert.SensorInfoId], series.History).ToList();
-                    foreach (var fault in alertFaults)
-                    {
-                        fault.SoundAlarm = alert.SoundAlarm;
-                    }
-                    justDisplayFaults.AddRange(alertFaults);
+                    // CheckFaults gives each fault it yields this alert's SoundAlarm.
+                    justDisplayFaults.AddRange(alert.CheckFaults(sensorInfoToUnitsMap[alert.SensorInfoId], series.History));
                 }
                 var channelDto = new ChannelDescriptionHistoryAlertsDto
                 {
