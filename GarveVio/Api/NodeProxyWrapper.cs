@@ -779,12 +779,12 @@ namespace GarveVio.Api
         }
 
         /// <summary>
-        /// This does nothing for hosted and memory-file proxies. Every other proxy is cast to
-        /// GeoNetSupervisorProxy, so a Gen3 proxy would fail the cast.
+        /// This does nothing for hosted, memory-file and Gen3 proxies. Every other proxy is cast to
+        /// GeoNetSupervisorProxy.
         /// </summary>
         public void TakeReadingNow()
         {
-            if (_currentProxy is CaltetixHostedDataNetworkProxy || _currentProxy is SupervisorMemoryProxy)
+            if (_currentProxy is CaltetixHostedDataNetworkProxy || _currentProxy is SupervisorMemoryProxy || _currentProxy is GeoNetGen3Proxy)
                 return;
 
             ((GeoNetSupervisorProxy) _currentProxy).TakeReadingNow();

@@ -39,8 +39,8 @@ namespace Modbus.Registers
         public override uint Length => 4;
 
         /// <summary>
-        /// ByteOrder A is taken as the lowest byte here. Example: for 0x11223344, A is 0x44 and D
-        /// is 0x11.
+        /// ByteOrder A (3) is the most significant byte. Example: for 0x11223344, A is 0x11 and D
+        /// is 0x44.
         /// </summary>
         private byte IndexFromValue(ByteOrder index)
         {

@@ -115,6 +115,15 @@ namespace Agent.Tests
             offset = 0;
             array.UnPack(wire.Concat(wire).ToArray(), ref offset);
             Assert.Equal(new[] { value, value }, array.Value);
+            // the GeoNet proxy's float: BigEndian swaps the bytes in each word, else it is little-endian
+            if (order == Int32ByteOrder.HighByteFirstReverseWords || order == Int32ByteOrder.LittleEndian)
+            {
+                var proxyFloat = new global::GarveVio.Proxy.DataFieldTypes.FloatField(order == Int32ByteOrder.HighByteFirstReverseWords) { Value = value };
+                Assert.Equal(wire, proxyFloat.AsBytes());
+                offset = 0;
+                proxyFloat.UnPack(wire, ref offset);
+                Assert.Equal(value, proxyFloat.Value);
+            }
 
             // the first word alone, in the byte order the long uses within its words
             var firstWord = (ushort)(wire[0] == 0x11 || wire[0] == 0x22 ? 0x1122 : 0x3344);

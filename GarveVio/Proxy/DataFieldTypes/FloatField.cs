@@ -79,12 +79,10 @@ namespace GarveVio.Proxy.DataFieldTypes
 	        }
 	        else
 	        {
-		        // The non-BigEndian unpack takes the high word first, so it does not mirror the
-		        // non-BigEndian pack, which writes b0 b1 b2 b3 in order.
-		        b[2] = array[offset++];
-		        b[3] = array[offset++];
 		        b[0] = array[offset++];
 		        b[1] = array[offset++];
+		        b[2] = array[offset++];
+		        b[3] = array[offset++];
 	        }
 
 	        Value = BitConverter.ToSingle(b, 0);

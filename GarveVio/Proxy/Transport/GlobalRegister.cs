@@ -3,10 +3,9 @@ namespace GarveVio.Proxy.Transport
 	public enum GlobalRegister : ushort
 	{
 		/// <summary>
-		/// The other members do not count from FirstRegister; they start at 0x0E00 (3584), so Page
-		/// is 0x0E17.
+		/// The block starts at 0x0E00 (3584), so Page is 0x0E17.
 		/// </summary>
-		FirstRegister = 3808,
+		FirstRegister = 0x0E00,
 		FirmwareVersionMajor = 0x0E00,
 		FirmwareVersionMinor,
 		FirmwareVersionBug,
