@@ -6,7 +6,7 @@ namespace GarveVio.Proxy.Transport
 		/// The block starts at 0x0E00 (3584), so Page is 0x0E17.
 		/// </summary>
 		FirstRegister = 0x0E00,
-		FirmwareVersionMajor = 0x0E00,
+		FirmwareVersionMajor = FirstRegister,
 		FirmwareVersionMinor,
 		FirmwareVersionBug,
 		CrystalFrequencyLSW,
